@@ -1,0 +1,21 @@
+using BACnetLibrary;
+using DiagnosticSupport;
+using GUILibrary;
+using Reporters;
+
+namespace Diagnostics
+{
+    public class BC_8_5_6_B_Intrinsic_Alarm_ǂ_Out_of_Range_ǂ_AO_ǂ_Unconfirmed : BC_8_4_6_A_Intrinsic_Alarm_ǂ_Out_of_Range_ǂ_Confirmed
+    {
+        public BC_8_5_6_B_Intrinsic_Alarm_ǂ_Out_of_Range_ǂ_AO_ǂ_Unconfirmed(myTreeNode deviceTreeNode) : base(deviceTreeNode)
+        {
+        }
+
+        protected override void Execute()
+        {
+            var recipient = new BACnetRecipient(device.bacnetManager.EstablishFirstUniqueTestNode());
+            ExecuteHelper_todo0(recipient, false, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, false, false);        
+           
+        }
+    }
+}

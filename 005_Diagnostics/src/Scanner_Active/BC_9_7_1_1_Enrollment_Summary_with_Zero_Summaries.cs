@@ -1,0 +1,40 @@
+using BACnetLibrary;
+using DiagnosticSupport;
+using GUILibrary;
+using Reporters;
+using BaseLibrary;
+// 135.1-2013-9.7.1.1(A) -- Alt
+
+namespace Diagnostics
+{
+    public class BC_9_7_1_1_Enrollment_Summary_with_Zero_Summaries : DiagnosticNew
+    {
+        public BC_9_7_1_1_Enrollment_Summary_with_Zero_Summaries(myTreeNode deviceTreeNode)
+           : base(deviceTreeNode)
+        {
+            this.isWriteDiagnostic = false;
+            isDeveloperOnly = false;
+            requiresDeviceObject = true;
+            approximateDurationSeconds = 2;
+        }
+
+        protected override void Execute()
+        {
+            if (!ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.SERVICE_SUPPORTED_GET_ENROLLMENT_SUMMARY, true, false)) return;
+
+            BACnetOutPacket outPacket = new BACnetOutPacket(device);
+            APDUconfirmedServiceGetEnrollmentSummary newmess = new APDUconfirmedServiceGetEnrollmentSummary(outPacket);
+
+            byte invokeIDSent = outPacket.EncodeAndSendConfirmedServicePacket();
+
+            RespType resp = pktQueueToDiagnosticApplication.WaitForResponse(5000, false, false, false, invokeIDSent);
+
+            if (resp is RespTypeErrorPDU)
+            {
+                MarkDiagnosticFailed("tpde01270 - Bad Response: " + resp);
+                return;
+            }
+            MarkDiagnosticSuccess();
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using BACnetLibrary;
+using BACnetLibrary.Clauses;
+using DiagnosticSupport;
+using GUILibrary;
+
+namespace Diagnostics
+{
+    public class BC_8_2_3_B_Confirmed_Change_of_Value_Notification_from_BO_Present_Value_Property : BC_8_2_3_A_Confirmed_Change_of_Value_Notification_from_BI_Present_Value_Property
+    {
+        public BC_8_2_3_B_Confirmed_Change_of_Value_Notification_from_BO_Present_Value_Property(myTreeNode deviceTreeNode) : base(deviceTreeNode) { }
+
+        protected override void Execute()
+        {
+            ExecuteHelper_8_2_3(BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_OUTPUT, false, true, false, true);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DiagnosticSupport
+{
+    public class BTtransponder
+    {
+        public BTtransponder()
+        {
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+using BaseLibrary;
+using System.Windows.Forms;
+
+namespace GUILibrary
+{
+    internal class FileSettings
+    {
+        internal string lastFileSelectednonousecomboboxtextfield = null;
+    }
+}

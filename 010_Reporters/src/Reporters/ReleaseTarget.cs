@@ -1,0 +1,11 @@
+namespace Reporters
+{
+    public enum ReleaseTarget
+    {
+        FarFuture,
+        Future,
+        CurrentTarget,
+        SuppressDuringDevelopmentButForThisTarget,
+        NextTarget
+    }
+}

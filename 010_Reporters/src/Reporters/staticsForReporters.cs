@@ -1,0 +1,10 @@
+using System.Drawing;
+
+namespace Reporters
+{
+    // I don't think this class can ever be implemented usefully...
+    public static class staticsForReporters
+    {
+        public static Icon _globalIcon= null;
+    }
+}
