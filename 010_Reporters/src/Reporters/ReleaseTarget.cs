@@ -6,6 +6,13 @@ namespace Reporters
         Future,
         CurrentTarget,
         SuppressDuringDevelopmentButForThisTarget,
-        NextTarget
+        NextTarget,
+        EVB,
+        Developer,
+        TarBeta,
+        TarAlpha,
+        thisVersion,
+        ALPHA,
+        RELEASE
     }
 }

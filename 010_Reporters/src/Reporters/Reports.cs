@@ -449,6 +449,11 @@ namespace Reporters
 
 
 
+        public enum WM
+        {
+            WM_PAINT = 0x000F, WM_NCMOUSEMOVE = 0x00A0, WM_TIMER = 0x0113, WM_MOUSEMOVE = 0x0200, WM_LBUTTONDOWN = 0x0201
+        }
+
         public enum MESSAGE_TYPE
         {
             Notification =1,
