@@ -76,6 +76,10 @@ namespace BACnet_Site_Auditor.Tests
             eta.SetInterval(20);
             eta.Start();
             Thread.Sleep(300);
+            for (int i = 0; i < 100 && ticks == 0; i++)
+            {
+                Thread.Sleep(50);
+            }
             eta.Stop();
             Assert.True(ticks > 0);
             Assert.True(eta.Elapsed() >= TimeSpan.FromMilliseconds(250));

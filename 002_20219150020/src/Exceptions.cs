@@ -15,6 +15,11 @@ namespace BaseLibrary
         }
 
         public ExceptionType exceptionType;
+        /// <summary>
+        /// For the user: the packet text with the position of the fault marked, and what is wrong there (either may be null)
+        /// </summary>
+        public string cosmeticMessage1;
+        public string cosmeticMessage2;
 
         public ProtocolException()
         {

@@ -17,6 +17,23 @@ namespace BaseLibrary
             }
             metaComment.commentList.Add(new MetaCommentEntry(text, false));
         }
+
+        /// <summary>
+        /// Moves the entries of from onto to (creating to if needed); from may be null
+        /// </summary>
+        public static void Transfer(ref MetaComment to, MetaComment from)
+        {
+            if (from == null || from.commentList.Count == 0)
+            {
+                return;
+            }
+            if (to == null)
+            {
+                to = new MetaComment();
+            }
+            to.commentList.AddRange(from.commentList);
+            from.commentList.Clear();
+        }
     }
 
     public class MetaCommentEntry

@@ -138,6 +138,8 @@ namespace CommonSiteAnalyzers {
             SiteAnalyzers.subnetControl.Submit(newmon, newmon.bacnetRoute);   // start pinging it, even before we know if its a BACnetNode 
             return SiteAnalyzers.AddMonitor(newmon);           // BACnetNode
         }
+
+        public static BACnetMonitor EstablishMonitor(MonitorOrigin origin, ExchangeType incomingExchange) { return EstablishMonitor(new BACnetMonitor(origin, incomingExchange)); }
      
 
 
@@ -599,6 +601,8 @@ namespace CommonSiteAnalyzers {
 
 
 
+
+        public void UpgradeToDeviceMonitorIfNecessary(ExchangeType exch) { if (exch?.GetBACnetProperty() is BACnetPropertyObjectIdentifier doid) UpgradeToDeviceMonitorIfNecessary(doid); }
 
         public void UpgradeToDeviceMonitorIfNecessary(BACnetPropertyObjectIdentifier doid) {    // BACnetPropertyWithSingleValue via BACnetProperty
 

@@ -1213,6 +1213,7 @@ namespace CommonSiteAnalyzers
                 monitoredDeviceList.Add(mon);
                 monitoredDeviceList.Sort((x, y) => x.CompareTo(y));
             }
+            SubmitNewDeviceQueue(mon);
             return mon;
         }
 

@@ -4,7 +4,6 @@ using DeviceKnowledgebase;
 using GUILibrary;
 using LINQtoCSV;
 using Reporters;
-using SiteAnalyzers;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -22,7 +21,7 @@ namespace CommonSiteAnalyzers
         public static DateTime startTime2;
         public static void ApplySettings()
         {
-            OurSocket.throttle = (uint)SiteAnalyzers.SiteAnalyzers.pollInterval;
+            OurSocket.throttle = (uint)SiteAnalyzers.pollInterval;
         }
 
         public static void Startup(string connectionFilename)
@@ -32,8 +31,8 @@ namespace CommonSiteAnalyzers
             ApplySettings();
             VendorDeviceControl.AutoPopulateBTLstatus();
 
-            SiteAnalyzers.SiteAnalyzers.ourBACnetManager.AppLayerHandler = NoOp;
-            SiteAnalyzers.SiteAnalyzers.ourBACnetManager.StartListeners(connectionFilename);
+            SiteAnalyzers.ourBACnetManager.AppLayerHandler = NoOp;
+            SiteAnalyzers.ourBACnetManager.StartListeners(connectionFilename);
 
         }
 
@@ -52,7 +51,7 @@ namespace CommonSiteAnalyzers
             if (filename != null)
             {
                 comboboxFilenames.Text = filename;
-                SiteAnalyzers.SiteAnalyzers.deviceFilename = filename;
+                SiteAnalyzers.deviceFilename = filename;
             }
         }
 
@@ -63,7 +62,7 @@ namespace CommonSiteAnalyzers
             if (filename != null)
             {
                 comboboxFilenames.Text = filename;
-                SiteAnalyzers.SiteAnalyzers.subnetsFilename = filename;
+                SiteAnalyzers.subnetsFilename = filename;
             }
         }
 
@@ -81,9 +80,9 @@ namespace CommonSiteAnalyzers
 
         public static void RetrieveListViewItem(ListView sender, RetrieveVirtualItemEventArgs e)
         {
-            lock (SiteAnalyzers.SiteAnalyzers.monitoredDeviceList)
+            lock (SiteAnalyzers.monitoredDeviceList)
             {
-                if (SiteAnalyzers.SiteAnalyzers.monitoredDeviceList.Count == 0)
+                if (SiteAnalyzers.monitoredDeviceList.Count == 0)
                 {
                     ListViewItem dummyEntry = DummyListViewItem(sender);
                     e.Item = dummyEntry;
@@ -93,15 +92,15 @@ namespace CommonSiteAnalyzers
 
             try
             {
-                lock (SiteAnalyzers.SiteAnalyzers.monitoredDeviceList)
+                lock (SiteAnalyzers.monitoredDeviceList)
                 {
-                    if (e.ItemIndex >= SiteAnalyzers.SiteAnalyzers.monitoredDeviceList.Count)
+                    if (e.ItemIndex >= SiteAnalyzers.monitoredDeviceList.Count)
                     {
                         e.Item = DummyListViewItem(sender);
                         return;
                     }
 
-                    BACnetMonitor mon = SiteAnalyzers.SiteAnalyzers.monitoredDeviceList[e.ItemIndex];
+                    BACnetMonitor mon = SiteAnalyzers.monitoredDeviceList[e.ItemIndex];
 
                     ListViewItem lvItem;
                     if (mon.bacnetRoute != null)
@@ -171,7 +170,7 @@ namespace CommonSiteAnalyzers
 
                             lvItem.SubItems.Add(sbErrors);
 
-                            List<ushort> rlist = SiteAnalyzers.SiteAnalyzers.ourBACnetManager.AccessibleNetworkList(mon.bacnetRoute.bacnetAddress.mac);
+                            List<ushort> rlist = SiteAnalyzers.ourBACnetManager.AccessibleNetworkList(mon.bacnetRoute.bacnetAddress.mac);
                             string rl = "NN: ";
                             foreach (ushort net in rlist)
                             {
@@ -233,7 +232,7 @@ namespace CommonSiteAnalyzers
         {
             try
             {
-                lock (SiteAnalyzers.SiteAnalyzers.monitoredDeviceList)
+                lock (SiteAnalyzers.monitoredDeviceList)
                 {
                     if (devicelist.Count > 0)
                     {
@@ -243,7 +242,7 @@ namespace CommonSiteAnalyzers
                             listViewDevices.BeginUpdate();
                             listViewDevices.SuspendLayout();
                             listViewDevices.VirtualMode = false;
-                            SiteAnalyzers.SiteAnalyzers.Clearme(SiteAnalyzers.SiteAnalyzers.monitoredDeviceList);
+                            SiteAnalyzers.Clearme(SiteAnalyzers.monitoredDeviceList);
                             listViewDevices.ResumeLayout();
                             listViewDevices.EndUpdate();
                             listViewDevices.VirtualMode = true;
@@ -252,12 +251,12 @@ namespace CommonSiteAnalyzers
                     }
                 }
 
-                SiteAnalyzers.SiteAnalyzers.subnetControl.subnets.Clear();
+                SiteAnalyzers.subnetControl.subnets.Clear();
 
-                SiteAnalyzers.SiteAnalyzers.ClearMyQueue(SiteAnalyzers.SiteAnalyzers.newDeviceQueue);               // device queues
-                SiteAnalyzers.SiteAnalyzers.ClearMyQueue(SiteAnalyzers.SiteAnalyzers.unboundBACnetNodeQueue);
-                SiteAnalyzers.SiteAnalyzers.ClearMyQueue(SiteAnalyzers.SiteAnalyzers.devicePollQueue);
-                SiteAnalyzers.SiteAnalyzers.ClearMyQueue(SiteAnalyzers.SiteAnalyzers.deviceOfflineQueue);
+                SiteAnalyzers.ClearMyQueue(SiteAnalyzers.newDeviceQueue);               // device queues
+                SiteAnalyzers.ClearMyQueue(SiteAnalyzers.unboundBACnetNodeQueue);
+                SiteAnalyzers.ClearMyQueue(SiteAnalyzers.devicePollQueue);
+                SiteAnalyzers.ClearMyQueue(SiteAnalyzers.deviceOfflineQueue);
             }
             catch (Exception ex)
             {
@@ -297,7 +296,7 @@ namespace CommonSiteAnalyzers
                     RespType res = bacnetDeviceObject.PollPropertyResp(new BACnetDatatypeObjectIdentifier(BACnetEnums.OBJECT_TYPE.DEVICE, BACnetDevice.BACNET_MAX_INSTANCE, false), PROPERTY_ID.PROP_OBJECT_IDENTIFIER, null, false, true);
                     if (!(res is RespTypeTimeout))
                     {
-                        SiteAnalyzers.SiteAnalyzers.Log("We have an orphan " + route, Array.Empty<Object>());
+                        SiteAnalyzers.Log("We have an orphan " + route, Array.Empty<Object>());
                         Reports.MessageTodo("mxxx - we have an orphan " + route, new DateTime(2021, 7, 20));
                     }
                 }
@@ -317,9 +316,9 @@ namespace CommonSiteAnalyzers
                     foreach (RouterCacheEntry e in bacnetManager.accessibleNetworks)
                     {
                         List<BACnetMonitor> devList = new List<BACnetMonitor>();
-                        lock (SiteAnalyzers.SiteAnalyzers.monitoredDeviceList)
+                        lock (SiteAnalyzers.monitoredDeviceList)
                         {
-                            foreach (BACnetMonitor bm in SiteAnalyzers.SiteAnalyzers.monitoredDeviceList)
+                            foreach (BACnetMonitor bm in SiteAnalyzers.monitoredDeviceList)
                             {
                                 if (bm.bacnetRoute.bacnetAddress.networkNumber == e.networkNumber)
                                 {
@@ -480,7 +479,7 @@ namespace CommonSiteAnalyzers
                                 if (user.macAddr != null)
                                 {
                                     BACnetMACaddress mac = BACnetMACaddress.Factory(user.macAddr);
-                                    br = new BACnetRouteDynamic(SiteAnalyzers.SiteAnalyzers.ourBACnetManager, net, mac);
+                                    br = new BACnetRouteDynamic(SiteAnalyzers.ourBACnetManager, net, mac);
                                     if (mac is BACnetMACaddressIPEP)
                                     {
                                         ip = ((BACnetMACaddressIPEP)mac).ipEndPoint.Address;
@@ -519,7 +518,7 @@ namespace CommonSiteAnalyzers
                                         if (IPAddress.TryParse(user.IPaddr, out ip))
                                         {
                                             BACnetMACaddressIPEP bipep = new BACnetMACaddressIPEP(new myIPEndPoint(ip, port));
-                                            br = new BACnetRouteDynamic(SiteAnalyzers.SiteAnalyzers.ourBACnetManager, net, bipep);
+                                            br = new BACnetRouteDynamic(SiteAnalyzers.ourBACnetManager, net, bipep);
                                         }
                                         else
                                         {
@@ -546,9 +545,9 @@ namespace CommonSiteAnalyzers
 
                                 if (ip != null)
                                 {
-                                    if (!SiteAnalyzers.SiteAnalyzers.subnetControl.InSubnet(ip))
+                                    if (!SiteAnalyzers.subnetControl.InSubnet(ip))
                                     {
-                                        SiteAnalyzers.SiteAnalyzers.LogError(string.Format("IP Address [{0}] is not in any of the declared IP Networks.", ip), Array.Empty<Object>());
+                                        SiteAnalyzers.LogError(string.Format("IP Address [{0}] is not in any of the declared IP Networks.", ip), Array.Empty<Object>());
                                     }
                                 }
 
@@ -591,7 +590,7 @@ namespace CommonSiteAnalyzers
 
                                 incomingMonitor.devDescriptor = user;
 
-                                BACnetMonitor existingMonitor = BACnetMonitor.Find(SiteAnalyzers.SiteAnalyzers.monitoredDeviceList, incomingMonitor);
+                                BACnetMonitor existingMonitor = BACnetMonitor.Find(SiteAnalyzers.monitoredDeviceList, incomingMonitor);
                                 if (existingMonitor != null)
                                 {
                                     // record these as duplicate rows in the record
@@ -601,7 +600,7 @@ namespace CommonSiteAnalyzers
                                 else
                                 {
                                     // ... add it to the list
-                                    SiteAnalyzers.SiteAnalyzers.SubmitUnboundBACnetNodeQueue(incomingMonitor);
+                                    SiteAnalyzers.SubmitUnboundBACnetNodeQueue(incomingMonitor);
                                     BACnetMonitor.EstablishMonitor(incomingMonitor);
                                 }
 
@@ -610,13 +609,13 @@ namespace CommonSiteAnalyzers
                                     // this is (treated as) a BBMD
                                     if (ip == null)
                                     {
-                                        SiteAnalyzers.SiteAnalyzers.LogError("We cannot have a BBMD without an IP address: " + user, Array.Empty<Object>());
+                                        SiteAnalyzers.LogError("We cannot have a BBMD without an IP address: " + user, Array.Empty<Object>());
                                         continue;
                                     }
-                                    Subnet s = SiteAnalyzers.SiteAnalyzers.subnetControl.GetSubnet(ip);
+                                    Subnet s = SiteAnalyzers.subnetControl.GetSubnet(ip);
                                     if (s == null)
                                     {
-                                        SiteAnalyzers.SiteAnalyzers.LogError(String.Format("Trying to specify a BBMD at IP address [{0}] but no IP Network Address exists for that", ip), Array.Empty<Object>());
+                                        SiteAnalyzers.LogError(String.Format("Trying to specify a BBMD at IP address [{0}] but no IP Network Address exists for that", ip), Array.Empty<Object>());
                                         continue;
                                     }
                                     s.monitorlist.Add(incomingMonitor);
@@ -632,7 +631,7 @@ namespace CommonSiteAnalyzers
                             }
                             catch (Exception ex)
                             {
-                                SiteAnalyzers.SiteAnalyzers.LogError(String.Format("Could not convert [{0}] due to [{1}]", user, ex), Array.Empty<Object>());
+                                SiteAnalyzers.LogError(String.Format("Could not convert [{0}] due to [{1}]", user, ex), Array.Empty<Object>());
                             }
                         }
                     }
@@ -695,11 +694,11 @@ namespace CommonSiteAnalyzers
 
                                 if (!IPAddress.TryParse(user.networkAddress, out ip))
                                 {
-                                    SiteAnalyzers.SiteAnalyzers.Log(String.Format("Record {0}: Failed to parse IP Address [{1}]", lineCounter, user.networkAddress), Array.Empty<Object>());
+                                    SiteAnalyzers.Log(String.Format("Record {0}: Failed to parse IP Address [{1}]", lineCounter, user.networkAddress), Array.Empty<Object>());
                                 }
                                 if (!IPAddress.TryParse(user.mask, out subnetMask))
                                 {
-                                    SiteAnalyzers.SiteAnalyzers.Log(String.Format("Record {0}: Failed to parse Mask [{1}]", lineCounter, user.mask), Array.Empty<Object>());
+                                    SiteAnalyzers.Log(String.Format("Record {0}: Failed to parse Mask [{1}]", lineCounter, user.mask), Array.Empty<Object>());
                                 }
 
                                 bool activate = true;
@@ -713,7 +712,7 @@ namespace CommonSiteAnalyzers
 
                                 if (ip != null && subnetMask != null)
                                 {
-                                    SiteAnalyzers.SiteAnalyzers.subnetControl.Submit(ip, subnetMask, user.comment, activate);
+                                    SiteAnalyzers.subnetControl.Submit(ip, subnetMask, user.comment, activate);
                                 }
                             }
                             catch (Exception ex)

@@ -107,6 +107,8 @@ namespace BaseLibrary{
         TextMsgInfo = 0x4c,
         SimplestPing = 0x4d,
         TextMsgTestServer = 0x4e,
+        BTA_PID_DATA_PACKET = 0x4f,
+        BTA_PID_ACK = 0x50,
 
         HelloWorld = 18533,
         PacketLostTest = 18534
