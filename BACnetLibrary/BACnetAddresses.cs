@@ -379,5 +379,13 @@ namespace BACnetLibrary
         public ADR(int networkNumber, BACnetMACaddress mac) : base(networkNumber, mac)
         {
         }
+
+        /// <summary>
+        /// The NPCI destination address for node: its network and MAC address behind a router, null on our local network
+        /// </summary>
+        public static BACnetAddress Factory(BACnetNode node)
+        {
+            return node?.bacnetRoute?.destinationAddressForNPCI;
+        }
     }
 }

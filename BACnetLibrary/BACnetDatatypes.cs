@@ -312,6 +312,20 @@ namespace BACnetLibrary
         public abstract BACNET_APPLICATION_TAG applicationTag { get; }
 
         /// <summary>
+        /// A number value plus an offset, as a Real (e.g. a high limit + 1.0)
+        /// </summary>
+        public static BACnetDatatype operator +(BACnetDatatype a, double b)
+        {
+            double v;
+            if (a is BACnetDatatypeReal r) v = r.value;
+            else if (a is BACnetDatatypeDouble d) v = d.value;
+            else if (a is BACnetDatatypeSigned si) v = si.value;
+            else if (a is BACnetDatatypeUnsigned u) v = u.value;
+            else throw new ProgrammingException("m2996 - Cannot add a number to " + a?.GetType().Name);
+            return new BACnetDatatypeReal((float)(v + b));
+        }
+
+        /// <summary>
         /// The contents octets, without a tag
         /// </summary>
         public abstract byte[] ContentBytes();
@@ -756,6 +770,13 @@ namespace BACnetLibrary
             this.value = value;
         }
 
+        /// <summary>
+        /// A REAL is single precision: the value is rounded to the nearest float
+        /// </summary>
+        public BACnetDatatypeReal(double value) : this((float)value)
+        {
+        }
+
         public BACnetDatatypeReal(byte[] content)
         {
             if (content.Length != 4)
@@ -1080,6 +1101,21 @@ namespace BACnetLibrary
         }
     }
 
+    /// <summary>
+    /// A BACnetBinaryPV: ENUMERATED inactive (0) or active (1)
+    /// </summary>
+    public class BACnetDatatypeBinaryPV : BACnetDatatypeEnumerated
+    {
+        public BACnetDatatypeBinaryPV(bool active) : base(active ? 1u : 0u)
+        {
+        }
+
+        public override string ToString()
+        {
+            return value == 0 ? "Inactive" : value == 1 ? "Active" : base.ToString();
+        }
+    }
+
     public class BACnetDatatypeEnumerated : BACnetDatatype
     {
         public uint value;
@@ -1309,9 +1345,12 @@ namespace BACnetLibrary
             return t + ":" + objectInstance;
         }
 
+        /// <summary>
+        /// Equal to an identifier, or to an Object_Identifier property holding one, of the same type and instance
+        /// </summary>
         public override bool Equals(object obj)
         {
-            BACnetDatatypeObjectIdentifier o = obj as BACnetDatatypeObjectIdentifier;
+            BACnetDatatypeObjectIdentifier o = obj as BACnetDatatypeObjectIdentifier ?? (obj as BACnetPropertyObjectIdentifier)?.objectID;
             return o != null && o.objectType == objectType && o.objectInstance == objectInstance;
         }
 
@@ -1410,6 +1449,106 @@ namespace BACnetLibrary
         public override int GetHashCode()
         {
             return Hex(content).GetHashCode() ^ tagNumber;
+        }
+    }
+
+    /// <summary>
+    /// BACnetTimeStamp (clause 21): a CHOICE of [0] time, [1] sequence number, [2] date-time
+    /// </summary>
+    public class BACnetTimeStampChoice
+    {
+        public enum TIMESTAMP_CHOICE
+        {
+            TIME = 0,
+            SEQUENCE_NUMBER = 1,
+            DATE_TIME = 2,
+        }
+
+        public TIMESTAMP_CHOICE choice;
+        /// <summary>
+        /// The time, the sequence number (unsigned) or, for a date-time, the date followed by the time
+        /// </summary>
+        public List<BACnetDatatype> values = new List<BACnetDatatype>();
+
+        public override string ToString()
+        {
+            return choice + " " + string.Join(" ", values);
+        }
+    }
+
+    /// <summary>
+    /// BACnetRecipient (clause 21): [0] device, or [1] address. Only the device form is built here.
+    /// </summary>
+    public class BACnetRecipient
+    {
+        public BACnetDatatypeObjectIdentifier device;
+
+        public BACnetRecipient(BACnetDatatypeObjectIdentifier device)
+        {
+            this.device = device;
+        }
+
+        public void Encode(BuildBufferBase bbuf)
+        {
+            device.EncodeContext(bbuf, 0);
+        }
+
+        public override string ToString()
+        {
+            return "" + device;
+        }
+    }
+
+    /// <summary>
+    /// BACnetDestination (clause 21), an entry of a Recipient_List: every day, all day, to the recipient, with its process
+    /// identifier, confirmed or not, for all transitions. Encoded as its sequence of fields.
+    /// </summary>
+    public class BACnetDestination : BACnetDatatype
+    {
+        public bool[] validDays = { true, true, true, true, true, true, true };
+        public BACnetDatatypeTime fromTime = new BACnetDatatypeTime(new DateTime(2000, 1, 1, 0, 0, 0));
+        public BACnetDatatypeTime toTime = new BACnetDatatypeTime(new DateTime(2000, 1, 1, 23, 59, 59, 990));
+        public BACnetRecipient recipient;
+        public uint processIdentifier;
+        public bool issueConfirmedNotifications;
+        public bool[] transitions = { true, true, true };
+
+        public BACnetDestination(BACnetRecipient recipient, uint processIdentifier, bool issueConfirmedNotifications)
+        {
+            this.recipient = recipient;
+            this.processIdentifier = processIdentifier;
+            this.issueConfirmedNotifications = issueConfirmedNotifications;
+        }
+
+        /// <summary>
+        /// A constructed value has no application tag of its own
+        /// </summary>
+        public override BACNET_APPLICATION_TAG applicationTag
+        {
+            get { throw new ProgrammingException("m2997 - BACnetDestination is constructed, it has no application tag"); }
+        }
+
+        public override byte[] ContentBytes()
+        {
+            BuildBufferBase b = new BuildBufferBase();
+            Encode(b);
+            return b.ToArray();
+        }
+
+        public override void Encode(BuildBufferBase bbuf)
+        {
+            new BACnetDatatypeBitString(validDays).Encode(bbuf);
+            fromTime.Encode(bbuf);
+            toTime.Encode(bbuf);
+            recipient.Encode(bbuf);
+            new BACnetDatatypeUnsigned(processIdentifier).Encode(bbuf);
+            new BACnetDatatypeBoolean(issueConfirmedNotifications).Encode(bbuf);
+            new BACnetDatatypeBitString(transitions).Encode(bbuf);
+        }
+
+        public override string ToString()
+        {
+            return "{" + recipient + ", process " + processIdentifier + (issueConfirmedNotifications ? ", confirmed" : ", unconfirmed") + "}";
         }
     }
 }

@@ -554,6 +554,8 @@ namespace BACnetLibrary
         IPV6_DHCP_SERVER = 445,
         PROP_IPV6_ZONE_INDEX = 446,
         IPV6_ZONE_INDEX = 446,
+        PROP_EVENT_DETECTION_ENABLE = 353,
+        EVENT_DETECTION_ENABLE = 353,
     }
 
     /// <summary>
@@ -1437,6 +1439,7 @@ namespace BACnetLibrary
             SERVICE_UNCONFIRMED_WHO_HAS = WHO_HAS,
             SERVICE_UNCONFIRMED_WHO_IS = WHO_IS,
             UNCONFIRMED_TIME_SYNCHRONIZATION = TIME_SYNCHRONIZATION,
+            UNKNOWN = 255,
         }
     }
 

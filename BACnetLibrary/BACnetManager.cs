@@ -52,6 +52,14 @@ namespace BACnetLibrary
             }
         }
 
+        /// <summary>
+        /// The device identifier a diagnostic names as a recipient (ours: notifications to it come back to this program)
+        /// </summary>
+        public BACnetDatatypeObjectIdentifier EstablishFirstUniqueTestNode()
+        {
+            return device.bacnetDeviceObject.propObjectID.objectID;
+        }
+
         // statistics, reset by Clear()
         public long packetsDispatched;
         public long responsesMatched;

@@ -8,7 +8,7 @@ namespace BACnetLibrary
     /// <summary>
     /// What we have learned about one BACnet object: its identifier and the properties read so far
     /// </summary>
-    public class BACnetObject
+    public partial class BACnetObject
     {
         public BACnetPropertyObjectIdentifier propObjectID;
         public List<BACnetProperty> propertyList = new List<BACnetProperty>();
@@ -39,9 +39,9 @@ namespace BACnetLibrary
         /// Adds the property, or replaces the one with the same identifier and array index. A new Object_Identifier
         /// (e.g. the answer to a wildcard read) becomes propObjectID.
         /// </summary>
-        public void EstablishPropertyWithUpdate(BACnetProperty property)
+        public BACnetProperty EstablishPropertyWithUpdate(BACnetProperty property)
         {
-            if (property == null) return;
+            if (property == null) return null;
             lock (propertyList)
             {
                 propertyList.RemoveAll(p => p.propertyID == property.propertyID && p.arrayIndex == property.arrayIndex);
@@ -62,6 +62,7 @@ namespace BACnetLibrary
                 propertyList.Add(property);
             }
             property.parentBACnetObject = this;
+            return property;
         }
 
         public void StoreProperty(PROPERTY_ID propertyID, BACnetProperty property)
@@ -69,6 +70,65 @@ namespace BACnetLibrary
             if (property == null) return;
             if (property.propertyID == null) property.propertyID = propertyID;
             EstablishPropertyWithUpdate(property);
+        }
+
+        public void StoreProperty(BACnetProperty property)
+        {
+            EstablishPropertyWithUpdate(property);
+        }
+
+        /// <summary>
+        /// The first property held of this class (e.g. typeof(BACnetPropertyModelName)), or null
+        /// </summary>
+        public BACnetProperty FindProperty(System.Type propertyClass)
+        {
+            lock (propertyList)
+            {
+                return propertyList.Find(p => propertyClass.IsInstanceOfType(p));
+            }
+        }
+
+        /// <summary>
+        /// WriteProperty of this object at its device. priority 1..16, or 0 for none; arrayIndex -1 writes the whole value.
+        /// When the device accepts (SimpleACK) and storeIfAccepted is set, the value is stored in the object.
+        /// Returns RespTypeSimpleAck, a RespTypeError, or a RespTypeTimeout; timeouts and errors that are not tolerated are logged.
+        /// </summary>
+        public RespType WriteProperty(PROPERTY_ID propertyID, BACnetDatatype value, int priority, int arrayIndex = -1, bool timeoutsTolerated = false,
+            bool errorsTolerated = false, uint retries = 3, bool storeIfAccepted = true)
+        {
+            BACnetDevice dev = parentDevice;
+            BACnetManager mgr = dev?.bacnetManager;
+            if (mgr == null)
+            {
+                return new RespTypeTimeout(dev?.bacnetRoute, "object " + this + " has no device to write to");
+            }
+            APDUconfirmedServiceRequestWriteProperty wp = new APDUconfirmedServiceRequestWriteProperty(propObjectID.objectID, propertyID,
+                arrayIndex < 0 ? (uint?)null : (uint)arrayIndex, value, priority <= 0 ? (uint?)null : (uint)priority);
+            BACnetAddress dadr = dev.bacnetRoute.destinationAddressForNPCI;
+            ExchangeType res = mgr.SendAndWait(dev.bacnetRoute, true, id =>
+            {
+                wp.invokeID = id;
+                return OutgoingMessages.Build(wp, dadr, false);
+            }, null, BACnetNode.defaultTimeoutMs, retries, null);
+            RespType rt = res as RespType ?? new RespTypeTimeout(res?.bacnetRoute, "unexpected " + res);
+            if (rt is RespTypeSimpleAck)
+            {
+                if (storeIfAccepted)
+                {
+                    BACnetProperty written = new BACnetPropertyWithSingleValue(propertyID, value);
+                    written.arrayIndex = wp.arrayIndex;
+                    EstablishPropertyWithUpdate(written);
+                }
+            }
+            else if (rt is RespTypeTimeout && !timeoutsTolerated)
+            {
+                Reporters.Reports.MessageProtocol("m2992 - WriteProperty " + propertyID + " of " + this + " at " + dev.bacnetRoute + " timed out");
+            }
+            else if (!(rt is RespTypeTimeout) && !errorsTolerated)
+            {
+                Reporters.Reports.MessageProtocol("m2993 - WriteProperty " + propertyID + " of " + this + " at " + dev.bacnetRoute + ": " + rt);
+            }
+            return rt;
         }
 
         /// <summary>
@@ -89,7 +149,7 @@ namespace BACnetLibrary
                 BACnetObject bo = device.listOfObjects.Find(o => o.propObjectID.objectID.Equals(objectID));
                 if (bo == null)
                 {
-                    bo = new BACnetObject(objectID);
+                    bo = objectID.objectType == OBJECT_TYPE.OBJECT_NOTIFICATION_CLASS ? new BO_NotificationClass(objectID) : new BACnetObject(objectID);
                     device.listOfObjects.Add(bo);
                 }
                 bo.parentDevice = device;
@@ -241,6 +301,306 @@ namespace BACnetLibrary
         public BACnetProperty propertyObjectList
         {
             get { return FindProperty(PROPERTY_ID.PROP_OBJECT_LIST); }
+        }
+    }
+
+    /// <summary>
+    /// A Notification Class object
+    /// </summary>
+    public class BO_NotificationClass : BACnetObject
+    {
+        public BO_NotificationClass(BACnetDatatypeObjectIdentifier objectID) : base(objectID)
+        {
+        }
+    }
+
+    /// <summary>
+    /// What a diagnostic looks for when it wants an object to overwrite: the object type, and flags the object must meet
+    /// </summary>
+    public class DesiredOverwriteableObject
+    {
+        [System.Flags]
+        public enum OptionFlags
+        {
+            None = 0,
+            NotOutOfService = 0x01,
+            NotOverridden = 0x02,
+            NotCommandable = 0x04,
+            HasInheritedValue = 0x08,
+            UsesReliability = 0x10,
+            Writable = 0x20,
+            nonCommand = NotCommandable,
+            BAC = 0x40,
+        }
+
+        public OBJECT_TYPE type;
+        public OptionFlags options;
+
+        public DesiredOverwriteableObject(OBJECT_TYPE type, OptionFlags options)
+        {
+            this.type = type;
+            this.options = options;
+        }
+    }
+
+    /// <summary>
+    /// What the alarm diagnostics ask of an object: reads and writes at its device, values kept aside for restoring, and
+    /// two macros (is the object out of alarm, what are its alarm limits)
+    /// </summary>
+    public partial class BACnetObject
+    {
+        /// <summary>
+        /// Values read by ShelveProperty, to be written back when a diagnostic is done
+        /// </summary>
+        public List<BACnetProperty> shelvedProperties = new List<BACnetProperty>();
+
+        public bool isBinary
+        {
+            get
+            {
+                OBJECT_TYPE t = propObjectID.objectType;
+                return t == OBJECT_TYPE.OBJECT_BINARY_INPUT || t == OBJECT_TYPE.OBJECT_BINARY_OUTPUT || t == OBJECT_TYPE.OBJECT_BINARY_VALUE;
+            }
+        }
+
+        /// <summary>
+        /// The property as read now (whole value), or null if the device did not give it
+        /// </summary>
+        public BACnetProperty ReadProperty(PROPERTY_ID propertyID)
+        {
+            return ReadProperty(propertyID, -1, false);
+        }
+
+        public BACnetProperty ReadProperty(PROPERTY_ID propertyID, int index, bool timeoutsTolerated)
+        {
+            return ReadPropertyResp(propertyID, index, timeoutsTolerated, true, 3, BACnetNode.defaultTimeoutMs, null).GetBACnetProperty();
+        }
+
+        /// <summary>
+        /// Reads the property and keeps its value in shelvedProperties (nothing is kept if it cannot be read)
+        /// </summary>
+        public void ShelveProperty(PROPERTY_ID propertyID)
+        {
+            BACnetProperty bp = ReadProperty(propertyID, -1, true);
+            if (bp == null) return;
+            lock (shelvedProperties)
+            {
+                shelvedProperties.RemoveAll(p => p.propertyID == propertyID);
+                shelvedProperties.Add(bp);
+            }
+        }
+
+        /// <summary>
+        /// WriteProperty of all the property's values (a list such as a Recipient_List included) at priority (0: none).
+        /// Returns RespTypeSimpleAck, a RespTypeError, or a RespTypeTimeout; an accepted value is stored in the object.
+        /// </summary>
+        public RespType WritePropertyResp(BACnetProperty property, int priority = 0)
+        {
+            BACnetDevice dev = parentDevice;
+            BACnetManager mgr = dev?.bacnetManager;
+            if (mgr == null || property?.propertyID == null)
+            {
+                return new RespTypeTimeout(dev?.bacnetRoute, "object " + this + " has no device to write to");
+            }
+            BACnetOutPacket opkt = new BACnetOutPacket(dev);
+            opkt.SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROPERTY);
+            opkt.SetObjectID(propObjectID);
+            opkt.SetPropertyID(property.propertyID.Value);
+            opkt.arrayIndex = property.arrayIndex;
+            opkt.SetPriority(priority);
+            opkt.SetBACnetPropertyToWrite(property);
+            ExchangeType res = mgr.SendAndWait(dev.bacnetRoute, true, id =>
+            {
+                APDUConfirmedService apdu = opkt.BuildConfirmedRequest();
+                apdu.invokeID = id;
+                opkt.bacnetMessage = apdu;
+                return opkt.Encode();
+            }, null, BACnetNode.defaultTimeoutMs, 3, null);
+            RespType rt = res as RespType ?? new RespTypeTimeout(res?.bacnetRoute, "unexpected " + res);
+            if (rt is RespTypeSimpleAck)
+            {
+                EstablishPropertyWithUpdate(BACnetProperty.Factory(property.propertyID.Value, property.arrayIndex, new List<BACnetDatatype>(property.values)));
+            }
+            return rt;
+        }
+
+        public RespType WritePropertyResp(PROPERTY_ID propertyID, BACnetDatatype value)
+        {
+            return WritePropertyResp(new BACnetPropertyWithSingleValue(propertyID, value));
+        }
+
+        /// <summary>
+        /// True if the device accepted the write
+        /// </summary>
+        public bool WriteProperty(BACnetProperty property)
+        {
+            return WritePropertyResp(property) is RespTypeSimpleAck;
+        }
+
+        public bool WriteProperty(PROPERTY_ID propertyID, uint value)
+        {
+            return WritePropertyResp(propertyID, new BACnetDatatypeUnsigned(value)) is RespTypeSimpleAck;
+        }
+
+        public RespType WritePresentValue(BACnetDatatype value, int priority)
+        {
+            return WritePropertyResp(new BACnetPropertyWithSingleValue(PROPERTY_ID.PROP_PRESENT_VALUE, value), priority);
+        }
+
+        /// <summary>
+        /// True if the object's Event_State reads back as NORMAL; otherwise errMsg says why not
+        /// </summary>
+        public bool MacroClearAlarm(out string errMsg)
+        {
+            BACnetProperty es = ReadProperty(PROPERTY_ID.PROP_EVENT_STATE, -1, true);
+            if (es == null)
+            {
+                errMsg = "tpde01703 - Could not read the Event_State of " + this;
+                return false;
+            }
+            if (es.ToUInt() != 0)
+            {
+                errMsg = "tpde01704 - " + this + " is still not NORMAL (Event_State " + es + ")";
+                return false;
+            }
+            errMsg = null;
+            return true;
+        }
+
+        /// <summary>
+        /// Reads High_Limit, Low_Limit and Deadband; false (errMsg says which) if one cannot be read
+        /// </summary>
+        public bool MacroEstablishAlarmLimits(out BACnetDatatype hiLimit, out BACnetDatatype lowLimit, out BACnetDatatype deadband, out string errMsg)
+        {
+            hiLimit = ReadProperty(PROPERTY_ID.PROP_HIGH_LIMIT, -1, true)?.GetBACnetApplicationData();
+            lowLimit = ReadProperty(PROPERTY_ID.PROP_LOW_LIMIT, -1, true)?.GetBACnetApplicationData();
+            deadband = ReadProperty(PROPERTY_ID.PROP_DEADBAND, -1, true)?.GetBACnetApplicationData();
+            errMsg = hiLimit == null ? "tpde01705 - Could not read High_Limit of " + this
+                : lowLimit == null ? "tpde01706 - Could not read Low_Limit of " + this
+                : deadband == null ? "tpde01707 - Could not read Deadband of " + this : null;
+            return errMsg == null;
+        }
+    }
+
+    /// <summary>
+    /// The requests the diagnostics send to one object: single-property ReadPropertyMultiple / WritePropertyMultiple, ReadRange by
+    /// position, and reads that must give a value
+    /// </summary>
+    public partial class BACnetObject
+    {
+        public RespType ReadPropertyResp(PROPERTY_ID propertyID, int index, bool timeoutsTolerated, bool errorsTolerated)
+        {
+            return ReadPropertyResp(propertyID, index, timeoutsTolerated, errorsTolerated, 3, BACnetNode.defaultTimeoutMs, null);
+        }
+
+        /// <summary>
+        /// The property read; ExceptionDiagFail (with errorTag) if none came
+        /// </summary>
+        public BACnetProperty ReadProperty(PROPERTY_ID propertyID, int index, bool timeoutsTolerated, uint retries, string errorTag)
+        {
+            RespType rt = ReadPropertyResp(propertyID, index, timeoutsTolerated, true, retries, BACnetNode.defaultTimeoutMs, null);
+            BACnetProperty bp = rt.GetBACnetProperty();
+            if (bp == null)
+            {
+                throw new ExceptionDiagFail(errorTag + " - Could not read " + this + "." + propertyID + ": " + rt);
+            }
+            return bp;
+        }
+
+        /// <summary>
+        /// The property read as an unsigned number, null if it cannot be read
+        /// </summary>
+        public uint? ReadPropertyUint(PROPERTY_ID propertyID)
+        {
+            return ReadProperty(propertyID, -1, true)?.GetBACnetApplicationData()?.ToUInt();
+        }
+
+        /// <summary>
+        /// The properties to test: the object's Property_List (plus the 3 it leaves out), else the ones its type requires
+        /// (errorMsg says why the list could not be read; empty if it was)
+        /// </summary>
+        public List<PROPERTY_ID> EstablishListOfProperties(out string errorMsg)
+        {
+            errorMsg = "";
+            List<PROPERTY_ID> res = new List<PROPERTY_ID>(requiredForAll);
+            RespType rt = ReadPropertyResp(PROPERTY_ID.PROP_PROPERTY_LIST, -1, true, true);
+            BACnetProperty list = rt.GetBACnetProperty();
+            if (list != null)
+            {
+                foreach (BACnetDatatype d in list.values)
+                {
+                    uint? pid = d.ToUInt();
+                    if (pid != null && !res.Contains((PROPERTY_ID)pid.Value)) res.Add((PROPERTY_ID)pid.Value);
+                }
+                return res;
+            }
+            errorMsg = "Could not read the Property_List of " + this + " (" + rt + "), using the required properties";
+            uint revision = parentDevice == null ? 0 : parentDevice.EstablishProtocolRevision();
+            return PropertiesRequired(propObjectID.objectID.objectType, revision);
+        }
+
+        RespType SendToDevice(APDUConfirmedService.CONFIRMED_SERVICE service, BaseLibrary.BuildBufferBase serviceRequest)
+        {
+            if (parentDevice == null)
+            {
+                return new RespTypeTimeout(null, "object " + this + " belongs to no device");
+            }
+            return parentDevice.SendConfirmedRequestResp(service, serviceRequest.ToArray());
+        }
+
+        /// <summary>
+        /// ReadPropertyMultiple of one property of this object (index -1: the whole value)
+        /// </summary>
+        public RespType ReadPropertyMultipleResp(PROPERTY_ID propertyID, int index, bool timeoutsTolerated, bool errorsTolerated)
+        {
+            BaseLibrary.BuildBufferBase b = new BaseLibrary.BuildBufferBase();
+            propObjectID.objectID.EncodeContext(b, 0);
+            BACnetTag.EncodeOpening(b, 1);
+            BACnetDatatype.EncodeContextEnumerated(b, 0, (uint)propertyID);
+            if (index >= 0) BACnetDatatype.EncodeContextUnsigned(b, 1, (uint)index);
+            BACnetTag.EncodeClosing(b, 1);
+            return SendToDevice(APDUConfirmedService.CONFIRMED_SERVICE.READ_PROP_MULTIPLE, b);
+        }
+
+        /// <summary>
+        /// WriteProperty of one value (priority null: none; arrayIndex -1: the whole value); nothing is stored
+        /// </summary>
+        public RespType WritePropertyResp(PROPERTY_ID propertyID, BACnetDatatype value, bool timeoutsTolerated, bool errorsTolerated, int? priority, int arrayIndex = -1)
+        {
+            return WriteProperty(propertyID, value, priority ?? 0, arrayIndex, timeoutsTolerated, errorsTolerated, 3, false);
+        }
+
+        /// <summary>
+        /// WritePropertyMultiple of one value of this object (priority null: none; arrayIndex -1: the whole value)
+        /// </summary>
+        public RespType WritePropertyMultipleResp(PROPERTY_ID propertyID, BACnetDatatype value, bool timeoutsTolerated, bool errorsTolerated, int? priority, int arrayIndex = -1)
+        {
+            BaseLibrary.BuildBufferBase b = new BaseLibrary.BuildBufferBase();
+            propObjectID.objectID.EncodeContext(b, 0);
+            BACnetTag.EncodeOpening(b, 1);
+            BACnetDatatype.EncodeContextEnumerated(b, 0, (uint)propertyID);
+            if (arrayIndex >= 0) BACnetDatatype.EncodeContextUnsigned(b, 1, (uint)arrayIndex);
+            BACnetTag.EncodeOpening(b, 2);
+            value.Encode(b);
+            BACnetTag.EncodeClosing(b, 2);
+            if (priority > 0) BACnetDatatype.EncodeContextUnsigned(b, 3, (uint)priority.Value);
+            BACnetTag.EncodeClosing(b, 1);
+            return SendToDevice(APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROP_MULTIPLE, b);
+        }
+
+        /// <summary>
+        /// ReadRange by position: count items from referenceIndex (a negative count reads backwards)
+        /// </summary>
+        public RespType ReadRangePosition(PROPERTY_ID propertyID, int referenceIndex, int count)
+        {
+            BaseLibrary.BuildBufferBase b = new BaseLibrary.BuildBufferBase();
+            propObjectID.objectID.EncodeContext(b, 0);
+            BACnetDatatype.EncodeContextEnumerated(b, 1, (uint)propertyID);
+            BACnetTag.EncodeOpening(b, 3);
+            new BACnetDatatypeUnsigned((ulong)referenceIndex).Encode(b);
+            new BACnetDatatypeSigned(count).Encode(b);
+            BACnetTag.EncodeClosing(b, 3);
+            return SendToDevice(APDUConfirmedService.CONFIRMED_SERVICE.READ_RANGE, b);
         }
     }
 }

@@ -2,6 +2,8 @@
 // (MessageType: an APDU or a network message, null for BVLL-only messages).
 // Decode: BACnetInPacket.Decode(byte[] datagram, myIPEndPoint udpSource) (or a BuildBufferBase) -> BACnetInPacket, or ProtocolException.
 // Encode: new BACnetOutPacket(bvlc, npci, message).Encode() -> BuildBufferBase ready for OurSocket.OurSendTo; see also OutgoingMessages.
+// Diagnostics build a confirmed request field by field: new BACnetOutPacket(device), Set...(), EncodeAndSendConfirmedServicePacket()
+// -> invoke id; the answer lands in their PacketQueue (WaitForPacket / WaitForResponse). BACnetInPacket.ResponseAllocator() types it.
 using System;
 using System.Collections.Generic;
 using BaseLibrary;
@@ -509,7 +511,7 @@ namespace BACnetLibrary
         /// <summary>
         /// The confirmed request the fields describe
         /// </summary>
-        APDUConfirmedService BuildConfirmedRequest()
+        internal APDUConfirmedService BuildConfirmedRequest()
         {
             if (confirmedService == null)
             {
@@ -520,10 +522,15 @@ namespace BACnetLibrary
             {
                 return new APDUConfirmedServiceRequestReadProperty(0, objectID, propertyID.Value, arrayIndex);
             }
+            if (svc == APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROPERTY && valuesToWrite != null && valuesToWrite.Count == 1)
+            {
+                return new APDUconfirmedServiceRequestWriteProperty(objectID, propertyID.Value, arrayIndex, valuesToWrite[0], priority);
+            }
             BuildBufferBase b = new BuildBufferBase();
             switch (svc)
             {
                 case APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROPERTY:
+                    // a list value (e.g. a Recipient_List)
                     objectID.EncodeContext(b, 0);
                     BACnetDatatype.EncodeContextEnumerated(b, 1, (uint)propertyID.Value);
                     if (arrayIndex != null) BACnetDatatype.EncodeContextUnsigned(b, 2, arrayIndex.Value);
@@ -574,6 +581,207 @@ namespace BACnetLibrary
             bacnetMessage = apdu;
             mgr.Send(route, Encode());
             return invokeID;
+        }
+    }
+
+    #endregion
+
+    #region Diagnostics' packet helpers
+
+    public partial class BACnetInPacket
+    {
+        /// <summary>
+        /// How a response packet came back (RESPONSE_OK / RECEIVED_RESPONSE and RESPONSE_TIMEOUT are other names for OK and TIMEOUT)
+        /// </summary>
+        public enum RESPONSE_STATUS
+        {
+            OK,
+            TIMEOUT,
+            ERROR_PACKET,
+            UNDECODABLE,
+            RESPONSE_OK = OK,
+            RECEIVED_RESPONSE = OK,
+            RESPONSE_TIMEOUT = TIMEOUT,
+        }
+
+        /// <summary>
+        /// OK for a decoded reply, ERROR_PACKET for an Error, Reject or Abort PDU, UNDECODABLE if it did not decode
+        /// </summary>
+        public RESPONSE_STATUS decodeStatus
+        {
+            get
+            {
+                if (!decoded) return RESPONSE_STATUS.UNDECODABLE;
+                if (messageAPDU is APDUError || messageAPDU is APDURejectPDU || messageAPDU is APDUAbort) return RESPONSE_STATUS.ERROR_PACKET;
+                return RESPONSE_STATUS.OK;
+            }
+        }
+
+        /// <summary>
+        /// The value of a ReadProperty-ACK as a number (e.g. an array's length read at index 0); ExceptionDiagFail if there is none
+        /// </summary>
+        public int GetIntFromPacket()
+        {
+            BACnetDatatype value = bacnetProperty?.GetBACnetApplicationData();
+            if (value == null)
+            {
+                throw new ExceptionDiagFail("tpde01707 - Expected a number in " + this);
+            }
+            return value.ToInt();
+        }
+    }
+
+    /// <summary>
+    /// More of the diagnostics' field-by-field building: unconfirmed requests, deliberate errors (an undefined service, an
+    /// oversized array index) and a service request encoded tag by tag (EncodeAPDUheader, EncodeContextTag..., FinalizeEncoding, SendPacket)
+    /// </summary>
+    public partial class BACnetOutPacket
+    {
+        public enum FORCED_ERRORS
+        {
+            NONE,
+            UNDEFINED_SERVICE,
+        }
+
+        /// <summary>
+        /// The service choice sent for FORCED_ERRORS.UNDEFINED_SERVICE (no BACnet service has it)
+        /// </summary>
+        public const byte UndefinedServiceChoice = 99;
+
+        bool oversizeIndex;
+        BuildBufferBase manualServiceRequest;
+
+        public BACnetOutPacket(BACnetNode node, APDUConfirmedService.CONFIRMED_SERVICE service) : this(node)
+        {
+            confirmedService = service;
+        }
+
+        /// <summary>
+        /// A ReadProperty request for the whole value
+        /// </summary>
+        public BACnetOutPacket(BACnetNode node, BACnetPropertyObjectIdentifier objectID, PROPERTY_ID propertyID) : this(node, objectID, propertyID, -1)
+        {
+        }
+
+        /// <summary>
+        /// Makes the packet an unconfirmed request of this service (Who-Is: for all devices; others: with no parameters)
+        /// </summary>
+        public void SetApplicationMessageFunction(APDUUnconfirmedService.UNCONFIRMED_SERVICE service)
+        {
+            confirmedService = null;
+            if (service == APDUUnconfirmedService.UNCONFIRMED_SERVICE.WHO_IS)
+            {
+                bacnetMessage = new APDUUnconfirmedServiceRequestWhoIs();
+            }
+            else
+            {
+                bacnetMessage = new APDUUnconfirmedServiceRequestOther(service, new byte[0]);
+            }
+        }
+
+        /// <summary>
+        /// UNDEFINED_SERVICE: the request goes out with service choice UndefinedServiceChoice and no parameters
+        /// </summary>
+        public void ForceError(FORCED_ERRORS error)
+        {
+            if (error != FORCED_ERRORS.UNDEFINED_SERVICE) return;
+            if (bacnetMessage is APDUUnconfirmedService)
+            {
+                bacnetMessage = new APDUUnconfirmedServiceRequestOther((APDUUnconfirmedService.UNCONFIRMED_SERVICE)UndefinedServiceChoice, new byte[0]);
+            }
+            else
+            {
+                bacnetMessage = new APDUConfirmedServiceRequestOther((APDUConfirmedService.CONFIRMED_SERVICE)UndefinedServiceChoice, new byte[0]);
+                confirmedService = null;
+            }
+        }
+
+        /// <summary>
+        /// The ReadProperty array index goes out in 5 octets, one more than an Unsigned32 can have
+        /// </summary>
+        public void OversizeIndex()
+        {
+            oversizeIndex = true;
+        }
+
+        /// <summary>
+        /// Sends the packet: a confirmed request as EncodeAndSendConfirmedServicePacket does (returning its invoke id), anything else
+        /// as it is (returning 0)
+        /// </summary>
+        public byte EncodeAndSendPacket()
+        {
+            if (oversizeIndex && confirmedService == APDUConfirmedService.CONFIRMED_SERVICE.READ_PROPERTY)
+            {
+                BuildBufferBase b = new BuildBufferBase();
+                objectID.EncodeContext(b, 0);
+                BACnetDatatype.EncodeContextEnumerated(b, 1, (uint)propertyID.Value);
+                BACnetTag.Encode(b, 2, true, 5);
+                b.AddByte(0);
+                b.AddUInt32(arrayIndex ?? 0);
+                bacnetMessage = new APDUConfirmedServiceRequestOther(confirmedService.Value, b.ToArray());
+            }
+            if (confirmedService != null || bacnetMessage is APDUConfirmedService)
+            {
+                return EncodeAndSendConfirmedServicePacket();
+            }
+            BACnetManager mgr = route?.commChannel?.bacnetManager;
+            if (mgr == null)
+            {
+                throw new ProgrammingException("m2994 - The out packet has no route to a comm channel");
+            }
+            mgr.Send(route, Encode());
+            return 0;
+        }
+
+        /// <summary>
+        /// As EncodeAndSendConfirmedServicePacket(); the stopwatch, if any, is restarted as the request goes out
+        /// </summary>
+        public byte EncodeAndSendConfirmedServicePacket(System.Diagnostics.Stopwatch latencyStopwatch)
+        {
+            latencyStopwatch?.Restart();
+            return EncodeAndSendConfirmedServicePacket();
+        }
+
+        /// <summary>
+        /// Starts a service request encoded tag by tag (the APDU header itself is written when the packet is sent)
+        /// </summary>
+        public void EncodeAPDUheader()
+        {
+            manualServiceRequest = new BuildBufferBase();
+        }
+
+        public void EncodeContextTag(int tagNumber, BACnetPropertyObjectIdentifier objectID)
+        {
+            EncodeContextTag(tagNumber, objectID.objectID);
+        }
+
+        public void EncodeContextTag(int tagNumber, BACnetDatatypeObjectIdentifier objectID)
+        {
+            if (manualServiceRequest == null) EncodeAPDUheader();
+            objectID.EncodeContext(manualServiceRequest, tagNumber);
+        }
+
+        public void EncodeContextTag(int tagNumber, PROPERTY_ID propertyID)
+        {
+            if (manualServiceRequest == null) EncodeAPDUheader();
+            BACnetDatatype.EncodeContextEnumerated(manualServiceRequest, tagNumber, (uint)propertyID);
+        }
+
+        /// <summary>
+        /// Ends a service request encoded tag by tag: it becomes the packet's confirmed request
+        /// </summary>
+        public void FinalizeEncoding()
+        {
+            if (confirmedService == null)
+            {
+                throw new ProgrammingException("m2995 - No confirmed service set on the out packet");
+            }
+            bacnetMessage = new APDUConfirmedServiceRequestOther(confirmedService.Value, (manualServiceRequest ?? new BuildBufferBase()).ToArray());
+        }
+
+        public byte SendPacket()
+        {
+            return EncodeAndSendPacket();
         }
     }
 

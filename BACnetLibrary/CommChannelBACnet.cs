@@ -183,6 +183,34 @@ namespace BACnetLibrary
         {
             return string.Format("{0} ({1}:{2})", name, interfaceName, port);
         }
+
+        /// <summary>
+        /// The UDP port under this channel (the diagnostics' name for physChannel)
+        /// </summary>
+        public PhysChannelUDP udpComms
+        {
+            get { return physChannel; }
+        }
+
+        /// <summary>
+        /// Who-Is (no instance range) to route's node, sent through this channel's manager
+        /// </summary>
+        public void SendWhoIs(BACnetManager mgr, BACnetRoute route)
+        {
+            mgr.SendWhoIs(route, 255);
+        }
+
+        /// <summary>
+        /// Closes the channel and takes it off its manager's list
+        /// </summary>
+        public void ShutDown()
+        {
+            Close();
+            lock (bacnetManager.listOfBACnetChannels)
+            {
+                bacnetManager.listOfBACnetChannels.Remove(this);
+            }
+        }
     }
 
     /// <summary>
@@ -193,6 +221,40 @@ namespace BACnetLibrary
         public CommChannelBACnetIP(BACnetManager bacnetManager, string name, string interfaceName, int port, IPAddress broadcastAddress, int broadcastPort, ushort networkNumber)
             : base(bacnetManager, name, interfaceName, port, broadcastAddress, broadcastPort, networkNumber)
         {
+        }
+
+        /// <summary>
+        /// An extra channel of a diagnostic's own on interfaceName:port (no network number, broadcasts to 255.255.255.255),
+        /// opened at once; what it receives goes through the manager to the registered queues, queue among them
+        /// </summary>
+        public CommChannelBACnetIP(BACnetManager bacnetManager, string interfaceName, int port, PacketQueue queue)
+            : base(bacnetManager, interfaceName + ":" + port, interfaceName, port, IPAddress.Broadcast, port, 0)
+        {
+            Open();
+        }
+    }
+
+    /// <summary>
+    /// A B/IP channel of ours registered as a foreign device with a BBMD (J.5.2)
+    /// </summary>
+    public class CommChannelBACnetBBMD : CommChannelBACnetIP
+    {
+        public IPEndPoint bbmdEndPoint;
+        public ushort timeToLive;
+
+        public CommChannelBACnetBBMD(BACnetManager bacnetManager, string name, string interfaceName, int port, IPEndPoint bbmdEndPoint, ushort timeToLive)
+            : base(bacnetManager, name, interfaceName, port, bbmdEndPoint.Address, bbmdEndPoint.Port, 0)
+        {
+            this.bbmdEndPoint = bbmdEndPoint;
+            this.timeToLive = timeToLive;
+        }
+
+        /// <summary>
+        /// Sends Register-Foreign-Device to the BBMD (repeat it before timeToLive runs out)
+        /// </summary>
+        public void RegisterForeignDevice()
+        {
+            SendTo(OutgoingMessages.RegisterForeignDevice(timeToLive), bbmdEndPoint, null);
         }
     }
 

@@ -399,6 +399,51 @@ namespace BACnetLibrary
         {
             return CheckErrorPDU(errorClass, errorCode);
         }
+
+        /// <summary>
+        /// True if this is a BACnet-Error-PDU with this class and code; otherwise message says what came instead
+        /// </summary>
+        public virtual bool CheckErrorPDU(ERROR_CLASS expectedClass, ERROR_CODE expectedCode, out string message)
+        {
+            message = string.Format("tpde01703 - Expected an Error PDU [{0}/{1}] but received {2}", expectedClass, expectedCode, this);
+            return false;
+        }
+
+        public bool CheckRejectReason(APDURejectPDU.REJECT_REASON expectedReason)
+        {
+            string message;
+            return CheckRejectReason(expectedReason, out message);
+        }
+
+        /// <summary>
+        /// True if this is a Reject PDU with this reason; otherwise message says what came instead
+        /// </summary>
+        public virtual bool CheckRejectReason(APDURejectPDU.REJECT_REASON expectedReason, out string message)
+        {
+            message = string.Format("tpde01704 - Expected a Reject PDU [{0}] but received {1}", expectedReason, this);
+            return false;
+        }
+
+        /// <summary>
+        /// The (first) value read, or null
+        /// </summary>
+        public BACnetDatatype GetBACnetDatatype()
+        {
+            return GetBACnetProperty()?.GetBACnetApplicationData();
+        }
+
+        /// <summary>
+        /// The value read, as a number; ExceptionDiagFail if the response holds none
+        /// </summary>
+        public int ToInt()
+        {
+            BACnetDatatype value = GetBACnetDatatype();
+            if (value == null)
+            {
+                throw new ExceptionDiagFail("tpde01705 - Expected a number, but received " + this);
+            }
+            return value.ToInt();
+        }
     }
 
     public class RespTypeTimeout : RespType
@@ -454,6 +499,27 @@ namespace BACnetLibrary
         public override BACnetProperty GetBACnetProperty()
         {
             return (bacnetInPacket.bacnetMessage as APDUComplexAckReadProperty)?.property;
+        }
+
+        /// <summary>
+        /// The value of a ReadProperty-ACK (the diagnostics' name)
+        /// </summary>
+        public BACnetProperty propertyRead
+        {
+            get { return GetBACnetProperty(); }
+        }
+
+        /// <summary>
+        /// The results of a ReadPropertyMultiple-ACK, null for any other ACK
+        /// </summary>
+        public ListReadAccessResultList readAccessResult
+        {
+            get
+            {
+                APDUComplexAck ack = bacnetInPacket.bacnetMessage as APDUComplexAck;
+                if (ack == null || ack.serviceChoice != APDUConfirmedService.CONFIRMED_SERVICE.READ_PROP_MULTIPLE) return null;
+                return bacnetInPacket.GetReadAccessResultList();
+            }
         }
     }
 
@@ -517,7 +583,7 @@ namespace BACnetLibrary
         /// <summary>
         /// True if class and code are the ones expected; otherwise message says what came instead
         /// </summary>
-        public bool CheckErrorPDU(ERROR_CLASS expectedClass, ERROR_CODE expectedCode, out string message)
+        public override bool CheckErrorPDU(ERROR_CLASS expectedClass, ERROR_CODE expectedCode, out string message)
         {
             if (errorClass == expectedClass && errorCode == expectedCode)
             {
@@ -538,6 +604,17 @@ namespace BACnetLibrary
         public APDURejectPDU.REJECT_REASON _rejectReason
         {
             get { return (bacnetInPacket.bacnetMessage as APDURejectPDU).rejectReason; }
+        }
+
+        public override bool CheckRejectReason(APDURejectPDU.REJECT_REASON expectedReason, out string message)
+        {
+            if (_rejectReason == expectedReason)
+            {
+                message = "OK";
+                return true;
+            }
+            message = string.Format("tpde01706 - Expected Reject reason [{0}] but received [{1}]", expectedReason, _rejectReason);
+            return false;
         }
     }
 

@@ -344,6 +344,8 @@ namespace BACnetLibrary
                     return APDUUnconfirmedServiceRequestIHave.DecodeRequest(bbuf);
                 case APDUUnconfirmedService.UNCONFIRMED_SERVICE.UNCONFIRMED_COV_NOTIFICATION:
                     return APDUunconfirmedServiceRequestCOVnotification.DecodeRequest(bbuf);
+                case APDUUnconfirmedService.UNCONFIRMED_SERVICE.UNCONFIRMED_EVENT_NOTIFICATION:
+                    return APDUunconfirmedServiceRequestEventNotification.DecodeRequest(bbuf);
                 default:
                     return new APDUUnconfirmedServiceRequestOther(service, RemainingBytes(bbuf));
             }
@@ -431,6 +433,15 @@ namespace BACnetLibrary
         public int maxAPDU;
         public BACnetPropertySegmentation segmentation;
         public VendorID vendorID;
+
+        /// <summary>
+        /// An I-Am for device instance deviceInstance (max APDU 1476, no segmentation, vendor 0), to go out in pkt
+        /// </summary>
+        public APDUUnconfirmedServiceRequestIAm(BACnetOutPacket pkt, int deviceInstance)
+            : this(new BACnetPropertyObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, (uint)deviceInstance), 1476,
+                new BACnetPropertySegmentation(BACnetPropertySegmentation.SEGMENTATION.NO_SEGMENTATION), (VendorID)0)
+        {
+        }
 
         public APDUUnconfirmedServiceRequestIAm(BACnetPropertyObjectIdentifier deviceIdentifier, int maxAPDU, BACnetPropertySegmentation segmentation, VendorID vendorID)
         {
@@ -1166,6 +1177,245 @@ namespace BACnetLibrary
         }
     }
 
+    /// <summary>
+    /// WriteProperty-Request (15.9.1.1): [0] objectIdentifier, [1] propertyIdentifier, [2] propertyArrayIndex OPTIONAL,
+    /// [3] propertyValue, [4] priority OPTIONAL
+    /// </summary>
+    public class APDUconfirmedServiceRequestWriteProperty : APDUConfirmedService
+    {
+        public PROPERTY_ID propertyID;
+        public uint? arrayIndex;
+        public BACnetDatatype value;
+        public uint? priority;
+
+        public APDUconfirmedServiceRequestWriteProperty(BACnetDatatypeObjectIdentifier objectID, PROPERTY_ID propertyID, uint? arrayIndex, BACnetDatatype value, uint? priority)
+        {
+            this.objectID = objectID;
+            this.propertyID = propertyID;
+            this.arrayIndex = arrayIndex;
+            this.value = value;
+            this.priority = priority;
+        }
+
+        public override CONFIRMED_SERVICE serviceChoice
+        {
+            get { return CONFIRMED_SERVICE.WRITE_PROPERTY; }
+        }
+
+        protected override void EncodeServiceRequest(BuildBufferBase bbuf)
+        {
+            objectID.EncodeContext(bbuf, 0);
+            BACnetDatatype.EncodeContextEnumerated(bbuf, 1, (uint)propertyID);
+            if (arrayIndex != null)
+            {
+                BACnetDatatype.EncodeContextUnsigned(bbuf, 2, arrayIndex.Value);
+            }
+            BACnetTag.EncodeOpening(bbuf, 3);
+            value.Encode(bbuf);
+            BACnetTag.EncodeClosing(bbuf, 3);
+            if (priority != null)
+            {
+                BACnetDatatype.EncodeContextUnsigned(bbuf, 4, priority.Value);
+            }
+        }
+
+        public override string ToString()
+        {
+            return "WriteProperty " + objectID + " " + EnumToDescription(propertyID) + (arrayIndex != null ? "[" + arrayIndex + "]" : "") + " = " + value
+                + (priority != null ? " @" + priority : "") + ", invoke " + invokeID;
+        }
+    }
+
+    /// <summary>
+    /// UnconfirmedEventNotification-Request (13.9.1.1). The time stamp [3] and the event values [12] are kept encoded.
+    /// </summary>
+    public class APDUunconfirmedServiceRequestEventNotification : APDUUnconfirmedServiceRequest
+    {
+        public EventParameters eParams;
+
+        public APDUunconfirmedServiceRequestEventNotification(EventParameters eParams)
+        {
+            this.eParams = eParams;
+            eParams.parentMessage = this;
+            objectID = eParams.eventObjectID;
+        }
+
+        public override UNCONFIRMED_SERVICE serviceChoice
+        {
+            get { return UNCONFIRMED_SERVICE.UNCONFIRMED_EVENT_NOTIFICATION; }
+        }
+
+        protected override void EncodeServiceRequest(BuildBufferBase bbuf)
+        {
+            eParams.Encode(bbuf);
+        }
+
+        internal static APDUunconfirmedServiceRequestEventNotification DecodeRequest(BuildBufferBase bbuf)
+        {
+            APDUunconfirmedServiceRequestEventNotification en = new APDUunconfirmedServiceRequestEventNotification(EventParameters.Decode(bbuf));
+            ExpectEnd(bbuf, "UnconfirmedEventNotification");
+            return en;
+        }
+
+        public override string ToString()
+        {
+            return "Unconfirmed Event Notification " + eParams;
+        }
+    }
+
+    /// <summary>
+    /// The parameters of an event notification: [0] processIdentifier, [1] initiatingDeviceIdentifier, [2] eventObjectIdentifier,
+    /// [3] timeStamp, [4] notificationClass, [5] priority, [6] eventType, [7] messageText OPTIONAL, [8] notifyType,
+    /// [9] ackRequired OPTIONAL, [10] fromState OPTIONAL, [11] toState, [12] eventValues OPTIONAL
+    /// </summary>
+    public class EventParameters
+    {
+        public uint processIdentifier;
+        public BACnetDatatypeObjectIdentifier deviceID;
+        public BACnetDatatypeObjectIdentifier eventObjectID;
+        /// <summary>
+        /// The BACnetTimeStamp choice, encoded
+        /// </summary>
+        public byte[] timestamp;
+        public uint notificationClass;
+        public uint priority;
+        public uint eventType;
+        public BACnetDatatypeCharacterString messageText;
+        public uint notifyType;
+        public bool? ackRequired;
+        public uint? fromState;
+        public uint? toState;
+        /// <summary>
+        /// The BACnetNotificationParameters, encoded (null if absent)
+        /// </summary>
+        public byte[] eventValues;
+        public MessageTypeApp parentMessage;
+
+        public static EventParameters Decode(BuildBufferBase bbuf)
+        {
+            EventParameters ep = new EventParameters();
+            ep.processIdentifier = BACnetDatatype.DecodeContextUnsigned(bbuf, 0);
+            ep.deviceID = BACnetDatatype.DecodeContextObjectIdentifier(bbuf, 1);
+            ep.eventObjectID = BACnetDatatype.DecodeContextObjectIdentifier(bbuf, 2);
+            BACnetTag.ExpectOpening(bbuf, 3);
+            ep.timestamp = BACnetTag.GetBytesUntilClosing(bbuf, 3);
+            ep.notificationClass = BACnetDatatype.DecodeContextUnsigned(bbuf, 4);
+            ep.priority = BACnetDatatype.DecodeContextUnsigned(bbuf, 5);
+            ep.eventType = BACnetDatatype.DecodeContextEnumerated(bbuf, 6);
+            if (BACnetTag.NextIsContext(bbuf, 7))
+            {
+                ep.messageText = BACnetDatatype.DecodeContextCharacterString(bbuf, 7);
+            }
+            ep.notifyType = BACnetDatatype.DecodeContextEnumerated(bbuf, 8);
+            if (BACnetTag.NextIsContext(bbuf, 9))
+            {
+                ep.ackRequired = BACnetDatatype.DecodeContextUnsigned(bbuf, 9) != 0;
+            }
+            if (BACnetTag.NextIsContext(bbuf, 10))
+            {
+                ep.fromState = BACnetDatatype.DecodeContextEnumerated(bbuf, 10);
+            }
+            if (BACnetTag.NextIsContext(bbuf, 11))
+            {
+                ep.toState = BACnetDatatype.DecodeContextEnumerated(bbuf, 11);
+            }
+            if (BACnetTag.NextIsOpening(bbuf, 12))
+            {
+                BACnetTag.ExpectOpening(bbuf, 12);
+                ep.eventValues = BACnetTag.GetBytesUntilClosing(bbuf, 12);
+            }
+            return ep;
+        }
+
+        public void Encode(BuildBufferBase bbuf)
+        {
+            BACnetDatatype.EncodeContextUnsigned(bbuf, 0, processIdentifier);
+            deviceID.EncodeContext(bbuf, 1);
+            eventObjectID.EncodeContext(bbuf, 2);
+            BACnetTag.EncodeOpening(bbuf, 3);
+            bbuf.AddBytes(timestamp ?? new byte[0]);
+            BACnetTag.EncodeClosing(bbuf, 3);
+            BACnetDatatype.EncodeContextUnsigned(bbuf, 4, notificationClass);
+            BACnetDatatype.EncodeContextUnsigned(bbuf, 5, priority);
+            BACnetDatatype.EncodeContextEnumerated(bbuf, 6, eventType);
+            if (messageText != null)
+            {
+                messageText.EncodeContext(bbuf, 7);
+            }
+            BACnetDatatype.EncodeContextEnumerated(bbuf, 8, notifyType);
+            if (ackRequired != null)
+            {
+                BACnetTag.Encode(bbuf, 9, true, 1);
+                bbuf.AddByte(ackRequired.Value ? 1 : 0);
+            }
+            if (fromState != null)
+            {
+                BACnetDatatype.EncodeContextEnumerated(bbuf, 10, fromState.Value);
+            }
+            if (toState != null)
+            {
+                BACnetDatatype.EncodeContextEnumerated(bbuf, 11, toState.Value);
+            }
+            if (eventValues != null)
+            {
+                BACnetTag.EncodeOpening(bbuf, 12);
+                bbuf.AddBytes(eventValues);
+                BACnetTag.EncodeClosing(bbuf, 12);
+            }
+        }
+
+        public override string ToString()
+        {
+            return string.Format("from {0} about {1}, class {2}, priority {3}, event type {4}{5}", deviceID, eventObjectID, notificationClass, priority, eventType,
+                messageText != null ? ": " + messageText : "");
+        }
+    }
+
+    /// <summary>
+    /// SubscribeCOV-Request (13.14.1.1): [0] subscriberProcessIdentifier, [1] monitoredObjectIdentifier,
+    /// [2] issueConfirmedNotifications OPTIONAL, [3] lifetime OPTIONAL (both absent: cancel the subscription)
+    /// </summary>
+    public class APDUconfirmedServiceRequestSubscribeCOV : APDUConfirmedService
+    {
+        public uint subscriberProcessIdentifier;
+        public bool? issueConfirmedNotifications;
+        public uint? lifetime;
+
+        public APDUconfirmedServiceRequestSubscribeCOV(uint subscriberProcessIdentifier, BACnetDatatypeObjectIdentifier monitoredObjectIdentifier,
+            bool? issueConfirmedNotifications, uint? lifetime)
+        {
+            this.subscriberProcessIdentifier = subscriberProcessIdentifier;
+            objectID = monitoredObjectIdentifier;
+            this.issueConfirmedNotifications = issueConfirmedNotifications;
+            this.lifetime = lifetime;
+        }
+
+        public override CONFIRMED_SERVICE serviceChoice
+        {
+            get { return CONFIRMED_SERVICE.SUBSCRIBE_COV; }
+        }
+
+        protected override void EncodeServiceRequest(BuildBufferBase bbuf)
+        {
+            BACnetDatatype.EncodeContextUnsigned(bbuf, 0, subscriberProcessIdentifier);
+            objectID.EncodeContext(bbuf, 1);
+            if (issueConfirmedNotifications != null)
+            {
+                BACnetTag.Encode(bbuf, 2, true, 1);
+                bbuf.AddByte(issueConfirmedNotifications.Value ? 1 : 0);
+            }
+            if (lifetime != null)
+            {
+                BACnetDatatype.EncodeContextUnsigned(bbuf, 3, lifetime.Value);
+            }
+        }
+
+        public override string ToString()
+        {
+            return "SubscribeCOV " + objectID + ", process " + subscriberProcessIdentifier + ", invoke " + invokeID;
+        }
+    }
+
     #endregion
 
     #region What the diagnostic framework asks of the APDUs (continued)
@@ -1387,4 +1637,45 @@ namespace BACnetLibrary
     }
 
     #endregion
+
+    public abstract partial class MessageTypeApp
+    {
+        /// <summary>
+        /// The value of a ReadProperty-ACK, else null (the same as GetBacnetProperty())
+        /// </summary>
+        public BACnetProperty bacnetProperty
+        {
+            get { return GetBacnetProperty(); }
+        }
+
+        /// <summary>
+        /// The reason of a Reject PDU, else null
+        /// </summary>
+        public APDURejectPDU.REJECT_REASON? pduRejectReason
+        {
+            get { return (this as APDURejectPDU)?.rejectReason; }
+        }
+
+        /// <summary>
+        /// Nothing to do before the service parameters are encoded by hand: the APDU header is written when the packet is encoded
+        /// </summary>
+        public void EncodeAPDUheader()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The older way to start a confirmed request built by hand (see BACnetOutPacket.EncodeContextTag)
+    /// </summary>
+    public static class APDUconfirmedServiceRequest
+    {
+        /// <summary>
+        /// Sets the packet's service; the request (with no parameters yet) for its messageAPDU
+        /// </summary>
+        public static APDUConfirmedService Factory(BACnetOutPacket pkt, APDUConfirmedService.CONFIRMED_SERVICE service)
+        {
+            pkt.SetApplicationMessageFunction(service);
+            return new APDUConfirmedServiceRequestOther(service, new byte[0]);
+        }
+    }
 }

@@ -31,6 +31,7 @@ namespace BACnetLibrary
         public BACnetAddress dadr
         {
             get { return destinationAdr; }
+            set { destinationAdr = value; }
         }
         /// <summary>
         /// Present on the wire only with a destinationAdr: null when absent; encoded as 255 if null while destinationAdr is set
@@ -77,6 +78,16 @@ namespace BACnetLibrary
         public bool isProprietaryNetworkMessage
         {
             get { return isNetworkMessage && (int)networkMessageType >= 0x80; }
+        }
+
+        /// <summary>
+        /// The encoded NPCI on its own
+        /// </summary>
+        public byte[] Encode()
+        {
+            BuildBufferBase bbuf = new BuildBufferBase();
+            Encode(bbuf);
+            return bbuf.ToArray();
         }
 
         public void Encode(BuildBufferBase bbuf)

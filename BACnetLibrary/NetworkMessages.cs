@@ -447,4 +447,15 @@ namespace BACnetLibrary
             return "Network message 0x" + ((int)type).ToString("X2");
         }
     }
+
+    public abstract partial class MessageTypeNet
+    {
+        /// <summary>
+        /// The message type (the diagnostics' name for messageType)
+        /// </summary>
+        public NETWORK_MESSAGE_TYPE function
+        {
+            get { return messageType; }
+        }
+    }
 }

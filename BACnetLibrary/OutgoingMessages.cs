@@ -76,4 +76,39 @@ namespace BACnetLibrary
             return new BACnetOutPacket(new BVLCinfoRegisterForeignDevice(timeToLive)).Encode();
         }
     }
+
+    /// <summary>
+    /// Sends without waiting, for diagnostics that take the answer from their own PacketQueue
+    /// </summary>
+    public static class BACnetUtil
+    {
+        /// <summary>
+        /// Initialize-Routing-Table with no ports (a query for the routing table) to the router at route
+        /// </summary>
+        public static void SendInitRoutingTable(BACnetRoute route)
+        {
+            BACnetManager mgr = route?.commChannel?.bacnetManager;
+            if (mgr == null) return;
+            mgr.Send(route, OutgoingMessages.InitializeRoutingTableQuery(route.destinationAddressForNPCI));
+        }
+
+        /// <summary>
+        /// ReadProperty to the device without waiting (index -1: the whole value); the answer goes to the PacketQueues.
+        /// Returns the invoke id.
+        /// </summary>
+        public static byte SendReadProperty(BACnetDevice device, BACnetDatatypeObjectIdentifier objectID, PROPERTY_ID propertyID, int index = -1)
+        {
+            return new BACnetOutPacket(device, objectID, propertyID, index).EncodeAndSendConfirmedServicePacket();
+        }
+
+        /// <summary>
+        /// ReadPropertyMultiple of one property to the device without waiting; the answer goes to the PacketQueues. Returns the invoke id.
+        /// </summary>
+        public static byte SendReadPropertyMultiple(BACnetDevice device, BACnetPropertyObjectIdentifier objectID, PROPERTY_ID propertyID, int index = -1)
+        {
+            BACnetOutPacket pkt = new BACnetOutPacket(device, objectID, propertyID, index);
+            pkt.SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE.READ_PROP_MULTIPLE);
+            return pkt.EncodeAndSendConfirmedServicePacket();
+        }
+    }
 }

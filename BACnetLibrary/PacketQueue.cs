@@ -10,7 +10,8 @@ namespace BACnetLibrary
     /// <summary>
     /// A listener on a BACnetManager: it collects the incoming exchanges that no waiting request claimed (I-Am, Who-Is,
     /// I-Am-Router-To-Network, Network-Number-Is, COV notifications...) until they are taken with WaitForExchange.
-    /// Dispose it to stop listening.
+    /// A diagnostic's queue (filtered to its IUT) also gets the answers to the requests it sent itself (BACnetOutPacket), taken
+    /// with WaitForPacket / WaitForResponse / WaitForRequest. Dispose it to stop listening.
     /// </summary>
     public class PacketQueue : IDisposable
     {
@@ -28,6 +29,10 @@ namespace BACnetLibrary
         /// Called (on the dispatch thread) for each exchange queued
         /// </summary>
         public Action<ExchangeType> onExchange;
+        /// <summary>
+        /// Only exchanges that came from this MAC address, on any of our channels (null: any)
+        /// </summary>
+        public BACnetMACaddress filterMACaddress;
         /// <summary>
         /// Only exchanges from nodes on our local networks (no SNET in the NPCI)
         /// </summary>
@@ -52,15 +57,35 @@ namespace BACnetLibrary
         /// <summary>
         /// A queue for one node's traffic (a diagnostic's queue): only exchanges that come from filterNode (null: any)
         /// </summary>
-        public PacketQueue(BACnetManager bacnetManager, string name, BACnetRoute filterRoute, BACnetNode filterNode, Action<ExchangeType> onExchange, bool localOnly)
-            : this(bacnetManager, name, filterRoute ?? filterNode?.bacnetRoute, (Type[])null, onExchange, localOnly)
+        public PacketQueue(BACnetManager bacnetManager, string name, object unused, BACnetNode filterNode, Action<ExchangeType> onExchange, bool localOnly)
+            : this(bacnetManager, name, filterNode?.bacnetRoute, (Type[])null, onExchange, localOnly)
         {
+        }
+
+        /// <summary>
+        /// A diagnostic's queue for one node's traffic, with no callback, from any network
+        /// </summary>
+        public PacketQueue(BACnetManager bacnetManager, string name, object unused, BACnetNode filterNode)
+            : this(bacnetManager, name, unused, filterNode, null, false)
+        {
+        }
+
+        /// <summary>
+        /// A queue for what comes from one MAC address, on whichever channel (e.g. a diagnostic's extra out-of-band channel)
+        /// </summary>
+        public PacketQueue(BACnetManager bacnetManager, string name, BACnetMACaddress localMACaddress)
+        {
+            this.bacnetManager = bacnetManager;
+            this.name = name;
+            filterMACaddress = localMACaddress;
+            bacnetManager.RegisterPacketQueue(this);
         }
 
         bool Wanted(ExchangeType exch)
         {
             if (localOnly && exch.bacnetInPacket?.npci?.sourceAdr != null) return false;
             if (filterRoute != null && !filterRoute.Equals(exch.bacnetRoute)) return false;
+            if (filterMACaddress != null && !Equals(filterMACaddress, exch.bacnetRoute?.localMACaddress)) return false;
             if (filterTypes != null)
             {
                 bool ok = false;
@@ -150,6 +175,14 @@ namespace BACnetLibrary
         }
 
         /// <summary>
+        /// The next exchange of any kind, waiting up to timeoutMs; an ExchangeTypeTimeout if none came
+        /// </summary>
+        public ExchangeType WaitForExchange(int timeoutMs)
+        {
+            return WaitForExchange(timeoutMs, true, false, false, null, null, null);
+        }
+
+        /// <summary>
         /// Takes the first queued exchange that match accepts, waiting up to timeoutMs; null on timeout, or when a stop is requested
         /// (staticsForBaseLib.stopDiagnosticsAndScans). Others stay queued.
         /// </summary>
@@ -232,6 +265,22 @@ namespace BACnetLibrary
         }
 
         /// <summary>
+        /// The next response (to invokeID, if given); a RespTypeTimeout if none came, errors returned
+        /// </summary>
+        public RespType WaitForResponse(uint timeout, byte? invokeID = null)
+        {
+            return WaitForResponse(timeout, true, false, true, invokeID);
+        }
+
+        /// <summary>
+        /// The packet of the next response (to invokeID, if given); TimeoutException if none came, errors returned
+        /// </summary>
+        public BACnetInPacket WaitForPacket(uint timeout, byte? invokeID = null, BACnetNode filterNode = null)
+        {
+            return WaitForPacket(timeout, false, false, true, null, invokeID, filterNode);
+        }
+
+        /// <summary>
         /// The packet of the next response (invokeID given) or unconfirmed request (unconfirmedService given), or of anything from
         /// filterNode. On timeout: null when timeoutsTolerated, else TimeoutException. An error, reject or abort PDU throws
         /// BACnetErrorException unless errorReturnsTolerated.
@@ -255,6 +304,18 @@ namespace BACnetLibrary
                 throw new BACnetErrorException("Unexpected " + x, ep == null ? null : new BACnetError(ep.errorClass, ep.errorCode));
             }
             return x.bacnetInPacket;
+        }
+
+        /// <summary>
+        /// The next request (confirmed, unconfirmed or network layer) from filterNode (null: anyone). On timeout: a ReqTypeTimeout
+        /// when timeoutTolerated, else TimeoutException.
+        /// </summary>
+        public ReqType WaitForRequest(uint timeout, bool timeoutTolerated = true, BACnetNode filterNode = null)
+        {
+            ExchangeType x = Take(timeout, e => e is ReqType && FromNode(e, filterNode));
+            if (x != null) return (ReqType)x;
+            if (!timeoutTolerated) throw new TimeoutException(name + ": no request within " + timeout + " ms");
+            return new ReqTypeTimeout();
         }
 
         /// <summary>

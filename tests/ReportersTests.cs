@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,30 +16,38 @@ namespace BACnet_Site_Auditor.Tests
             return File.ReadAllText(file);
         }
 
+        static List<string> Drain(ReportQueue<string> queue)
+        {
+            List<string> items = new List<string>();
+            while (queue.Count > 0)
+            {
+                items.Add(queue.Dequeue());
+            }
+            return items;
+        }
+
         [Fact]
         public void MessagesReachTheirQueuesAndLogFiles()
         {
             Reports.developerMode = true;
             string tag = Guid.NewGuid().ToString();
 
-            int panics = Reports.DiagnosticLogPanic.Count;
             Reports.MessagePanic("m9001 - panic " + tag);
             Reports.MessagePanic("m9001 - panic " + tag);
-            Assert.Equal(panics + 1, Reports.DiagnosticLogPanic.Count);
-
             Reports.MessageTodo("m9002 - later " + tag, ReleaseTarget.EVB);
-            Assert.Equal(panics + 1, Reports.DiagnosticLogPanic.Count);
             Reports.MessageTodo("m9003 - now " + tag, ReleaseTarget.CurrentTarget);
-            Assert.Equal(panics + 2, Reports.DiagnosticLogPanic.Count);
+            List<string> panics = Drain(Reports.DiagnosticLogPanic);
+            Assert.Single(panics, m => m.Contains("m9001 - panic " + tag));
+            Assert.Single(panics, m => m.Contains("m9003 - now " + tag));
+            Assert.DoesNotContain(panics, m => m.Contains("m9002 - later " + tag));
 
-            int userMessages = Reports.userLogMessageQueue.Count;
             Reports.MessageLog("m9004 - log " + tag);
-            Assert.Equal(userMessages + 1, Reports.userLogMessageQueue.Count);
+            Assert.Contains("m9004 - log " + tag, Drain(Reports.userLogMessageQueue));
 
             string diagnosticLog = LogText(Reports.diagnosticFileSubdirectory, "Diagnostic Log");
             Assert.Contains("m9001 - panic " + tag, diagnosticLog);
             Assert.Contains("m9003 - now " + tag, diagnosticLog);
-            Assert.DoesNotContain("m9002", diagnosticLog.Split('\n').Where(l => l.Contains(tag)).Aggregate("", (a, b) => a + b));
+            Assert.DoesNotContain("m9002 - later " + tag, diagnosticLog);
             Assert.Contains("m9004 - log " + tag, LogText(Reports.userLogfileSubdirectory, Reports.userLogfileName));
         }
 

@@ -61,5 +61,10 @@ namespace BaseLibrary
         public ExceptionNeedsAnOverrideMethod(string message, object source) : base(message + " - override needed in " + source)
         {
         }
+
+        public ExceptionNeedsAnOverrideMethod(string message, System.Reflection.MethodBase method, object source)
+            : base(message + " - override of " + method?.Name + " needed in " + source)
+        {
+        }
     }
 }

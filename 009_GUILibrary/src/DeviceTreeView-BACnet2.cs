@@ -728,7 +728,7 @@ namespace GUILibrary
             return mpi;
             }
 
-        private void UpdateDeviceTreeviewDetailReadPropertyAck(TreeNodeDevice tnDevice, APDUConfirmedService mapdu, BACnetInPacket pkt) // APDUComplexAck
+        private void UpdateDeviceTreeviewDetailReadPropertyAck(TreeNodeDevice tnDevice, MessageTypeApp mapdu, BACnetInPacket pkt) // APDUComplexAck
             {
             TreeNodeProperty mtpi = tnDevice.EstablishTreeNodeProperty(pkt); // even more chances to connect on this one
 
@@ -801,7 +801,7 @@ namespace GUILibrary
 
                         if (modelName != null)
                             {
-                            if (!VersionCheck.CheckVersion(modelName.ToString(), mapdu.GetBacnetProperty().ToString(), ref version, ref type))
+                            if (!VersionCheck.CheckVersion(modelName.ToString(), mapdu.GetBacnetProperty().ToString(), out version, out type))
                                 {
                                 String text = "Obsolete Version - Reported: " + mapdu.GetBacnetProperty().ToString() + ", expected " + version;
                                 if (type != null) text += ". " + type;
@@ -815,7 +815,7 @@ namespace GUILibrary
 
                         if (firmWare != null && !firmWare.neverRead)
                             {
-                            if (!VersionCheck.CheckVersion(firmWare.ToString(), mapdu.GetBacnetProperty().ToString(), ref version, ref type))
+                            if (!VersionCheck.CheckVersion(firmWare.ToString(), mapdu.GetBacnetProperty().ToString(), out version, out type))
                                 {
                                 String text = "Obsolete Version - Reported: " + mapdu.GetBacnetProperty().ToString() + ", expected " + version;
                                 if (type != null) text += ". " + type;
@@ -855,13 +855,13 @@ namespace GUILibrary
             UpdateTargetWithOutgoingPacket(mtnbn, pkt);
             }
 
-        private void DeactivateInstance(TreeNodeDevice tnd, uint deviceInstance, BACnetRouteDirect route)
+        private void DeactivateInstance(TreeNodeDevice tnd, uint deviceInstance, BACnetRoute route)
             {
             tnd.DecorateWarningText(String.Format("Deactivated because Device with an identical Instance Dev:{0}, BACnet Address [{1}] claims this Instance with an I-Am message", deviceInstance, route.bacnetAddress), false);
             tnd.deactivated2 = true;
             }
 
-        private void DeactivateRoute(TreeNodeDevice tnd, BACnetRouteDirect route, uint deviceInstance)
+        private void DeactivateRoute(TreeNodeDevice tnd, BACnetRoute route, uint deviceInstance)
             {
             tnd.DecorateWarningText(String.Format("Deactivated because another Dev:{1} with an identical BACnet Address [{0}] claims this BACnet Address with an I-Am message", route.bacnetAddress, deviceInstance), false);
             tnd.deactivated2 = true;
@@ -896,7 +896,7 @@ namespace GUILibrary
             return reactivated;
             }
 
-        private bool DeactivateBACaddr(BACnetRouteDirect route, uint deviceInstance) // finds all the matching BACnet Addresses
+        private bool DeactivateBACaddr(BACnetRoute route, uint deviceInstance) // finds all the matching BACnet Addresses
             {
             // For each Ping, even ones we don't see I-Am for.  Ping is sufficient.
             bool reactivated = false;
@@ -1074,12 +1074,12 @@ namespace GUILibrary
                     mtnc.networkNumber = ((NetworkMessageNetworkNumberIs)pkt.networkMessage).networkNumber;
                     mtnc.Update();
                     }
-                else if (pkt.networkMessage is NetworkMessageIAmRouter) // read back response from a global broadcast read from the router, containing all connections.
+                else if (pkt.networkMessage is NetworkMessageIAmRouterToNetwork) // read back response from a global broadcast read from the router, containing all connections.
                     {
                     TreeNodeBACnetNode mtnr = TreeNodeBACnetNode.UpgradeToRouterIfNecessary(mtnbn);
 
                     // make sure every single connection exists.
-                    foreach (ushort networkNumber in ((NetworkMessageIAmRouter)pkt.networkMessage).networkNumberList)
+                    foreach (ushort networkNumber in ((NetworkMessageIAmRouterToNetwork)pkt.networkMessage).networks)
                         {
                         try
                             {
@@ -1091,20 +1091,20 @@ namespace GUILibrary
                             }
                         }
                     }
-                else if (pkt.networkMessage is NetworkMessageInitRtTableAck) // read back response from a global broadcast read from the router, containing all connections.
+                else if (pkt.networkMessage is NetworkMessageInitializeRoutingTableAck) // read back response from a global broadcast read from the router, containing all connections.
                     {
                     TreeNodeBACnetNode mtnr = TreeNodeBACnetNode.UpgradeToRouterIfNecessary(mtnbn);
 
-                    myTreeNode mtnrt = mtnr.EstablishTreeNodeRouterTable(this, (pkt.networkMessage as NetworkMessageInitRtTableAck).routerTableList);
+                    myTreeNode mtnrt = mtnr.EstablishTreeNodeRouterTable(this, (pkt.networkMessage as NetworkMessageInitializeRoutingTableAck).routingTable);
 
                     if (!onlyReportIssuesWithIUT)
                         {
                         mtnrt.DecorateMetacomments(pkt.metaComments);
                         }
 
-                    if ((pkt.networkMessage as NetworkMessageInitRtTableAck).routerTableList != null)
+                    if ((pkt.networkMessage as NetworkMessageInitializeRoutingTableAck).routingTable != null)
                         {
-                        mtnr.bacnetNode.routingFeatures.UpdateRoutingTableEntries((pkt.networkMessage as NetworkMessageInitRtTableAck).routerTableList);
+                        mtnr.bacnetNode.routingFeatures.UpdateRoutingTableEntries((pkt.networkMessage as NetworkMessageInitializeRoutingTableAck).routingTable);
                         }
 
                     mtnr.UpdateText();
@@ -1144,7 +1144,7 @@ namespace GUILibrary
                                 APDUunconfirmedServiceRequestCOVnotification covn = pkt.messageAPDU as APDUunconfirmedServiceRequestCOVnotification;
                                 TreeNodeObject tno = mtnd.EstablishTreeNodeObject(covn.objectID);
 
-                                foreach (BACnetPropertyValue bop in covn.commonCOV.propertyValues)
+                                foreach (BACnetProperty bop in covn.listOfValues)
                                     {
                                     Reports.MessagePanic("m2682 - todo");
                                     }
@@ -1175,16 +1175,16 @@ namespace GUILibrary
                     break;
 
                 case MessageTypeApp.PDU_TYPE.ComplexAck:
-                    switch ((mapdu as APDUConfirmedService).confirmedServiceChoice_local)
+                    switch (mapdu.confirmedServiceChoice_local)
                         {
                         case APDUConfirmedService.CONFIRMED_SERVICE.READ_PROPERTY:
 
-                            UpdateDeviceTreeviewDetailReadPropertyAck(mtnd, (APDUConfirmedService)mapdu, pkt);
+                            UpdateDeviceTreeviewDetailReadPropertyAck(mtnd, mapdu, pkt);
                             break;
 
                         case APDUConfirmedService.CONFIRMED_SERVICE.READ_PROPERTY_MULTIPLE:
 
-                            UpdateDeviceTreeviewDetailReadPropertyMultipleAck(mtnd, (APDUConfirmedService)mapdu, pkt);
+                            UpdateDeviceTreeviewDetailReadPropertyMultipleAck(mtnd, mapdu, pkt);
                             break;
 
                         case APDUConfirmedService.CONFIRMED_SERVICE.GET_ALARM_SUMMARY:
@@ -1222,7 +1222,7 @@ namespace GUILibrary
                             break;
 
                         default:
-                            throw new ProgrammingException("m1036-Todo: " + (mapdu as APDUConfirmedService).confirmedServiceChoice_local.ToString());
+                            throw new ProgrammingException("m1036-Todo: " + mapdu.confirmedServiceChoice_local.ToString());
                         }
 
 
@@ -1288,30 +1288,30 @@ namespace GUILibrary
                 {
                 mtnbn.Expand();
                 }
-            else if (pkt.bvlcInfo is BVLCinfoReadBroadcastDistTableAck)
+            else if (pkt.bvlcInfo is BVLCinfoReadBDTAck)
                 {
                 myTreeNode mtnbdt = mtnbn.EstablishMyTreeNodeText("Broadcast Distribution Table");
                 mtnbdt.SelectedImageKey = mtnbdt.ImageKey = "Table_32x.png";
 
-                foreach (BDTentry entry in (pkt.bvlcInfo as BVLCinfoReadBroadcastDistTableAck).bdt)
+                foreach (BDTentry entry in (pkt.bvlcInfo as BVLCinfoReadBDTAck).bdt)
                     {
                     mtnbdt.EstablishMyTreeNodeText(entry.ToString());
                     }
                 }
-            else if (pkt.bvlcInfo is BVLCinfoReadForeignDeviceTableAck)
+            else if (pkt.bvlcInfo is BVLCinfoReadFDTAck)
                 {
                 myTreeNode mtnbdt = mtnbn.EstablishMyTreeNodeText("Foreign Device Table");
                 mtnbdt.SelectedImageKey = mtnbdt.ImageKey = "Table_32x.png";
 
                 mtnbdt.Nodes.Clear();
-                foreach (FDTentry entry in (pkt.bvlcInfo as BVLCinfoReadForeignDeviceTableAck).foreignDeviceTable)
+                foreach (FDTentry entry in (pkt.bvlcInfo as BVLCinfoReadFDTAck).foreignDeviceTable)
                     {
                     mtnbdt.EstablishMyTreeNodeText(entry.ToString());
                     }
                 mtnbdt.Expand();
                 mtnbn.Expand();
                 }
-            else if (pkt.bvlcInfo is BVLCinfoReadBroadcastDistTable)
+            else if (pkt.bvlcInfo is BVLCinfoReadBDT)
                 {
                 mtnbn.Expand();
                 }
@@ -1380,7 +1380,7 @@ namespace GUILibrary
 
         private void Submit_Packet(CommChannelBACnet commChannel, BACnetInPacket pkt)
             {
-            pkt.bvlcInfo = new BVLCinfoOriginalUnicast();
+            pkt.bvlcInfo = new BVLCinfoOriginalUnicastNPDU();
             pkt.commChannelBACnet = commChannel;
 
             UpdateDeviceTreeView(pkt);

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Reporters;
 using GUILibrary;
-using BaseLib;
 using CommonSiteAnalyzers;
 
 namespace BACnet_Site_Auditor
@@ -26,7 +25,7 @@ namespace BACnet_Site_Auditor
             Reports.AddUnhandledExceptionHandler();
             Reports.developerMode = true;
             // Must be done very early in the process because this tells the GUIness to use the DPI of this program.
-            if (Environment.OSVersion.Version.Major >= 6)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6)
                 SetProcessDPIAware();
 
             Application.EnableVisualStyles();

@@ -837,8 +837,8 @@ namespace BACnet_Site_Auditor
                 {
                 BACnetLibrary.BACnetInPacket inPacket = new BACnetInPacket ();
 
-                inPacket.bvlcInfo = new BVLCinfoForwardedNPDU (new BaseLibrary.myIPEndPoint ("10.10.10.10:47810"));    // initial hop
-                inPacket.npci = new NPCI (new BACnetAddress (1111, new BACnetMACaddressIPEP (new myIPEndPoint ("10.10.10.11:47810"))));      // device responding to WhoIs
+                inPacket.bvlcInfo = new BVLCinfoForwardedNPDU (new BaseLibrary.myIPEndPoint (BACnet_Site_Auditor.Properties.Settings.Default.simulatedIAmBBMD));    // initial hop
+                inPacket.npci = new NPCI (new BACnetAddress (1111, new BACnetMACaddressIPEP (new myIPEndPoint (BACnet_Site_Auditor.Properties.Settings.Default.simulatedIAmDevice))));      // device responding to WhoIs
                 inPacket.bacnetMessage = new APDUUnconfirmedServiceRequestIAm (new BACnetPropertyObjectIdentifier (BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_DEVICE, 111111u), 1234,
                     new BACnetPropertySegmentation (BACnetPropertySegmentation.SEGMENTATION.NO_SEGMENTATION), (VendorID) 462);   // i am no segment vendor 462
 

@@ -39,7 +39,7 @@ namespace Diagnostics
                 // Wait 5 seconds for a response.
                 BACnetInPacket inPkt = base.WaitForPacket(5000);
 
-                if (inPkt.messageAPDU.pduType == BACnetEnums.BACNET_PDU_TYPE.PDU_TYPE_REJECT)
+                if (inPkt.messageAPDU.pduType == MessageTypeApp.PDU_TYPE.PDU_TYPE_REJECT)
                 {
                     // This is what we are expecting to see
                     if (inPkt.messageAPDU.pduRejectReason == APDURejectPDU.REJECT_REASON.REJECT_REASON_TOO_MANY_ARGUMENTS || inPkt.messageAPDU.pduRejectReason == APDURejectPDU.REJECT_REASON.REJECT_REASON_INVALID_TAG)

@@ -30,12 +30,12 @@ namespace Diagnostics
             byte invokeID = opktGetProtocolServices.EncodeAndSendConfirmedServicePacket();
             rslt = pktQueueToDiagnosticApplication.WaitForPacket(5000, invokeID: invokeID);
             // handle the response
-            if (rslt.messageAPDU.pduType != BACnetEnums.BACNET_PDU_TYPE.PDU_TYPE_COMPLEX_ACK)
+            if (rslt.messageAPDU.pduType != MessageTypeApp.PDU_TYPE.PDU_TYPE_COMPLEX_ACK)
             {
                 MarkDiagnosticFailed(" tpde00327 - Expected a Complex ACK response");
                 return;
             }
-            if ((rslt.messageAPDU as APDUConfirmedService).confirmedServiceChoice_local != APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROPERTY)
+            if (rslt.messageAPDU.confirmedServiceChoice_local != APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROPERTY)
             {
                 MarkDiagnosticFailed("tpde00326 - Did not receive a response to the read attempt");
                 return;

@@ -17,7 +17,7 @@ using static BACnetLibrary.MessageTypeApp;
 using static BACnetLibrary.BACnetEnums;
 
 namespace Diagnostics {
-	public class Diagnostic : IComparable {
+	public partial class Diagnostic : IComparable {
 		public CommChannelBACnet _bnm;
 
 		//these members refer to the TreeNodes in the main window
@@ -769,7 +769,7 @@ namespace Diagnostics {
 			case "Diagnostics.BITS":
 				reference += b[1];
 				int j = 2;
-				if (is_A_to_ZZ(b[j])) {
+				if (j < b.Length && is_A_to_ZZ(b[j])) {
 					reference += "-" + b[j];
 					j++;
 				}
@@ -795,7 +795,7 @@ namespace Diagnostics {
 							if (!int.TryParse(b[i], out int result)) break;
 							reference += "." + b[i];
 						}
-						if (is_A_to_ZZ(b[i])) {
+						if (i < b.Length && is_A_to_ZZ(b[i])) {
 							reference += "-" + b[i];
 							i++;
 						}
@@ -813,7 +813,7 @@ namespace Diagnostics {
 				}
 				break;
 			default:
-				break;
+				source = ""; reference = ""; description = d.Substring(d.LastIndexOf('.') + 1).Replace('_', ' ') + " "; break;
 			}
 			// translating back the translation of spaces and underscores in the editor 
 			description = description.Replace('ǂ', '_');

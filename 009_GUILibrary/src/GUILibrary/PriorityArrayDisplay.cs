@@ -36,7 +36,7 @@ namespace GUILibrary
                             break;
                         case BACnetEnums.OBJECT_TYPE.OBJECT_MULTI_STATE_OUTPUT:
                         case BACnetEnums.OBJECT_TYPE.OBJECT_MULTI_STATE_VALUE:
-                            BACnetDatatypeUnsignedInt tmpUInt = new BACnetDatatypeUnsignedInt((uint)Convert.ToInt32(tb.Text));
+                            BACnetDatatypeUnsigned tmpUInt = new BACnetDatatypeUnsigned((uint)Convert.ToInt32(tb.Text));
                             setvalForm.objectToWriteTo.WriteProperty(PROPERTY_ID.PROP_PRESENT_VALUE, tmpUInt, index + 1);
                             break;
                         case BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_OUTPUT:

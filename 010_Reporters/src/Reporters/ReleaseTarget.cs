@@ -13,6 +13,10 @@ namespace Reporters
         TarAlpha,
         thisVersion,
         ALPHA,
-        RELEASE
+        RELEASE,
+        including_3_0_7,
+        TestClientZ,
+        Beta,
+        INITIAL
     }
 }

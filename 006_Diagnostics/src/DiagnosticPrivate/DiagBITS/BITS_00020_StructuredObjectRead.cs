@@ -6,7 +6,6 @@ using System.Windows.Forms;  // Used so we can draw windows.
 using GUILibrary; // must do or MyTreeNode not listed.
 using DiagnosticSupport; // Must do to access the diagnostic support things.
 using BACnetLibrary;
-using BaseLib;  // Needed for Verbatim.
 using Reporters;
 
 
@@ -32,11 +31,11 @@ namespace Diagnostics
 
             // 2. Construct and send packet
             pkt = new BACnetOutPacket(device);
-            Diagnostic.Log("Test Read Property of Structured Object List", persistent: true);
+            Diagnostic.Log("Test Read Property of Structured Object List", true);
             pkt.SetDestinationAddress(device);
-            pkt.SetApplicationMessageFunction(BACnetEnums.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROPERTY);
+            pkt.SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROPERTY);
             pkt.SetObjectID(device.bacnetDeviceObject.propObjectID);
-            pkt.SetPropertyID(BACnetEnums.PROPERTY_ID.PROP_STRUCTURED_OBJECT_LIST);
+            pkt.SetPropertyID(PROPERTY_ID.PROP_STRUCTURED_OBJECT_LIST);
             pkt.EncodeAndSendPacket();
 
             // 3. Wait for response packet

@@ -5,7 +5,6 @@ using System.Windows.Forms;  // Used so we can draw windows.
 using GUILibrary; // must do or MyTreeNode not listed.
 using DiagnosticSupport; // Must do to access the diagnostic support things.
 using BACnetLibrary;
-using BaseLib;  // Needed for Verbatim.
 using Reporters;
 
 namespace Diagnostics
@@ -29,9 +28,9 @@ ClearIncomingPacketQueue();
 // 2. Construct and send packet.
 pkt = new BACnetOutPacket(device);
 pkt.SetDestinationAddress(device);
-pkt.SetApplicationMessageFunction(BACnetEnums.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROPERTY);
+pkt.SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROPERTY);
 pkt.SetObjectID(device.bacnetDeviceObject.propObjectID);
-pkt.SetPropertyID(BACnetEnums.PROPERTY_ID.PROP_OBJECT_LIST);
+pkt.SetPropertyID(PROPERTY_ID.PROP_OBJECT_LIST);
 pkt.SetIndex((Int32)0);  // This is valid but will be oversized later on.
 pkt.OversizeIndex();  // This is the function that will oversizes the index of the request after the packet is constructed.
 pkt.EncodeAndSendPacket();

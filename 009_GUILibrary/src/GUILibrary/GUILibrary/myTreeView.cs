@@ -46,7 +46,8 @@ namespace GUILibrary
             /// <summary>
             /// Don't create a comment at all
             /// </summary>
-            NoComment
+            NoComment,
+            [Description("List of Tests")] DIAGNOSTIC_LIST = DiagnosticList, [Description("List of Tests")] ANA_DIAGNOSTICS = DiagnosticList, [Description("Comment")] USER_TEXT = DiagnosticComment
         }
 
         public enum DiagPriority
@@ -90,7 +91,8 @@ namespace GUILibrary
             /// <summary>
             /// Failed a test, bad color
             /// </summary>
-            Fail
+            Fail,
+            NOTTESTED = NotSet, NOTE = Note, SUCCESS = Success, IGNORING = Ignored, NOTBTLRECOMMENDED = NotBTLrecommended, NOTBITSRECOMMENDED = NotBITSrecommended, SKIPPING = Skipped, TODEBUG = EKHtodo, PROGRAMMINGERROR = ProgrammingError, FAILURE = Fail
         }
 
         public TREENODE_LEAF_TYPE leafType { get; private set; }

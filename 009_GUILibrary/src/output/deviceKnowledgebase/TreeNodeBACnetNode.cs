@@ -29,7 +29,7 @@ namespace GUILibrary
                 }
             }
         
-        public TreeNodeBACnetNode (BACnetNode bacnetNode, uint? packetIndex)
+        public TreeNodeBACnetNode (BACnetNode bacnetNode, uint? packetIndex = null)
             {
             ConstructorCommon (packetIndex);
 
@@ -74,12 +74,12 @@ namespace GUILibrary
             {
             if (pkt.networkMessage != null)
                 {
-                if (   pkt.networkMessage is NetworkMessageIAmRouter
+                if (   pkt.networkMessage is NetworkMessageIAmRouterToNetwork
                     || pkt.networkMessage is NetworkMessageNetworkNumberIs
                     || pkt.networkMessage is NetworkMessageWhoIsRouterToNetwork
                     || pkt.networkMessage is NetworkMessageWhatIsNetworkNumber
                     || pkt.networkMessage is NetworkMessageNetworkNumberIs
-                    || pkt.networkMessage is NetworkMessageInitRtTableAck)
+                    || pkt.networkMessage is NetworkMessageInitializeRoutingTableAck)
                     {
                     return new TreeNodeRouter (tv, pkt);
                     }

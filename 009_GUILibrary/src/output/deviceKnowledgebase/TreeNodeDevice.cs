@@ -55,7 +55,7 @@ namespace GUILibrary
             UpdateText();
             if (pkt.bvlcInfo != null)
                 {
-                if (pkt.bvlcInfo.function == BVLC_FUNCTION.ForwardedNPDU)
+                if (pkt.bvlcInfo is BVLCinfoForwardedNPDU)
                     {
                     bacnetNode.foreignDevice = true;
                     }

@@ -20,7 +20,7 @@ namespace GUILibrary
                 UpdateText();
                 if (pkt.bvlcInfo != null)
                     {
-                    if (pkt.bvlcInfo.function == BVLC_FUNCTION.ForwardedNPDU)
+                    if (pkt.bvlcInfo is BVLCinfoForwardedNPDU)
                         {
                         bacnetNode.foreignDevice = true;
                         }
@@ -44,21 +44,21 @@ namespace GUILibrary
 
             SetupRouterCommon();
 
-            if (pkt.networkMessage is NetworkMessageIAmRouter)
+            if (pkt.networkMessage is NetworkMessageIAmRouterToNetwork)
                 {
-                NetworkMessageIAmRouter iar = pkt.networkMessage as NetworkMessageIAmRouter;
+                NetworkMessageIAmRouterToNetwork iar = pkt.networkMessage as NetworkMessageIAmRouterToNetwork;
 
                 // Already have accessible networks, so just update as needed
-                foreach (ushort networkNumber in iar.networkNumberList)
+                foreach (ushort networkNumber in iar.networks)
                     {
                     EstablishTreeNodeNetwork(tv, networkNumber);
                     }
                 }
-            else if (pkt.networkMessage is NetworkMessageInitRtTableAck)
+            else if (pkt.networkMessage is NetworkMessageInitializeRoutingTableAck)
                 {
                 // 2019-02-27 really don't know how to follow the RtTable, but for now we just create it so that
                 // we don't need an exception, and assume it would be updated elsewhere
-                EstablishTreeNodeRouterTable(tv, (pkt.networkMessage as NetworkMessageInitRtTableAck).routerTableList);
+                EstablishTreeNodeRouterTable(tv, (pkt.networkMessage as NetworkMessageInitializeRoutingTableAck).routingTable);
                 }
 
             }

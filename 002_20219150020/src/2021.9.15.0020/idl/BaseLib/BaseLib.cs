@@ -15,7 +15,8 @@ namespace BaseLibrary{
         Silver,
         Gold,
         Platinum,
-        Alpha
+        Alpha,
+        Professional = Gold, UserLevelCChannels = Platinum, UserLevelPlatinum = Platinum
     }
 
     public enum UserQueryTypes
@@ -138,6 +139,7 @@ namespace BaseLibrary{
         UPDATE_TREEVIEW     = 0x00001000,
         DECODE_SIMPLE_ACK   = 0x00002000,
         INCOMING_PACKET     = 0x00004000,
+        DiagnosticStart = 0x00008000, Device_Rings_A_Bell = 0x00010000,
     }
     
 

@@ -44,7 +44,7 @@ namespace Diagnostics
             }
 
             BACnetDatatype type = response.GetBACnetDatatype();
-            if (!(type is BACnetDatatypeUnsignedInt))
+            if (!(type is BACnetDatatypeUnsigned))
             {
                 MarkDiagnosticFailed("tpde00605 - Expecting Unsigned Int Datatype for " + Diagnostic.cm_ObjectPropertyPair(site, PROPERTY_ID.PROP_RELINQUISH_DEFAULT)  + ", received: [" + type.GetType().ToString() + "]");
                 return;

@@ -57,7 +57,7 @@ namespace Diagnostics
             }
 
             // Anything else is an error return.
-            if (response.messageAPDU.pduType != APDUTypes.APDU_TYPE.PDU_TYPE_ERROR)
+            if (response.messageAPDU.pduType != MessageTypeApp.PDU_TYPE.PDU_TYPE_ERROR)
             {
                 MarkDiagnosticNotBITSrecommended("tpde00639 - We recommend you make the Device Object ID Write Protected."); 
             }

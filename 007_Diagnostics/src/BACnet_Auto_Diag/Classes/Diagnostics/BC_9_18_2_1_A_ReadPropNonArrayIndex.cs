@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using BACnetLibrary;
+using BACnetErrorClasses = BACnetLibrary.MessageTypeApp.ERROR_CLASS;
+using BACnetErrorCodes = BACnetLibrary.MessageTypeApp.ERROR_CODE;
 using BaseLibrary;
 using BACnetLibrary.DataObjects;
 using GUILibrary;
@@ -132,7 +134,7 @@ namespace Diagnostics
                                             throw new ProgrammingException("m1923");
                                         }
                                         ReadAccessResult obj = r.readAccessResult.results[0];
-                                        if (!obj.objectIdentifier.objectID.Equals(objectIDToTest))
+                                        if (!obj.objectIdentifier.Equals(objectIDToTest))
                                         {
                                             MarkDiagnosticFailed(String.Format("tpde01594 - Unexpected Object ID returned in the ReadAccessResult, expecting [{0}] but received [{1}]", objectIDToTest, obj.objectIdentifier));
                                             bFoundProblem = true;

@@ -1,5 +1,7 @@
 using System;
 using BACnetLibrary;
+using BACnetErrorClasses = BACnetLibrary.MessageTypeApp.ERROR_CLASS;
+using BACnetErrorCodes = BACnetLibrary.MessageTypeApp.ERROR_CODE;
 using BaseLibrary;
 using DiagnosticSupport;
 using GUILibrary;

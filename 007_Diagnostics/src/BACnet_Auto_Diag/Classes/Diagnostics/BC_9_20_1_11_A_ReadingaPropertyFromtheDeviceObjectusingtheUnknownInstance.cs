@@ -55,7 +55,7 @@ namespace Diagnostics
 
                 if (!results.results[0].objectIdentifier.Equals(device.bacnetDeviceObject.propObjectID))
                 {
-                    throw new ExceptionDiagFail("tpde00254 - The device responded with the wrong Object ID (" + results.results[0].objectIdentifier.objectID.objectInstance
+                    throw new ExceptionDiagFail("tpde00254 - The device responded with the wrong Object ID (" + results.results[0].objectIdentifier.objectInstance
                         + "), expecting " + device.bacnetDeviceObject.propObjectID.objectID.objectInstance + " in both fields of the response");
                 }
 
