@@ -288,7 +288,7 @@ namespace BACnetLibrary
     /// <summary>
     /// A BACnet address: network number (0 = the local network, 65535 = global broadcast) and MAC
     /// </summary>
-    public class BACnetAddress : IComparable<BACnetAddress>, IComparable
+    public partial class BACnetAddress : IComparable<BACnetAddress>, IComparable
     {
         public const ushort LocalNetwork = 0;
         public const ushort GlobalBroadcastNetwork = 0xFFFF;
@@ -370,7 +370,7 @@ namespace BACnetLibrary
     /// <summary>
     /// Short name for a BACnetAddress
     /// </summary>
-    public class ADR : BACnetAddress
+    public partial class ADR : BACnetAddress
     {
         public ADR(ushort networkNumber, BACnetMACaddress mac) : base(networkNumber, mac)
         {

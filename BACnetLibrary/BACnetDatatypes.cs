@@ -307,7 +307,7 @@ namespace BACnetLibrary
     /// <summary>
     /// Base of all BACnet primitive values
     /// </summary>
-    public abstract class BACnetDatatype
+    public abstract partial class BACnetDatatype
     {
         public abstract BACNET_APPLICATION_TAG applicationTag { get; }
 
@@ -1043,7 +1043,7 @@ namespace BACnetLibrary
     {
         public bool[] bits;
 
-        public BACnetDatatypeBitString(bool[] bits)
+        public BACnetDatatypeBitString(params bool[] bits)
         {
             this.bits = bits;
         }
@@ -1104,7 +1104,7 @@ namespace BACnetLibrary
     /// <summary>
     /// A BACnetBinaryPV: ENUMERATED inactive (0) or active (1)
     /// </summary>
-    public class BACnetDatatypeBinaryPV : BACnetDatatypeEnumerated
+    public partial class BACnetDatatypeBinaryPV : BACnetDatatypeEnumerated
     {
         public BACnetDatatypeBinaryPV(bool active) : base(active ? 1u : 0u)
         {
@@ -1455,7 +1455,7 @@ namespace BACnetLibrary
     /// <summary>
     /// BACnetTimeStamp (clause 21): a CHOICE of [0] time, [1] sequence number, [2] date-time
     /// </summary>
-    public class BACnetTimeStampChoice
+    public partial class BACnetTimeStampChoice
     {
         public enum TIMESTAMP_CHOICE
         {
@@ -1479,7 +1479,7 @@ namespace BACnetLibrary
     /// <summary>
     /// BACnetRecipient (clause 21): [0] device, or [1] address. Only the device form is built here.
     /// </summary>
-    public class BACnetRecipient
+    public partial class BACnetRecipient
     {
         public BACnetDatatypeObjectIdentifier device;
 
@@ -1490,6 +1490,11 @@ namespace BACnetLibrary
 
         public void Encode(BuildBufferBase bbuf)
         {
+            if (device == null && address != null)
+            {
+                EncodeAddress(bbuf);
+                return;
+            }
             device.EncodeContext(bbuf, 0);
         }
 

@@ -60,6 +60,8 @@ namespace BACnetLibrary
         CONTROLLED_VARIABLE_VALUE = 21,
         PROP_COV_INCREMENT = 22,
         COV_INCREMENT = 22,
+        PROP_COVINCREMENT = 22,
+        COV_Increment = 22,
         PROP_DATE_LIST = 23,
         DATE_LIST = 23,
         PROP_DAYLIGHT_SAVINGS_STATUS = 24,
@@ -165,6 +167,7 @@ namespace BACnetLibrary
         PROP_OBJECT_LIST = 76,
         OBJECT_LIST = 76,
         PROP_OBJECT_NAME = 77,
+        ObjectName = 77,
         OBJECT_NAME = 77,
         PROP_OBJECT_PROPERTY_REFERENCE = 78,
         OBJECT_PROPERTY_REFERENCE = 78,
@@ -211,6 +214,7 @@ namespace BACnetLibrary
         PROP_REASON_FOR_HALT = 100,
         REASON_FOR_HALT = 100,
         PROP_RECIPIENT_LIST = 102,
+        RecipientList = 102,
         RECIPIENT_LIST = 102,
         PROP_RELIABILITY = 103,
         RELIABILITY = 103,
@@ -308,6 +312,7 @@ namespace BACnetLibrary
         VARIANCE_VALUE = 151,
         PROP_ACTIVE_COV_SUBSCRIPTIONS = 152,
         ACTIVE_COV_SUBSCRIPTIONS = 152,
+        Active_COV_Subscriptions = 152,
         PROP_BACKUP_FAILURE_TIMEOUT = 153,
         BACKUP_FAILURE_TIMEOUT = 153,
         PROP_CONFIGURATION_FILES = 154,
@@ -364,6 +369,7 @@ namespace BACnetLibrary
         COUNT_CHANGE_TIME = 179,
         PROP_COV_PERIOD = 180,
         COV_PERIOD = 180,
+        COV_Period = 180,
         PROP_INPUT_REFERENCE = 181,
         INPUT_REFERENCE = 181,
         PROP_LIMIT_MONITORING_INTERVAL = 182,
@@ -556,6 +562,27 @@ namespace BACnetLibrary
         IPV6_ZONE_INDEX = 446,
         PROP_EVENT_DETECTION_ENABLE = 353,
         EVENT_DETECTION_ENABLE = 353,
+        PROP_EVENT_MESSAGE_TEXTS = 351,
+        PROP_EVENT_MESSAGE_TEXTS_CONFIG = 352,
+        PROP_EVENT_ALGORITHM_INHIBIT = 354,
+        PROP_EVENT_ALGORITHM_INHIBIT_REF = 355,
+        PROP_TIME_DELAY_NORMAL = 356,
+        PROP_ACCESS_ALARM_EVENTS = 245,
+        PROP_ACCESS_TRANSACTION_EVENTS = 251,
+        PROP_CREDENTIALS = 265,
+        PROP_CREDENTIALS_IN_ZONE = 266,
+        PROP_ENTRY_POINTS = 268,
+        PROP_EXIT_POINTS = 269,
+        PROP_FAILED_ATTEMPT_EVENTS = 272,
+        PROP_MEMBERS = 286,
+        PROP_REASON_FOR_DISABLE = 303,
+        PROP_SUPPORTED_SECURITY_ALGORITHMS = 336,
+        PROP_COVU_RECIPIENTS = 350,
+        PROP_SUBSCRIBED_RECIPIENTS = 362,
+        PROP_AUTHORIZATION_EXEMPTIONS = 364,
+        PROP_FAULT_SIGNALS = 463,
+        PROP_LANDING_CALLS = 470,
+        PROP_ACTIVE_COV_MULTIPLE_SUBSCRIPTIONS = 481,
     }
 
     /// <summary>
@@ -588,7 +615,7 @@ namespace BACnetLibrary
         NIST = 1,
     }
 
-    public static class BACnetEnums
+    public static partial class BACnetEnums
     {
         /// <summary>
         /// BACnetObjectType (clause 21). Both spellings: OBJECT_X and X.
@@ -602,6 +629,7 @@ namespace BACnetLibrary
             OBJECT_ANALOG_VALUE = 2,
             ANALOG_VALUE = 2,
             OBJECT_BINARY_INPUT = 3,
+            OT_BINARY_INPUT = 3,
             BINARY_INPUT = 3,
             OBJECT_BINARY_OUTPUT = 4,
             BINARY_OUTPUT = 4,
@@ -622,10 +650,13 @@ namespace BACnetLibrary
             OBJECT_LOOP = 12,
             LOOP = 12,
             OBJECT_MULTI_STATE_INPUT = 13,
+            MULTISTATE_INPUT = 13,
             MULTI_STATE_INPUT = 13,
             OBJECT_MULTI_STATE_OUTPUT = 14,
             MULTI_STATE_OUTPUT = 14,
+            MULTISTATE_OUTPUT = 14, MULTISTATE_VALUE = 19,
             OBJECT_NOTIFICATION_CLASS = 15,
+            OT_NOTIFICATION_CLASS = 15,
             NOTIFICATION_CLASS = 15,
             OBJECT_PROGRAM = 16,
             PROGRAM = 16,
@@ -636,6 +667,7 @@ namespace BACnetLibrary
             OBJECT_MULTI_STATE_VALUE = 19,
             MULTI_STATE_VALUE = 19,
             OBJECT_TRENDLOG = 20,
+            OBJECT_TREND_LOG = 20,
             TRENDLOG = 20,
             OBJECT_LIFE_SAFETY_POINT = 21,
             LIFE_SAFETY_POINT = 21,
@@ -651,6 +683,7 @@ namespace BACnetLibrary
             GLOBAL_GROUP = 26,
             OBJECT_TREND_LOG_MULTIPLE = 27,
             TREND_LOG_MULTIPLE = 27,
+            OBJECT_TRENDLOG_MULTIPLE = 27,
             OBJECT_LOAD_CONTROL = 28,
             LOAD_CONTROL = 28,
             OBJECT_STRUCTURED_VIEW = 29,
@@ -859,6 +892,43 @@ namespace BACnetLibrary
         }
 
         /// <summary>
+        /// DeviceCommunicationControl-Request enable-disable (clause 16.1.1.1.2)
+        /// </summary>
+        public enum COMMUNICATION_ENABLE_DISABLE
+        {
+            ENABLE = 0,
+            DISABLE = 1,
+            DISABLE_INITIATION = 2,
+        }
+
+        /// <summary>
+        /// BACnetBinaryPV (clause 21)
+        /// </summary>
+        public enum BinaryPV
+        {
+            INACTIVE = 0,
+            ACTIVE = 1,
+        }
+
+        /// <summary>
+        /// BACnetDaysOfWeek / the day-of-week of a BACnetWeekNDay (clause 21)
+        /// </summary>
+        public enum DAYS_OF_WEEK
+        {
+            MONDAY = 1, TUESDAY = 2, WEDNESDAY = 3, THURSDAY = 4, FRIDAY = 5, SATURDAY = 6, SUNDAY = 7, ANY = 255,
+        }
+
+        /// <summary>
+        /// BACnetLoggingType (clause 21)
+        /// </summary>
+        public enum LOGGING_TYPE
+        {
+            LOGGING_TYPE_POLLED = 0,
+            LOGGING_TYPE_COV = 1,
+            LOGGING_TYPE_TRIGGERED = 2,
+        }
+
+        /// <summary>
         /// BACnetNotifyType (clause 21)
         /// </summary>
         public enum NOTIFY_TYPE
@@ -993,6 +1063,17 @@ namespace BACnetLibrary
         }
     }
 
+    /// <summary>
+    /// value.EnumToDescription(), as some diagnostics write BACnetEnums.EnumToDescription(value)
+    /// </summary>
+    public static class EnumDescriptionExtensions
+    {
+        public static string EnumToDescription(this Enum value)
+        {
+            return BACnetEnums.EnumToDescription(value);
+        }
+    }
+
     // The enums that callers reach through the message classes (MessageTypeApp.ERROR_CLASS, APDUConfirmedService.CONFIRMED_SERVICE,
     // MessageTypeNet.NETWORK_MESSAGE_TYPE, APDURejectPDU.REJECT_REASON...), or bare after `using static` of that class.
 
@@ -1016,6 +1097,8 @@ namespace BACnetLibrary
             SERVICES = ERROR_CLASS_SERVICES,
             VT = ERROR_CLASS_VT,
             COMMUNICATION = ERROR_CLASS_COMMUNICATION,
+            BACnetProperty = ERROR_CLASS_PROPERTY,
+            bacnetProperty = ERROR_CLASS_PROPERTY, Property = ERROR_CLASS_PROPERTY, Services = ERROR_CLASS_SERVICES,
         }
 
         public enum ERROR_CODE : uint
@@ -1296,6 +1379,11 @@ namespace BACnetLibrary
             ABORT_SECURITY_ERROR = ERROR_CODE_ABORT_SECURITY_ERROR,
             DUPLICATE_ENTRY = ERROR_CODE_DUPLICATE_ENTRY,
             INVALID_VALUE_IN_THIS_STATE = ERROR_CODE_INVALID_VALUE_IN_THIS_STATE,
+            BACNET_ERR_CODE_UNKNOWN_PROPERTY = ERROR_CODE_UNKNOWN_PROPERTY, BACNET_ERR_CODE_INVALID_ARRAY_INDEX = ERROR_CODE_INVALID_ARRAY_INDEX,
+            UnknownProperty = ERROR_CODE_UNKNOWN_PROPERTY,
+            unknownProperty = ERROR_CODE_UNKNOWN_PROPERTY, valueOutOfRange = ERROR_CODE_VALUE_OUT_OF_RANGE, writeAccessDenied = ERROR_CODE_WRITE_ACCESS_DENIED,
+            WriteAccessDenied = ERROR_CODE_WRITE_ACCESS_DENIED, InvalidDatatype = ERROR_CODE_INVALID_DATA_TYPE, PropertyIsNotAList = ERROR_CODE_PROPERTY_IS_NOT_A_LIST,
+            ListElementNotFound = ERROR_CODE_LIST_ELEMENT_NOT_FOUND, notConfiguredForTriggeredLogging = ERROR_CODE_NOT_CONFIGURED_FOR_TRIGGERED_LOGGING,
         }
 
         public enum PDU_TYPE
@@ -1366,6 +1454,7 @@ namespace BACnetLibrary
             GET_ALARM_SUMMARY = 3,
             GET_ENROLLMENT_SUMMARY = 4,
             SUBSCRIBE_COV = 5,
+            subscribe_COV = SUBSCRIBE_COV,
             ATOMIC_READ_FILE = 6,
             ATOMIC_WRITE_FILE = 7,
             ADD_LIST_ELEMENT = 8,
@@ -1399,6 +1488,7 @@ namespace BACnetLibrary
             CONFIRMED_SERVICE_READ_PROPERTY = READ_PROPERTY,
             CONFIRMED_SUBSCRIBE_COV = SUBSCRIBE_COV,
             CONFIRMED_PRIVATE_TRANSFER = PRIVATE_TRANSFER,
+            AddListElement = ADD_LIST_ELEMENT, addListElement = ADD_LIST_ELEMENT,
             CONFIRMED_REMOVE_LIST_ELEMENT = REMOVE_LIST_ELEMENT,
             SERVICE_CONFIRMED_ACKNOWLEDGE_ALARM = ACKNOWLEDGE_ALARM,
             SERVICE_CONFIRMED_READ_PROPERTY = READ_PROPERTY,
@@ -1439,6 +1529,8 @@ namespace BACnetLibrary
             SERVICE_UNCONFIRMED_WHO_HAS = WHO_HAS,
             SERVICE_UNCONFIRMED_WHO_IS = WHO_IS,
             UNCONFIRMED_TIME_SYNCHRONIZATION = TIME_SYNCHRONIZATION,
+            iAm = I_AM, iHave = I_HAVE, whoIs = WHO_IS,
+            UNCONFIRMED_SERVICE_Who_Is = WHO_IS,
             UNKNOWN = 255,
         }
     }
@@ -1496,6 +1588,7 @@ namespace BACnetLibrary
             REJECT_REASON_UNRECOGNIZED_SERVICE = UNRECOGNIZED_SERVICE,
             REJECT_REASON_UNSUPPORTED_SERVICE = UNRECOGNIZED_SERVICE,
             REJECT_UNRECOGNIZED_SERVICE = UNRECOGNIZED_SERVICE,
+            UnrecognizedService = UNRECOGNIZED_SERVICE,
             REJECT_INVALID_PARAMETER_DATA_TYPE = INVALID_PARAMETER_DATA_TYPE,
             INVALID_PARAMETER_DATATYPE = INVALID_PARAMETER_DATA_TYPE,
         }

@@ -67,6 +67,7 @@ namespace BACnetLibrary
         public long requestTimeouts;
 
         readonly List<Thread> threadsToClose = new List<Thread>();
+        readonly Dictionary<string, CommChannelBACnet> channelsStarted = new Dictionary<string, CommChannelBACnet>();
         readonly List<PendingRequest> pendingRequests = new List<PendingRequest>();
         readonly List<PacketQueue> packetQueues = new List<PacketQueue>();
         readonly AutoResetEvent incomingSignal = new AutoResetEvent(false);
@@ -94,28 +95,27 @@ namespace BACnetLibrary
             StartDispatcher();
             foreach (ConnectionSetting cs in settings)
             {
-                CommChannelBACnet cc = new CommChannelBACnetIP(this, cs.name, cs.interfaceName, cs.port, cs.broadcastAddress, cs.broadcastPort, cs.networkNumber);
+                // a channel restarted under its name (FormConnectionsV2) stays the same object, so the routes that hold it still work
+                CommChannelBACnet cc;
+                if (channelsStarted.TryGetValue(cs.name, out cc))
+                {
+                    cc.interfaceName = cs.interfaceName;
+                    cc.port = cs.port;
+                    cc.broadcastAddress = cs.broadcastAddress;
+                    cc.broadcastPort = cs.broadcastPort;
+                    cc.PredefinedLocalNetworkNumber = cs.networkNumber;
+                }
+                else
+                {
+                    cc = new CommChannelBACnetIP(this, cs.name, cs.interfaceName, cs.port, cs.broadcastAddress, cs.broadcastPort, cs.networkNumber);
+                    channelsStarted[cs.name] = cc;
+                }
                 cc.Open();
                 lock (listOfBACnetChannels)
                 {
                     listOfBACnetChannels.Add(cc);
                 }
             }
-        }
-
-        /// <summary>
-        /// Opens one channel without a Connections file (for tools and tests)
-        /// </summary>
-        public CommChannelBACnet StartListener(string channelName, string interfaceName, int port, IPAddress broadcastAddress, int broadcastPort, ushort networkNumber)
-        {
-            StartDispatcher();
-            CommChannelBACnet cc = new CommChannelBACnetIP(this, channelName, interfaceName, port, broadcastAddress, broadcastPort, networkNumber);
-            cc.Open();
-            lock (listOfBACnetChannels)
-            {
-                listOfBACnetChannels.Add(cc);
-            }
-            return cc;
         }
 
         void StartDispatcher()
@@ -549,7 +549,7 @@ namespace BACnetLibrary
         /// Who-Is to a route: a node, a remote network's broadcast (MAC length 0), or global. hopCount goes into the NPCI when the
         /// message is routed.
         /// </summary>
-        public void SendWhoIs(BACnetRoute route, int hopCount)
+        public void SendWhoIs(BACnetRoute route, int hopCount = 255)
         {
             if (route == null) return;
             Send(route, OutgoingMessages.WhoIs(route.destinationAddressForNPCI, hopCount, null, null, false));

@@ -149,7 +149,8 @@ namespace BACnetLibrary
                 BACnetObject bo = device.listOfObjects.Find(o => o.propObjectID.objectID.Equals(objectID));
                 if (bo == null)
                 {
-                    bo = objectID.objectType == OBJECT_TYPE.OBJECT_NOTIFICATION_CLASS ? new BO_NotificationClass(objectID) : new BACnetObject(objectID);
+                    bo = objectID.objectType == OBJECT_TYPE.OBJECT_NOTIFICATION_CLASS ? new BO_NotificationClass(objectID)
+                        : BACnetObjectWithPresentValue.HasPresentValue(objectID.objectType) ? new BACnetObjectWithPresentValue(objectID) : new BACnetObject(objectID);
                     device.listOfObjects.Add(bo);
                 }
                 bo.parentDevice = device;
@@ -278,6 +279,14 @@ namespace BACnetLibrary
     /// </summary>
     public class BO_DeviceObject : BACnetObject
     {
+        /// <summary>
+        /// The device's object with this identifier, seen as a Device object (reads and writes go to the device)
+        /// </summary>
+        public BO_DeviceObject(BACnetDevice device, BACnetDatatypeObjectIdentifier objectID) : base(objectID)
+        {
+            parentDevice = device;
+        }
+
         public BO_DeviceObject(uint deviceInstance) : base(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, deviceInstance, false))
         {
         }
@@ -315,9 +324,24 @@ namespace BACnetLibrary
     }
 
     /// <summary>
+    /// An Analog Output object of a device (new BO_AnalogOutput(device, objectID) or (device, instance))
+    /// </summary>
+    public class BO_AnalogOutput : BACnetObject
+    {
+        public BO_AnalogOutput(BACnetDevice device, BACnetDatatypeObjectIdentifier objectID) : base(objectID)
+        {
+            parentDevice = device;
+        }
+
+        public BO_AnalogOutput(BACnetDevice device, uint instance) : this(device, new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, instance, false))
+        {
+        }
+    }
+
+    /// <summary>
     /// What a diagnostic looks for when it wants an object to overwrite: the object type, and flags the object must meet
     /// </summary>
-    public class DesiredOverwriteableObject
+    public partial class DesiredOverwriteableObject
     {
         [System.Flags]
         public enum OptionFlags
@@ -331,6 +355,7 @@ namespace BACnetLibrary
             Writable = 0x20,
             nonCommand = NotCommandable,
             BAC = 0x40,
+            BAC1Support = 0x80,
         }
 
         public OBJECT_TYPE type;

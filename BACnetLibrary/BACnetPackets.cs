@@ -456,6 +456,10 @@ namespace BACnetLibrary
         public void SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE service)
         {
             confirmedService = service;
+            if (service == APDUConfirmedService.CONFIRMED_SERVICE.ADD_LIST_ELEMENT || service == APDUConfirmedService.CONFIRMED_SERVICE.REMOVE_LIST_ELEMENT)
+            {
+                bacnetMessage = new APDUconfirmedServiceRequestListElement(this, service);
+            }
         }
 
         public void SetObjectID(BACnetDatatypeObjectIdentifier oid)
@@ -518,6 +522,11 @@ namespace BACnetLibrary
                 throw new ProgrammingException("m2990 - No confirmed service set on the out packet");
             }
             APDUConfirmedService.CONFIRMED_SERVICE svc = confirmedService.Value;
+            APDUConfirmedService covOrAlarm = BuildCOVAndAlarmRequest(svc);
+            if (covOrAlarm != null)
+            {
+                return covOrAlarm;
+            }
             if (svc == APDUConfirmedService.CONFIRMED_SERVICE.READ_PROPERTY)
             {
                 return new APDUConfirmedServiceRequestReadProperty(0, objectID, propertyID.Value, arrayIndex);
@@ -602,6 +611,7 @@ namespace BACnetLibrary
             RESPONSE_OK = OK,
             RECEIVED_RESPONSE = OK,
             RESPONSE_TIMEOUT = TIMEOUT,
+            SUCCESS = OK, ERROR = ERROR_PACKET, BAD_PACKET = UNDECODABLE,
         }
 
         /// <summary>
@@ -729,7 +739,7 @@ namespace BACnetLibrary
             {
                 throw new ProgrammingException("m2994 - The out packet has no route to a comm channel");
             }
-            mgr.Send(route, Encode());
+            SendUnconfirmed(mgr);
             return 0;
         }
 

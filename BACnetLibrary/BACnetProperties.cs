@@ -46,6 +46,11 @@ namespace BACnetLibrary
         public static BACnetProperty Factory(PROPERTY_ID propertyID, uint? arrayIndex, List<BACnetDatatype> values)
         {
             BACnetProperty prop;
+            BACnetProperty eventOrCOV = EventAndCOVFactory(propertyID, arrayIndex, values);
+            if (eventOrCOV != null)
+            {
+                return eventOrCOV;
+            }
             if (arrayIndex != 0 && propertyID == PROPERTY_ID.PROP_OBJECT_LIST)
             {
                 prop = new BACnetPropertyObjectList(values);
@@ -66,6 +71,10 @@ namespace BACnetLibrary
             {
                 prop = new BACnetPropertyProtocolServicesSupported(bits3);
             }
+            else if (arrayIndex == null && propertyID == PROPERTY_ID.PROP_PROPERTY_LIST)
+            {
+                prop = new BACnetPropertyPropertyList(values);
+            }
             else if (values.Count == 1 && arrayIndex == null && propertyID == PROPERTY_ID.PROP_ALARM_VALUE)
             {
                 prop = new BACnetPropertyAlarmValue(values[0]);
@@ -84,6 +93,14 @@ namespace BACnetLibrary
                 else if (propertyID == PROPERTY_ID.PROP_VENDOR_IDENTIFIER && v.ToUInt() != null)
                 {
                     prop = new BACnetPropertyVendorIdentifier((VendorID)v.ToUInt().Value);
+                }
+                else if (propertyID == PROPERTY_ID.PROP_OBJECT_NAME)
+                {
+                    prop = new BACnetPropertyObjectName(v);
+                }
+                else if (propertyID == PROPERTY_ID.PROP_OBJECT_TYPE)
+                {
+                    prop = new BACnetPropertyObjectType(v);
                 }
                 else if (propertyID == PROPERTY_ID.PROP_MODEL_NAME)
                 {
@@ -481,7 +498,7 @@ namespace BACnetLibrary
     /// <summary>
     /// Protocol_Object_Types_Supported: one bit per OBJECT_TYPE
     /// </summary>
-    public class BACnetPropertyObjectTypesSupported : BACnetPropertyWithSingleValue
+    public partial class BACnetPropertyObjectTypesSupported : BACnetPropertyWithSingleValue
     {
         public BACnetPropertyObjectTypesSupported(BACnetDatatypeBitString bits) : base(PROPERTY_ID.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, bits)
         {
@@ -636,7 +653,7 @@ namespace BACnetLibrary
     /// <summary>
     /// Recipient_List (of a Notification Class): a list of BACnetDestination
     /// </summary>
-    public class BACnetPropertyRecipientList : BACnetProperty
+    public partial class BACnetPropertyRecipientList : BACnetProperty
     {
         public BACnetPropertyRecipientList() : base(PROPERTY_ID.PROP_RECIPIENT_LIST)
         {

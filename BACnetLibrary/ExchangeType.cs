@@ -304,7 +304,7 @@ namespace BACnetLibrary
         }
     }
 
-    public class ExchTypeNetworkMessageIAmRouter : ExchTypeNetworkMessage
+    public partial class ExchTypeNetworkMessageIAmRouter : ExchTypeNetworkMessage
     {
         public ExchTypeNetworkMessageIAmRouter(BACnetInPacket pkt) : base(pkt)
         {
@@ -364,7 +364,7 @@ namespace BACnetLibrary
 
     #region Responses (to us, or timeouts)
 
-    public class RespType : ExchangeType
+    public partial class RespType : ExchangeType
     {
         public RespType()
         {
@@ -559,7 +559,7 @@ namespace BACnetLibrary
     /// <summary>
     /// BACnet-Error-PDU
     /// </summary>
-    public class RespTypeErrorPDU : RespTypeError
+    public partial class RespTypeErrorPDU : RespTypeError
     {
         public RespTypeErrorPDU(BACnetInPacket pkt) : base(pkt)
         {
@@ -640,7 +640,7 @@ namespace BACnetLibrary
         }
     }
 
-    public class RespTypeNetworkMessageRejectMessageToNetwork : RespType
+    public partial class RespTypeNetworkMessageRejectMessageToNetwork : RespType
     {
         public RespTypeNetworkMessageRejectMessageToNetwork(BACnetInPacket pkt) : base(pkt)
         {
@@ -681,14 +681,14 @@ namespace BACnetLibrary
         }
     }
 
-    public class RespTypeBVLLreadBroadcastDistributionTableNak : ExchTypeBVLLresult
+    public class RespTypeBVLLreadBroadcastDistributionTableNak : RespTypeBVLLnak
     {
         public RespTypeBVLLreadBroadcastDistributionTableNak(BACnetInPacket pkt) : base(pkt)
         {
         }
     }
 
-    public class RespTypeBVLLreadForeignDeviceTableNak : ExchTypeBVLLresult
+    public class RespTypeBVLLreadForeignDeviceTableNak : RespTypeBVLLnak
     {
         public RespTypeBVLLreadForeignDeviceTableNak(BACnetInPacket pkt) : base(pkt)
         {

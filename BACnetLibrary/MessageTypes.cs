@@ -208,6 +208,14 @@ namespace BACnetLibrary
             {
                 req = APDUConfirmedServiceRequestReadProperty.DecodeRequest(bbuf);
             }
+            else if (service == APDUConfirmedService.CONFIRMED_SERVICE.CONFIRMED_COV_NOTIFICATION && !seg)
+            {
+                req = APDUconfirmedServiceRequestCOVnotification.DecodeRequest(bbuf);
+            }
+            else if (service == APDUConfirmedService.CONFIRMED_SERVICE.CONFIRMED_EVENT_NOTIFICATION && !seg)
+            {
+                req = APDUconfirmedServiceEventNotification.DecodeRequest(bbuf);
+            }
             else
             {
                 req = new APDUConfirmedServiceRequestOther(service, RemainingBytes(bbuf));
@@ -360,7 +368,7 @@ namespace BACnetLibrary
     /// <summary>
     /// Who-Is (16.10): [0] low limit, [1] high limit, both or neither
     /// </summary>
-    public class APDUUnconfirmedServiceRequestWhoIs : APDUUnconfirmedServiceRequest
+    public partial class APDUUnconfirmedServiceRequestWhoIs : APDUUnconfirmedServiceRequest
     {
         public uint? lowLimit;
         public uint? highLimit;
@@ -621,7 +629,7 @@ namespace BACnetLibrary
     /// UnconfirmedCOVNotification (13.14.2 / 16.?): [0] subscriberProcessIdentifier, [1] initiatingDeviceIdentifier,
     /// [2] monitoredObjectIdentifier (objectID), [3] timeRemaining, [4] listOfValues (BACnetPropertyValue)
     /// </summary>
-    public class APDUunconfirmedServiceRequestCOVnotification : APDUUnconfirmedServiceRequest
+    public partial class APDUunconfirmedServiceRequestCOVnotification : APDUUnconfirmedServiceRequest
     {
         public uint subscriberProcessIdentifier;
         public BACnetDatatypeObjectIdentifier initiatingDeviceIdentifier;
@@ -851,6 +859,10 @@ namespace BACnetLibrary
             else if (service == APDUConfirmedService.CONFIRMED_SERVICE.GET_EVENT_INFORMATION && !seg)
             {
                 ack = new APDUComplexAckGetEventInformation(inv, RemainingBytes(bbuf));
+            }
+            else if (service == APDUConfirmedService.CONFIRMED_SERVICE.GET_ALARM_SUMMARY && !seg)
+            {
+                ack = new APDUComplexAckInGetAlarmSummary(inv, RemainingBytes(bbuf));
             }
             else
             {
@@ -1227,7 +1239,7 @@ namespace BACnetLibrary
     }
 
     /// <summary>
-    /// UnconfirmedEventNotification-Request (13.9.1.1). The time stamp [3] and the event values [12] are kept encoded.
+    /// UnconfirmedEventNotification-Request (13.9.1.1)
     /// </summary>
     public class APDUunconfirmedServiceRequestEventNotification : APDUUnconfirmedServiceRequest
     {
@@ -1274,21 +1286,21 @@ namespace BACnetLibrary
         public BACnetDatatypeObjectIdentifier deviceID;
         public BACnetDatatypeObjectIdentifier eventObjectID;
         /// <summary>
-        /// The BACnetTimeStamp choice, encoded
+        /// The BACnetTimeStamp: a BACnetTimeStampTime, BACnetTimeStampSequenceNumber or BACnetTimeStampDateTime
         /// </summary>
-        public byte[] timestamp;
+        public BACnetTimeStampChoice timestamp;
         public uint notificationClass;
         public uint priority;
-        public uint eventType;
+        public BACnetEventTypeValue eventType;
         public BACnetDatatypeCharacterString messageText;
-        public uint notifyType;
+        public NOTIFY_TYPE notifyType;
         public bool? ackRequired;
-        public uint? fromState;
-        public uint? toState;
+        public BACnetEventStateValue fromState;
+        public BACnetEventStateValue toState;
         /// <summary>
-        /// The BACnetNotificationParameters, encoded (null if absent)
+        /// The BACnetNotificationParameters (null if absent)
         /// </summary>
-        public byte[] eventValues;
+        public BACnetNotificationParameters eventValues;
         public MessageTypeApp parentMessage;
 
         public static EventParameters Decode(BuildBufferBase bbuf)
@@ -1298,31 +1310,33 @@ namespace BACnetLibrary
             ep.deviceID = BACnetDatatype.DecodeContextObjectIdentifier(bbuf, 1);
             ep.eventObjectID = BACnetDatatype.DecodeContextObjectIdentifier(bbuf, 2);
             BACnetTag.ExpectOpening(bbuf, 3);
-            ep.timestamp = BACnetTag.GetBytesUntilClosing(bbuf, 3);
+            ep.timestamp = BACnetTimeStampChoice.Decode(bbuf);
+            BACnetTag.ExpectClosing(bbuf, 3);
             ep.notificationClass = BACnetDatatype.DecodeContextUnsigned(bbuf, 4);
             ep.priority = BACnetDatatype.DecodeContextUnsigned(bbuf, 5);
-            ep.eventType = BACnetDatatype.DecodeContextEnumerated(bbuf, 6);
+            ep.eventType = new BACnetEventTypeValue((EVENT_TYPE)BACnetDatatype.DecodeContextEnumerated(bbuf, 6));
             if (BACnetTag.NextIsContext(bbuf, 7))
             {
                 ep.messageText = BACnetDatatype.DecodeContextCharacterString(bbuf, 7);
             }
-            ep.notifyType = BACnetDatatype.DecodeContextEnumerated(bbuf, 8);
+            ep.notifyType = (NOTIFY_TYPE)BACnetDatatype.DecodeContextEnumerated(bbuf, 8);
             if (BACnetTag.NextIsContext(bbuf, 9))
             {
                 ep.ackRequired = BACnetDatatype.DecodeContextUnsigned(bbuf, 9) != 0;
             }
             if (BACnetTag.NextIsContext(bbuf, 10))
             {
-                ep.fromState = BACnetDatatype.DecodeContextEnumerated(bbuf, 10);
+                ep.fromState = new BACnetEventStateValue((EVENT_STATE)BACnetDatatype.DecodeContextEnumerated(bbuf, 10));
             }
             if (BACnetTag.NextIsContext(bbuf, 11))
             {
-                ep.toState = BACnetDatatype.DecodeContextEnumerated(bbuf, 11);
+                ep.toState = new BACnetEventStateValue((EVENT_STATE)BACnetDatatype.DecodeContextEnumerated(bbuf, 11));
             }
             if (BACnetTag.NextIsOpening(bbuf, 12))
             {
                 BACnetTag.ExpectOpening(bbuf, 12);
-                ep.eventValues = BACnetTag.GetBytesUntilClosing(bbuf, 12);
+                ep.eventValues = BACnetNotificationParameters.Decode(bbuf);
+                BACnetTag.ExpectClosing(bbuf, 12);
             }
             return ep;
         }
@@ -1333,41 +1347,40 @@ namespace BACnetLibrary
             deviceID.EncodeContext(bbuf, 1);
             eventObjectID.EncodeContext(bbuf, 2);
             BACnetTag.EncodeOpening(bbuf, 3);
-            bbuf.AddBytes(timestamp ?? new byte[0]);
+            timestamp.Encode(bbuf);
             BACnetTag.EncodeClosing(bbuf, 3);
             BACnetDatatype.EncodeContextUnsigned(bbuf, 4, notificationClass);
             BACnetDatatype.EncodeContextUnsigned(bbuf, 5, priority);
-            BACnetDatatype.EncodeContextEnumerated(bbuf, 6, eventType);
+            BACnetDatatype.EncodeContextEnumerated(bbuf, 6, (uint)eventType.value);
             if (messageText != null)
             {
                 messageText.EncodeContext(bbuf, 7);
             }
-            BACnetDatatype.EncodeContextEnumerated(bbuf, 8, notifyType);
+            BACnetDatatype.EncodeContextEnumerated(bbuf, 8, (uint)notifyType);
             if (ackRequired != null)
             {
-                BACnetTag.Encode(bbuf, 9, true, 1);
-                bbuf.AddByte(ackRequired.Value ? 1 : 0);
+                new BACnetDatatypeBoolean(ackRequired.Value).EncodeContext(bbuf, 9);
             }
             if (fromState != null)
             {
-                BACnetDatatype.EncodeContextEnumerated(bbuf, 10, fromState.Value);
+                BACnetDatatype.EncodeContextEnumerated(bbuf, 10, (uint)fromState.enumeratedValue);
             }
             if (toState != null)
             {
-                BACnetDatatype.EncodeContextEnumerated(bbuf, 11, toState.Value);
+                BACnetDatatype.EncodeContextEnumerated(bbuf, 11, (uint)toState.enumeratedValue);
             }
             if (eventValues != null)
             {
                 BACnetTag.EncodeOpening(bbuf, 12);
-                bbuf.AddBytes(eventValues);
+                eventValues.Encode(bbuf);
                 BACnetTag.EncodeClosing(bbuf, 12);
             }
         }
 
         public override string ToString()
         {
-            return string.Format("from {0} about {1}, class {2}, priority {3}, event type {4}{5}", deviceID, eventObjectID, notificationClass, priority, eventType,
-                messageText != null ? ": " + messageText : "");
+            return string.Format("from {0} about {1}, class {2}, priority {3}, event type {4}, {5}{6}{7}", deviceID, eventObjectID, notificationClass, priority, eventType,
+                notifyType, toState != null ? ", to " + toState : "", messageText != null ? ": " + messageText : "");
         }
     }
 
@@ -1457,7 +1470,7 @@ namespace BACnetLibrary
     /// <summary>
     /// GetEventInformation-ACK (13.12.1.2), kept as its encoded service ACK
     /// </summary>
-    public class APDUComplexAckGetEventInformation : APDUConfirmedServiceComplexAck
+    public partial class APDUComplexAckGetEventInformation : APDUConfirmedServiceComplexAck
     {
         public APDUComplexAckGetEventInformation(byte invokeID, byte[] serviceAck)
             : base(invokeID, APDUConfirmedService.CONFIRMED_SERVICE.GET_EVENT_INFORMATION, serviceAck)
@@ -1568,7 +1581,7 @@ namespace BACnetLibrary
     /// <summary>
     /// One property of a ReadPropertyMultiple-ACK: the value read, or the access error
     /// </summary>
-    public class ReadAccessPropertyResult
+    public partial class ReadAccessPropertyResult
     {
         public BACnetProperty property;
         public BACnetError error;

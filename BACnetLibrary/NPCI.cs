@@ -8,7 +8,7 @@ using static BACnetLibrary.BACnetEnums;
 
 namespace BACnetLibrary
 {
-    public class NPCI
+    public partial class NPCI
     {
         public const byte BACNET_PROTOCOL_VERSION = 1;
 

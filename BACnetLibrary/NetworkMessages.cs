@@ -219,7 +219,7 @@ namespace BACnetLibrary
     /// <summary>
     /// Reject-Message-To-Network (6.4.4): reason and DNET
     /// </summary>
-    public class NetworkMessageRejectMessageToNetwork : MessageTypeNet
+    public partial class NetworkMessageRejectMessageToNetwork : MessageTypeNet
     {
         public NETWORK_REJECT_REASON reason;
         public ushort network;

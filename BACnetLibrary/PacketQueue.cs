@@ -13,7 +13,7 @@ namespace BACnetLibrary
     /// A diagnostic's queue (filtered to its IUT) also gets the answers to the requests it sent itself (BACnetOutPacket), taken
     /// with WaitForPacket / WaitForResponse / WaitForRequest. Dispose it to stop listening.
     /// </summary>
-    public class PacketQueue : IDisposable
+    public partial class PacketQueue : IDisposable
     {
         public string name;
         public BACnetManager bacnetManager;

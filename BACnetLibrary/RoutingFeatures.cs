@@ -72,7 +72,7 @@ namespace BACnetLibrary
     /// <summary>
     /// One entry of a router's routing table, as an Initialize-Routing-Table-Ack reports it (clause 6.4.8)
     /// </summary>
-    public class RoutingTableEntry : IComparable<RoutingTableEntry>
+    public partial class RoutingTableEntry : IComparable<RoutingTableEntry>
     {
         public ushort networkNumber;
         public byte BACnetRouterPortID;

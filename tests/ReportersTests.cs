@@ -42,7 +42,7 @@ namespace BACnet_Site_Auditor.Tests
             Assert.DoesNotContain(panics, m => m.Contains("m9002 - later " + tag));
 
             Reports.MessageLog("m9004 - log " + tag);
-            Assert.Contains("m9004 - log " + tag, Drain(Reports.userLogMessageQueue));
+            Assert.Contains(Drain(Reports.userLogMessageQueue), m => m.Contains("m9004 - log " + tag));
 
             string diagnosticLog = LogText(Reports.diagnosticFileSubdirectory, "Diagnostic Log");
             Assert.Contains("m9001 - panic " + tag, diagnosticLog);

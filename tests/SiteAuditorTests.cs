@@ -153,6 +153,7 @@ namespace BACnet_Site_Auditor.Tests
         }
     }
 
+    [Collection("Loopback site")]
     [TestCaseOrderer("BACnet_Site_Auditor.Tests.WrittenOrder", "BACnet_Site_Auditor.Tests")]
     public class SiteAuditorTests : IClassFixture<SiteFixture>
     {
@@ -341,10 +342,8 @@ namespace BACnet_Site_Auditor.Tests
                 return 0;
             });
             SiteFixture.WaitFor(() => SiteAnalyzers.ourBACnetManager.listOfBACnetChannels.Count == 1 && File.ReadAllText(site.connections).Contains("47812"), 10);
-            CommChannelBACnet channel = SiteAnalyzers.ourBACnetManager.listOfBACnetChannels[0];
-            Assert.Equal(47812, channel.port);
-            site.Click("buttonDiscover");
-            SiteFixture.WaitFor(() => channel.packetsReceived > 0, 30);
+            Assert.Equal(47812, ((IPEndPoint)SiteAnalyzers.ourBACnetManager.listOfBACnetChannels[0].socket.LocalEndPoint).Port);
+            Assert.IsAssignableFrom<RespTypeComplexAck>(SiteFixture.Monitor(389001).ReadProperty(PROPERTY_ID.PROP_OBJECT_NAME, -1, false, false, 2000, 1));
         }
 
         [Fact]

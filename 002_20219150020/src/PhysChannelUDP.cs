@@ -13,6 +13,14 @@ namespace BaseLibrary
         public OurSocket commChannelSocket;
         public IPAddress broadcastAddress;
 
+        /// <summary>
+        /// The address and port our socket is bound to
+        /// </summary>
+        public myIPEndPoint localIPEP
+        {
+            get { return new myIPEndPoint((IPEndPoint)commChannelSocket.LocalEndPoint); }
+        }
+
         public PhysChannelUDP(OurSocket socket, IPAddress broadcastAddress)
         {
             commChannelSocket = socket;

@@ -1,4 +1,4 @@
-using BaseLib;
+using BaseLibrary;
 using BACnetLibrary;
 using GUILibrary;
 using System.Collections.Generic;

@@ -9,6 +9,7 @@ using Reporters;
 using Constants = DiagnosticSupport.Constants;
 using static BACnetLibrary.BACnetEnums;
 using GUILibrary;
+using DiagnosticSupport;
 using static DiagnosticSupport.Globals;
 using DiagnosticActive;
 
@@ -71,7 +72,7 @@ namespace Diagnostics
             return request;
         }
 
-        internal bool CheckEventAth(ReqType request, BACnetObject testObject, AlarmTestHelper ath, BACnetDateTime tEvent, bool confirmed, EVENT_TYPE eventType, NOTIFY_TYPE notifyType1, NOTIFY_TYPE notifyType2, EVENT_STATE fromState, EVENT_STATE toState, bool expectedAlarmState)
+        internal bool CheckEventAth(ReqType request, BACnetObject testObject, AlarmTestHelper ath, BACnetDateTime tEvent, bool confirmed, EVENT_TYPE eventType, NOTIFY_TYPE notifyType1, NOTIFY_TYPE notifyType2, EVENT_STATE fromState, EVENT_STATE toState, bool expectedAlarmState = false)
         {
             if (ath is AlarmTestHelperAna)
             {
@@ -384,7 +385,7 @@ namespace Diagnostics
                 BACnetPropertyEventTimeStamps b4;
 
 
-                if (((BACnetProperty)bpv.GetBACnetApplicationData()).Equals(min))
+                if (bpv.GetBACnetApplicationData().Equals(min))
                 {
                     Diagnostic.Log(String.Format("Ensuring that the Object is in a Normal state by writing {0} to Present_Value", normal));
                     testObject.WritePresentValue(normal);

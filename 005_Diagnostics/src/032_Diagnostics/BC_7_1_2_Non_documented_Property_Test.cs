@@ -123,7 +123,7 @@ namespace Diagnostics
                     RespType receivedResponse = bo.ReadPropertyResp(pidu, -1, true, true);
 
                     // 21-Oct-2016 new mandatory error code
-                    if (CheckErrorPDU(receivedResponse, BACnetEnums.ERROR_CLASS.PROPERTY, BACnetEnums.ERROR_CODE.UNKNOWN_PROPERTY))
+                    if (CheckErrorPDU(receivedResponse, MessageTypeApp.ERROR_CLASS.PROPERTY, MessageTypeApp.ERROR_CODE.UNKNOWN_PROPERTY))
                     {
                     }
                     else
@@ -135,7 +135,7 @@ namespace Diagnostics
                         {
                             nonknown = "Incorrect response based on legal Properties determined by " + method;
 
-                            this.MarkDiagnosticFailed(Diagnostic.cm_GenErrorResponse("tpde01552", nonknown, bo, pidu, receivedResponse, BACnetEnums.ERROR_CLASS.PROPERTY, BACnetEnums.ERROR_CODE.UNKNOWN_PROPERTY));
+                            this.MarkDiagnosticFailed(Diagnostic.cm_GenErrorResponse("tpde01552", nonknown, bo, pidu, receivedResponse, MessageTypeApp.ERROR_CLASS.PROPERTY, MessageTypeApp.ERROR_CODE.UNKNOWN_PROPERTY));
 
                             continue;
                         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using GUILibrary;
 using BACnetLibrary;
+using static BACnetLibrary.BACnetEnums;
 using Reporters;
 using DiagnosticSupport;
 

@@ -1,6 +1,7 @@
 using System;
 using GUILibrary;
 using BACnetLibrary;
+using static BACnetLibrary.BACnetEnums;
 using Reporters;
 using DiagnosticSupport;
 

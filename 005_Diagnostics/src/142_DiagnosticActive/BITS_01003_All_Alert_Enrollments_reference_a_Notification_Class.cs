@@ -1,5 +1,6 @@
 using GUILibrary;
 using BACnetLibrary;
+using static BACnetLibrary.BACnetEnums;
 using BaseLibrary;
 using Reporters;
 using DiagnosticSupport;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BACnetLibrary;
+using static BACnetLibrary.BACnetEnums;
 using DiagnosticSupport;
 using GUILibrary;
 using Reporters;

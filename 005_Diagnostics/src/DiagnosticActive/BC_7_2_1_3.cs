@@ -49,7 +49,7 @@ namespace Diagnostics
                 var orig_name = obj.ReadProperty(PROPERTY_ID.PROP_OBJECT_NAME);
 
                 Diagnostic.Log("Writing zero length new name", true);
-                var r = obj.WriteProperty(PROPERTY_ID.PROP_OBJECT_NAME, test_string);
+                var r = obj.WritePropertyResp(PROPERTY_ID.PROP_OBJECT_NAME, test_string);
 
                 if(r is RespTypeError)
                 {

@@ -1,4 +1,5 @@
 using BACnetLibrary;
+using static BACnetLibrary.BACnetEnums;
 using GUILibrary;
 
 namespace Diagnostics

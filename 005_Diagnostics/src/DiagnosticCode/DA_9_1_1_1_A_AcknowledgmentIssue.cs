@@ -1,5 +1,6 @@
 using BACnetLibrary;
 using DiagnosticSupport;
+using static BACnetLibrary.BACnetEnums;
 using System;
 using System.Collections.Generic;
 
@@ -185,16 +186,16 @@ namespace Diagnostics
 					secondNotificationTime = secondNotificationTime.AddSeconds(timeDelay.Value);
 					while (timer.StillLingeringEvents(count))
                     {
-                        ReqType resp = pktQueueToDiagnosticApplication.WaitForRequest(100, true, false, false, null, null,
+                        ReqType notification = pktQueueToDiagnosticApplication.WaitForRequest(100, true, false, false, null, null,
                             APDUConfirmedService.CONFIRMED_SERVICE.CONFIRMED_EVENT_NOTIFICATION);
-                        if (resp is ReqTypeTimeout) continue; // OK
-                        if (!(resp is ReqTypeConfirmedRequest))
+                        if (notification is ReqTypeTimeout) continue; // OK
+                        if (!(notification is ReqTypeConfirmedRequest))
                         {
-                            MarkDiagnosticFailed("tpde01279 - Did not receive expected Confirmed Request message. Received : " + resp);
+                            MarkDiagnosticFailed("tpde01279 - Did not receive expected Confirmed Request message. Received : " + notification);
                             return;
                         }
-                        ((ReqTypeConfirmedRequest)resp).RespondSimpleAck();
-                        reqs.Add(resp);
+                        ((ReqTypeConfirmedRequest)notification).RespondSimpleAck();
+                        reqs.Add(notification);
 
                         count += 1;
                     }

@@ -1,4 +1,5 @@
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using GUILibrary;
 
@@ -41,7 +42,7 @@ namespace Diagnostics
 
         bool Helper(PacketQueue pq, BTTforDiagnostics btt, int hc)
         {
-            this.Diagnostic.LogStepIn();
+            Diagnostic.LogStepIn();
             Diagnostic.Log("Testing with a Hopcount of " + hc, true);
 
             foreach (CommChannelBACnet ch in this.bacnetManager.listOfBACnetChannels)
@@ -58,13 +59,13 @@ namespace Diagnostics
                 if (!(result is ReqTypeIAm))
                 {
                     MarkDiagnosticFailed("tpde01093 - Unexpected message, test fails: " + result);
-                    this.Diagnostic.LogStepOut();
+                    Diagnostic.LogStepOut();
                     return false;
                 }
                 if (!result.bacnetRoute.isOnLocalBACnetNetwork)
                 {
                     MarkDiagnosticFailed(string.Format("tpde01094 - A remote device [{0}] responded", result.bacnetRoute));
-                    this.Diagnostic.LogStepOut();
+                    Diagnostic.LogStepOut();
                     return false;
                 }
 
@@ -76,7 +77,7 @@ namespace Diagnostics
                 if (!(result is ReqTypeIAm))
                 {
                     MarkDiagnosticFailed("tpde01095 - Unexpected message, test fails: " + result);
-                    this.Diagnostic.LogStepOut();
+                    Diagnostic.LogStepOut();
                     return false;
                 }
             }
@@ -86,11 +87,11 @@ namespace Diagnostics
             if (wasSeen)
             {
                 MarkDiagnosticFailed("tpde01096 - BTT saw the Who-Is, but the Who-Is should have been blocked by the Router, test fails.");
-                this.Diagnostic.LogStepOut();
+                Diagnostic.LogStepOut();
                 return false;
             }
 
-            this.Diagnostic.LogStepOut();
+            Diagnostic.LogStepOut();
             return true;
         }
 

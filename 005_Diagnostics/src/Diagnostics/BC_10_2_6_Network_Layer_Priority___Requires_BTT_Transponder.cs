@@ -1,4 +1,5 @@
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using GUILibrary;
 using System;
@@ -34,7 +35,7 @@ namespace Diagnostics
 
             bool finalResult = true;
 
-            this.Diagnostic.LogStepInPush();
+            Diagnostic.LogStepInPush();
 
             if (!ReadAtPriority(btt, NPCI.MESSAGE_PRIORITY.MESSAGE_PRIORITY_LIFE_SAFETY))
             { finalResult = false; }
@@ -63,7 +64,7 @@ namespace Diagnostics
             else
             { MarkDiagnosticFailed("See the log to determine actual failure"); }
 
-            this.Diagnostic.LogStepPop();
+            Diagnostic.LogStepPop();
 
         }
 
@@ -75,7 +76,7 @@ namespace Diagnostics
             opacket.EncodeAndSendPacket();
 
 
-            this.Diagnostic.LogStepIn();
+            Diagnostic.LogStepIn();
 
             Diagnostic.Log("Read was successful, but now check with the BTT that the priority was right.", true);
             Diagnostic.Sleep(1000);
@@ -92,7 +93,7 @@ namespace Diagnostics
             }
 
 
-            this.Diagnostic.LogStepOut();
+            Diagnostic.LogStepOut();
 
             return wasSeen;
 

@@ -2,7 +2,7 @@ using BACnetLibrary;
 using DiagnosticSupport;
 using GUILibrary;
 using Reporters;
-using static DiagnosticSupport.Diagnostic;
+using static Diagnostics.Diagnostic;
 using static Reporters.Reports;
 
 namespace Diagnostics

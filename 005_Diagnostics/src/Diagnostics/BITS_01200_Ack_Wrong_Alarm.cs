@@ -46,7 +46,7 @@ namespace Diagnostics
                     
                 if (rt is RespTypeAbortPDU abortPDU)
                     {
-                    if (abortPDU.abortReason != MessageTypeApp.ABORT_REASONS.OTHER)
+                    if (abortPDU.abortReason != MessageTypeApp.ABORT_REASON.OTHER)
                         MarkDiagnosticFailed("tpde01222 - Abort Reason 'OTHER' is OK, the response received is not: " + rt);
                     else
                      
@@ -97,7 +97,7 @@ namespace Diagnostics
             bop.SetAckTimeStamp();
             bop.EncodeAndSendPacket(false);
             // Handle simple ack 
-            RespType rt = diag.WaitForResponse(timeToAllowForDiagnosticResponse);
+            RespType rt = diag.WaitForResponse(diag.timeToAllowForDiagnosticResponse);
             return rt;
             }
         }

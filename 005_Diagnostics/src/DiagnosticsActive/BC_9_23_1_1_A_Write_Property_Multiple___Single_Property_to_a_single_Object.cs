@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using BaseLib;
+using static BaseLibrary.BaseLib;
 using BACnetLibrary;
 using DiagnosticSupport;
 using GUILibrary;

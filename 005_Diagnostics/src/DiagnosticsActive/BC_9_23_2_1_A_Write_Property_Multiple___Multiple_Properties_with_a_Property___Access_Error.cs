@@ -1,6 +1,6 @@
 using System;
 
-using BaseLib;
+using static BaseLibrary.BaseLib;
 using BACnetLibrary;
 using DiagnosticSupport;
 using GUILibrary;

@@ -1,8 +1,6 @@
 using BACnetLibrary;
 using static BACnetLibrary.BACnetPacket;
 using BaseLibrary;
-using static BACnetLibrary.MessageListReadRequest;
-using static GUILibrary.MessageLog;
 using GUILibrary;
 using Reporters;
 

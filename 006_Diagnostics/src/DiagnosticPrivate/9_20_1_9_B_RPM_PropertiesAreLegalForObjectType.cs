@@ -1,11 +1,8 @@
 using BACnetLibrary;
 using BaseLibrary;
-using static BACnetLibrary.MessageListReadRequest;
-using static GUILibrary.MessageLog;
 using Reporters;
 using static BACnetLibrary.BACnetPacket;
 using GUILibrary;
-using static BACnetLibrary.BACnetPropertyWithMultipleValues;
 using static BACnetLibrary.BACnetObject;
 
 namespace Diagnostics

@@ -78,7 +78,7 @@ namespace Diagnostics
                 if (tstBACnetObject.priorityArray.values[ndx - 1].GetType() != typeof(BACnetDatatypeNull))
                 {
                     BACnetInPacket resp = WritePresentValue(tstBACnetObject.propObjectID, new BACnetDatatypeNull(), ndx);
-                    if (resp.messageAPDU.pduType == (byte)BACnetEnums.APDU_TYPE.CONFIRMED_SERVICE_RESPONSE)
+                    if ((byte)resp.messageAPDU.pduType == (byte)BACnetEnums.APDU_TYPE.CONFIRMED_SERVICE_RESPONSE)
                     {
                         MarkDiagnosticFailed("tpde00228 - Could not write NULL to all priorities");
                         return;
@@ -90,7 +90,7 @@ namespace Diagnostics
             for (int ndx = 1; ndx <= 16; ndx++)
             {
                 BACnetInPacket respNull = ReadProperty(tstBACnetObject.propObjectID, PROPERTY_ID.PROP_PRIORITY_ARRAY, ndx);
-                if (respNull.messageAPDU.pduType == (byte)BACnetEnums.APDU_TYPE.COMPLEX_ACK)
+                if ((byte)respNull.messageAPDU.pduType == (byte)BACnetEnums.APDU_TYPE.COMPLEX_ACK)
                 {
                     BACnetDatatype DT = respNull.GetBACnetApplicationDatatype(0);
                     if (DT == null)
@@ -115,7 +115,7 @@ namespace Diagnostics
             BACnetInPacket pkt = WritePresentValue(tstBACnetObject.propObjectID, new BACnetDatatypeReal(tstVal)); //writes priority 16
 
 
-            if (pkt.messageAPDU.pduType == (byte)BACnetEnums.APDU_TYPE.CONFIRMED_SERVICE_RESPONSE)
+            if ((byte)pkt.messageAPDU.pduType == (byte)BACnetEnums.APDU_TYPE.CONFIRMED_SERVICE_RESPONSE)
             {
                 MarkDiagnosticFailed("tpde00249 -  Could not write value");
 

@@ -6,3 +6,70 @@ namespace BACnet
 namespace BACsharp
 {
 }
+
+// Diagnostics import these namespaces (using BACnetLibrary.Packets; using NamedPipeDiagnostics; ...), which hold no type they use.
+namespace BACnetLibrary.Packets
+{
+}
+
+namespace BACnetLibrary.DataLink
+{
+}
+
+namespace BACnetLibrary.ExchangeWrappers
+{
+}
+
+namespace BACnetLibrary.Network
+{
+}
+
+namespace BACnetLibrary.IOLayer
+{
+}
+
+namespace BACnetLibrary.CompiledObjects
+{
+}
+
+namespace BACnetLibrary.DataObjects
+{
+}
+
+namespace NamedPipeDiagnostics
+{
+}
+
+// The WriteProperty / ReadPropertyMultiple / Who-Has diagnostics (batches B2, B3) import these too, for no type they use.
+namespace GeneralLibrary
+{
+}
+
+namespace DiagnosticLibrary
+{
+}
+
+namespace DeviceKnowledgeBase
+{
+}
+
+namespace BACnetLibrary.RuleSets
+{
+}
+
+namespace BACnetLibrary.Exceptions
+{
+}
+
+// Diagnostics of batches B4 and B5 import these, which hold no type they use.
+namespace BACnetLibrary.Protocol
+{
+}
+
+namespace BDT_Functions
+{
+}
+
+namespace DiagnosticSupport.Dashboard
+{
+}

@@ -17,6 +17,28 @@ namespace Reporters
         including_3_0_7,
         TestClientZ,
         Beta,
-        INITIAL
+        INITIAL,
+        // the COV and alarm diagnostics (batches B6, B7) name these
+        PUBLIC,
+        IMMINENT,
+        Next,
+        NextVersion,
+        Today,
+        Development,
+        LeadBuild,
+        SCR,
+        Current,
+        // the object-model, list, schedule and DCC diagnostics (batches B4, B5) name these
+        Release159,
+        V2_RELEASE,
+        V3_RELEASE,
+        PROTO64,
+        BTL,
+        BEFORE_BEZIER_RELEASE,
+        CORE,
+        // the router diagnostics (batch B8) name these
+        DEBUG,
+        all,
+        Version2BTLmodification
     }
 }

@@ -7,7 +7,7 @@ using BACnetLibrary;
 using DiagnosticSupport;
 using GUILibrary;
 using Reporters;
-using BACnetLibrary.BACnetEnums;
+using static BACnetLibrary.BACnetEnums;
 using DeviceKnowledgebase;
 
 namespace Diagnostics

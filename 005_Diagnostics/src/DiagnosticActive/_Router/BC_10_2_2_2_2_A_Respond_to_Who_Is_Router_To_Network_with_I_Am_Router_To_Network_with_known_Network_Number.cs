@@ -1,4 +1,5 @@
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using GUILibrary;
 using System;
@@ -79,7 +80,7 @@ namespace Diagnostics
             bacnetManager.SendWhoIsRouterLocalBroadcast(gBNn);
 
             // wait for an I-Am-Router-To-Network
-            response = WaitForExchange(5000, true, false, false, responseNetworkMessageType: NETWORK_MESSAGE_TYPE.I_AM_ROUTER_TO_NETWORK);
+            response = WaitForExchange(5000, true, false, false, expectedNetworkMessageType: NETWORK_MESSAGE_TYPE.I_AM_ROUTER_TO_NETWORK);
             if (!(response is ExchTypeNetworkMessageIAmRouter))
             {
                 MarkDiagnosticFailed("tpde01280 - Unexpected Response: " + response);

@@ -19,8 +19,8 @@ namespace Diagnostics
                 BACnetUtil.SendInitRoutingTable(bacnetNode.bacnetRoute);
 
                 BACnetInPacket pktFound = WaitForPacket(5000, BACnetLibrary.MessageTypeNet.NETWORK_MESSAGE_TYPE.INITIALIZE_ROUTING_TABLE_ACK);
-                NetworkMessageInitRtTableAck initRtTableAck = (NetworkMessageInitRtTableAck)pktFound.networkMessage;
-                foreach (RoutingTableEntry entry in initRtTableAck.routerTableList)
+                NetworkMessageInitializeRoutingTableAck initRtTableAck = (NetworkMessageInitializeRoutingTableAck)pktFound.networkMessage;
+                foreach (RoutingTableEntry entry in initRtTableAck.routingTable)
                 {
                     if (entry.BACnetRouterPortID == 0)
                     {

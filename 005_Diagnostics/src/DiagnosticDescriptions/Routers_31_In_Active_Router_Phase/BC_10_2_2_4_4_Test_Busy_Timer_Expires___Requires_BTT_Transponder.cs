@@ -1,6 +1,7 @@
 using System.Linq;
 using GUILibrary;
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 
 namespace Diagnostics

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using GUILibrary;
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using Reporters;
 

@@ -1,5 +1,6 @@
 using GUILibrary;
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using Reporters;
 

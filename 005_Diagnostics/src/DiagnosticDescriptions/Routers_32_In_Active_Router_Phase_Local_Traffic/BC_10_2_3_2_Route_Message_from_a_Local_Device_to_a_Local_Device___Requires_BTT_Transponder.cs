@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using GUILibrary;
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using Reporters;
 
@@ -30,7 +31,7 @@ namespace Diagnostics
                 return;
 
             Reports.MessageTodo("m1619 - we should allow BTT to 'stabilize' on a single unused network number to avoid proliferation", new DateTime(2015, 2, 11));
-            BACnetRouteDirect brd = btt.device.bacnetRoute;
+            BACnetRouteDirect brd = (BACnetRouteDirect)btt.device.bacnetRoute;
             Diagnostic.Log("Sending a Read Property message to " + brd);
             using (PacketQueue pktq = new PacketQueue(
                         bacnetManager,

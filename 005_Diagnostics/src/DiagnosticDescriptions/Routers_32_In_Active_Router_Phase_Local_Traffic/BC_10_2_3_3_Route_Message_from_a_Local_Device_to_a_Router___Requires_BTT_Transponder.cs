@@ -1,6 +1,7 @@
 using System;
 using GUILibrary;
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using Reporters;
 

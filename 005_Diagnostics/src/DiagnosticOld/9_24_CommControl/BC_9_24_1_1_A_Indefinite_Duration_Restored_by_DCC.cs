@@ -56,7 +56,7 @@ namespace Diagnostics
             RespType enCRet = SendCommControlMessage(CommCont_enable, null, commControlPass);
 
             //  m937 - the standard says we mustn't choke this if '.. not implemented' and there's also no readprop to test it
-            bool supported = ConfirmProtocolServiceSupported(SERVICES_SUPPORTED.SERVICE_SUPPORTED_DEVICE_COMMUNICATION_CONTROL, isSubdiagnostic: false);
+            bool supported = ConfirmProtocolServiceSupported(SERVICES_SUPPORTED.SERVICE_SUPPORTED_DEVICE_COMMUNICATION_CONTROL, withMessage: true);
 
             COMMUNICATION_ENABLE_DISABLE CommCont_disable = COMMUNICATION_ENABLE_DISABLE.DISABLE;
             Diagnostic.Log("Telling the device to disable communications indefinitely");

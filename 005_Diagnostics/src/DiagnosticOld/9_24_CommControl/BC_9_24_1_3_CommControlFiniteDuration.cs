@@ -23,7 +23,7 @@ namespace Diagnostics
 
         protected override void Execute()
         {
-            if (ConfirmProtocolServiceSupported(SERVICES_SUPPORTED.SERVICE_SUPPORTED_DEVICE_COMMUNICATION_CONTROL, isSubdiagnostic: false) == false) {
+            if (ConfirmProtocolServiceSupported(SERVICES_SUPPORTED.SERVICE_SUPPORTED_DEVICE_COMMUNICATION_CONTROL, withMessage: true) == false) {
                 MarkDiagnosticOptional("Support for this service/object/property is optional and not supported in this device. Ignoring test");
                 return;
             }

@@ -1,12 +1,10 @@
 using System;
-using BaseLib;
+using BaseLibrary;
 using Reporters;
 using BACnetLibrary;
 using GUILibrary;
 using DiagnosticSupport;
-using static BACnetLibrary.ReadWritePropertyMultipleAccessSpecification;
 using static BACnetLibrary.BACnetEnums;
-using static BACnetLibrary.ConfirmedPrivateTransfer;
 
 namespace Diagnostics
 {
@@ -41,7 +39,7 @@ namespace Diagnostics
                 ExchangeType exchType = null;
                 while (lt.stillLingering)
                 {
-                    exchType = this.WaitForExchange(5000, true, bacnetNode);
+                    exchType = this.WaitForExchange(5000, true, filterNode: bacnetNode);
                     if (exchType is ExchTypeNetworkMessage) break;          // If we get a response either way, we'll examine it and act accordingly.
                 }
 

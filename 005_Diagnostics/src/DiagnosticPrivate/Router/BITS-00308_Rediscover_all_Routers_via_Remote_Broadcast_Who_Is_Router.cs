@@ -1,4 +1,4 @@
-using BaseLib;
+using BaseLibrary;
 using BACnetLibrary;
 using Reporters;
 using DiagnosticSupport;

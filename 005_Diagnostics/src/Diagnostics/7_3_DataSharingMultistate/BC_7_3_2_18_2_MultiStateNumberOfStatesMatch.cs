@@ -36,7 +36,7 @@ namespace Diagnostics
             CandidateBuilder c = new CandidateBuilder(device);
             // don't need isDefaultPresentvalue because we only target this object and read its NumberOfStates
 
-            BACnetDatatypeObjectIdentifier objidentifier = c.FindFirstSuitableObjectID(OBJECT_TYPE.MULTISTATE_INPUT, supportsReadProp: true);
+            BACnetDatatypeObjectIdentifier objidentifier = c.FindFirstSuitableObjectID(OBJECT_TYPE.MULTISTATE_INPUT, logError: true);
             if (objidentifier == null) {
                 MarkDiagnosticSkippingTest("tpde00510 - Could not find a suitable Multi-state input to test");
                 return;

@@ -27,7 +27,7 @@ namespace Diagnostics
 			if( ConfirmProtocolServiceSupported( SERVICES_SUPPORTED.SERVICE_SUPPORTED_GET_EVENT_INFORMATION )==false )
 				return;
 
-			ConfirmProtocolRevisionRead( haltTheDiagnosticIfNecessary:true);
+			ConfirmProtocolRevisionRead( true);
 
 			Diagnostic.Log( "Establish if we have at least 3 alarmable Objects available for this test." );
 

@@ -16,7 +16,7 @@ namespace Diagnostics
 
         protected override void Execute()
         {
-            ExecuteHelper( BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_OUTPUT, true, BACnetLibrary.NOTIFY_TYPE.NOTIFY_ALARM, false);
+            ExecuteHelper( BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_OUTPUT, true, BACnetLibrary.BACnetEnums.NOTIFY_TYPE.NOTIFY_ALARM, false);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Diagnostics
 
         protected override void Execute()
         {
-            ExecuteHelper( BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_VALUE, true, BACnetLibrary.NOTIFY_TYPE.NOTIFY_EVENT, false);
+            ExecuteHelper( BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_VALUE, true, BACnetLibrary.BACnetEnums.NOTIFY_TYPE.NOTIFY_EVENT, false);
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Windows.Forms;  // Used so we can draw windows.
 using GUILibrary; // must do or MyTreeNode not listed.
 using DiagnosticSupport; // Must do to access the diagnostic support things.
 using BACnetLibrary;
-using BaseLib;  // Needed for Verbatim.
+using static BaseLibrary.BaseLib;  // Needed for Verbatim.
 using Reporters;
 
 namespace Diagnostics

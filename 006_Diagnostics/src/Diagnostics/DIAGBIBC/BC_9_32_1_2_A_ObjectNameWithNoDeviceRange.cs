@@ -31,17 +31,17 @@ namespace Diagnostics
 
             // build and send packet
             BACnetOutPacket pkt = new BACnetOutPacket(new BACnetRouteBroadcastGlobal(device));
-            pkt.SetApplicationMessageFunction(BACnetEnums.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_WHO_HAS);
+            pkt.SetApplicationMessageFunction(APDUUnconfirmedService.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_WHO_HAS);
             pkt.SetObjectName(deviceName);
             pkt.EncodeAndSendPacket();
 
             // Now we expect an I-Have back.
             Diagnostic.Log("Expecting an I-Have", true);
-            BACnetInPacket incomingPkt = WaitForPacket(5000, readBuffer: false);
+            BACnetInPacket incomingPkt = WaitForPacket(5000);
 
-            if (incomingPkt.messageAPDU.pduType == (BACnetEnums.PDU_TYPE.PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST << 4))   // <<- This HAD BETTER be an unconfirmed service request.
+            if (incomingPkt.messageAPDU.pduType == MessageTypeApp.PDU_TYPE.PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST)   // <<- This HAD BETTER be an unconfirmed service request.
             {
-                if (!(incomingPkt.messageAPDU.unconfirmedServiceChoice == BACnetEnums.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_I_HAVE))
+                if (!(incomingPkt.messageAPDU.unconfirmedServiceChoice == APDUUnconfirmedService.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_I_HAVE))
                 {
                     MarkDiagnosticFailed("tpde00968 - Wrong unConfirmedServiceChoice in response: " + incomingPkt);
                     return;

@@ -30,16 +30,16 @@ namespace Diagnostics
             // build and send packet
             BACnetOutPacket pkt = new BACnetOutPacket(device);
             pkt.SetDestinationAddress(device);
-            pkt.SetApplicationMessageFunction(BACnetEnums.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_WHO_HAS);
+            pkt.SetApplicationMessageFunction(APDUUnconfirmedService.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_WHO_HAS);
             pkt.SetObjectName(deviceName);
             pkt.EncodeAndSendPacket();
 
             // Now we expect an I-Have back.
             BACnetInPacket incomingPkt = WaitForPacket(5000, null, false, false, true, null, device);
 
-            if (incomingPkt.messageAPDU.pduType == (BACnetEnums.PDU_TYPE.PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST << 4))   // <<- This HAD BETTER be an unconfirmed service request.
+            if (incomingPkt.messageAPDU.pduType == MessageTypeApp.PDU_TYPE.PDU_TYPE_UNCONFIRMED_SERVICE_REQUEST)   // <<- This HAD BETTER be an unconfirmed service request.
             {
-                if (!(incomingPkt.messageAPDU.unconfirmedServiceChoice == BACnetEnums.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_I_HAVE))
+                if (!(incomingPkt.messageAPDU.unconfirmedServiceChoice == APDUUnconfirmedService.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_I_HAVE))
                 {
                     MarkDiagnosticFailed("tpde00970 - Wrong unConfirmedServiceChoice in response");
                     return;

@@ -35,12 +35,12 @@ namespace Diagnostics
 
             // build and send packet
             BACnetOutPacket pkt = new BACnetOutPacket(new BACnetRouteBroadcastGlobal(device));
-            pkt.SetApplicationMessageFunction(BACnetEnums.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_WHO_HAS);
+            pkt.SetApplicationMessageFunction(APDUUnconfirmedService.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_WHO_HAS);
             pkt.SetObjectName(new BACnetDatatypeCharacterString(BACnetDatatypeCharacterString.BACnetEncoding.CHARACTER_ANSI_X34, "Zelda adleZ"));
             pkt.EncodeAndSendPacket();
 
-            RespType incomingRspType = pktQueueToDiagnosticApplication.WaitForResponse(5000, readBuffer: false, notMatchPriorIds: false,
-                unconfirmedServiceChoice: BACnetEnums.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_I_HAVE);
+            RespType incomingRspType = pktQueueToDiagnosticApplication.WaitForResponse(5000, true, false,
+                withCorrectAPDU: APDUUnconfirmedService.UNCONFIRMED_SERVICE.SERVICE_UNCONFIRMED_I_HAVE);
 
             if (incomingRspType is RespTypeTimeout)
             {

@@ -180,7 +180,7 @@ public class BC_9_23_2_7_A_WritingToNonWritableProperty : DiagnosticOld
 
 
 
-        if (!respT_Error.Equals(ERROR_CLASS.ERROR_CLASS_PROPERTY, ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED))
+        if (!respT_Error.IsErrorPDUthatEquals(ERROR_CLASS.ERROR_CLASS_PROPERTY, ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED))
         {
             MarkDiagnosticFailed("tpde00241 - Wrong Error PDU " + respT_Error);
             return;
@@ -535,7 +535,7 @@ public class BC_9_32_1_3_A_WhoHasObjectIDwithIUTInsideoftheDeviceRange : Diagnos
 
         
 
-        BACnetInPacket inPkt = WaitForPacket(timeMillisec: fiveseconds);
+        BACnetInPacket inPkt = WaitForPacket(fiveseconds);
 
         if (inPkt.messageAPDU.pduType != BACnetLibrary.APDU.PDU_TYPE.UNCONFIRMED_SERVICE_REQUEST)
         {

@@ -1,3 +1,4 @@
+// STAND-IN: the BACnet Test Transponder (BTT) is a device this build does not have; see the class summary.
 using BACnetLibrary;
 using static BACnetLibrary.BACnetEnums;
 
@@ -29,6 +30,41 @@ namespace DiagnosticPrivate
             string model = rt.GetBACnetProperty()?.ToString();
             if (model == null || !model.Contains(transponderModelName)) return null;
             return new BTTforDiagnostics(device);
+        }
+
+        public BO_DeviceObject bacnetDeviceObject
+        {
+            get { return device.bacnetDeviceObject; }
+        }
+
+        public BACnetRoute bacnetRoute
+        {
+            get { return device.bacnetRoute; }
+        }
+
+        /// <summary>
+        /// Whether the transponder saw the message described (service, network message type and network, time window...).
+        /// We have no back-channel to ask a transponder, so nothing can be confirmed: false.
+        /// </summary>
+        public bool ConfirmBTTsaw(params object[] what)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Would make the transponder send a network message; we have no back-channel to a transponder
+        /// </summary>
+        public bool BTTtoSendNetworkMessage(MessageTypeNet.NETWORK_MESSAGE_TYPE messageType, int networkNumber)
+        {
+            throw new System.NotSupportedException("m3103 - No back-channel to the BTT transponder: cannot make it send " + messageType);
+        }
+
+        /// <summary>
+        /// Would make the transponder act as a router to networkNumber; we have no back-channel to a transponder
+        /// </summary>
+        public void BTTtoActAsRouterToNetwork(int networkNumber)
+        {
+            throw new System.NotSupportedException("m3104 - No back-channel to the BTT transponder: cannot make it route to " + networkNumber);
         }
     }
 }

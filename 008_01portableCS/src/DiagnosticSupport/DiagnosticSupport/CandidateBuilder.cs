@@ -536,6 +536,28 @@ namespace DiagnosticSupport
             return null;
         }
 
+        /// <summary>
+        /// The first object of type ot that fits: any (readAccessOnly), one with a Priority_Array (presentValueCommandable),
+        /// one a Schedule may reference, i.e. with a Present_Value (schedulable); null (logged with logError) if none
+        /// </summary>
+        public BACnetDatatypeObjectIdentifier FindFirstSuitableObjectID(OBJECT_TYPE ot, bool readAccessOnly, bool presentValueCommandable, bool schedulable, bool logError = true)
+        {
+            device.ConfirmObjectListRead();
+            if (device.propertyObjectList != null)
+            {
+                foreach (BACnetDatatypeObjectIdentifier boi in device.propertyObjectList.values)
+                {
+                    if (!boi.objectType.Equals(ot)) continue;
+                    BACnetObject obj = BACnetObject.Factory(device, boi);
+                    if (presentValueCommandable && obj.ReadProperty(PROPERTY_ID.PROP_PRIORITY_ARRAY, -1, true) == null) continue;
+                    if (schedulable && obj.ReadProperty(PROPERTY_ID.PROP_PRESENT_VALUE, -1, true) == null) continue;
+                    return boi;
+                }
+            }
+            if (logError) Diagnostic.Log("tpde01625 - Could not find a suitable Object of Object Type " + ot.ToString(), false);
+            return null;
+        }
+
         public BACnetObject FindFirstSuitableObject(OBJECT_TYPE ot, bool logError = true, bool throwSkipMessage = false, bool logCandidate = false)
         {
             BACnetDatatypeObjectIdentifier oid = FindFirstSuitableObjectID(ot, logError, throwSkipMessage, false);

@@ -16,7 +16,8 @@ namespace BaseLibrary{
         Gold,
         Platinum,
         Alpha,
-        Professional = Gold, UserLevelCChannels = Platinum, UserLevelPlatinum = Platinum
+        Professional = Gold, UserLevelCChannels = Platinum, UserLevelPlatinum = Platinum,
+        TRIAL = Demo, uBASICS = Silver, licensedProduction = Gold
     }
 
     public enum UserQueryTypes

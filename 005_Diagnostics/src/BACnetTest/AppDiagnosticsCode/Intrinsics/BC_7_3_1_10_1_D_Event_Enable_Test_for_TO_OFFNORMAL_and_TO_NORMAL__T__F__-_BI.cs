@@ -36,12 +36,12 @@ namespace Diagnostics {
         {
             string notifyType = confirmed ? "Confirmed" : "Unconfirmed";
 
-            Diagnostic.Log(string.Format("Executing Intrinsic Out_Of_Range test to test Event Transition bits"), suppressPrintAndReport : true);
+            Diagnostic.Log(string.Format("Executing Intrinsic Out_Of_Range test to test Event Transition bits"), logDisplay: false);
             List<BACnetProperty>                        propertyBackup = new List<BACnetProperty>();
             BACnetPropertyOutOfService                  oldOos;
 
             CandidateBuilder                            candidateBuilder = new CandidateBuilder(device);
-            BACnetDatatypeObjectIdentifier              oid              = candidateBuilder.FindFirstSuitableObjectID(objectType, needPV : true);
+            BACnetDatatypeObjectIdentifier              oid              = candidateBuilder.FindFirstSuitableObjectID(objectType);
 
             if (oid == null) {
                     MarkDiagnosticIgnore(string.Format("tpde01153 - Could not find suitable {0} for test. Ignoring test.", objectType));
@@ -167,7 +167,7 @@ namespace Diagnostics {
                 if (toOffnormal) {
                     //  Step 7
                     StartWait("4.5 Waiting Notification Fail Time = {0} seconds for a Notification", notificationFailTime);
-                    notification = WaitEvent(msecTimeout: notificationFailTime * 1000, waitForConfirmedNotification: confirmed);
+                    notification = WaitEvent(notificationFailTime * 1000, confirmed);
                     if (notification is ReqTypeError) {
                         MarkDiagnosticFailed(string.Format("tpde00258 - Error [{0}] waiting for notification from {1}", notification, testObject));
                         return;

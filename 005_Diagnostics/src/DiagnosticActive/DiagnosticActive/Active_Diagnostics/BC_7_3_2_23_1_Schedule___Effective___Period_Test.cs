@@ -53,7 +53,7 @@ namespace Diagnostics
 
                 Diagnostic.Log(String.Format("1. Establishing a value to use as V1, making sure that it is not the same as the current Present Value"));
                 BACnetLibrary.BACnetPropertyPresentValue propertyValue1 = candidateObject.ShelveProperty(BACnetLibrary.PROPERTY_ID.PROP_PRESENT_VALUE, true, TS_Node3) as BACnetLibrary.BACnetPropertyPresentValue;
-                BACnetLibrary.BACnetDatatypeEnumerated V1 = new BACnetLibrary.BACnetDatatypeEnumerated((float)propertyValue1.ToInt());
+                BACnetLibrary.BACnetDatatypeEnumerated V1 = new BACnetLibrary.BACnetDatatypeEnumerated((uint)propertyValue1.ToInt());
                 V1.MakeMeUnique();
                 BACnetLibrary.BACnetDate D1 = new BACnetLibrary.BACnetDate(2016, 12, 14);
 

@@ -273,8 +273,8 @@ namespace Diagnostics
             BACnetPropertyObjectTypesSupported lBPOTS = lBACnetInPacket.GetPropertyFromPacket() as BACnetPropertyObjectTypesSupported;
             if (lBPOTS == null) throw new ExceptionDiagFail("tpde00444 - Response did not contain expected property");
 
-            if ((int)lBACnetInPacket.messageAPDU.pduType == 0x1030) {    // BACnet-Complex-ACK-PDU
-                if ((lBACnetInPacket.messageAPDU as APDUConfirmedService).confirmedServiceChoice_local == APDUConfirmedService.CONFIRMED_SERVICE.READ_PROPERTY) {      // response to ReadProperty
+            if (lBACnetInPacket.messageAPDU.pduType == MessageTypeApp.PDU_TYPE.COMPLEX_ACK) {    // BACnet-Complex-ACK-PDU
+                if (lBACnetInPacket.messageAPDU.confirmedServiceChoice_local == APDUConfirmedService.CONFIRMED_SERVICE.READ_PROPERTY) {      // response to ReadProperty
                     Dictionary<int, int> dataMap = new Dictionary<int, int> {
                                                                {0,18},{1,21},{2,23},{3,23},{4,25},{5,30},{6,31},{7,31},{8,31},{9,38},{10,51},{11,51},{12,51},{13,53},{14,55},{15,55},{16,56},{17,57},{18,60},{19,60} };
                     // get the proposed length, if it exists

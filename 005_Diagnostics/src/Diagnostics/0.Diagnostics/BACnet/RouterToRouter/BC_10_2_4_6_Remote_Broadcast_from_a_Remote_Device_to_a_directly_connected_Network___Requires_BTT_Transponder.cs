@@ -2,6 +2,7 @@ namespace Diagnostics
 {
     using System;
     using BACnetLibrary;
+    using DiagnosticPrivate;
     using DiagnosticSupport;
     using GUILibrary;
     using Reporters;

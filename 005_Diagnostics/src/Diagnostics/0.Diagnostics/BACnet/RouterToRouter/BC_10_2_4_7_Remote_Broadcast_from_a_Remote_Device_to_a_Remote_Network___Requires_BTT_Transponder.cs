@@ -1,6 +1,7 @@
 namespace Diagnostics
 {
     using BACnetLibrary;
+    using DiagnosticPrivate;
     using DiagnosticSupport;
     using GUILibrary;
     using Reporters;

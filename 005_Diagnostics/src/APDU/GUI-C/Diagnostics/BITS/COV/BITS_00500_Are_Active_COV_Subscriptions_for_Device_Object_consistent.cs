@@ -21,8 +21,8 @@ namespace Diagnostics
         {
             bool supportsProtocol = false;
 
-            supportsProtocol |= ConfirmProtocolServiceSupported(Services.SERVICES_SUPPORTED.subscribeCOV, false);
-            supportsProtocol |= ConfirmProtocolServiceSupported(Services.SERVICES_SUPPORTED.subscribeCOVProperty, false);
+            supportsProtocol |= ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.subscribeCOV, false);
+            supportsProtocol |= ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.subscribeCOVProperty, false);
             if (supportsProtocol)
             {
                 Log("COV_SUBSCRIBE or COV_SUBSCRIBE_PROPERTY is supported, so we expect the Device Object to have a Active_COV_Subscriptions property");

@@ -94,7 +94,7 @@ namespace Diagnostics
                 {
                     string responseMessage;
 
-                    if (resptype.CheckErrorPDU(BACnetEnums.ERROR_CLASS.ERROR_CLASS_RESOURCES, BACnetEnums.ERROR_CODE.ERROR_CODE_NO_SPACE_TO_ADD_LIST_ELEMENT, out responseMessage))
+                    if (resptype.CheckErrorPDU(MessageTypeApp.ERROR_CLASS.ERROR_CLASS_RESOURCES, MessageTypeApp.ERROR_CODE.ERROR_CODE_NO_SPACE_TO_ADD_LIST_ELEMENT, out responseMessage))
                     {
                         Diagnostic.Log($"tpde00845 - IUT supports COV but Subscribe COV to {oid} failed. Will attempt any remaining types", true);
                         shouldStop = true;

@@ -1,0 +1,26 @@
+// Diagnostics of batches B4 and B5 import these classes with 'using static' (using static Reporters.Constants; ...), for no
+// member they use.
+namespace DiagnosticSupport
+{
+    public static class CommunicationsLibrary
+    {
+    }
+
+    public static class DConstants
+    {
+    }
+}
+
+namespace Reporters
+{
+    public static class Constants
+    {
+    }
+}
+
+namespace GUILibrary
+{
+    public static class Support
+    {
+    }
+}

@@ -1,0 +1,335 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using BACnetLibrary;
+using BaseLibrary;
+using Diagnostics;
+using DiagnosticSupport;
+using GUILibrary;
+using Xunit;
+using static BACnetLibrary.BACnetEnums;
+
+namespace BACnet_Site_Auditor.Tests
+{
+    /// <summary>
+    /// The diagnostics host of DiagnosticTests (a window with the device tree on a UI thread) for the change of value and alarm
+    /// diagnostics: our channel on 127.0.0.1:47860, the stand-in device 460001 on port 47861. Nobody is logged in.
+    /// </summary>
+    public sealed class COVAndAlarmFixture : IDisposable
+    {
+        public const uint StandIn = 460001;
+        public const int StandInPort = 47861;
+
+        public readonly StandInDevices devices = new StandInDevices();
+        public readonly BACnetManager manager;
+        public readonly CommChannelBACnet channel;
+        readonly Dictionary<uint, BACnetInPacket> iAms = new Dictionary<uint, BACnetInPacket>();
+        public Form form;
+        public DeviceTreeView deviceTree;
+        public readonly TreeNodeDevice standInNode;
+
+        public COVAndAlarmFixture()
+        {
+            devices.Start(StandIn, StandInPort, "COV and Alarm Stand-in");
+            manager = new BACnetManager("COVAndAlarmDiagnosticTests", 460099);
+            manager.AppLayerHandler = pkt =>
+            {
+                APDUUnconfirmedServiceRequestIAm iam = pkt.bacnetMessage as APDUUnconfirmedServiceRequestIAm;
+                if (iam != null)
+                {
+                    lock (iAms)
+                    {
+                        iAms[iam.deviceInstance] = pkt;
+                    }
+                }
+                return false;
+            };
+            string connections = Path.Combine(Path.GetTempPath(), "COVAndAlarmDiagnosticTests Connections " + Guid.NewGuid() + ".xls");
+            File.WriteAllText(connections, "COVAndAlarms, 127.0.0.1, 47860, 127.255.255.255:" + StandInPort + ", 0\n");
+            manager.StartListeners(connections);
+            channel = manager.listOfBACnetChannels[0];
+            bool shown = false;
+            Thread ui = new Thread(() =>
+            {
+                form = new Form();
+                TreeView treeView = new TreeView { Dock = DockStyle.Fill };
+                Label label = new Label { Dock = DockStyle.Bottom };
+                form.Controls.Add(treeView);
+                form.Controls.Add(label);
+                form.Shown += (s, e) => shown = true;
+                deviceTree = new DeviceTreeView(treeView);
+                Diagnostic.shadowTreeViewDevices = deviceTree;
+                Diagnostic.labelLastTest = label;
+                staticsForBACnetLibrary.labelRunningShadow = label;
+                Application.Run(form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            SiteFixture.WaitFor(() => shown, 60);
+            Diagnostic.durationLimit = 3600;
+            BACnetRouteDirect route = new BACnetRouteDirect(channel, new BACnetMACaddressIPEP(IPAddress.Loopback, StandInPort));
+            manager.SendWhoIs(route, 255);
+            SiteFixture.WaitFor(() => IAm() != null, 10);
+            OnUI(() => deviceTree.UpdateDeviceTreeView(IAm()));
+            standInNode = (TreeNodeDevice)form.Invoke(new Func<TreeNodeDevice>(() => deviceTree.FindTreeNodeDevice((int)StandIn)));
+        }
+
+        BACnetInPacket IAm()
+        {
+            lock (iAms)
+            {
+                BACnetInPacket pkt;
+                iAms.TryGetValue(StandIn, out pkt);
+                return pkt;
+            }
+        }
+
+        public void OnUI(Action a)
+        {
+            form.Invoke(a);
+        }
+
+        /// <summary>
+        /// The diagnostics of these types, put in the device node's List of Tests with DiagSupport.AddUniqueDiagnostics and run with
+        /// DiagnosticOld.RunDiagnosticsForTreenode
+        /// </summary>
+        public List<Diagnostic> Run(params Type[] types)
+        {
+            TreeNodeDevice node = standInNode;
+            List<Diagnostic> diags = types.Select(t => DiagnosticFixture.Create(t, node)).ToList();
+            OnUI(() =>
+            {
+                myTreeNode list = node.EstablishMyTreeNodeLeaf(myTreeNode.TREENODE_LEAF_TYPE.DIAGNOSTIC_LIST, "", false, "redCross.png");
+                list.Nodes.Clear();
+                DiagSupport.AddUniqueDiagnostics(list, new List<Diagnostic>(diags));
+            });
+            ManualResetEvent done = new ManualResetEvent(false);
+            OnUI(() => DiagnosticOld.RunDiagnosticsForTreenode(node, () => done.Set(), RunFilterMode.All));
+            Assert.True(done.WaitOne(TimeSpan.FromMinutes(4)));
+            return diags;
+        }
+
+        /// <summary>
+        /// The comment lines the tree shows under the diagnostic
+        /// </summary>
+        public List<string> Shown(Diagnostic d)
+        {
+            return (List<string>)form.Invoke(new Func<List<string>>(() => d.displayTreeNode.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList()));
+        }
+
+        public void Dispose()
+        {
+            manager.Close();
+            devices.Dispose();
+            try
+            {
+                form.Invoke(new Action(form.Close));
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    [Collection("Loopback site")]
+    public class COVAndAlarmDiagnosticTests : IClassFixture<COVAndAlarmFixture>
+    {
+        readonly COVAndAlarmFixture fx;
+
+        public COVAndAlarmDiagnosticTests(COVAndAlarmFixture fx)
+        {
+            this.fx = fx;
+        }
+
+        const string LoginRefused = "You need to be logged in";
+
+        void AssertEnded<T>(Diagnostic d, string reason)
+        {
+            Assert.IsType<T>(d.diagNotificationLevel);
+            if (reason != null)
+            {
+                Assert.Contains(fx.Shown(d), t => t.Contains(reason));
+            }
+        }
+
+        [Fact]
+        public void COVSubscriptionDiagnosticsStopAtTheLoginAndTheActiveSubscriptionsCheckPasses()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_9_10_1_1_Register_for_Confirmed_COV_Notifications), typeof(BC_8_3_3_B_Unconfirmed_Change_of_Value_Notification_from_BO_Present_Value_Property),
+                typeof(BITS_00500_Are_Active_COV_Subscriptions_for_Device_Object_consistent), typeof(BITS_00501_If_Subscribe___COV_allowed_comma_confirm_COV_related_Properties_exist));
+            AssertEnded<diagNotificationIgnore>(diags[0], LoginRefused);
+            AssertEnded<diagNotificationIgnore>(diags[1], LoginRefused);
+            // SubscribeCOV is claimed and the Device object has Active_COV_Subscriptions
+            AssertEnded<diagNotificationSuccess>(diags[2], null);
+            // it depends on 9.10.1.1, which did not run
+            AssertEnded<diagNotificationIgnore>(diags[3], "tpde01576");
+        }
+
+        [Fact]
+        public void COVLifetimeAndCancelDiagnosticsStopAtTheLogin()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_9_10_1_7_A_COV_Finite_Lifetime_Subscription_BI_Present_Value), typeof(BC_9_10_1_4_Canceling_COV_Subscriptions));
+            Assert.All(diags, d => AssertEnded<diagNotificationIgnore>(d, LoginRefused));
+        }
+
+        [Fact]
+        public void EventInformationAndAlarmSummaryEndInTheirOwnIgnoreForADeviceWithoutAlarms()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_9_6_1_Alarm_Summary_with_No_Active_Alarms), typeof(BC_9_7_1_1_Enrollment_Summary_with_Zero_Summaries),
+                typeof(BC_9_8_1_Event_Information_with_no_Active_Events), typeof(BITS_01002_Notification_Objects_Supported));
+            AssertEnded<diagNotificationIgnore>(diags[0], "does not support the GET_ALARM_SUMMARY");
+            AssertEnded<diagNotificationIgnore>(diags[1], "does not support the GET_ENROLLMENT_SUMMARY");
+            AssertEnded<diagNotificationIgnore>(diags[2], LoginRefused);
+            AssertEnded<diagNotificationIgnore>(diags[3], "Notification Class Objects are not supported");
+        }
+
+        [Fact]
+        public void AcknowledgmentsTheDeviceDoesNotSupportAreRejectedAsTheDiagnosticsExpect()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_9_1_2_3_A_ACKnonExistingObject), typeof(BITS_01200_Ack_Wrong_Alarm),
+                typeof(BC_9_1_1_1_A_Successful_Alarm_Acknowledgment_of_Confirmed_Event_Notifications_Using_the_Time_Form_AI_NOTIFY_ALARM));
+            // the stand-in rejects AcknowledgeAlarm (unrecognized service)
+            AssertEnded<diagNotificationSuccess>(diags[0], "Reject message appropriate");
+            AssertEnded<diagNotificationSuccess>(diags[1], null);
+            AssertEnded<diagNotificationIgnore>(diags[2], LoginRefused);
+        }
+
+        [Fact]
+        public void RecipientListDiagnosticsStopAtTheLoginAndTheObjectTypesCheckPasses()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_7_3_2_21_3_5_Recipient___List_Property_Supports_Device_Identifier_Recipients),
+                typeof(BC_7_3_2_21_3_X7_A_endRef_Recipient_List_non_dashnospace_volatility_test_comma_using_Write___Property), typeof(BITS_00023_ObjectTypesCheck),
+                typeof(BITS_01504_Do_Services_Match_Device_Settings));
+            AssertEnded<diagNotificationIgnore>(diags[0], LoginRefused);
+            AssertEnded<diagNotificationIgnore>(diags[1], LoginRefused);
+            // revision 14: 55 object types (after BITS_00004, which it depends on, has passed)
+            AssertEnded<diagNotificationSuccess>(diags[2], null);
+            AssertEnded<diagNotificationSkipping>(diags[3], "Device Settings have not been set up");
+        }
+
+        /// <summary>
+        /// A confirmed SubscribeCOV to the stand-in's Analog Input: its ConfirmedCOVNotification decodes, with the present value and status
+        /// flags, and is acknowledged; the cancellation is acknowledged too
+        /// </summary>
+        [Fact]
+        public void ACOVNotificationFromTheStandInDecodesAndIsAcknowledged()
+        {
+            BACnetDevice dev = fx.standInNode.device;
+            BACnetDatatypeObjectIdentifier ai = new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_ANALOG_INPUT, 1);
+            using (PacketQueue queue = new PacketQueue(fx.manager, "COV notifications", null, dev))
+            {
+                BACnetOutPacket subscribe = new BACnetOutPacket(dev);
+                subscribe.SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE.SUBSCRIBE_COV);
+                subscribe.SetObjectID(ai);
+                subscribe.SetAckProcessID(77);
+                subscribe.SetConfirmedNotifications(true);
+                subscribe.SetLifetimeSeconds(120);
+                byte invokeID = subscribe.EncodeAndSendConfirmedServicePacket();
+                Assert.IsType<RespTypeSimpleAck>(queue.WaitForResponse(5000, invokeID));
+
+                ReqType request = queue.WaitForRequest(5000, false, false, false, null, null, APDUConfirmedService.CONFIRMED_SERVICE.CONFIRMED_COV_NOTIFICATION);
+                APDUconfirmedServiceRequestCOVnotification cov = Assert.IsType<APDUconfirmedServiceRequestCOVnotification>(request.bacnetInPacket.bacnetMessage);
+                Assert.Equal(77u, cov.commonCOV.subscriberProcessIdentifier);
+                Assert.Equal(COVAndAlarmFixture.StandIn, cov.commonCOV.initiatingDeviceIdentifier.objectInstance);
+                Assert.Equal(ai, cov.commonCOV.monitoredObjectIdentifier);
+                Assert.InRange(cov.commonCOV.timeRemaining, 100u, 120u);
+                Assert.Equal(21.5f, Assert.IsType<BACnetDatatypeReal>(cov.commonCOV.presentValue).value);
+                Assert.False(cov.commonCOV.statusFlags.inAlarm || cov.commonCOV.statusFlags.fault || cov.commonCOV.statusFlags.overridden || cov.commonCOV.statusFlags.outOfService);
+                ((ReqTypeConfirmedRequest)request).RespondSimpleAck();
+
+                BACnetOutPacket cancel = new BACnetOutPacket(dev);
+                cancel.SetApplicationMessageFunction(APDUConfirmedService.CONFIRMED_SERVICE.SUBSCRIBE_COV);
+                cancel.SetObjectID(ai);
+                cancel.SetAckProcessID(77);
+                invokeID = cancel.EncodeAndSendConfirmedServicePacket();
+                Assert.IsType<RespTypeSimpleAck>(queue.WaitForResponse(5000, invokeID));
+                // acknowledged: the stand-in does not send it again (within 3 s)
+                Assert.IsType<ReqTypeTimeout>(queue.WaitForRequest(3000, true, false, false, null, null, APDUConfirmedService.CONFIRMED_SERVICE.CONFIRMED_COV_NOTIFICATION));
+            }
+        }
+
+        /// <summary>
+        /// A ConfirmedEventNotification with out-of-range values: the octets of clause 13.8 / 13.3 and back
+        /// </summary>
+        [Fact]
+        public void AnEventNotificationEncodesAndDecodes()
+        {
+            EventParameters ep = new EventParameters
+            {
+                processIdentifier = 1,
+                deviceID = new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, 4),
+                eventObjectID = new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_ANALOG_INPUT, 2),
+                timestamp = new BACnetTimeStampSequenceNumber(new BACnetDatatypeUnsigned(16)),
+                notificationClass = 4,
+                priority = 100,
+                eventType = new BACnetEventTypeValue(EVENT_TYPE.OUT_OF_RANGE),
+                notifyType = NOTIFY_TYPE.ALARM,
+                ackRequired = true,
+                fromState = new BACnetEventStateValue(EVENT_STATE.NORMAL),
+                toState = new BACnetEventStateValue(EVENT_STATE.HIGH_LIMIT),
+                eventValues = new BACnetNotificationParametersOutOfRange(80.1f, new BACnetStatusFlags(true, false, false, false), 1.0f, 80.0f),
+            };
+            APDUconfirmedServiceEventNotification en = new APDUconfirmedServiceEventNotification(ep) { invokeID = 16 };
+            BuildBufferBase b = new BuildBufferBase();
+            en.Encode(b);
+            byte[] expected =
+            {
+                0x00, 0x05, 0x10, 0x02,
+                0x09, 0x01, 0x1C, 0x02, 0x00, 0x00, 0x04, 0x2C, 0x00, 0x00, 0x00, 0x02, 0x3E, 0x19, 0x10, 0x3F, 0x49, 0x04, 0x59, 0x64, 0x69, 0x05,
+                0x89, 0x00, 0x99, 0x01, 0xA9, 0x00, 0xB9, 0x03,
+                0xCE, 0x5E, 0x0C, 0x42, 0xA0, 0x33, 0x33, 0x1A, 0x04, 0x80, 0x2C, 0x3F, 0x80, 0x00, 0x00, 0x3C, 0x42, 0xA0, 0x00, 0x00, 0x5F, 0xCF,
+            };
+            Assert.Equal(BitConverter.ToString(expected), BitConverter.ToString(b.ToArray()));
+
+            APDUconfirmedServiceEventNotification back = Assert.IsType<APDUconfirmedServiceEventNotification>(MessageTypeApp.Decode(new BuildBufferBase(b.ToArray(), 0)));
+            Assert.Equal(1u, back.processID);
+            Assert.Equal(ep.eventObjectID, back.objectID);
+            Assert.Equal(EVENT_TYPE.OUT_OF_RANGE, back.eParams.eventType.value);
+            Assert.Equal(NOTIFY_TYPE.ALARM, back.eParams.notifyType);
+            Assert.Equal(EVENT_STATE.HIGH_LIMIT, back.eParams.toState.enumeratedValue);
+            Assert.Equal(true, back.eParams.ackRequired);
+            BACnetNotificationParametersOutOfRange oor = Assert.IsType<BACnetNotificationParametersOutOfRange>(back.eParams.eventValues);
+            Assert.Equal(80.1f, oor.exceedingValue);
+            Assert.Equal(80.0f, oor.exceededLimit);
+            Assert.True(oor.statusFlags.inAlarm);
+            Assert.False(oor.statusFlags.fault);
+            Assert.Equal(ep.timestamp, back.eParams.timestamp);
+        }
+
+        /// <summary>
+        /// The three BACnetTimeStamp choices: their octets, decoded back, and compared with a time
+        /// </summary>
+        [Fact]
+        public void TimeStampsEncodeEachChoiceAndCompareWithATime()
+        {
+            DateTime t = new DateTime(2026, 12, 10, 13, 45, 30, 500);
+            BACnetTimeStampChoice[] stamps =
+            {
+                new BACnetTimeStampTime(t), new BACnetTimeStampSequenceNumber(new BACnetDatatypeUnsigned(300)), new BACnetTimeStampDateTime(new BACnetDateTime(t)),
+            };
+            string[] expected = { "0C-0D-2D-1E-32", "1A-01-2C", "2E-A4-7E-0C-0A-04-B4-0D-2D-1E-32-2F" };
+            for (int i = 0; i < stamps.Length; i++)
+            {
+                BuildBufferBase b = new BuildBufferBase();
+                stamps[i].Encode(b);
+                Assert.Equal(expected[i], BitConverter.ToString(b.ToArray()));
+                BACnetTimeStampChoice back = BACnetTimeStampChoice.Decode(new BuildBufferBase(b.ToArray(), 0));
+                Assert.IsType(stamps[i].GetType(), back);
+                Assert.Equal(stamps[i], back);
+            }
+            BACnetDateTime near = new BACnetDateTime(t.AddSeconds(3));
+            BACnetDateTime far = new BACnetDateTime(t.AddMinutes(2));
+            Assert.True(stamps[0].WithinRange(near, 5));
+            Assert.False(stamps[0].WithinRange(far, 5));
+            Assert.True(stamps[2].WithinRange(near, 5));
+            Assert.False(stamps[2].WithinRange(far, 60));
+            Assert.False(stamps[1].WithinRange(near, 5));
+            Assert.True(stamps[1].WithinRange(near, 5, true));
+        }
+    }
+}

@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using BACnetLibrary;
+using BaseLibrary;
+using Diagnostics;
+using DiagnosticSupport;
+using GUILibrary;
+using Xunit;
+using Xunit.Abstractions;
+using static BACnetLibrary.BACnetEnums;
+
+namespace BACnet_Site_Auditor.Tests
+{
+    /// <summary>
+    /// The diagnostics host of DiagnosticFixture on ports of its own: our channel on 127.0.0.1:47870, the stand-in device 470001
+    /// on 47871. The stand-in is neither a router nor a BBMD, and there is no BTT transponder.
+    /// </summary>
+    public sealed class NetworkLayerFixture : IDisposable
+    {
+        public const uint StandIn = 470001;
+        public const int StandInPort = 47871;
+
+        public readonly StandInDevices devices = new StandInDevices();
+        public readonly BACnetManager manager;
+        public readonly CommChannelBACnet channel;
+        readonly Dictionary<uint, BACnetInPacket> iAms = new Dictionary<uint, BACnetInPacket>();
+        public Form form;
+        public DeviceTreeView deviceTree;
+        public readonly TreeNodeDevice standInNode;
+
+        public NetworkLayerFixture()
+        {
+            devices.Start(StandIn, StandInPort, "Network Layer Stand-in");
+            manager = new BACnetManager("NetworkLayerDiagnosticTests", 470099);
+            manager.AppLayerHandler = pkt =>
+            {
+                APDUUnconfirmedServiceRequestIAm iam = pkt.bacnetMessage as APDUUnconfirmedServiceRequestIAm;
+                if (iam != null)
+                {
+                    lock (iAms)
+                    {
+                        iAms[iam.deviceInstance] = pkt;
+                    }
+                }
+                return false;
+            };
+            string connections = Path.Combine(Path.GetTempPath(), "NetworkLayerDiagnosticTests Connections " + Guid.NewGuid() + ".xls");
+            File.WriteAllText(connections, "NetworkLayer, 127.0.0.1, 47870, 127.255.255.255:" + StandInPort + ", 0\n");
+            manager.StartListeners(connections);
+            channel = manager.listOfBACnetChannels[0];
+            bool shown = false;
+            Thread ui = new Thread(() =>
+            {
+                form = new Form();
+                TreeView treeView = new TreeView { Dock = DockStyle.Fill };
+                Label label = new Label { Dock = DockStyle.Bottom };
+                form.Controls.Add(treeView);
+                form.Controls.Add(label);
+                form.Shown += (s, e) => shown = true;
+                deviceTree = new DeviceTreeView(treeView);
+                Diagnostic.shadowTreeViewDevices = deviceTree;
+                Diagnostic.labelLastTest = label;
+                staticsForBACnetLibrary.labelRunningShadow = label;
+                Application.Run(form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            SiteFixture.WaitFor(() => shown, 60);
+            Diagnostic.durationLimit = 3600;
+            BACnetRouteDirect route = new BACnetRouteDirect(channel, new BACnetMACaddressIPEP(IPAddress.Loopback, StandInPort));
+            manager.SendWhoIs(route, 255);
+            SiteFixture.WaitFor(() => IAm() != null, 10);
+            OnUI(() => deviceTree.UpdateDeviceTreeView(IAm()));
+            standInNode = (TreeNodeDevice)form.Invoke(new Func<TreeNodeDevice>(() => deviceTree.FindTreeNodeDevice((int)StandIn)));
+        }
+
+        BACnetInPacket IAm()
+        {
+            lock (iAms)
+            {
+                BACnetInPacket pkt;
+                iAms.TryGetValue(StandIn, out pkt);
+                return pkt;
+            }
+        }
+
+        public void OnUI(Action a)
+        {
+            form.Invoke(a);
+        }
+
+        /// <summary>
+        /// The diagnostics of these types, put in the stand-in's List of Tests with DiagSupport.AddUniqueDiagnostics and run with
+        /// DiagnosticOld.RunDiagnosticsForTreenode
+        /// </summary>
+        public List<Diagnostic> Run(params Type[] types)
+        {
+            TreeNodeDevice node = standInNode;
+            List<Diagnostic> diags = types.Select(t => Create(t, node)).ToList();
+            OnUI(() =>
+            {
+                myTreeNode list = node.EstablishMyTreeNodeLeaf(myTreeNode.TREENODE_LEAF_TYPE.DIAGNOSTIC_LIST, "", false, "redCross.png");
+                list.Nodes.Clear();
+                DiagSupport.AddUniqueDiagnostics(list, new List<Diagnostic>(diags));
+            });
+            ManualResetEvent done = new ManualResetEvent(false);
+            OnUI(() => DiagnosticOld.RunDiagnosticsForTreenode(node, () => done.Set(), RunFilterMode.All));
+            Assert.True(done.WaitOne(TimeSpan.FromMinutes(4)));
+            return diags;
+        }
+
+        /// <summary>
+        /// A diagnostic for the device node; the router diagnostics also take it as a TreeNodeBACnetNode
+        /// </summary>
+        static Diagnostic Create(Type type, TreeNodeDevice node)
+        {
+            if (type.GetConstructors().Any(c => c.GetParameters().Last().ParameterType == typeof(myTreeNode)))
+            {
+                return DiagnosticFixture.Create(type, node);
+            }
+            return (Diagnostic)type.GetConstructor(new[] { typeof(TreeNodeBACnetNode) }).Invoke(new object[] { node });
+        }
+
+        /// <summary>
+        /// The comment lines the diagnostic's tree node shows
+        /// </summary>
+        public List<string> Shown(Diagnostic d)
+        {
+            return (List<string>)form.Invoke(new Func<List<string>>(() => d.displayTreeNode?.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList() ?? new List<string> { "(no tree node)" }));
+        }
+
+        public void Dispose()
+        {
+            manager.Close();
+            devices.Dispose();
+            try
+            {
+                form.Invoke(new Action(form.Close));
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    [Collection("Loopback site")]
+    public class NetworkLayerDiagnosticTests : IClassFixture<NetworkLayerFixture>
+    {
+        readonly NetworkLayerFixture fx;
+        readonly ITestOutputHelper output;
+
+        public NetworkLayerDiagnosticTests(NetworkLayerFixture fx, ITestOutputHelper output)
+        {
+            this.fx = fx;
+            this.output = output;
+        }
+
+        static readonly myIPEndPoint from = new myIPEndPoint("127.0.0.1:47808");
+
+        static BACnetInPacket RoundTrip(BACnetOutPacket pkt)
+        {
+            return BACnetInPacket.Decode(pkt.ToBytes(), from);
+        }
+
+        List<Diagnostic> RunAndReport(params Type[] types)
+        {
+            List<Diagnostic> diags = fx.Run(types);
+            foreach (Diagnostic d in diags)
+            {
+                output.WriteLine("{0} | {1} | {2} | {3}", d.GetType().Name, d.diagnosticMarked, d.diagNotificationLevel?.GetType().Name, string.Join(" / ", fx.Shown(d)));
+            }
+            return diags;
+        }
+
+        [Fact]
+        public void NetworkLayerMessageDiagnosticsEndInTheirNotARouterOrNoTransponderHandling()
+        {
+            // the 10.2.2.1-A family lists itself only in developer mode
+            bool developerMode = Reporters.Reports.developerMode;
+            Reporters.Reports.developerMode = true;
+            List<Diagnostic> diags;
+            try
+            {
+                diags = RunAndReport(
+                typeof(BC_10_2_2_2_1_Respond_to_WhoǂIsǂRouterǂToǂNetwork_with_IǂAmǂRouterǂToǂNetwork_when_no_Network_Number_specified),
+                typeof(BC_10_2_2_2_2_A_Respond_to_WhoǂIsǂRouterǂToǂNetwork_with_IǂAmǂRouterǂToǂNetwork_with_known_Network_Number),
+                typeof(BC_10_2_2_4_3_Receiving_Messages_for_a_busy_Router_ǂ_Requires_BTT_Transponder),
+                typeof(BC_10_2_3_6_1_Failed_Attempt_To_Locate_Downstream_Routers_ǂ_Requires_BTT_Transponder),
+                typeof(BC_10_2_5_Hop_Count_Protection_ǂ_Requires_BTT_Transponder),
+                typeof(BC_10_2_X2_endRef_Routers_Execute_WhatǂIsǂNetworkǂNumber));
+            }
+            finally
+            {
+                Reporters.Reports.developerMode = developerMode;
+            }
+            Assert.All(diags.Take(5), d => Assert.IsType<diagNotificationIgnore>(d.diagNotificationLevel));
+            Assert.All(diags.Take(5), d => Assert.Contains(fx.Shown(d), t => t.Contains("requires that the IUT be a BACnet Router")));
+            // What-Is-Network-Number has no router precondition: the stand-in's silence fails it
+            Assert.IsType<diagNotificationFail>(diags[5].diagNotificationLevel);
+            Assert.Contains(fx.Shown(diags[5]), t => t.Contains("nothing within 5000 ms"));
+        }
+
+        [Fact]
+        public void RoutingTableDiagnosticsEndInTheirNotARouterHandling()
+        {
+            List<Diagnostic> diags = RunAndReport(typeof(BC_10_2_2_6_1_Query_Routing_Table), typeof(BITS_00018_Check_Port_ID));
+            Assert.All(diags, d => Assert.IsType<diagNotificationIgnore>(d.diagNotificationLevel));
+            // 10.2.2.6.1 counts as a write diagnostic (Initialize-Routing-Table), and nobody is logged in
+            Assert.Contains(fx.Shown(diags[0]), t => t.Contains("logged in"));
+            Assert.Contains(fx.Shown(diags[1]), t => t.Contains("requires that the IUT be a BACnet Router"));
+        }
+
+        [Fact]
+        public void ReadBDTToANonBBMDEndsInItsNakHandling()
+        {
+            // the stand-in answers a Read-BDT neither with an ACK nor with a BVLC-Result NAK
+            List<Diagnostic> diags = RunAndReport(typeof(BC_14_1_2_Read_Broadcast_Distribution_Table_Non_BBMD));
+            Assert.IsType<diagNotificationFail>(diags[0].diagNotificationLevel);
+            Assert.Contains(fx.Shown(diags[0]), t => t.Contains("No BVLL response received"));
+        }
+
+        [Fact]
+        public void NetworkMessagesAndBVLLRequestsTheDiagnosticsSendEncode()
+        {
+            Assert.Equal(new byte[] { 0x81, 0x02, 0x00, 0x04 }, new BVLCoutPacket(fx.standInNode.bacnetNode, BVLC_FUNCTION.BVLC_READ_BROADCAST_DISTRIBUTION_TABLE).ToBytes());
+            Assert.Equal((ushort)7, ((NetworkMessageWhoIsRouterToNetwork)RoundTrip(new BACnetOutPacket(new NetworkMessageWhoIsRouterToNetwork(7), null, true)).bacnetMessage).network);
+            Assert.Null(((NetworkMessageWhoIsRouterToNetwork)RoundTrip(new BACnetOutPacket(new NetworkMessageWhoIsRouterToNetwork(null), null, true)).bacnetMessage).network);
+            Assert.Equal(new ushort[] { 3, 4 }, ((NetworkMessageRouterAvailableToNetwork)RoundTrip(new BACnetOutPacket(new NetworkMessageRouterAvailableToNetwork(new List<ushort> { 3, 4 }), null, true)).bacnetMessage).networks);
+            NetworkMessageInitializeRoutingTable init = (NetworkMessageInitializeRoutingTable)RoundTrip(new BACnetOutPacket(
+                new NetworkMessageInitializeRoutingTable(new List<RoutingTableEntry> { new RoutingTableEntry(12, 3) }), null, false)).bacnetMessage;
+            Assert.Equal(12, init.routingTable.Single().networkNumber);
+            Assert.Equal(3, init.routingTable.Single().BACnetRouterPortID);
+            NetworkMessageICouldBeRouterToNetwork icb = (NetworkMessageICouldBeRouterToNetwork)RoundTrip(new BACnetOutPacket(new NetworkMessageICouldBeRouterToNetwork(9, 50), null, false)).bacnetMessage;
+            Assert.Equal((ushort)9, icb.network);
+            Assert.Equal(50, icb.performanceIndex);
+            // a reserved message type (0x14..0x7F) comes back as it went
+            NetworkMessageOther other = (NetworkMessageOther)RoundTrip(new BACnetOutPacket(new NetworkMessageOther((MessageTypeNet.NETWORK_MESSAGE_TYPE)0x7F, new byte[] { 1, 2 }), null, false)).bacnetMessage;
+            Assert.Equal((MessageTypeNet.NETWORK_MESSAGE_TYPE)0x7F, other.messageType);
+        }
+    }
+}
