@@ -219,10 +219,9 @@ namespace BACnet_Site_Auditor.Tests
         [Fact]
         public void ReadBDTToANonBBMDEndsInItsNakHandling()
         {
-            // the stand-in answers a Read-BDT neither with an ACK nor with a BVLC-Result NAK
+            // the stand-in is not a BBMD: it answers a Read-BDT with a BVLC-Result NAK
             List<Diagnostic> diags = RunAndReport(typeof(BC_14_1_2_Read_Broadcast_Distribution_Table_Non_BBMD));
-            Assert.IsType<diagNotificationFail>(diags[0].diagNotificationLevel);
-            Assert.Contains(fx.Shown(diags[0]), t => t.Contains("No BVLL response received"));
+            Assert.True(diags[0].diagnosticMarkedSuccessful);
         }
 
         [Fact]

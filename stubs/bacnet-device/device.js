@@ -1,7 +1,7 @@
 // Stand-in for a real BACnet/IP device, for the Site Auditor's tests and trial runs on
 // loopback. It is not part of the product. It holds a small object table (a Device object
 // and one analog/binary/multi-state object of each kind) and answers Who-Is, Who-Has,
-// ReadProperty, ReadPropertyMultiple, WriteProperty and SubscribeCOV from that table.
+// ReadProperty, ReadPropertyMultiple, WriteProperty and SubscribeCOV from that table, and BBMD requests with a NAK.
 // It sends nothing to any address outside 127.0.0.0/8.
 'use strict';
 const dgram = require('dgram');
@@ -43,6 +43,9 @@ const HANDLED = { [CS.SUBSCRIBE_COV]: 'SubscribeCov', [CS.READ_PROPERTY]: 'ReadP
   [CS.READ_PROPERTY_MULTIPLE]: 'ReadPropertyMultiple', [CS.WRITE_PROPERTY]: 'WriteProperty' };
 const MAX_APDU = [50, 128, 206, 480, 1024, 1476];
 const norm = (addr) => { const [h, p] = addr.split(':'); return `${h}:${+p || 47808}`; };
+const BBMD_NAK = { [BV.WRITE_BROADCAST_DISTRIBUTION_TABLE]: 0x10, [BV.READ_BROADCAST_DISTRIBUTION_TABLE]: 0x20,
+  [BV.REGISTER_FOREIGN_DEVICE]: 0x30, [BV.READ_FOREIGN_DEVICE_TABLE]: 0x40, [BV.DELETE_FOREIGN_DEVICE_TABLE_ENTRY]: 0x50,
+  [BV.DISTRIBUTE_BROADCAST_TO_NETWORK]: 0x60 };
 class LoopbackTransport extends EventEmitter {
   constructor() {
     super();
@@ -73,9 +76,13 @@ class LoopbackTransport extends EventEmitter {
     bvlc.encode(out.buffer, BV.ORIGINAL_UNICAST_NPDU, out.offset);
     this.send(out.buffer, out.offset, to);
   }
-  refuse(msg, r) {   // true if answered here (unknown service, bad encoding, segmented request)
+  refuse(msg, r) {   // true if answered here (BBMD requests, unknown service, bad encoding, segmented request)
     try {
       const b = bvlc.decode(msg, 0);
+      if (b && b.func in BBMD_NAK) {   // not a BBMD: BVLC-Result NAK (Annex J.2)
+        if (isLoopback(r.address)) this.sock.send(Buffer.from([0x81, BV.BVLC_RESULT, 0, 6, 0, BBMD_NAK[b.func]]), r.port, r.address);
+        return true;
+      }
       if (!b || ![BV.ORIGINAL_UNICAST_NPDU, BV.ORIGINAL_BROADCAST_NPDU, BV.FORWARDED_NPDU].includes(b.func)) return false;
       const n = npdu.decode(msg, b.len);
       if (!n || n.funct & NpduControlBit.NETWORK_LAYER_MESSAGE) return false;
