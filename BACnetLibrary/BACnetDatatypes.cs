@@ -1286,6 +1286,14 @@ namespace BACnetLibrary
         public uint objectInstance;
 
         /// <summary>
+        /// The identifier itself (callers reach it as x.objectID, as they do through a BACnetPropertyObjectIdentifier)
+        /// </summary>
+        public BACnetDatatypeObjectIdentifier objectID
+        {
+            get { return this; }
+        }
+
+        /// <summary>
         /// validate: true refuses the wildcard instance 4194303 and out-of-range values; false accepts them (e.g. for a wildcard ReadProperty)
         /// </summary>
         public BACnetDatatypeObjectIdentifier(OBJECT_TYPE objectType, uint objectInstance, bool validate)

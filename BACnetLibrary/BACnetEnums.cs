@@ -577,12 +577,18 @@ namespace BACnetLibrary
         PROP_MEMBERS = 286,
         PROP_REASON_FOR_DISABLE = 303,
         PROP_SUPPORTED_SECURITY_ALGORITHMS = 336,
+        PROP_BACKUP_AND_RESTORE_STATE = 338,
+        PROP_BACKUP_PREPARATION_TIME = 339,
+        PROP_RESTORE_COMPLETION_TIME = 340,
+        PROP_RESTORE_PREPARATION_TIME = 341,
         PROP_COVU_RECIPIENTS = 350,
         PROP_SUBSCRIBED_RECIPIENTS = 362,
         PROP_AUTHORIZATION_EXEMPTIONS = 364,
         PROP_FAULT_SIGNALS = 463,
         PROP_LANDING_CALLS = 470,
         PROP_ACTIVE_COV_MULTIPLE_SUBSCRIPTIONS = 481,
+        // 0-511 are reserved for ASHRAE, 512 and up may be used by vendors (12.1, Property_Identifier)
+        VENDOR_PROPRIETARY_VALUE_START = 512,
     }
 
     /// <summary>
@@ -613,6 +619,10 @@ namespace BACnetLibrary
     {
         ASHRAE = 0,
         NIST = 1,
+        Mammoth = 55,
+        ASIVendorID = 162,
+        BACnetStackAtSourceForge = 260,
+        McGillUniversity_991 = 991,
     }
 
     public static partial class BACnetEnums
@@ -1498,6 +1508,20 @@ namespace BACnetLibrary
             SERVICE_CONFIRMED_REINITILIZE_DEVICE = REINITIALIZE_DEVICE,
             SERVICE_CONFIRMED_WRITE_PROPERTY = WRITE_PROPERTY,
             SERVICE_CONFIRMED_WRITE_PROP_MULTIPLE = WRITE_PROP_MULTIPLE,
+            // the spelling of clause 21 (BC 9.39.1-A), and 'unsupported', no service at all
+            acknowledgeAlarm = ACKNOWLEDGE_ALARM, confirmedCOVNotification = CONFIRMED_COV_NOTIFICATION,
+            confirmedEventNotification = CONFIRMED_EVENT_NOTIFICATION, getAlarmSummary = GET_ALARM_SUMMARY,
+            getEnrollmentSummary = GET_ENROLLMENT_SUMMARY, subscribeCOV = SUBSCRIBE_COV, atomicReadFile = ATOMIC_READ_FILE,
+            atomicWriteFile = ATOMIC_WRITE_FILE, removeListElement = REMOVE_LIST_ELEMENT, createObject = CREATE_OBJECT,
+            deleteObject = DELETE_OBJECT, readProperty = READ_PROPERTY, readPropertyConditional = READ_PROP_CONDITIONAL,
+            readPropertyMultiple = READ_PROP_MULTIPLE, writePropertyMultiple = WRITE_PROP_MULTIPLE,
+            deviceCommunicationControl = DEVICE_COMMUNICATION_CONTROL, confirmedPrivateTransfer = PRIVATE_TRANSFER,
+            confirmedTextMessage = TEXT_MESSAGE, reinitializeDevice = REINITIALIZE_DEVICE, vtOpen = VT_OPEN, vtClose = VT_CLOSE,
+            vtData = VT_DATA, authenticate = AUTHENTICATE, requestKey = REQUEST_KEY, readRange = READ_RANGE,
+            lifeSafetyOperation = LIFE_SAFETY_OPERATION, subscribeCOVProperty = SUBSCRIBE_COV_PROPERTY,
+            getEventInformation = GET_EVENT_INFORMATION, subscribeCOVPropertyMultiple = SUBSCRIBE_COV_PROPERTY_MULTIPLE,
+            confirmedCOVNotificationMultiple = CONFIRMED_COV_NOTIFICATION_MULTIPLE,
+            unsupported = 255,
         }
     }
 

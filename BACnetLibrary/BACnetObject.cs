@@ -505,6 +505,43 @@ namespace BACnetLibrary
                 : deadband == null ? "tpde01707 - Could not read Deadband of " + this : null;
             return errMsg == null;
         }
+
+        /// <summary>
+        /// MacroEstablishAlarmLimits with the limits as numbers (0 for a limit that cannot be read)
+        /// </summary>
+        public bool MacroEstablishAlarmLimits(out double hiLimit, out double lowLimit, out double deadband, out string errMsg)
+        {
+            bool ok = MacroEstablishAlarmLimits(out BACnetDatatype hi, out BACnetDatatype low, out BACnetDatatype db, out errMsg);
+            hiLimit = hi?.ToReal() ?? 0;
+            lowLimit = low?.ToReal() ?? 0;
+            deadband = db?.ToReal() ?? 0;
+            return ok;
+        }
+
+        /// <summary>
+        /// Writes a number to Present_Value in the datatype of the object's type: Integer (integer value), Unsigned (positive integer
+        /// value), Double (large analog value), else Real
+        /// </summary>
+        public RespType WritePresentValue(double value, int priority)
+        {
+            BACnetDatatype dt;
+            switch (GetTypeBACnet())
+            {
+                case BACnetEnums.OBJECT_TYPE.OBJECT_INTEGER_VALUE:
+                    dt = new BACnetDatatypeSigned((long)System.Math.Round(value));
+                    break;
+                case BACnetEnums.OBJECT_TYPE.OBJECT_POSITIVE_INTEGER_VALUE:
+                    dt = new BACnetDatatypeUnsigned((ulong)System.Math.Max(0, System.Math.Round(value)));
+                    break;
+                case BACnetEnums.OBJECT_TYPE.OBJECT_LARGE_ANALOG_VALUE:
+                    dt = new BACnetDatatypeDouble(value);
+                    break;
+                default:
+                    dt = new BACnetDatatypeReal(value);
+                    break;
+            }
+            return WritePresentValue(dt, priority);
+        }
     }
 
     /// <summary>

@@ -422,6 +422,11 @@ namespace BACnetLibrary
         public byte invokeID;
 
         /// <summary>
+        /// Every property a ReadPropertyMultiple asks for, in order, with the object set when it was added (15.7.1.1)
+        /// </summary>
+        public List<(BACnetDatatypeObjectIdentifier oid, PROPERTY_ID pid, uint? index)> propertyReferences = new List<(BACnetDatatypeObjectIdentifier, PROPERTY_ID, uint?)>();
+
+        /// <summary>
         /// An Original-Unicast-NPDU to the device (through its router, if it is remote)
         /// </summary>
         public BACnetOutPacket(BACnetNode node)
@@ -475,6 +480,7 @@ namespace BACnetLibrary
         public void SetPropertyID(PROPERTY_ID pid)
         {
             propertyID = pid;
+            propertyReferences.Add((objectID, pid, null));
         }
 
         /// <summary>
@@ -483,6 +489,11 @@ namespace BACnetLibrary
         public void SetIndex(int index)
         {
             arrayIndex = index < 0 ? (uint?)null : (uint)index;
+            if (propertyReferences.Count > 0)
+            {
+                var last = propertyReferences[propertyReferences.Count - 1];
+                propertyReferences[propertyReferences.Count - 1] = (last.oid, last.pid, arrayIndex);
+            }
         }
 
         public void SetPriority(int? writePriority)
@@ -552,10 +563,22 @@ namespace BACnetLibrary
                     if (priority != null) BACnetDatatype.EncodeContextUnsigned(b, 4, priority.Value);
                     break;
                 case APDUConfirmedService.CONFIRMED_SERVICE.READ_PROP_MULTIPLE:
-                    objectID.EncodeContext(b, 0);
-                    BACnetTag.EncodeOpening(b, 1);
-                    BACnetDatatype.EncodeContextEnumerated(b, 0, (uint)propertyID.Value);
-                    if (arrayIndex != null) BACnetDatatype.EncodeContextUnsigned(b, 1, arrayIndex.Value);
+                    // one ReadAccessSpecification per run of references to the same object, each with all its properties
+                    if (propertyReferences.Count == 0)
+                    {
+                        propertyReferences.Add((objectID, propertyID.Value, arrayIndex));
+                    }
+                    for (int i = 0; i < propertyReferences.Count; i++)
+                    {
+                        if (i == 0 || !Equals(propertyReferences[i].oid, propertyReferences[i - 1].oid))
+                        {
+                            if (i > 0) BACnetTag.EncodeClosing(b, 1);
+                            propertyReferences[i].oid.EncodeContext(b, 0);
+                            BACnetTag.EncodeOpening(b, 1);
+                        }
+                        BACnetDatatype.EncodeContextEnumerated(b, 0, (uint)propertyReferences[i].pid);
+                        if (propertyReferences[i].index != null) BACnetDatatype.EncodeContextUnsigned(b, 1, propertyReferences[i].index.Value);
+                    }
                     BACnetTag.EncodeClosing(b, 1);
                     break;
                 case APDUConfirmedService.CONFIRMED_SERVICE.REINITIALIZE_DEVICE:
@@ -612,6 +635,7 @@ namespace BACnetLibrary
             RECEIVED_RESPONSE = OK,
             RESPONSE_TIMEOUT = TIMEOUT,
             SUCCESS = OK, ERROR = ERROR_PACKET, BAD_PACKET = UNDECODABLE,
+            NO_RESPONSE = TIMEOUT, PACKET_ERROR = ERROR_PACKET,
         }
 
         /// <summary>

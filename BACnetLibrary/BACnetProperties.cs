@@ -98,6 +98,10 @@ namespace BACnetLibrary
                 {
                     prop = new BACnetPropertyObjectName(v);
                 }
+                else if (propertyID == PROPERTY_ID.PROP_UNITS && v is BACnetDatatypeEnumerated)
+                {
+                    prop = new BACnetPropertyUnits(v);
+                }
                 else if (propertyID == PROPERTY_ID.PROP_OBJECT_TYPE)
                 {
                     prop = new BACnetPropertyObjectType(v);

@@ -1644,6 +1644,10 @@ namespace BACnetLibrary
         public bool execute;
         public bool initiate;
         public string comment;
+        /// <summary>
+        /// The last protocol revision that requires this service for its BIBB (null: all)
+        /// </summary>
+        public uint? lastRevision;
 
         public BIBBservice(SERVICES_SUPPORTED service, bool execute, bool initiate, string comment = null)
         {
@@ -1662,12 +1666,21 @@ namespace BACnetLibrary
     public partial class BACnetNodeParameters
     {
         /// <summary>
-        /// The services the user configured for the device (Device Settings: BIBB profile); none are configured yet, so the list
-        /// is empty (diagnostics that need it also need requiresDeviceSettings)
+        /// The services of the device profile the user configured for the device (Device Settings), less those its BIBBs no longer
+        /// require at protocolRevision (0: unknown, all kept); empty if no profile is set
         /// </summary>
         public List<BIBBservice> MakeServicesConfiguredList(uint protocolRevision)
         {
-            return new List<BIBBservice>();
+            List<BIBBservice> services = new List<BIBBservice>();
+            if (BACnetProfile == null)
+            {
+                return services;
+            }
+            foreach (BIBBitem b in BACnetProfile.bibbItemList)
+            {
+                services.AddRange(b.bibbServices.FindAll(s => s.lastRevision == null || protocolRevision == 0 || protocolRevision <= s.lastRevision));
+            }
+            return services;
         }
     }
 }

@@ -1585,6 +1585,7 @@ namespace BACnetLibrary
     {
         public BACnetProperty property;
         public BACnetError error;
+        public PROPERTY_ID propertyIdentifier;
     }
 
     /// <summary>
@@ -1623,6 +1624,7 @@ namespace BACnetLibrary
                     uint? idx = null;
                     if (BACnetTag.NextIsContext(bbuf, 3)) idx = BACnetDatatype.DecodeContextUnsigned(bbuf, 3);
                     ReadAccessPropertyResult rapr = new ReadAccessPropertyResult();
+                    rapr.propertyIdentifier = pid;
                     if (BACnetTag.NextIsOpening(bbuf, 4))
                     {
                         BACnetTag.ExpectOpening(bbuf, 4);
@@ -1636,8 +1638,6 @@ namespace BACnetLibrary
                         uint ec = (uint)BACnetDatatype.DecodeApplication(bbuf).ToInt();
                         uint eco = (uint)BACnetDatatype.DecodeApplication(bbuf).ToInt();
                         BACnetTag.ExpectClosing(bbuf, 5);
-                        rapr.property = new BACnetProperty(pid);
-                        rapr.property.arrayIndex = idx;
                         rapr.error = new BACnetError((MessageTypeApp.ERROR_CLASS)ec, (MessageTypeApp.ERROR_CODE)eco);
                     }
                     rar.listOfResults.Add(rapr);

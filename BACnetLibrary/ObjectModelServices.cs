@@ -20,7 +20,7 @@ namespace BACnetLibrary
         /// (the library logs nothing itself); responseTimeoutMs: how long to wait for the reply
         /// </summary>
         public RespType ReadPropertyResp(PROPERTY_ID propertyID, int index = -1, bool timeoutsTolerated = false, bool log = false, bool sendLogMessage = true,
-            uint responseTimeoutMs = BACnetNode.defaultTimeoutMs, bool alsoLogResult = false)
+            uint responseTimeoutMs = BACnetNode.defaultTimeoutMs, bool alsoLogResult = false, bool isPDUerrorExpected = false)
         {
             return ReadPropertyResp(propertyID, index, timeoutsTolerated, true, 3, responseTimeoutMs, null);
         }
@@ -875,6 +875,13 @@ namespace BACnetLibrary
             this.macAddress = macAddress;
         }
 
+        /// <summary>
+        /// A binding of no device (instance 4194303) to no address (network 0, empty MAC)
+        /// </summary>
+        public BACnetAddressBinding() : this(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, 4194303), 0, new byte[0])
+        {
+        }
+
         public override BACNET_APPLICATION_TAG applicationTag
         {
             get { return BACNET_APPLICATION_TAG.OBJECT_ID; }
@@ -961,7 +968,7 @@ namespace BACnetLibrary
     {
         public PROPERTY_ID propertyId
         {
-            get { return property?.propertyID ?? PROPERTY_ID.PROP_ALL; }
+            get { return property?.propertyID ?? propertyIdentifier; }
         }
     }
 

@@ -243,6 +243,8 @@ namespace BACnetLibrary
         {
             testValue1,
             testValue2,
+            priorityNotSet = testValue1,
+            priority3 = testValue2,
         }
 
         /// <summary>
@@ -442,6 +444,14 @@ namespace BACnetLibrary
         {
             return resp?.bacnetInPacket?.bacnetProperty?.GetBACnetApplicationData() as BACnetDatatypeCharacterString;
         }
+
+        /// <summary>
+        /// The Boolean value read, or null
+        /// </summary>
+        public static BACnetDatatypeBoolean GetBACnetDatatypeBoolean(this RespType resp)
+        {
+            return resp?.bacnetInPacket?.bacnetProperty?.GetBACnetApplicationData() as BACnetDatatypeBoolean;
+        }
     }
 
     public static class PacketQueueWaits
@@ -469,6 +479,86 @@ namespace BACnetLibrary
                 return new RespTypeTimeout(null, "no " + withCorrectAPDU + " within " + timeout + " ms");
             }
             return new RespType(pkt);
+        }
+    }
+
+    public partial class BACnetDevice
+    {
+        /// <summary>
+        /// ReadPropertyMultiple of one property (ALL, REQUIRED, OPTIONAL too) of any object of the device (15.7)
+        /// </summary>
+        public RespType ReadPropertyMultiple(BACnetDatatypeObjectIdentifier objectID, PROPERTY_ID propertyID, bool timeoutsTolerated = false, bool errorsTolerated = false)
+        {
+            BuildBufferBase b = new BuildBufferBase();
+            objectID.EncodeContext(b, 0);
+            BACnetTag.EncodeOpening(b, 1);
+            BACnetDatatype.EncodeContextEnumerated(b, 0, (uint)propertyID);
+            BACnetTag.EncodeClosing(b, 1);
+            return SendConfirmedRequestResp(APDUConfirmedService.CONFIRMED_SERVICE.READ_PROP_MULTIPLE, b.ToArray());
+        }
+
+        /// <summary>
+        /// ReadProperty of any object of the device (index -1: the whole value), with its own timeout and retries
+        /// </summary>
+        public RespType ReadProperty(BACnetDatatypeObjectIdentifier objectID, PROPERTY_ID propertyID, int index, bool timeoutsTolerated, bool errorsTolerated,
+            uint timeoutMs, uint retries)
+        {
+            return ReadProperty(objectID, propertyID, index < 0 ? (uint?)null : (uint)index, timeoutsTolerated, errorsTolerated, timeoutMs, retries, null);
+        }
+    }
+
+    public partial class APDUUnconfirmedServiceRequestWhoIs
+    {
+        /// <summary>
+        /// A Who-Is for the instance range low..high, for pkt (the packet it will go out in)
+        /// </summary>
+        public APDUUnconfirmedServiceRequestWhoIs(BACnetOutPacket pkt, uint lowLimit, uint highLimit) : this(lowLimit, highLimit)
+        {
+        }
+    }
+
+    public partial class BACnetObject
+    {
+        /// <summary>
+        /// The properties a ReadPropertyMultiple of ALL, REQUIRED or OPTIONAL (15.7.3.1.2) should return for an object of this type
+        /// at this protocol revision (from PropertiesRequired / PropertiesOptional); any other property ID stands for itself
+        /// </summary>
+        public static List<PROPERTY_ID> GetPropertyListUsingRPM(PROPERTY_ID rpmOption, OBJECT_TYPE objectType, uint? protocolRevision)
+        {
+            List<PROPERTY_ID> res = new List<PROPERTY_ID>();
+            if (rpmOption != PROPERTY_ID.PROP_ALL && rpmOption != PROPERTY_ID.PROP_REQUIRED && rpmOption != PROPERTY_ID.PROP_OPTIONAL)
+            {
+                res.Add(rpmOption);
+                return res;
+            }
+            if (rpmOption != PROPERTY_ID.PROP_OPTIONAL)
+            {
+                res.AddRange(PropertiesRequired(objectType, protocolRevision ?? 0));
+            }
+            if (rpmOption != PROPERTY_ID.PROP_REQUIRED)
+            {
+                res.AddRange(PropertiesOptional(objectType, protocolRevision).FindAll(p => !res.Contains(p)));
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// WritePropertyMultiple of one value of this object, without a priority; nothing is stored
+        /// </summary>
+        public RespType WritePropertyMultiple(PROPERTY_ID propertyID, BACnetDatatype value)
+        {
+            return WritePropertyMultipleResp(propertyID, value, false, true, null);
+        }
+
+        /// <summary>
+        /// The object's properties from its Property_List: the list, with the three it leaves out (Object_Identifier, Object_Name,
+        /// Object_Type) in front; Property_List itself is not added (12.x, Property_List)
+        /// </summary>
+        public static List<PROPERTY_ID> CompleteListOfPropertiesFromPropertyList(BACnetPropertyPropertyList propertyList)
+        {
+            List<PROPERTY_ID> res = new List<PROPERTY_ID>(requiredForAll);
+            res.AddRange(propertyList.propertyIDs.FindAll(p => !res.Contains(p)));
+            return res;
         }
     }
 }

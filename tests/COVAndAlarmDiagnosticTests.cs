@@ -200,6 +200,15 @@ namespace BACnet_Site_Auditor.Tests
         }
 
         [Fact]
+        public void OutOfRangeAlarmsAndUnsuccessfulAcknowledgmentsStopAtTheLogin()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_8_4_6_A_Intrinsic_Alarm_ǂ_Out_of_Range_ǂ_Confirmed), typeof(BC_8_5_6_D_Intrinsic_Alarm_ǂ_Out_of_Range_ǂ_IV_PIV_LAV_ǂ_Unconfirmed),
+                typeof(BC_9_1_2_5_Unsuccessful_Alarm_Acknowledgment_of_Unconfirmed_Event_Notifications_Because_the__apos_Time_Stamp_apos__is_Too_Old),
+                typeof(BC_9_1_2_7_Unsuccessful_Alarm_Acknowledgment_of_Unconfirmed_Event_Notifications_Because_the__apos_Event_State_Acknowledged_apos__is_Invalid));
+            Assert.All(diags, d => AssertEnded<diagNotificationIgnore>(d, LoginRefused));
+        }
+
+        [Fact]
         public void RecipientListDiagnosticsStopAtTheLoginAndTheObjectTypesCheckPasses()
         {
             List<Diagnostic> diags = fx.Run(typeof(BC_7_3_2_21_3_5_Recipient___List_Property_Supports_Device_Identifier_Recipients),

@@ -229,6 +229,42 @@ namespace BACnet_Site_Auditor.Tests
             Assert.All(diags, d => AssertEnded(d, typeof(diagNotificationIgnore), LoginCheck));
         }
 
+        [Fact]
+        public void PropertySanityDatatypeAndPropertyListChecksPassAndTheBIBBCheckWantsADeviceProfile()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BITS_00250_Property_Value_Sanity_Checks), typeof(BITS_00252_Validate_Datatype_of_each_Object_aposs_Properties),
+                typeof(BC_7_1_X3_endRef_Verifying_PropertyǂList_against_the_EPICS), typeof(BITS_01500_Do_all_BIBBs_Exist_For_Device_Profile));
+            AssertEnded(diags[0], typeof(diagNotificationSuccess), null);
+            AssertEnded(diags[1], typeof(diagNotificationSuccess), null);
+            AssertEnded(diags[2], typeof(diagNotificationSuccess), null);
+            AssertEnded(diags[3], typeof(diagNotificationSkipping), "Device Profile");
+        }
+
+        [Fact]
+        public void SanityLimitsDatatypesProfilesAndPropertyReferencesComeFromTheirTables()
+        {
+            BACnetProperty version = new BACnetProperty(PROPERTY_ID.PROP_PROTOCOL_VERSION, new BACnetDatatype[] { new BACnetDatatypeUnsigned(2) });
+            Assert.True(version.hasSanityCheck);
+            Assert.Equal(SANITY_CHECK.SANITY_CHECK_OUTRAGEOUS, version.SanityCheck(out string why));
+            Assert.Equal(BACNET_APPLICATION_TAG.REAL, BACnetObject.ObjectPropertyDatatype(OBJECT_TYPE.OBJECT_ANALOG_INPUT, PROPERTY_ID.PROP_PRESENT_VALUE));
+            BACnetProperty units = new BACnetProperty(PROPERTY_ID.PROP_UNITS, new BACnetDatatype[] { new BACnetDatatypeReal(1) });
+            units.parentBACnetObject = new BACnetObject(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_ANALOG_INPUT, 1));
+            Assert.False(units.ConfirmValidDatatype());
+
+            BACnetNodeParameters asc = new BACnetNodeParameters { BACnetProfile = new BACnetProfile(BACnetNodeProfiles.Profile.B_ASC) };
+            List<BIBBservice> services = asc.MakeServicesConfiguredList(14);
+            Assert.Contains(services, s => s.service == SERVICES_SUPPORTED.WRITE_PROPERTY && s.execute);
+            Assert.DoesNotContain(services, s => s.service == SERVICES_SUPPORTED.READ_PROP_MULTIPLE);
+
+            BACnetListOfObjectPropertyReferences list = new BACnetListOfObjectPropertyReferences();
+            list.listOfObjectPropertyReferences.Add(new BACnetDeviceObjectPropertyReference(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, ObjectModelFixture.StandIn),
+                new BACnetObjectPropertyReference(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_ANALOG_INPUT, 1), PROPERTY_ID.PROP_PRESENT_VALUE, null)));
+            BuildBufferBase b = new BuildBufferBase();
+            list.Encode(b);
+            // [0] AI 1, [1] Present_Value (85), [3] Device 450001 (0x0206DDD1)
+            Assert.Equal(new byte[] { 0x0C, 0, 0, 0, 1, 0x19, 85, 0x3C, 0x02, 0x06, 0xDD, 0xD1 }, b.ToArray());
+        }
+
         static byte[] Encoded(BACnetDatatype value)
         {
             BuildBufferBase b = new BuildBufferBase();

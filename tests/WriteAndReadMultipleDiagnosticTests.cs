@@ -205,6 +205,15 @@ namespace BACnet_Site_Auditor.Tests
         }
 
         [Fact]
+        public void AnRPMAsksForEveryPropertyAndAnUnknownOneInTheMiddleIsAnErrorWithoutAValue()
+        {
+            List<Diagnostic> diags = fx.Run(typeof(BC_9_20_1_2_A_ReadingMultiplepropertiesfromaSingleObject),
+                typeof(BC_9_20_1_5_A_ReadingMultiplePropertieswithaSingleEmbeddedAccessError),
+                typeof(BC_9_20_2_2_A_ReadingMultiplePropertieswithAccessErrorsforEveryProperty));
+            Assert.All(diags, d => AssertResult<diagNotificationSuccess>(d));
+        }
+
+        [Fact]
         public void DiagSetupBuildsTheStandardListForTheStandIn()
         {
             List<Diagnostic> list = fx.OnUI(() => DiagSetup.BuildDiagnosticListStandard(fx.standInNode.bacnetNode.bacnetRoute.commChannel, fx.standInNode));

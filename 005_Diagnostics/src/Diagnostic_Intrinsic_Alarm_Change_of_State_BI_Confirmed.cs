@@ -84,6 +84,26 @@ namespace Diagnostics
             }
         }
 
+        /// <summary>
+        /// CheckEvent for the out-of-range diagnostics (8.4.6, 8.5.6) that give the limits as numbers; 'Ack Required' is the notification
+        /// class's Ack_Required for the transition, and fromFault, when given, says whether the notification's 'From State' must be FAULT
+        /// </summary>
+        internal bool CheckEvent(ReqType request, BACnetObject testObject, BO_NotificationClass notificationObject, BACnetDateTime tEvent, bool confirmed, EVENT_TYPE eventType, NOTIFY_TYPE notifyType1, NOTIFY_TYPE notifyType2, EVENT_STATE fromState, EVENT_STATE toState, bool expectedAlarmState,
+            double exceedingValue, double deadband, double exceededLimit, BACnetDatatypeBinaryPV expectedBinaryPV = null, bool? fromFault = null)
+        {
+            BACnetPacket pkt = request.bacnetInPacket as BACnetPacket;
+            EventParameters eParams = (pkt.messageAPDU as APDUconfirmedServiceEventNotification)?.eParams ?? (pkt.messageAPDU as APDUunconfirmedServiceRequestEventNotification)?.eParams;
+            if (fromFault != null && eParams?.fromState != null && (eParams.fromState.enumeratedValue == EVENT_STATE.FAULT) != fromFault.Value)
+            {
+                MarkDiagnosticFailed(string.Format("tpde01137 - Notification Event 'From State' incorrect, received [{0}] but expected {1}FAULT", eParams.fromState, fromFault.Value ? "" : "not "));
+                return false;
+            }
+            int transition = toState == EVENT_STATE.NORMAL ? 2 : toState == EVENT_STATE.FAULT ? 1 : 0;
+            bool ackRequired = notificationObject.ReadProperty(PROPERTY_ID.PROP_ACK_REQUIRED, -1, false, 3, "tpde00227").ToBool(transition);
+            return CheckEvent(request, testObject, notificationObject, tEvent, confirmed, eventType, notifyType1, notifyType2, fromState, toState, expectedAlarmState,
+                new BACnetDatatypeReal(exceedingValue), new BACnetDatatypeReal(deadband), new BACnetDatatypeReal(exceededLimit), expectedBinaryPV, ackRequired);
+        }
+
         // This may be used by other diagnostics, so being public helps
         // When and if it is public, it resides in a later diagnostic
         [Obsolete("Use CheckEvent that takes AlarmTestHelper ath as a parameter")]

@@ -3,6 +3,7 @@ namespace Diagnostics
     using System;
 
     using BACnetLibrary;
+    using static BACnetLibrary.BACnetEnums;
     using GUILibrary;
     using Reporters;
     using DiagnosticSupport;

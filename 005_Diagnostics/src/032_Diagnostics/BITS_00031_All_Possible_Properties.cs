@@ -29,7 +29,7 @@ namespace Diagnostics
         {
             if (!this.ConfirmObjectListRead(true)) return;
 
-            if (CheckDurationPerObject(((BACnetPropertyTypeArray)this.device.propertyObjectList).values.Length)) return;
+            if (CheckDurationPerObject(((BACnetPropertyTypeArray)this.device.propertyObjectList).values.Count)) return;
 
             BACnetEnums.OBJECT_TYPE prevObj = ((BACnetEnums.OBJECT_TYPE)999);
             bool passed = false;
@@ -66,9 +66,9 @@ namespace Diagnostics
                         {
                             // 21-Oct-2016 new mandatory error code
                             string log;
-                            if (!response2.CheckErrorPDU(BACnetEnums.ERROR_CLASS.PROPERTY, BACnetEnums.ERROR_CODE.UNKNOWN_PROPERTY, out log))
+                            if (!response2.CheckErrorPDU(MessageTypeApp.ERROR_CLASS.PROPERTY, MessageTypeApp.ERROR_CODE.UNKNOWN_PROPERTY, out log))
                             {
-                                this.MarkDiagnosticFailed(Diagnostic.cm_GenErrorResponse("tpde01554", "Reading", objID, (PROPERTY_ID)j, response2, BACnetEnums.ERROR_CLASS.PROPERTY, BACnetEnums.ERROR_CODE.UNKNOWN_PROPERTY));
+                                this.MarkDiagnosticFailed(Diagnostic.cm_GenErrorResponse("tpde01554", "Reading", objID, (PROPERTY_ID)j, response2, MessageTypeApp.ERROR_CLASS.PROPERTY, MessageTypeApp.ERROR_CODE.UNKNOWN_PROPERTY));
 
                                 passed = true;
                             }

@@ -48,7 +48,7 @@ namespace Diagnostics
                 Diagnostic.Log(String.Format("Reading all Properties on {0}", Diagnostic.cm_ObjectPropertyPair(o1, PROPERTY_ID.PROPERTY_LIST)), true);
                 r = o1.ReadPropertyResp(PROPERTY_ID.PROPERTY_LIST, -1, isPDUerrorExpected: true);
 
-                if(CheckErrorPDU(r, BACnetEnums.ERROR_CLASS.PROPERTY, BACnetEnums.ERROR_CODE.UNKNOWN_PROPERTY))
+                if(CheckErrorPDU(r, MessageTypeApp.ERROR_CLASS.PROPERTY, MessageTypeApp.ERROR_CODE.UNKNOWN_PROPERTY))
                 {
                     this.MarkDiagnosticIgnore(String.Format("Object [{0}] does not support Property_List", o1));
                     faild = true;

@@ -91,7 +91,7 @@ namespace Diagnostics
                         RespType rt = (device.ReadProperty(o, optionIDu, -1, true, false, 5000, 3));
 
                         // 21-Oct-2016 new mandatory error code
-                        if (rt.IsErrorPDUthatEquals(BACnetEnums.ERROR_CLASS.PROPERTY, BACnetEnums.ERROR_CODE.UNKNOWN_PROPERTY))
+                        if (rt.IsErrorPDUthatEquals(MessageTypeApp.ERROR_CLASS.PROPERTY, MessageTypeApp.ERROR_CODE.UNKNOWN_PROPERTY))
                         {
                             continue; // might be a good response!
                         }

@@ -1402,21 +1402,21 @@ namespace Diagnostics
                                 new BITS_00231_Loopback_Binary(deviceNode));
                             AddConditional(
                                 diagListNew,
-                                new SmartServer_0101_SNVTǂswitch_Interaction_Tests(
+                                new SmartServer_0101_SNVT_switch_Interaction_Tests(
                                     deviceNode));
                             AddConditional(
                                 diagListNew,
-                                new SmartServer_0002_SNVTǂscene_Field_Tests(deviceNode));
+                                new SmartServer_0002_SNVT_scene_Field_Tests(deviceNode));
                             AddConditional(
                                 diagListNew,
-                                new SmartServer_0003_SNVTǂenvironment_Field_Tests(
+                                new SmartServer_0003_SNVT_environment_Field_Tests(
                                     deviceNode));
                             AddConditional(
                                 diagListNew,
-                                new SmartServer_0004_SNVTǂswitch_Field_Tests(deviceNode));
+                                new SmartServer_0004_SNVT_switch_Field_Tests(deviceNode));
                             AddConditional(
                                 diagListNew,
-                                new SmartServer_0005_SNVTǂsetting_Field_Tests(
+                                new SmartServer_0005_SNVT_setting_Field_Tests(
                                     deviceNode));
                             AddConditional(
                                 diagListNew,

@@ -13,7 +13,7 @@ namespace Diagnostics
 
         protected override void Execute()
         {
-            Diagnostic.Log("tpde01721 - Note, this test does not yet exist in ASHRAE 135.1 - it has been provided in anticipation.", outputMessageIfScriptRunning:true);
+            Diagnostic.Log("tpde01721 - Note, this test does not yet exist in ASHRAE 135.1 - it has been provided in anticipation.", true);
             var recipient= new BACnetRecipient(device.bacnetManager.EstablishFirstUniqueTestNode());
 
             CandidateBuilder cb = new CandidateBuilder(device);

@@ -46,7 +46,7 @@ namespace Diagnostics
             BACnetDatatype foundPolarity = null;
             foreach (BACnetDatatypeObjectIdentifier candidateObjectIDlist in candidateBuilder.candidateObjectIDlist)
             {
-                RespType resp = device.ReadProperty(candidateObjectIDlist, BACnetEnums.PROPERTY_ID.PROP_POLARITY);
+                RespType resp = device.ReadProperty(candidateObjectIDlist, PROPERTY_ID.PROP_POLARITY);
                 if (resp is RespTypeError)
                 {
                     MarkDiagnosticFailed("tpde00006 - " + resp);
@@ -55,14 +55,14 @@ namespace Diagnostics
 
                 if (foundPolarity != null)
                 {
-                    if (!foundPolarity.Equals(((ExchangeType)resp).GetBACnetDatatype()))
+                    if (!foundPolarity.Equals(resp.GetBACnetDatatype()))
                     {
                         MarkDiagnosticSkippingTest(string.Format("tpde00007 - Object [{0}] has different polarity to prior Binary Objects. This may be due to configuration, make all polarities the same to pass this test", candidateObjectIDlist));
                         return;
                     }
                 }
                 else
-                    foundPolarity = ((ExchangeType)resp).GetBACnetDatatype();
+                    foundPolarity = resp.GetBACnetDatatype();
             }
 
             MarkDiagnosticSuccess();

@@ -173,7 +173,7 @@ namespace Diagnostics
 
           ListReadAccessResultList rs = new ListReadAccessResultList();
           BACnetInPacket bip = d.WaitForPacket(5000, null, false, false, true);
-          if (bip.messageAPDU.pduType == APDU.PDU_TYPES.PDU_TYPE_REJECT)
+          if (bip.messageAPDU.pduType == APDU.PDU_TYPE.PDU_TYPE_REJECT)
           {
             if (bip.messageAPDU.pduRejectReason ==
                 APDURejectPDU.REJECT_REASON.UNRECOGNIZED_SERVICE)

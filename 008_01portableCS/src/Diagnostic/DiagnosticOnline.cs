@@ -16,6 +16,11 @@ namespace Diagnostics
         public bool futureKarg;
 
         /// <summary>
+        /// The start of a diagnostic's help page on the conformance wiki; the test number follows
+        /// </summary>
+        public const string WIKI_URL = "http://wiki.conformance.example/wiki/index.php?title=BC ";
+
+        /// <summary>
         /// Reads the IUT's Object_Identifier to make sure it still answers (e.g. before a test that expects no reply).
         /// A router without a Device object counts as online. If the device does not answer, the diagnostic is marked
         /// failed and false is returned.

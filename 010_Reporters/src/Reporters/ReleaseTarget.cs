@@ -39,6 +39,9 @@ namespace Reporters
         // the router diagnostics (batch B8) name these
         DEBUG,
         all,
-        Version2BTLmodification
+        Version2BTLmodification,
+        // the ReadPropertyMultiple diagnostics (batches B2, B3) name these
+        Now,
+        AlphaFixCurrent
     }
 }

@@ -53,7 +53,7 @@ namespace Diagnostics
                             return;
                         }
                     }
-                    if (resp.CheckErrorPDU(errClass: ERROR_CLASS.PROPERTY, code: ERROR_CODE.UNKNOWN_PROPERTY, out description)) {
+                    if (resp.CheckErrorPDU(expectedClass: ERROR_CLASS.PROPERTY, expectedCode: ERROR_CODE.UNKNOWN_PROPERTY, out description)) {
                         MarkDiagnosticIgnore($"tpde01285 - Cannot read due to packet size limits. Please contact us.. info@vendor.example");
 
                         Reports.MessageTodo("m1742 - implement individual reads");

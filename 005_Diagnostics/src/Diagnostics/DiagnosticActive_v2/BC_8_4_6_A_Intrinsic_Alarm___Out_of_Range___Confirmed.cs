@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BACnetLibrary;
+using static BACnetLibrary.BACnetEnums;
 using DiagnosticSupport;
 using GUILibrary;
 using Reporters;
@@ -37,7 +38,7 @@ namespace Diagnostics
         /// <summary>
         /// Helper function for Execute - we update to wait for both a WriteProperty requesting update or a manual user action
         /// </summary>
-        private bool UpdateAutoOrManual(string text, bool manual, bool confirmed, bool autoClose, string targetValueDescription, BACnetObject testObject, BACnetDatatype newPv)
+        private bool UpdateAutoOrManual(string text, bool manual, bool confirmed, bool autoClose, string targetValueDescription, BACnetObject testObject, double newPv)
         {
             if (manual)
             {
@@ -594,7 +595,7 @@ namespace Diagnostics
 
                 MarkDiagnosticSuccess();
             }
-            catch (BaseLibrary.ExceptionUserCancel) { throw; }
+            catch (ExceptionUserCancel) { throw; }
             catch (System.TimeoutException) { throw; }
             catch (System.Exception e)
             {

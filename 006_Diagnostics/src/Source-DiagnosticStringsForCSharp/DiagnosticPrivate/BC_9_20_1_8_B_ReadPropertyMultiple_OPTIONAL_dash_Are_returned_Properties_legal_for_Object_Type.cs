@@ -78,7 +78,7 @@ namespace Diagnostics
             }
           }
           var bacpp = r.GetBACnetProperty() as BACnetPropertyPropertyList;
-          properties.AddRange(bacpp.Values);
+          properties.AddRange(bacpp.propertyIDs);
           properties.Add(PROPERTY_ID.OBJECT_IDENTIFIER);
           properties.Add(PROPERTY_ID.OBJECT_TYPE);
           properties.Add(PROPERTY_ID.OBJECT_NAME);

@@ -17,6 +17,16 @@ namespace DiagnosticSupport
         }
 
         /// <summary>
+        /// True, with the diagnostic marked ignored, when stress tests are not enabled (Settings: stresstests); the caller then returns
+        /// </summary>
+        protected bool TooStressful()
+        {
+            if (stresstests) return false;
+            MarkDiagnosticIgnore("Stress tests are not enabled, this diagnostic was not run");
+            return true;
+        }
+
+        /// <summary>
         /// Reads the property of obj as it is now and keeps it in saved (once per object and property), for RestoreOriginalValues
         /// </summary>
         protected void SaveOriginalPropertyValue(List<BACnetProperty> saved, BACnetObject obj, PROPERTY_ID propertyID)

@@ -103,7 +103,7 @@ namespace Diagnostics
                             break;
                         case APDUConfirmedService.CONFIRMED_SERVICE.deviceCommunicationControl:
                             Diagnostic.Log("Testing that unsupported service " + BACnetEnums.EnumToDescription(bts) + " sends a Reject PDU");
-                            response = device.DeviceCommunicationsControl(BACnetEnums.COMMUNICATION_ENABLE_DISABLE.ENABLE);
+                            response = device.DeviceCommunicationControl(BACnetEnums.COMMUNICATION_ENABLE_DISABLE.ENABLE);
                             break;
                         case APDUConfirmedService.CONFIRMED_SERVICE.reinitializeDevice:
                             Diagnostic.Log("Testing that unsupported service " + BACnetEnums.EnumToDescription(bts) + " sends a Reject PDU");
