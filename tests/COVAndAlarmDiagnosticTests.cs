@@ -16,123 +16,14 @@ using static BACnetLibrary.BACnetEnums;
 namespace BACnet_Site_Auditor.Tests
 {
     /// <summary>
-    /// The diagnostics host of DiagnosticTests (a window with the device tree on a UI thread) for the change of value and alarm
-    /// diagnostics: our channel on 127.0.0.1:47860, the stand-in device 460001 on port 47861. Nobody is logged in.
+    /// The diagnostics host for the change of value and alarm diagnostics: our channel on 127.0.0.1:47860, the stand-in 460001 on 47861
     /// </summary>
-    public sealed class COVAndAlarmFixture : IDisposable
+    public sealed class COVAndAlarmFixture : DiagnosticHost
     {
         public const uint StandIn = 460001;
-        public const int StandInPort = 47861;
 
-        public readonly StandInDevices devices = new StandInDevices();
-        public readonly BACnetManager manager;
-        public readonly CommChannelBACnet channel;
-        readonly Dictionary<uint, BACnetInPacket> iAms = new Dictionary<uint, BACnetInPacket>();
-        public Form form;
-        public DeviceTreeView deviceTree;
-        public readonly TreeNodeDevice standInNode;
-
-        public COVAndAlarmFixture()
+        public COVAndAlarmFixture() : base("COVAndAlarmDiagnosticTests", 47860, StandIn, 47861, 460099)
         {
-            devices.Start(StandIn, StandInPort, "COV and Alarm Stand-in");
-            manager = new BACnetManager("COVAndAlarmDiagnosticTests", 460099);
-            manager.AppLayerHandler = pkt =>
-            {
-                APDUUnconfirmedServiceRequestIAm iam = pkt.bacnetMessage as APDUUnconfirmedServiceRequestIAm;
-                if (iam != null)
-                {
-                    lock (iAms)
-                    {
-                        iAms[iam.deviceInstance] = pkt;
-                    }
-                }
-                return false;
-            };
-            string connections = Path.Combine(Path.GetTempPath(), "COVAndAlarmDiagnosticTests Connections " + Guid.NewGuid() + ".xls");
-            File.WriteAllText(connections, "COVAndAlarms, 127.0.0.1, 47860, 127.255.255.255:" + StandInPort + ", 0\n");
-            manager.StartListeners(connections);
-            channel = manager.listOfBACnetChannels[0];
-            bool shown = false;
-            Thread ui = new Thread(() =>
-            {
-                form = new Form();
-                TreeView treeView = new TreeView { Dock = DockStyle.Fill };
-                Label label = new Label { Dock = DockStyle.Bottom };
-                form.Controls.Add(treeView);
-                form.Controls.Add(label);
-                form.Shown += (s, e) => shown = true;
-                deviceTree = new DeviceTreeView(treeView);
-                Diagnostic.shadowTreeViewDevices = deviceTree;
-                Diagnostic.labelLastTest = label;
-                staticsForBACnetLibrary.labelRunningShadow = label;
-                Application.Run(form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            SiteFixture.WaitFor(() => shown, 60);
-            Diagnostic.durationLimit = 3600;
-            BACnetRouteDirect route = new BACnetRouteDirect(channel, new BACnetMACaddressIPEP(IPAddress.Loopback, StandInPort));
-            manager.SendWhoIs(route, 255);
-            SiteFixture.WaitFor(() => IAm() != null, 10);
-            OnUI(() => deviceTree.UpdateDeviceTreeView(IAm()));
-            standInNode = (TreeNodeDevice)form.Invoke(new Func<TreeNodeDevice>(() => deviceTree.FindTreeNodeDevice((int)StandIn)));
-        }
-
-        BACnetInPacket IAm()
-        {
-            lock (iAms)
-            {
-                BACnetInPacket pkt;
-                iAms.TryGetValue(StandIn, out pkt);
-                return pkt;
-            }
-        }
-
-        public void OnUI(Action a)
-        {
-            form.Invoke(a);
-        }
-
-        /// <summary>
-        /// The diagnostics of these types, put in the device node's List of Tests with DiagSupport.AddUniqueDiagnostics and run with
-        /// DiagnosticOld.RunDiagnosticsForTreenode
-        /// </summary>
-        public List<Diagnostic> Run(params Type[] types)
-        {
-            TreeNodeDevice node = standInNode;
-            List<Diagnostic> diags = types.Select(t => DiagnosticFixture.Create(t, node)).ToList();
-            OnUI(() =>
-            {
-                myTreeNode list = node.EstablishMyTreeNodeLeaf(myTreeNode.TREENODE_LEAF_TYPE.DIAGNOSTIC_LIST, "", false, "redCross.png");
-                list.Nodes.Clear();
-                DiagSupport.AddUniqueDiagnostics(list, new List<Diagnostic>(diags));
-            });
-            ManualResetEvent done = new ManualResetEvent(false);
-            OnUI(() => DiagnosticOld.RunDiagnosticsForTreenode(node, () => done.Set(), RunFilterMode.All));
-            Assert.True(done.WaitOne(TimeSpan.FromMinutes(4)));
-            return diags;
-        }
-
-        /// <summary>
-        /// The comment lines the tree shows under the diagnostic
-        /// </summary>
-        public List<string> Shown(Diagnostic d)
-        {
-            return (List<string>)form.Invoke(new Func<List<string>>(() => d.displayTreeNode.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList()));
-        }
-
-        public void Dispose()
-        {
-            manager.Close();
-            devices.Dispose();
-            try
-            {
-                form.Invoke(new Action(form.Close));
-            }
-            catch (Exception)
-            {
-            }
         }
     }
 

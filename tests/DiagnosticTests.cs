@@ -17,16 +17,11 @@ namespace BACnet_Site_Auditor.Tests
 {
     /// <summary>
     /// A diagnostics host as framework.md 1e describes it: a window with the device tree on a UI thread, our channel on
-    /// 127.0.0.1:47830, and the stand-in device 430001 on port 47831, found by a directed Who-Is and put in the tree from its I-Am.
-    /// Nobody is logged in (the stand-in login always refuses).
+    /// loopback from a Connections file, and a stand-in device found by a directed Who-Is and put in the tree from its I-Am.
+    /// Each test class has its own ports and instances. Nobody is logged in (the stand-in login always refuses).
     /// </summary>
-    public sealed class DiagnosticFixture : IDisposable
+    public class DiagnosticHost : IDisposable
     {
-        public const uint StandIn = 430001;
-        public const int StandInPort = 47831;
-        public const uint Silent = 430002;
-        public const int SilentPort = 47832;
-
         public readonly StandInDevices devices = new StandInDevices();
         public readonly BACnetManager manager;
         public readonly CommChannelBACnet channel;
@@ -36,10 +31,10 @@ namespace BACnet_Site_Auditor.Tests
         public DeviceTreeView deviceTree;
         public readonly TreeNodeDevice standInNode;
 
-        public DiagnosticFixture()
+        public DiagnosticHost(string name, int ourPort, uint standIn, int standInPort, uint ourInstance)
         {
-            devices.Start(StandIn, StandInPort, "Diagnostic Stand-in");
-            manager = new BACnetManager("DiagnosticTests", 430099);
+            devices.Start(standIn, standInPort, name + " Stand-in");
+            manager = new BACnetManager(name, ourInstance);
             manager.AppLayerHandler = pkt =>
             {
                 APDUUnconfirmedServiceRequestIAm iam = pkt.bacnetMessage as APDUUnconfirmedServiceRequestIAm;
@@ -52,8 +47,8 @@ namespace BACnet_Site_Auditor.Tests
                 }
                 return false;
             };
-            string connections = Path.Combine(Path.GetTempPath(), "DiagnosticTests Connections " + Guid.NewGuid() + ".xls");
-            File.WriteAllText(connections, "Diagnostics, 127.0.0.1, 47830, 127.255.255.255:" + StandInPort + ", 0\n");
+            string connections = Path.Combine(Path.GetTempPath(), name + " Connections " + Guid.NewGuid() + ".xls");
+            File.WriteAllText(connections, name + ", 127.0.0.1, " + ourPort + ", 127.255.255.255:" + standInPort + ", 0\n");
             manager.StartListeners(connections);
             channel = manager.listOfBACnetChannels[0];
             bool shown = false;
@@ -76,7 +71,7 @@ namespace BACnet_Site_Auditor.Tests
             ui.Start();
             SiteFixture.WaitFor(() => shown, 60);
             Diagnostic.durationLimit = 3600;
-            standInNode = Discover(StandIn, StandInPort);
+            standInNode = Discover(standIn, standInPort);
         }
 
         /// <summary>
@@ -111,25 +106,6 @@ namespace BACnet_Site_Auditor.Tests
             form.Invoke(a);
         }
 
-        TreeNodeDevice silentNode;
-
-        /// <summary>
-        /// The node of stand-in 430002 (port 47832), which was found and then stopped: it answers nothing
-        /// </summary>
-        public TreeNodeDevice SilentNode()
-        {
-            lock (devices)
-            {
-                if (silentNode == null)
-                {
-                    devices.Start(Silent, SilentPort, "Silent Stand-in");
-                    silentNode = Discover(Silent, SilentPort);
-                    devices.Stop(Silent);
-                }
-                return silentNode;
-            }
-        }
-
         /// <summary>
         /// The diagnostics of these types, put in the device node's List of Tests with DiagSupport.AddUniqueDiagnostics and
         /// run with DiagnosticOld.RunDiagnosticsForTreenode; stopAfterMs set: a stop is requested that long after the start
@@ -161,21 +137,33 @@ namespace BACnet_Site_Auditor.Tests
             return diags;
         }
 
+        public List<Diagnostic> Run(params Type[] types)
+        {
+            return Run(standInNode, types);
+        }
+
         /// <summary>
-        /// A diagnostic for the device node, through whichever constructor it has: (myTreeNode), (CommChannelBACnet, myTreeNode)
-        /// or (AppManager, CommChannelBACnet, myTreeNode)
+        /// A diagnostic for the device node, through whichever constructor it has: (myTreeNode), (CommChannelBACnet, myTreeNode),
+        /// (AppManager, CommChannelBACnet, myTreeNode), or (TreeNodeBACnetNode) for some router diagnostics
         /// </summary>
         public static Diagnostic Create(Type type, TreeNodeDevice node)
         {
-            var ctor = type.GetConstructors().First(c => c.GetParameters().Last().ParameterType == typeof(myTreeNode));
+            var ctor = type.GetConstructors().FirstOrDefault(c => c.GetParameters().Last().ParameterType == typeof(myTreeNode));
+            if (ctor == null)
+            {
+                return (Diagnostic)type.GetConstructor(new[] { typeof(TreeNodeBACnetNode) }).Invoke(new object[] { node });
+            }
             object[] args = ctor.GetParameters().Select(p => p.ParameterType == typeof(myTreeNode) ? node
                 : p.ParameterType == typeof(CommChannelBACnet) ? (object)node.bacnetNode.bacnetRoute.commChannel : new AppManager()).ToArray();
             return (Diagnostic)ctor.Invoke(args);
         }
 
-        public List<Diagnostic> Run(params Type[] types)
+        /// <summary>
+        /// The comment lines the diagnostic's tree node shows
+        /// </summary>
+        public List<string> Shown(Diagnostic d)
         {
-            return Run(standInNode, types);
+            return OnUI(() => d.displayTreeNode?.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList() ?? new List<string> { "(no tree node)" });
         }
 
         public void Dispose()
@@ -188,6 +176,40 @@ namespace BACnet_Site_Auditor.Tests
             }
             catch (Exception)
             {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The host of DiagnosticTests: our channel on 127.0.0.1:47830, the stand-in 430001 on port 47831, and 430002 (port 47832),
+    /// found and then stopped, for a device that does not answer
+    /// </summary>
+    public sealed class DiagnosticFixture : DiagnosticHost
+    {
+        public const uint StandIn = 430001;
+        public const uint Silent = 430002;
+        public const int SilentPort = 47832;
+
+        public DiagnosticFixture() : base("DiagnosticTests", 47830, StandIn, 47831, 430099)
+        {
+        }
+
+        TreeNodeDevice silentNode;
+
+        /// <summary>
+        /// The node of stand-in 430002, which was found and then stopped: it answers nothing
+        /// </summary>
+        public TreeNodeDevice SilentNode()
+        {
+            lock (devices)
+            {
+                if (silentNode == null)
+                {
+                    devices.Start(Silent, SilentPort, "Silent Stand-in");
+                    silentNode = Discover(Silent, SilentPort);
+                    devices.Stop(Silent);
+                }
+                return silentNode;
             }
         }
     }

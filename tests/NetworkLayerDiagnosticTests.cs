@@ -17,135 +17,14 @@ using static BACnetLibrary.BACnetEnums;
 namespace BACnet_Site_Auditor.Tests
 {
     /// <summary>
-    /// The diagnostics host of DiagnosticFixture on ports of its own: our channel on 127.0.0.1:47870, the stand-in device 470001
-    /// on 47871. The stand-in is neither a router nor a BBMD, and there is no BTT transponder.
+    /// The diagnostics host for the network layer diagnostics: our channel on 127.0.0.1:47870, the stand-in 470001 on 47871
     /// </summary>
-    public sealed class NetworkLayerFixture : IDisposable
+    public sealed class NetworkLayerFixture : DiagnosticHost
     {
         public const uint StandIn = 470001;
-        public const int StandInPort = 47871;
 
-        public readonly StandInDevices devices = new StandInDevices();
-        public readonly BACnetManager manager;
-        public readonly CommChannelBACnet channel;
-        readonly Dictionary<uint, BACnetInPacket> iAms = new Dictionary<uint, BACnetInPacket>();
-        public Form form;
-        public DeviceTreeView deviceTree;
-        public readonly TreeNodeDevice standInNode;
-
-        public NetworkLayerFixture()
+        public NetworkLayerFixture() : base("NetworkLayerDiagnosticTests", 47870, StandIn, 47871, 470099)
         {
-            devices.Start(StandIn, StandInPort, "Network Layer Stand-in");
-            manager = new BACnetManager("NetworkLayerDiagnosticTests", 470099);
-            manager.AppLayerHandler = pkt =>
-            {
-                APDUUnconfirmedServiceRequestIAm iam = pkt.bacnetMessage as APDUUnconfirmedServiceRequestIAm;
-                if (iam != null)
-                {
-                    lock (iAms)
-                    {
-                        iAms[iam.deviceInstance] = pkt;
-                    }
-                }
-                return false;
-            };
-            string connections = Path.Combine(Path.GetTempPath(), "NetworkLayerDiagnosticTests Connections " + Guid.NewGuid() + ".xls");
-            File.WriteAllText(connections, "NetworkLayer, 127.0.0.1, 47870, 127.255.255.255:" + StandInPort + ", 0\n");
-            manager.StartListeners(connections);
-            channel = manager.listOfBACnetChannels[0];
-            bool shown = false;
-            Thread ui = new Thread(() =>
-            {
-                form = new Form();
-                TreeView treeView = new TreeView { Dock = DockStyle.Fill };
-                Label label = new Label { Dock = DockStyle.Bottom };
-                form.Controls.Add(treeView);
-                form.Controls.Add(label);
-                form.Shown += (s, e) => shown = true;
-                deviceTree = new DeviceTreeView(treeView);
-                Diagnostic.shadowTreeViewDevices = deviceTree;
-                Diagnostic.labelLastTest = label;
-                staticsForBACnetLibrary.labelRunningShadow = label;
-                Application.Run(form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            SiteFixture.WaitFor(() => shown, 60);
-            Diagnostic.durationLimit = 3600;
-            BACnetRouteDirect route = new BACnetRouteDirect(channel, new BACnetMACaddressIPEP(IPAddress.Loopback, StandInPort));
-            manager.SendWhoIs(route, 255);
-            SiteFixture.WaitFor(() => IAm() != null, 10);
-            OnUI(() => deviceTree.UpdateDeviceTreeView(IAm()));
-            standInNode = (TreeNodeDevice)form.Invoke(new Func<TreeNodeDevice>(() => deviceTree.FindTreeNodeDevice((int)StandIn)));
-        }
-
-        BACnetInPacket IAm()
-        {
-            lock (iAms)
-            {
-                BACnetInPacket pkt;
-                iAms.TryGetValue(StandIn, out pkt);
-                return pkt;
-            }
-        }
-
-        public void OnUI(Action a)
-        {
-            form.Invoke(a);
-        }
-
-        /// <summary>
-        /// The diagnostics of these types, put in the stand-in's List of Tests with DiagSupport.AddUniqueDiagnostics and run with
-        /// DiagnosticOld.RunDiagnosticsForTreenode
-        /// </summary>
-        public List<Diagnostic> Run(params Type[] types)
-        {
-            TreeNodeDevice node = standInNode;
-            List<Diagnostic> diags = types.Select(t => Create(t, node)).ToList();
-            OnUI(() =>
-            {
-                myTreeNode list = node.EstablishMyTreeNodeLeaf(myTreeNode.TREENODE_LEAF_TYPE.DIAGNOSTIC_LIST, "", false, "redCross.png");
-                list.Nodes.Clear();
-                DiagSupport.AddUniqueDiagnostics(list, new List<Diagnostic>(diags));
-            });
-            ManualResetEvent done = new ManualResetEvent(false);
-            OnUI(() => DiagnosticOld.RunDiagnosticsForTreenode(node, () => done.Set(), RunFilterMode.All));
-            Assert.True(done.WaitOne(TimeSpan.FromMinutes(4)));
-            return diags;
-        }
-
-        /// <summary>
-        /// A diagnostic for the device node; the router diagnostics also take it as a TreeNodeBACnetNode
-        /// </summary>
-        static Diagnostic Create(Type type, TreeNodeDevice node)
-        {
-            if (type.GetConstructors().Any(c => c.GetParameters().Last().ParameterType == typeof(myTreeNode)))
-            {
-                return DiagnosticFixture.Create(type, node);
-            }
-            return (Diagnostic)type.GetConstructor(new[] { typeof(TreeNodeBACnetNode) }).Invoke(new object[] { node });
-        }
-
-        /// <summary>
-        /// The comment lines the diagnostic's tree node shows
-        /// </summary>
-        public List<string> Shown(Diagnostic d)
-        {
-            return (List<string>)form.Invoke(new Func<List<string>>(() => d.displayTreeNode?.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList() ?? new List<string> { "(no tree node)" }));
-        }
-
-        public void Dispose()
-        {
-            manager.Close();
-            devices.Dispose();
-            try
-            {
-                form.Invoke(new Action(form.Close));
-            }
-            catch (Exception)
-            {
-            }
         }
     }
 

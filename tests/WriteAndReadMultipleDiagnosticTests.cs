@@ -15,131 +15,14 @@ using static BACnetLibrary.BACnetEnums;
 namespace BACnet_Site_Auditor.Tests
 {
     /// <summary>
-    /// DiagnosticTests' host on ports of its own: our channel on 127.0.0.1:47840 (broadcasts to port 47841), the stand-in device
-    /// 440001 on port 47841, found by a directed Who-Is and put in the tree from its I-Am. Nobody is logged in.
+    /// The diagnostics host for the write, read-multiple, Who-Is / Who-Has and APDU encoding diagnostics: our channel on 127.0.0.1:47840, the stand-in 440001 on 47841
     /// </summary>
-    public sealed class WriteAndReadMultipleFixture : IDisposable
+    public sealed class WriteAndReadMultipleFixture : DiagnosticHost
     {
         public const uint StandIn = 440001;
-        public const int StandInPort = 47841;
 
-        readonly StandInDevices devices = new StandInDevices();
-        readonly BACnetManager manager;
-        readonly CommChannelBACnet channel;
-        readonly Dictionary<uint, BACnetInPacket> iAms = new Dictionary<uint, BACnetInPacket>();
-        Form form;
-        DeviceTreeView deviceTree;
-        public readonly TreeNodeDevice standInNode;
-
-        public WriteAndReadMultipleFixture()
+        public WriteAndReadMultipleFixture() : base("WriteAndReadMultipleDiagnosticTests", 47840, StandIn, 47841, 440099)
         {
-            devices.Start(StandIn, StandInPort, "Write and Read Multiple Stand-in");
-            manager = new BACnetManager("WriteAndReadMultipleDiagnosticTests", 440099);
-            manager.AppLayerHandler = pkt =>
-            {
-                APDUUnconfirmedServiceRequestIAm iam = pkt.bacnetMessage as APDUUnconfirmedServiceRequestIAm;
-                if (iam != null)
-                {
-                    lock (iAms)
-                    {
-                        iAms[iam.deviceInstance] = pkt;
-                    }
-                }
-                return false;
-            };
-            string connections = Path.Combine(Path.GetTempPath(), "WriteAndReadMultiple Connections " + Guid.NewGuid() + ".xls");
-            File.WriteAllText(connections, "Diagnostics, 127.0.0.1, 47840, 127.255.255.255:" + StandInPort + ", 0\n");
-            manager.StartListeners(connections);
-            channel = manager.listOfBACnetChannels[0];
-            bool shown = false;
-            Thread ui = new Thread(() =>
-            {
-                form = new Form();
-                TreeView treeView = new TreeView { Dock = DockStyle.Fill };
-                Label label = new Label { Dock = DockStyle.Bottom };
-                form.Controls.Add(treeView);
-                form.Controls.Add(label);
-                form.Shown += (s, e) => shown = true;
-                deviceTree = new DeviceTreeView(treeView);
-                Diagnostic.shadowTreeViewDevices = deviceTree;
-                Diagnostic.labelLastTest = label;
-                staticsForBACnetLibrary.labelRunningShadow = label;
-                Application.Run(form);
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
-            SiteFixture.WaitFor(() => shown, 60);
-            Diagnostic.durationLimit = 3600;
-            BACnetRouteDirect route = new BACnetRouteDirect(channel, new BACnetMACaddressIPEP(IPAddress.Loopback, StandInPort));
-            manager.SendWhoIs(route, 255);
-            SiteFixture.WaitFor(() => IAm() != null, 10);
-            OnUI(() => deviceTree.UpdateDeviceTreeView(IAm()));
-            standInNode = OnUI(() => deviceTree.FindTreeNodeDevice((int)StandIn));
-        }
-
-        BACnetInPacket IAm()
-        {
-            lock (iAms)
-            {
-                BACnetInPacket pkt;
-                iAms.TryGetValue(StandIn, out pkt);
-                return pkt;
-            }
-        }
-
-        public T OnUI<T>(Func<T> f)
-        {
-            return (T)form.Invoke(f);
-        }
-
-        public void OnUI(Action a)
-        {
-            form.Invoke(a);
-        }
-
-        /// <summary>
-        /// The diagnostics, put in the device node's List of Tests with DiagSupport.AddUniqueDiagnostics and run with
-        /// DiagnosticOld.RunDiagnosticsForTreenode
-        /// </summary>
-        public List<Diagnostic> Run(params Diagnostic[] diags)
-        {
-            OnUI(() =>
-            {
-                myTreeNode list = standInNode.EstablishMyTreeNodeLeaf(myTreeNode.TREENODE_LEAF_TYPE.DIAGNOSTIC_LIST, "", false, "redCross.png");
-                list.Nodes.Clear();
-                DiagSupport.AddUniqueDiagnostics(list, new List<Diagnostic>(diags));
-            });
-            ManualResetEvent done = new ManualResetEvent(false);
-            OnUI(() => DiagnosticOld.RunDiagnosticsForTreenode(standInNode, () => done.Set(), RunFilterMode.All));
-            Assert.True(done.WaitOne(TimeSpan.FromMinutes(4)));
-            return diags.ToList();
-        }
-
-        public List<Diagnostic> Run(params Type[] types)
-        {
-            return Run(types.Select(t => DiagnosticFixture.Create(t, standInNode)).ToArray());
-        }
-
-        /// <summary>
-        /// The reason lines the tree shows under the diagnostic's node
-        /// </summary>
-        public string Shown(Diagnostic d)
-        {
-            return string.Join(" | ", OnUI(() => d.displayTreeNode.Nodes.Cast<TreeNode>().Select(n => n.Text).ToList()));
-        }
-
-        public void Dispose()
-        {
-            manager.Close();
-            devices.Dispose();
-            try
-            {
-                form.Invoke(new Action(form.Close));
-            }
-            catch (Exception)
-            {
-            }
         }
     }
 
@@ -155,10 +38,10 @@ namespace BACnet_Site_Auditor.Tests
 
         void AssertResult<T>(Diagnostic d, string reason = null)
         {
-            Assert.True(d.diagNotificationLevel is T, d + ": " + d.diagNotificationLevel + " - " + fx.Shown(d));
+            Assert.True(d.diagNotificationLevel is T, d + ": " + d.diagNotificationLevel + " - " + string.Join(" | ", fx.Shown(d)));
             if (reason != null)
             {
-                Assert.Contains(reason, fx.Shown(d));
+                Assert.Contains(fx.Shown(d), t => t.Contains(reason));
             }
         }
 
