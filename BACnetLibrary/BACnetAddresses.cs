@@ -36,6 +36,14 @@ namespace BACnetLibrary
         }
 
         /// <summary>
+        /// The broadcast MAC (length 0)
+        /// </summary>
+        public static BACnetMACaddress GetBroadcastAddress()
+        {
+            return new BACnetMACAddressBroadcast();
+        }
+
+        /// <summary>
         /// Builds the right kind of MAC from its octets: 0 -> Broadcast, 1 -> MSTP, 6 -> IPEP, else Generic
         /// </summary>
         public static BACnetMACaddress Factory(byte[] octets)

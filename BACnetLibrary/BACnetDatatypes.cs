@@ -429,7 +429,7 @@ namespace BACnetLibrary
                 case BACNET_APPLICATION_TAG.DATE:
                     return new BACnetDatatypeDate(content);
                 case BACNET_APPLICATION_TAG.TIME:
-                    return new BACnetDatatypeTime(content);
+                    return new BACnetTime(content);
                 case BACNET_APPLICATION_TAG.OBJECT_ID:
                     return new BACnetDatatypeObjectIdentifier(content);
                 default:
@@ -1294,11 +1294,12 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// validate: true refuses the wildcard instance 4194303 and out-of-range values; false accepts them (e.g. for a wildcard ReadProperty)
+        /// useTestAppInstanceNumber (the diagnostics name this flag so, and give false): true also refuses the wildcard instance
+        /// 4194303; false accepts it (e.g. for a wildcard ReadProperty). Out-of-range values are always refused.
         /// </summary>
-        public BACnetDatatypeObjectIdentifier(OBJECT_TYPE objectType, uint objectInstance, bool validate)
+        public BACnetDatatypeObjectIdentifier(OBJECT_TYPE objectType, uint objectInstance, bool useTestAppInstanceNumber)
         {
-            if ((uint)objectType > BACNET_MAX_OBJECT_TYPE || objectInstance > BACNET_MAX_INSTANCE || (validate && objectInstance == BACNET_MAX_INSTANCE))
+            if ((uint)objectType > BACNET_MAX_OBJECT_TYPE || objectInstance > BACNET_MAX_INSTANCE || (useTestAppInstanceNumber && objectInstance == BACNET_MAX_INSTANCE))
             {
                 throw new ProgrammingException("m2922 - Illegal object identifier " + objectType + ":" + objectInstance, null);
             }

@@ -205,6 +205,7 @@ namespace BACnetLibrary
         PROPORTIONAL_CONSTANT_UNITS = 94,
         PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED = 96,
         PROTOCOL_OBJECT_TYPES_SUPPORTED = 96,
+        PROP_OBJECT_TYPES_SUPPORTED = 96,
         PROP_PROTOCOL_SERVICES_SUPPORTED = 97,
         PROTOCOL_SERVICES_SUPPORTED = 97,
         PROP_PROTOCOL_VERSION = 98,
@@ -464,6 +465,8 @@ namespace BACnetLibrary
         PROPERTY_LIST = 371,
         PROP_SERIAL_NUMBER = 372,
         SERIAL_NUMBER = 372,
+        PROP_LIGHTING_COMMAND = 380,
+        LIGHTING_COMMAND = 380,
         PROP_APDU_LENGTH = 399,
         APDU_LENGTH = 399,
         PROP_IP_ADDRESS = 400,
@@ -621,6 +624,10 @@ namespace BACnetLibrary
         NIST = 1,
         Mammoth = 55,
         ASIVendorID = 162,
+        // ActiveDiagSetup names these two, and the vendor list (DeviceKnowledgebase.Vendors) has no number for them;
+        // they lie above Unsigned16 so that no device's Vendor_Identifier matches them
+        ASIVendorIDPart1 = 0x10000,
+        IQPartnersVendorID = 0x10001,
         BACnetStackAtSourceForge = 260,
         McGillUniversity_991 = 991,
     }
@@ -1261,6 +1268,7 @@ namespace BACnetLibrary
             INCONSISTENT_PARAMETERS = ERROR_CODE_INCONSISTENT_PARAMETERS,
             INCONSISTENT_SELECTION_CRITERION = ERROR_CODE_INCONSISTENT_SELECTION_CRITERION,
             INVALID_DATA_TYPE = ERROR_CODE_INVALID_DATA_TYPE,
+            INVALID_DATATYPE = ERROR_CODE_INVALID_DATA_TYPE,
             INVALID_FILE_ACCESS_METHOD = ERROR_CODE_INVALID_FILE_ACCESS_METHOD,
             INVALID_FILE_START_POSITION = ERROR_CODE_INVALID_FILE_START_POSITION,
             INVALID_OPERATOR_NAME = ERROR_CODE_INVALID_OPERATOR_NAME,
@@ -1555,6 +1563,7 @@ namespace BACnetLibrary
             UNCONFIRMED_TIME_SYNCHRONIZATION = TIME_SYNCHRONIZATION,
             iAm = I_AM, iHave = I_HAVE, whoIs = WHO_IS,
             UNCONFIRMED_SERVICE_Who_Is = WHO_IS,
+            service_unconfirmed_who_is = WHO_IS, service_unconfirmed_i_am = I_AM,
             UNKNOWN = 255,
         }
     }
@@ -1583,6 +1592,10 @@ namespace BACnetLibrary
             SET_MASTER_KEY = 0x11,
             WHAT_IS_NETWORK_NUMBER = 0x12,
             NETWORK_NUMBER_IS = 0x13,
+            // the first and last type of the range reserved for use by ASHRAE (6.2.4), as the router diagnostics spell them
+            reserved_range_start = 0x14,
+            reserved_range_end = 0x7F,
+            initializeRoutingTableAck = INITIALIZE_ROUTING_TABLE_ACK,
         }
     }
 

@@ -246,6 +246,7 @@ namespace BACnetLibrary
             }
             ExchangeType exch = ExchangeType.Factory(pkt);
             if (exch == null) return;
+            if (exch is ReqTypeIAm) NoteDeviceHeard((ReqTypeIAm)exch);
 
             // Learn routes and network numbers off the dispatch thread: callers may hold accessibleNetworks locked while they wait for a response
             if (exch is ExchTypeNetworkMessageIAmRouter || exch is ExchTypeNetworkNumberIs || pkt.npci?.sourceAdr != null)
@@ -379,6 +380,32 @@ namespace BACnetLibrary
             BACnetRouteDirect remote = new BACnetRouteDirect(direct, sadr);
             if (pkt.npci.hopCount != null) remote.hopcount = pkt.npci.hopCount;
             return remote;
+        }
+
+        readonly List<BACnetDevice> devicesHeard = new List<BACnetDevice>();
+
+        /// <summary>
+        /// The devices that have sent us an I-Am (one per instance and route), as a copy to walk through
+        /// </summary>
+        public List<BACnetDevice> listOfBACnetDevices
+        {
+            get
+            {
+                lock (devicesHeard)
+                {
+                    return new List<BACnetDevice>(devicesHeard);
+                }
+            }
+        }
+
+        void NoteDeviceHeard(ReqTypeIAm iam)
+        {
+            if (iam.iAm == null) return;
+            lock (devicesHeard)
+            {
+                if (devicesHeard.Exists(d => d.ourInstance == iam.deviceInstance && Equals(d.bacnetRoute, iam.bacnetRoute))) return;
+                devicesHeard.Add(new BACnetDevice(iam.bacnetInPacket));
+            }
         }
 
         internal void RegisterPacketQueue(PacketQueue pq)
@@ -692,7 +719,7 @@ namespace BACnetLibrary
         /// The route to the router that leads to a network: from the router cache, else by asking (Who-Is-Router-To-Network,
         /// 3 tries of 3 s). null if nobody answers.
         /// </summary>
-        public BACnetRoute EstablishRouteToNetwork(ushort networkNumber)
+        public BACnetRouteDirect EstablishRouteToNetwork(ushort networkNumber)
         {
             RouterCacheEntry rce = FindRouterCacheEntry(networkNumber);
             if (rce != null) return rce.bacnetRoute;

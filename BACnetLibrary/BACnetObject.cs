@@ -150,6 +150,10 @@ namespace BACnetLibrary
                 if (bo == null)
                 {
                     bo = objectID.objectType == OBJECT_TYPE.OBJECT_NOTIFICATION_CLASS ? new BO_NotificationClass(objectID)
+                        : objectID.objectType == OBJECT_TYPE.OBJECT_ANALOG_INPUT ? new BO_AnalogInput(device, objectID)
+                        : objectID.objectType == OBJECT_TYPE.OBJECT_ANALOG_OUTPUT ? new BO_AnalogOutput(device, objectID)
+                        : objectID.objectType == OBJECT_TYPE.OBJECT_BINARY_INPUT ? new BO_BinaryInput(device, objectID)
+                        : objectID.objectType == OBJECT_TYPE.OBJECT_BINARY_OUTPUT ? new BO_BinaryOutput(device, objectID)
                         : BACnetObjectWithPresentValue.HasPresentValue(objectID.objectType) ? new BACnetObjectWithPresentValue(objectID) : new BACnetObject(objectID);
                     device.listOfObjects.Add(bo);
                 }
@@ -171,6 +175,10 @@ namespace BACnetLibrary
             }
             uint? arrayIndex = index < 0 ? (uint?)null : (uint)index;
             RespType rt = parentDevice.ReadProperty(propObjectID.objectID, propertyID, arrayIndex, timeoutsTolerated, errorsTolerated, timeoutMs, retries, latencyStopwatch);
+            if (rt.bacnetInPacket?.metaComments != null)
+            {
+                metacomments.commentList.AddRange(rt.bacnetInPacket.metaComments.commentList);
+            }
             BACnetProperty bp = rt.GetBACnetProperty();
             if (bp != null)
             {
@@ -291,6 +299,14 @@ namespace BACnetLibrary
         {
         }
 
+        /// <summary>
+        /// The ReinitializeDevice warmstart password the user entered in Device Settings (null: none)
+        /// </summary>
+        public string passwordWarmstart
+        {
+            get { return parentDevice?.deviceParameters.warmstartPassword; }
+        }
+
         public BO_DeviceObject(uint deviceInstance, string objectName) : this(deviceInstance)
         {
             if (!string.IsNullOrEmpty(objectName))
@@ -307,9 +323,9 @@ namespace BACnetLibrary
             get { return propObjectID.objectInstance == BACnetDevice.BACNET_MAX_INSTANCE; }
         }
 
-        public BACnetProperty propertyObjectList
+        public BACnetPropertyObjectList propertyObjectList
         {
-            get { return FindProperty(PROPERTY_ID.PROP_OBJECT_LIST); }
+            get { return FindProperty(PROPERTY_ID.PROP_OBJECT_LIST) as BACnetPropertyObjectList; }
         }
     }
 
@@ -326,7 +342,7 @@ namespace BACnetLibrary
     /// <summary>
     /// An Analog Output object of a device (new BO_AnalogOutput(device, objectID) or (device, instance))
     /// </summary>
-    public class BO_AnalogOutput : BACnetObject
+    public class BO_AnalogOutput : BACnetObjectWithPresentValue
     {
         public BO_AnalogOutput(BACnetDevice device, BACnetDatatypeObjectIdentifier objectID) : base(objectID)
         {
@@ -335,6 +351,22 @@ namespace BACnetLibrary
 
         public BO_AnalogOutput(BACnetDevice device, uint instance) : this(device, new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, instance, false))
         {
+        }
+
+        /// <summary>
+        /// The Status_Flags as last read (ReadPropertyResp(PROPERTY_ID.STATUS_FLAGS)), null if not read yet
+        /// </summary>
+        public BACnetPropertyStatusFlags propStatusFlags
+        {
+            get { return FindProperty(PROPERTY_ID.PROP_STATUS_FLAGS) as BACnetPropertyStatusFlags; }
+        }
+
+        /// <summary>
+        /// The Out_Of_Service as last read, null if not read yet
+        /// </summary>
+        public BACnetProperty outOfService
+        {
+            get { return FindProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE); }
         }
     }
 
@@ -442,7 +474,13 @@ namespace BACnetLibrary
                 return opkt.Encode();
             }, null, BACnetNode.defaultTimeoutMs, 3, null);
             RespType rt = res as RespType ?? new RespTypeTimeout(res?.bacnetRoute, "unexpected " + res);
-            if (rt is RespTypeSimpleAck)
+            bool held;
+            lock (propertyList)
+            {
+                held = propertyList.Any(p => ReferenceEquals(p, property));
+            }
+            // a property the object holds (as read from it) holds the value written already, and stays the one held
+            if (rt is RespTypeSimpleAck && !held)
             {
                 EstablishPropertyWithUpdate(BACnetProperty.Factory(property.propertyID.Value, property.arrayIndex, new List<BACnetDatatype>(property.values)));
             }
@@ -627,7 +665,7 @@ namespace BACnetLibrary
         /// <summary>
         /// WriteProperty of one value (priority null: none; arrayIndex -1: the whole value); nothing is stored
         /// </summary>
-        public RespType WritePropertyResp(PROPERTY_ID propertyID, BACnetDatatype value, bool timeoutsTolerated, bool errorsTolerated, int? priority, int arrayIndex = -1)
+        public RespType WritePropertyResp(PROPERTY_ID propertyID, BACnetDatatype value, bool timeoutsTolerated, bool errorsTolerated, int? priority = null, int arrayIndex = -1)
         {
             return WriteProperty(propertyID, value, priority ?? 0, arrayIndex, timeoutsTolerated, errorsTolerated, 3, false);
         }

@@ -623,7 +623,7 @@ namespace BACnetLibrary
     public partial class BACnetInPacket
     {
         /// <summary>
-        /// How a response packet came back (RESPONSE_OK / RECEIVED_RESPONSE and RESPONSE_TIMEOUT are other names for OK and TIMEOUT)
+        /// How a response packet came back (RESPONSE_OK / RECEIVED_RESPONSE / GOOD and RESPONSE_TIMEOUT are other names for OK and TIMEOUT)
         /// </summary>
         public enum RESPONSE_STATUS
         {
@@ -636,6 +636,7 @@ namespace BACnetLibrary
             RESPONSE_TIMEOUT = TIMEOUT,
             SUCCESS = OK, ERROR = ERROR_PACKET, BAD_PACKET = UNDECODABLE,
             NO_RESPONSE = TIMEOUT, PACKET_ERROR = ERROR_PACKET,
+            GOOD = OK,
         }
 
         /// <summary>
@@ -763,6 +764,7 @@ namespace BACnetLibrary
             {
                 throw new ProgrammingException("m2994 - The out packet has no route to a comm channel");
             }
+            FinalizeUnconfirmedEncoding();
             SendUnconfirmed(mgr);
             return 0;
         }
@@ -802,10 +804,21 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// Ends a service request encoded tag by tag: it becomes the packet's confirmed request
+        /// Ends a service request encoded tag by tag: it becomes the packet's confirmed (or unconfirmed) request. A datagram
+        /// whose BVLL header was written by hand into bbuf gets its NPDU and its BVLL length instead.
         /// </summary>
         public void FinalizeEncoding()
         {
+            if (bvlcInfo != null && bvlcInfo.started)
+            {
+                FinalizeRawEncoding();
+                return;
+            }
+            if (confirmedService == null && bacnetMessage is APDUUnconfirmedService)
+            {
+                FinalizeUnconfirmedEncoding();
+                return;
+            }
             if (confirmedService == null)
             {
                 throw new ProgrammingException("m2995 - No confirmed service set on the out packet");

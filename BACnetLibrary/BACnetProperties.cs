@@ -79,6 +79,16 @@ namespace BACnetLibrary
             {
                 prop = new BACnetPropertyAlarmValue(values[0]);
             }
+            else if (propertyID == PROPERTY_ID.PROP_PRIORITY_ARRAY && arrayIndex != 0)
+            {
+                // the whole Priority_Array, or one slot of it
+                prop = new BACnetPropertyPriorityArray(values);
+            }
+            else if ((arrayIndex == null || arrayIndex == 0) && IsArrayProperty(propertyID))
+            {
+                // a whole BACnetARRAY, or its size (element 0)
+                prop = new BACnetPropertyTypeArray(propertyID, values);
+            }
             else if (values.Count == 1 && arrayIndex == null)
             {
                 BACnetDatatype v = values[0];
@@ -433,6 +443,31 @@ namespace BACnetLibrary
     {
         public BACnetPropertyTypeArray(PROPERTY_ID propertyID, IEnumerable<BACnetDatatype> values) : base(propertyID, values)
         {
+        }
+
+        /// <summary>
+        /// The number of elements: the value of element 0 if that was read, the elements held if the whole array was read,
+        /// null for a single element (other than 0)
+        /// </summary>
+        public int? size
+        {
+            get
+            {
+                if (arrayIndex == 0)
+                {
+                    uint? n = values.Count == 1 ? values[0].ToUInt() : null;
+                    return n == null ? (int?)null : (int)n.Value;
+                }
+                return arrayIndex == null ? values.Count : (int?)null;
+            }
+        }
+
+        /// <summary>
+        /// The whole array as one BACnetDatatypeArray; for an element (or the size, element 0) the value read
+        /// </summary>
+        public override BACnetDatatype GetBACnetApplicationData()
+        {
+            return arrayIndex == null ? new BACnetDatatypeArray(values) : base.GetBACnetApplicationData();
         }
     }
 

@@ -16,6 +16,13 @@ namespace BACnetLibrary
         public const byte BVLL_TYPE_BACNET_IP = 0x81;
         public const int HeaderLength = 4;
 
+        /// <summary>
+        /// For a header written octet by octet into BACnetOutPacket.bbuf: where its two length octets are (FinalizeEncoding fills
+        /// them in), and started once it is written
+        /// </summary>
+        public int bvlcLengthPosition;
+        public bool started;
+
         public abstract BACNET_BVLC_FUNCTION function { get; }
 
         /// <summary>
@@ -225,6 +232,10 @@ namespace BACnetLibrary
         public BVLCinfoForwardedNPDU(myIPEndPoint originalSource)
         {
             this.originalSource = originalSource;
+        }
+
+        public BVLCinfoForwardedNPDU(IPEndPoint originalSource) : this(new myIPEndPoint(originalSource))
+        {
         }
 
         public override BACNET_BVLC_FUNCTION function

@@ -185,6 +185,14 @@ namespace BACnetLibrary
         }
 
         /// <summary>
+        /// The channel at the top of this one's stack (channels here are not stacked: the channel itself)
+        /// </summary>
+        public CommChannelBACnet topLevelChannel
+        {
+            get { return this; }
+        }
+
+        /// <summary>
         /// The UDP port under this channel (the diagnostics' name for physChannel)
         /// </summary>
         public PhysChannelUDP udpComms

@@ -669,7 +669,7 @@ namespace BACnetLibrary
     /// <summary>
     /// BVLC-Result
     /// </summary>
-    public class ExchTypeBVLLresult : RespType
+    public class ExchTypeBVLLresult : RespTypeBVLLresult
     {
         public ExchTypeBVLLresult(BACnetInPacket pkt) : base(pkt)
         {
@@ -695,7 +695,7 @@ namespace BACnetLibrary
         }
     }
 
-    public class RespTypeBVLLreadBroadcastDistributionTableAck : RespType
+    public class RespTypeBVLLreadBroadcastDistributionTableAck : RespTypeBVLL
     {
         public RespTypeBVLLreadBroadcastDistributionTableAck(BACnetInPacket pkt) : base(pkt)
         {
@@ -707,7 +707,7 @@ namespace BACnetLibrary
         }
     }
 
-    public class RespTypeBVLLreadForeignDeviceTableAck : RespType
+    public class RespTypeBVLLreadForeignDeviceTableAck : RespTypeBVLL
     {
         public RespTypeBVLLreadForeignDeviceTableAck(BACnetInPacket pkt) : base(pkt)
         {

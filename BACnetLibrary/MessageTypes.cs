@@ -31,6 +31,14 @@ namespace BACnetLibrary
             Encode(bbuf);
             return bbuf.ToArray();
         }
+
+        /// <summary>
+        /// The encoded message on its own (as ToBytes; NPCI.Encode() is its twin)
+        /// </summary>
+        public byte[] Encode()
+        {
+            return ToBytes();
+        }
     }
 
     /// <summary>

@@ -345,6 +345,7 @@ namespace BACnetLibrary
             NOT_DIRECTLY_CONNECTED = 1,
             ROUTER_BUSY = 2,
             UNKNOWN_NETWORK_MESSAGE = 3,
+            UNKNOWN_NETWORK_LAYER_MESSAGE_TYPE = UNKNOWN_NETWORK_MESSAGE,
             MESSAGE_TOO_LONG = 4,
             SECURITY_ERROR = 5,
             ADDRESSING_ERROR = 6,

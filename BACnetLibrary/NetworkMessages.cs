@@ -46,7 +46,7 @@ namespace BACnetLibrary
                     msg = new NetworkMessageInitializeRoutingTable(DecodeRoutingTable(bbuf));
                     break;
                 case MessageTypeNet.NETWORK_MESSAGE_TYPE.INITIALIZE_ROUTING_TABLE_ACK:
-                    msg = new NetworkMessageInitializeRoutingTableAck(DecodeRoutingTable(bbuf));
+                    msg = new NetworkMessageInitRtTableAck(DecodeRoutingTable(bbuf));
                     break;
                 case MessageTypeNet.NETWORK_MESSAGE_TYPE.WHAT_IS_NETWORK_NUMBER:
                     msg = new NetworkMessageWhatIsNetworkNumber();

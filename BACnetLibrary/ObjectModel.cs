@@ -504,7 +504,7 @@ namespace BACnetLibrary
         {
         }
 
-        public virtual object Clone()
+        public override object Clone()
         {
             BACnetPropertyTypeList copy = (BACnetPropertyTypeList)MemberwiseClone();
             copy.values = new List<BACnetDatatype>(values);

@@ -496,6 +496,14 @@ namespace BACnetLibrary
         {
             get { return values.Select(v => v.ToUInt()).Where(u => u != null).Select(u => (PROPERTY_ID)u.Value).ToList(); }
         }
+
+        /// <summary>
+        /// The property identifiers (as propertyIDs)
+        /// </summary>
+        public List<PROPERTY_ID> Values
+        {
+            get { return propertyIDs; }
+        }
     }
 
     public partial class RespTypeErrorPDU
@@ -911,6 +919,13 @@ namespace BACnetLibrary
         {
             _commChannel = commChannel;
             _bacnetAddress = new BACnetAddress(0, new BACnetMACAddressBroadcast());
+        }
+
+        /// <summary>
+        /// The local broadcast on the channel of a node
+        /// </summary>
+        public BACnetRouteBroadcastLocal(BACnetNode node) : this(node?.bacnetRoute?.commChannel)
+        {
         }
     }
 

@@ -85,7 +85,7 @@ namespace BACnetLibrary
         /// <summary>
         /// Initialize-Routing-Table with no ports (a query for the routing table) to the router at route
         /// </summary>
-        public static void SendInitRoutingTable(BACnetRoute route)
+        public static void SendInitRoutingTable(this BACnetRoute route)
         {
             BACnetManager mgr = route?.commChannel?.bacnetManager;
             if (mgr == null) return;

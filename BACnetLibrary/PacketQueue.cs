@@ -86,6 +86,7 @@ namespace BACnetLibrary
             if (localOnly && exch.bacnetInPacket?.npci?.sourceAdr != null) return false;
             if (filterRoute != null && !filterRoute.Equals(exch.bacnetRoute)) return false;
             if (filterMACaddress != null && !Equals(filterMACaddress, exch.bacnetRoute?.localMACaddress)) return false;
+            if (filterDestinationMACaddress != null && filterDestinationMACaddress.isBroadcast != CameAsBroadcast(exch)) return false;
             if (filterTypes != null)
             {
                 bool ok = false;

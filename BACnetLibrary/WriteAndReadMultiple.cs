@@ -56,12 +56,12 @@ namespace BACnetLibrary
         readonly List<WriteAccessSpecification> writeAccessSpecifications = new List<WriteAccessSpecification>();
 
         /// <summary>
-        /// A packet along route (a node's route, or a BACnetRouteBroadcastGlobal)
+        /// A packet along route (a node's route, or a BACnetRouteBroadcastGlobal / BACnetRouteBroadcastLocal)
         /// </summary>
         public BACnetOutPacket(BACnetRoute route)
         {
             this.route = route;
-            bvlcInfo = route is BACnetRouteBroadcastGlobal ? (BVLCinfo)new BVLCinfoOriginalBroadcastNPDU() : new BVLCinfoOriginalUnicastNPDU();
+            bvlcInfo = route is BACnetRouteBroadcastGlobal || route is BACnetRouteBroadcastLocal ? (BVLCinfo)new BVLCinfoOriginalBroadcastNPDU() : new BVLCinfoOriginalUnicastNPDU();
             npci = new NPCI();
             npci.destinationAdr = route?.destinationAddressForNPCI;
             npci.hopCount = npci.destinationAdr != null ? (byte?)255 : null;
@@ -194,12 +194,13 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// Sends an unconfirmed request: broadcast on the channel for a BACnetRouteBroadcastGlobal, else to the route's next hop
+        /// Sends an unconfirmed request (or network layer message): broadcast on the channel for a BACnetRouteBroadcastGlobal or
+        /// BACnetRouteBroadcastLocal, else to the route's next hop
         /// </summary>
         void SendUnconfirmed(BACnetManager mgr)
         {
             PrepareUnconfirmedRequest();
-            if (route is BACnetRouteBroadcastGlobal)
+            if (route is BACnetRouteBroadcastGlobal || route is BACnetRouteBroadcastLocal)
             {
                 route.commChannel.Broadcast(Encode());
             }
@@ -311,11 +312,12 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// WriteProperty with an optional priority (null: none)
+        /// WriteProperty with an optional priority (null: none); retries and storeIfAccepted as in WriteProperty
         /// </summary>
-        public RespType WriteProperty(PROPERTY_ID propertyID, BACnetDatatype value, int? priority, int arrayIndex, bool timeoutsTolerated, bool errorsTolerated)
+        public RespType WriteProperty(PROPERTY_ID propertyID, BACnetDatatype value, int? priority, int arrayIndex, bool timeoutsTolerated = false, bool errorsTolerated = false,
+            uint retries = 3, bool storeIfAccepted = true)
         {
-            return WriteProperty(propertyID, value, priority ?? 0, arrayIndex, timeoutsTolerated, errorsTolerated);
+            return WriteProperty(propertyID, value, priority ?? 0, arrayIndex, timeoutsTolerated, errorsTolerated, retries, storeIfAccepted);
         }
 
         /// <summary>
@@ -498,12 +500,14 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// ReadProperty of any object of the device (index -1: the whole value), with its own timeout and retries
+        /// ReadProperty of any object of the device (index -1: the whole value), with its own timeout and retries; a timeout or an
+        /// error reply is returned. log: a timeout or an error is also reported to the protocol log (Reports.MessageProtocol);
+        /// sendLogMessage is the diagnostics' own logging, which the library does not do
         /// </summary>
-        public RespType ReadProperty(BACnetDatatypeObjectIdentifier objectID, PROPERTY_ID propertyID, int index, bool timeoutsTolerated, bool errorsTolerated,
-            uint timeoutMs, uint retries)
+        public RespType ReadProperty(BACnetDatatypeObjectIdentifier objectID, PROPERTY_ID propertyID, int index, bool log, bool sendLogMessage,
+            uint timeoutMilliseconds, uint retries)
         {
-            return ReadProperty(objectID, propertyID, index < 0 ? (uint?)null : (uint)index, timeoutsTolerated, errorsTolerated, timeoutMs, retries, null);
+            return ReadProperty(objectID, propertyID, index < 0 ? (uint?)null : (uint)index, !log, !log, timeoutMilliseconds, retries, null);
         }
     }
 

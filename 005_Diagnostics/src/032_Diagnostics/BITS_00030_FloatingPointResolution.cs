@@ -113,7 +113,7 @@ namespace Diagnostics
             this.ClearIncomingPacketQueue();
             // now write back, will it take the new value, or round it off?
             BACnetInPacket pktIn = this.WritePresentValue(ao.propObjectID, new BACnetDatatypeReal(valuetotest), 1, 3);
-            if (pktIn.messageAPDU.pduType == BACnetEnums.PDU_TYPE.EXTERNAL_ERROR)
+            if (pktIn.messageAPDU.pduType == MessageTypeApp.PDU_TYPE.ERROR)
             {
                 this.MarkDiagnosticFailed("tpde00080 - Could not write value");
                 return false;

@@ -5,7 +5,6 @@ using GUILibrary;
 using BaseLibrary;
 using BACnetLibrary;
 using BACnetLibrary.Packets;
-using BACnetLibrary.Encoding;
 using BACnetLibrary.DataLink;
 using BACnetLibrary.ExchangeWrappers;
 using BACnetLibrary.Network;

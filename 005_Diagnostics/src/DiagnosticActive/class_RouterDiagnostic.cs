@@ -19,6 +19,22 @@ namespace Diagnostics
             requiresIUTbeRouter = true;
         }
 
+        // this.Log(...), this.LogStepIn(), this.LogStepOut() (RouterDiagnosticsUnderConstruction.cs) hand on to Diagnostic's statics
+        public new void Log(string message, bool logDisplay = true)
+        {
+            Diagnostic.Log(message, logDisplay);
+        }
+
+        public new void LogStepIn()
+        {
+            Diagnostic.LogStepIn();
+        }
+
+        public new void LogStepOut()
+        {
+            Diagnostic.LogStepOut();
+        }
+
         public bool ConfirmRouterTableRead() 
         {
 

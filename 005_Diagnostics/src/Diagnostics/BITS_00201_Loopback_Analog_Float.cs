@@ -212,7 +212,7 @@ namespace Diagnostics
         public BITS_00208_Loopback_LocalSetpoint(myTreeNode deviceTreeNode)
             : base(deviceTreeNode)
         {
-            ConfigureDiagnosticLabels("BITS", "BIT00207", "Analog Loopback test if 'Loopback LocalSetpoint' BACnet Objects found");
+            ConfigureDiagnosticLabels("BITS", "BIT00208", "Analog Loopback test if 'Loopback LocalSetpoint' BACnet Objects found");
         }
 
         protected override void Execute()

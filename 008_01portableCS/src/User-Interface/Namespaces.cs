@@ -73,3 +73,16 @@ namespace BDT_Functions
 namespace DiagnosticSupport.Dashboard
 {
 }
+
+// Diagnostic_SAck_NetworkLayer.cs (batch B8) imports these, which hold no type it uses.
+namespace Bacnet_Basic_Printer_Control
+{
+}
+
+namespace GUILibrary.Tree_Node
+{
+}
+
+namespace xmlEPICSconfigurationLib
+{
+}

@@ -38,10 +38,15 @@ namespace Reporters
         CORE,
         // the router diagnostics (batch B8) name these
         DEBUG,
+        DEBUG5,
         all,
         Version2BTLmodification,
+        Release1,
         // the ReadPropertyMultiple diagnostics (batches B2, B3) name these
         Now,
-        AlphaFixCurrent
+        AlphaFixCurrent,
+        // the array / ReadPropertyMultiple diagnostics of dist/DiagnosticActive.cs and BITS_01401 name these
+        Milestone_4,
+        BEFORE_BETA
     }
 }

@@ -10,8 +10,8 @@ namespace Diagnostics
     using BaseLibrary;
     using BACnetLibrary;
     using GUILibrary;
-    using BACnetManager;
     using Bacnet_Basic_Printer_Control;
+    using DiagnosticPrivate;
     using DiagnosticSupport;
     using DeviceKnowledgebase;
     using GUILibrary.Tree_Node;

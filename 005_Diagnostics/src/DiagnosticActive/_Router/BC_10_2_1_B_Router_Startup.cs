@@ -1,4 +1,5 @@
 using BACnetLibrary;
+using DiagnosticPrivate;
 using DiagnosticSupport;
 using GUILibrary;
 using Reporters;

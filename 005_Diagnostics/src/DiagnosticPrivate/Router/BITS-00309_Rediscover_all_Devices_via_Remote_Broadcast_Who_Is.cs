@@ -1,7 +1,6 @@
 using BACnetLibrary;
 using System;
 using System.Linq;
-using BaseLib;
 using GUILibrary;
 
 namespace Diagnostics

@@ -52,8 +52,7 @@ namespace Diagnostics
                         op.SetObjectID(bo.propObjectID);
                         op.SetPropertyID((PROPERTY_ID)bp.propertyID);       // safe to cast due to above CandidateBuilder.IsFocus()
                         op.SetIndex(0);
-                        byte invokeID = op.Encode().Value;
-                        op.SendPacket();
+                        byte invokeID = op.SendPacket();
 
                         // Loop while looking for the correct response packet
                         bool loop = true;

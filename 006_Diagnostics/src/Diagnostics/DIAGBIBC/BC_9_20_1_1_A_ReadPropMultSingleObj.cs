@@ -42,8 +42,8 @@ namespace Diagnostics
             {
                 BACnetOutPacket pkt = new BACnetOutPacket(
                         device,
-                        BACnetEnums.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROP_MULTIPLE, device.bacnetDeviceObject.propObjectID.objectID,
-                        BACnetEnums.PROPERTY_ID.PROP_MODEL_NAME);
+                        APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROP_MULTIPLE, device.bacnetDeviceObject.propObjectID.objectID,
+                        PROPERTY_ID.PROP_MODEL_NAME);
                 pkt.EncodeAndSendPacket();
 
                 // 2. Wait for response packet
@@ -62,7 +62,7 @@ namespace Diagnostics
                         if (rar.listOfResults.Count == 1)
                         {
                             ReadAccessPropertyResult prop = rar.listOfResults.ElementAt(0);
-                            if (prop.property.propertyID == BACnetEnums.PROPERTY_ID.PROP_MODEL_NAME)
+                            if (prop.property.propertyID == PROPERTY_ID.PROP_MODEL_NAME)
                             {
                                 if (prop.property.GetType() == typeof(BACnetPropertyModelName))
                                 {
@@ -84,8 +84,8 @@ namespace Diagnostics
             {
                 BACnetOutPacket pkt = new BACnetOutPacket(
                         device,
-                        BACnetEnums.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROP_MULTIPLE, device.bacnetDeviceObject.propObjectID.objectID,
-                        BACnetEnums.PROPERTY_ID.PROP_MODEL_NAME);
+                        APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_READ_PROP_MULTIPLE, device.bacnetDeviceObject.propObjectID.objectID,
+                        PROPERTY_ID.PROP_MODEL_NAME);
                 pkt.EncodeAndSendPacket();
 
                 // 2. Wait for response packet
@@ -93,7 +93,7 @@ namespace Diagnostics
                 BACnetInPacket pktIn = WaitForPacket();
 
                 // 4. Decision tree.
-                if (pktIn.messageAPDU.pduType == (BACnetEnums.PDU_TYPE.PDU_TYPE_REJECT << 4))
+                if (pktIn.messageAPDU.pduType == MessageTypeApp.PDU_TYPE.PDU_TYPE_REJECT)
                 {
                     if (pktIn.messageAPDU.pduRejectReason == APDURejectPDU.REJECT_REASON.REJECT_UNRECOGNIZED_SERVICE)
                     {

@@ -52,6 +52,14 @@ namespace DiagnosticPrivate
         }
 
         /// <summary>
+        /// Whether the transponder saw the network message for each network of list (Router-Busy-To-Network to several DNETs): false, as above
+        /// </summary>
+        public bool ConfirmBTTsaw(MessageTypeNet.NETWORK_MESSAGE_TYPE messageType, int networkNumber, System.Collections.Generic.List<ushort> list)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Would make the transponder send a network message; we have no back-channel to a transponder
         /// </summary>
         public bool BTTtoSendNetworkMessage(MessageTypeNet.NETWORK_MESSAGE_TYPE messageType, int networkNumber)
@@ -60,9 +68,9 @@ namespace DiagnosticPrivate
         }
 
         /// <summary>
-        /// Would make the transponder act as a router to networkNumber; we have no back-channel to a transponder
+        /// Would make the transponder act as a router to networkNumber (and say whether it did); we have no back-channel to a transponder
         /// </summary>
-        public void BTTtoActAsRouterToNetwork(int networkNumber)
+        public bool BTTtoActAsRouterToNetwork(int networkNumber)
         {
             throw new System.NotSupportedException("m3104 - No back-channel to the BTT transponder: cannot make it route to " + networkNumber);
         }

@@ -17,7 +17,8 @@ namespace BaseLibrary{
         Platinum,
         Alpha,
         Professional = Gold, UserLevelCChannels = Platinum, UserLevelPlatinum = Platinum,
-        TRIAL = Demo, uBASICS = Silver, licensedProduction = Gold
+        TRIAL = Demo, uBASICS = Silver, licensedProduction = Gold,
+        License3 = Gold
     }
 
     public enum UserQueryTypes
@@ -140,7 +141,7 @@ namespace BaseLibrary{
         UPDATE_TREEVIEW     = 0x00001000,
         DECODE_SIMPLE_ACK   = 0x00002000,
         INCOMING_PACKET     = 0x00004000,
-        DiagnosticStart = 0x00008000, Device_Rings_A_Bell = 0x00010000,
+        DiagnosticStart = 0x00008000, Device_Rings_A_Bell = 0x00010000, Test = 0x00020000,
     }
     
 

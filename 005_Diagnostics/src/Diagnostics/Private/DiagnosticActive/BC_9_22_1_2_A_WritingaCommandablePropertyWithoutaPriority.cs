@@ -239,7 +239,7 @@ namespace Diagnostics
                 if(!result.Equals(desiredPresentValue))
                 {
                     MarkDiagnosticFailed("tpde01628 - Returned {0} not equal to written value [{1}]. Test fails.", 
-                        DiagnosticSupport.Diagnostic.cm_ObjectPropertyValue(BACnetObject, PROPERTY_ID.PRIORITY_ARRAY, result.GetBACnetApplicationDatatype()),
+                        Diagnostic.cm_ObjectPropertyValue(BACnetObject, PROPERTY_ID.PRIORITY_ARRAY, result.GetBACnetApplicationDatatype()),
                         desiredPresentValue);
                     return false;
                 }
