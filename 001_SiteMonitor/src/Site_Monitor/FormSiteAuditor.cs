@@ -807,7 +807,7 @@ namespace BACnet_Site_Auditor
 
         private void buttonTraceRoute_Click (object sender, EventArgs e)
             {
-            List<IPAddress> destinations = new List<IPAddress> (NetUtils.GetTraceRoute ("google.com", 1));
+            List<IPAddress> destinations = new List<IPAddress> (NetUtils.GetTraceRoute (BACnet_Site_Auditor.Properties.Settings.Default.traceRouteHost, 1));
             }
 
         private void buttonImportAnother_Click (object sender, EventArgs e)

@@ -515,7 +515,7 @@ namespace Reporters
             try
             {
                 // send message to hardcoded destination host.
-                c.Send(bytestosend, Math.Min(1200, size + 7), "debug01.example", 502);
+                c.Send(bytestosend, Math.Min(1200, size + 7), Properties.Settings.Default.debugHost, 502);
             }
             catch (SocketException)
             {

@@ -85,5 +85,15 @@ namespace BACnet_Site_Auditor.Properties
         {
             get { return (string)this["simulatedIAmDevice"]; }
         }
+
+        /// <summary>
+        /// The host the Trace Route button traces the route to: this machine (the code named an outside host)
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("127.0.0.1")]
+        public string traceRouteHost
+        {
+            get { return (string)this["traceRouteHost"]; }
+        }
     }
 }
