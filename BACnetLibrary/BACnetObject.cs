@@ -675,6 +675,15 @@ namespace BACnetLibrary
         /// </summary>
         public RespType WritePropertyMultipleResp(PROPERTY_ID propertyID, BACnetDatatype value, bool timeoutsTolerated, bool errorsTolerated, int? priority, int arrayIndex = -1)
         {
+            return SendToDevice(APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROP_MULTIPLE, WritePropertyMultipleRequest(propertyID, value, priority, arrayIndex));
+        }
+
+        /// <summary>
+        /// WritePropertyMultiple-Request (15.10.1.1) of one value of this object: objectIdentifier [0], listOfProperties [1]
+        /// { propertyIdentifier [0], propertyArrayIndex [1] OPTIONAL, propertyValue [2], priority [3] OPTIONAL }
+        /// </summary>
+        internal BaseLibrary.BuildBufferBase WritePropertyMultipleRequest(PROPERTY_ID propertyID, BACnetDatatype value, int? priority, int arrayIndex)
+        {
             BaseLibrary.BuildBufferBase b = new BaseLibrary.BuildBufferBase();
             propObjectID.objectID.EncodeContext(b, 0);
             BACnetTag.EncodeOpening(b, 1);
@@ -685,7 +694,7 @@ namespace BACnetLibrary
             BACnetTag.EncodeClosing(b, 2);
             if (priority > 0) BACnetDatatype.EncodeContextUnsigned(b, 3, (uint)priority.Value);
             BACnetTag.EncodeClosing(b, 1);
-            return SendToDevice(APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROP_MULTIPLE, b);
+            return b;
         }
 
         /// <summary>

@@ -306,19 +306,9 @@ namespace BACnetLibrary
             RespType rt;
             if (multiple)
             {
-                // WritePropertyMultiple-Request (15.10.1.1): one write-access-specification: objectIdentifier [0],
-                // listOfProperties [1] { propertyIdentifier [0], propertyArrayIndex [1] OPTIONAL, propertyValue [2] }
-                BuildBufferBase b = new BuildBufferBase();
-                propObjectID.objectID.EncodeContext(b, 0);
-                BACnetTag.EncodeOpening(b, 1);
-                BACnetDatatype.EncodeContextEnumerated(b, 0, (uint)propertyID);
-                if (arrayIndex >= 0) BACnetDatatype.EncodeContextUnsigned(b, 1, (uint)arrayIndex);
-                BACnetTag.EncodeOpening(b, 2);
-                value.Encode(b);
-                BACnetTag.EncodeClosing(b, 2);
-                BACnetTag.EncodeClosing(b, 1);
                 rt = parentDevice == null ? new RespTypeTimeout(null, "object " + this + " belongs to no device")
-                    : parentDevice.SendConfirmedRequestResp(APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROP_MULTIPLE, b.ToArray(), BACnetNode.defaultTimeoutMs, retries);
+                    : parentDevice.SendConfirmedRequestResp(APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROP_MULTIPLE,
+                        WritePropertyMultipleRequest(propertyID, value, null, arrayIndex).ToArray(), BACnetNode.defaultTimeoutMs, retries);
                 if (requireConfirm && !(rt is RespTypeSimpleAck))
                 {
                     Reporters.Reports.MessageProtocol("m3011 - WritePropertyMultiple " + propertyID + " of " + this + ": " + rt);

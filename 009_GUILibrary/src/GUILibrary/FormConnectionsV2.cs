@@ -337,8 +337,8 @@ namespace GUILibrary
         }
 
         /// <summary>
-        /// Writes the file and restarts the listeners on it, between showRunning and readyToRun. On failure puts the previous file
-        /// and channels back and returns why; null when the new channels are running.
+        /// Writes the file and restarts the listeners on it, between showRunning and readyToRun. Returns why they did not start;
+        /// null when the new channels are running.
         /// </summary>
         private string SaveAndRestart(List<ConnectionSetting> settings)
         {
@@ -357,13 +357,8 @@ namespace GUILibrary
                     cs.name, cs.interfaceName, cs.port, cs.broadcastAddress, cs.broadcastPort, cs.networkNumber);
             }
 
-            string previous = null;
             try
             {
-                if (File.Exists(connectionsFile))
-                {
-                    previous = File.ReadAllText(connectionsFile);
-                }
                 string dir = Path.GetDirectoryName(connectionsFile);
                 if (!string.IsNullOrEmpty(dir))
                 {
@@ -379,45 +374,12 @@ namespace GUILibrary
             showRunning?.Invoke();
             try
             {
-                return RestartOrRestore(previous);
+                return Restart();
             }
             finally
             {
                 readyToRun?.Invoke();
             }
-        }
-
-        private string RestartOrRestore(string previous)
-        {
-            string failure = Restart();
-            if (failure == null)
-            {
-                return null;
-            }
-
-            // put the previous configuration back, so the file and the open channels agree
-            string message = "The new connections could not be started: " + failure + "\r\n\r\nThe previous connections were restored.";
-            try
-            {
-                if (previous != null)
-                {
-                    File.WriteAllText(connectionsFile, previous);
-                }
-                else
-                {
-                    File.Delete(connectionsFile);
-                }
-                string failedAgain = Restart();
-                if (failedAgain != null)
-                {
-                    message = "The new connections could not be started: " + failure + "\r\n\r\nThe previous connections did not start either: " + failedAgain;
-                }
-            }
-            catch (Exception e)
-            {
-                message = "The new connections could not be started: " + failure + "\r\n\r\nThe previous file could not be restored: " + e.Message;
-            }
-            return message;
         }
 
         // closes the manager's channels and starts them again from the file; null when all started
