@@ -275,6 +275,39 @@ namespace BACnetLibrary
             mgr.SendWhoIsGlobalBroadcast(null);
         }
 
+        /// <summary>
+        /// I-Am-Router-To-Network for networks, broadcast on the local network of every channel (as a router announces itself, 6.6.3.3)
+        /// </summary>
+        public static void SendIAmRouter(this BACnetManager mgr, List<ushort> networks)
+        {
+            mgr.BroadcastOnAllChannels(cc => OutgoingMessages.Build(new NetworkMessageIAmRouterToNetwork(new List<ushort>(networks ?? new List<ushort>())), null, true));
+        }
+
+        /// <summary>
+        /// What-Is-Network-Number, broadcast on the local network of every channel (it is never routed, 6.4.19)
+        /// </summary>
+        public static void SendWhatIsNetworkNumber(this BACnetManager mgr)
+        {
+            mgr.SendWhatIsNetworkNumberLocalBroadcast();
+        }
+
+        /// <summary>
+        /// Who-Is for the device instances low..high, along route (a node, or a remote network's broadcast through its router)
+        /// </summary>
+        public static void SendWhoIs(this BACnetManager mgr, BACnetRoute route, uint low, uint high)
+        {
+            if (route == null) return;
+            mgr.Send(route, OutgoingMessages.WhoIs(route.destinationAddressForNPCI, 255, low, high, false));
+        }
+
+        /// <summary>
+        /// Whether the node at route is on one of our local networks, so that a router's local broadcasts reach us
+        /// </summary>
+        public static bool IsNearSideRouter(this BACnetRoute route)
+        {
+            return route != null && route.isOnLocalBACnetNetwork;
+        }
+
         static void SendNetworkMessage(BACnetManager mgr, BACnetRoute route, MessageTypeNet message)
         {
             if (route == null) return;

@@ -2,7 +2,7 @@
 // BACnetBlind/Diagnostic_SAck_NetworkLayer.cs, BC_10_2_1, BC_10_2_4_8, BITS_00309, BTL IG 2.15-A) build them (clause 6.4):
 // new BACnetOutPacket(node or manager, [route,] NETWORK_MESSAGE_TYPE), networkMessage.AddNetworkNumber, SetSourceAddress (SNET/SADR,
 // as a router forwarding from a remote network), SetVendorID, SetNetworkLayerMessageFunction; then EncodeAndSendPacket().
-// Also the sends, waits and short names those diagnostics call.
+// Also the waits and short names those diagnostics call.
 using System;
 using System.Collections.Generic;
 using BaseLibrary;
@@ -229,45 +229,6 @@ namespace BACnetLibrary
             if (x != null) return x;
             if (!timeoutTolerated) throw new TimeoutException(name + ": no " + service + " within " + timeout + " ms");
             return new ExchangeTypeTimeout(filterNode?.bacnetRoute, name + ": no " + service + " within " + timeout + " ms");
-        }
-    }
-
-    /// <summary>
-    /// The network layer sends the router diagnostics call on the manager and on routes
-    /// </summary>
-    public static class RouterDiagnosticsSends
-    {
-        /// <summary>
-        /// I-Am-Router-To-Network for networks, broadcast on the local network of every channel (as a router announces itself, 6.6.3.3)
-        /// </summary>
-        public static void SendIAmRouter(this BACnetManager mgr, List<ushort> networks)
-        {
-            mgr.BroadcastOnAllChannels(cc => OutgoingMessages.Build(new NetworkMessageIAmRouterToNetwork(new List<ushort>(networks ?? new List<ushort>())), null, true));
-        }
-
-        /// <summary>
-        /// What-Is-Network-Number, broadcast on the local network of every channel (it is never routed, 6.4.19)
-        /// </summary>
-        public static void SendWhatIsNetworkNumber(this BACnetManager mgr)
-        {
-            mgr.SendWhatIsNetworkNumberLocalBroadcast();
-        }
-
-        /// <summary>
-        /// Who-Is for the device instances low..high, along route (a node, or a remote network's broadcast through its router)
-        /// </summary>
-        public static void SendWhoIs(this BACnetManager mgr, BACnetRoute route, uint low, uint high)
-        {
-            if (route == null) return;
-            mgr.Send(route, OutgoingMessages.WhoIs(route.destinationAddressForNPCI, 255, low, high, false));
-        }
-
-        /// <summary>
-        /// Whether the node at route is on one of our local networks, so that a router's local broadcasts reach us
-        /// </summary>
-        public static bool IsNearSideRouter(this BACnetRoute route)
-        {
-            return route != null && route.isOnLocalBACnetNetwork;
         }
     }
 }

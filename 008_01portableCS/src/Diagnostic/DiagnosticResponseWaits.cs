@@ -4,8 +4,9 @@ using BACnetLibrary;
 namespace Diagnostics
 {
     /// <summary>
-    /// The forms of WaitForPacket and WaitForResponse with named arguments (timeout_ms, ignoreAbortMessages, ...) that the
-    /// array and ReadPropertyMultiple diagnostics (dist/DiagnosticActive.cs) call
+    /// The forms of WaitForPacket and WaitForResponse with named arguments that the array and ReadPropertyMultiple
+    /// diagnostics (dist/DiagnosticActive.cs: timeout_ms, ignoreAbortMessages, ...) and the Who-Is diagnostics
+    /// (BITS_0045x, BITS_0046x, BITS_02001: dataFromDevice, dataFromIUT, ...) call
     /// </summary>
     public partial class Diagnostic
     {
@@ -40,6 +41,20 @@ namespace Diagnostics
                 metaCommentsDiagnostic = rt.bacnetInPacket.metaComments;
             }
             return rt;
+        }
+
+        /// <summary>
+        /// WaitForPacket under the parameter names the Who-Is diagnostics spell: the same positions as WaitForPacket(timeout,
+        /// invokeID, badDecodeTolerated, timeoutsTolerated, errorReturnsTolerated, unconfirmedService, filterDevice), handed on to
+        /// it. dataFromDevice = badDecodeTolerated; dataFromIUT = timeoutsTolerated (null on timeout, else TimeoutException);
+        /// deviceMustStillBeOnline = errorReturnsTolerated; messageType = the unconfirmed service awaited; speciificDeviceToIgnore
+        /// = filterDevice. timeout in ms, as a LingerTimer's remainingLingerTime.
+        /// </summary>
+        public BACnetInPacket WaitForPacket(int timeout, byte? invokeID, bool dataFromDevice, bool dataFromIUT, bool deviceMustStillBeOnline,
+            APDUUnconfirmedService.UNCONFIRMED_SERVICE? messageType, BACnetDevice speciificDeviceToIgnore = null)
+        {
+            return WaitForPacket((uint)Math.Max(0, timeout), invokeID, badDecodeTolerated: dataFromDevice, timeoutsTolerated: dataFromIUT, errorReturnsTolerated: deviceMustStillBeOnline,
+                unconfirmedService: messageType, filterDevice: speciificDeviceToIgnore);
         }
     }
 }
