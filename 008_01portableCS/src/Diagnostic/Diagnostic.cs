@@ -2594,7 +2594,7 @@ namespace Diagnostics {
 
 		public void MarkDiagnosticBusy() {
 			if (displayTreeNode != null) {
-				this.displayTreeNode.BackColor = Color.DodgerBlue;
+				shadowTreeViewDevices.TreeViewOnUI2.Invoke(new Action(() => this.displayTreeNode.BackColor = Color.DodgerBlue));
 			}
 		}
 
