@@ -256,13 +256,30 @@ namespace BACnetLibrary
         };
 
         /// <summary>
+        /// The object types that clause 12 gives the COV increments, COV_Period and Limit_Enable
+        /// </summary>
+        static readonly Dictionary<PROPERTY_ID, OBJECT_TYPE[]> typesWithProperty = new Dictionary<PROPERTY_ID, OBJECT_TYPE[]>
+        {
+            { PROPERTY_ID.PROP_COVINCREMENT, new[] { OBJECT_TYPE.OBJECT_ANALOG_INPUT, OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, OBJECT_TYPE.OBJECT_ANALOG_VALUE, OBJECT_TYPE.OBJECT_LOOP,
+                OBJECT_TYPE.OBJECT_PULSE_CONVERTER, OBJECT_TYPE.OBJECT_LARGE_ANALOG_VALUE, OBJECT_TYPE.OBJECT_INTEGER_VALUE, OBJECT_TYPE.OBJECT_POSITIVE_INTEGER_VALUE,
+                OBJECT_TYPE.OBJECT_LIGHTING_OUTPUT } },
+            { PROPERTY_ID.PROP_COV_PERIOD, new[] { OBJECT_TYPE.OBJECT_PULSE_CONVERTER } },
+            { PROPERTY_ID.PROP_CLIENT_COV_INCREMENT, new[] { OBJECT_TYPE.OBJECT_TRENDLOG } },
+            { PROPERTY_ID.PROP_LIMIT_ENABLE, new[] { OBJECT_TYPE.OBJECT_ANALOG_INPUT, OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, OBJECT_TYPE.OBJECT_ANALOG_VALUE,
+                OBJECT_TYPE.OBJECT_ACCUMULATOR, OBJECT_TYPE.OBJECT_PULSE_CONVERTER, OBJECT_TYPE.OBJECT_LARGE_ANALOG_VALUE, OBJECT_TYPE.OBJECT_INTEGER_VALUE,
+                OBJECT_TYPE.OBJECT_POSITIVE_INTEGER_VALUE } },
+        };
+
+        /// <summary>
         /// Could an object of this type have this property at all? The event reporting properties only exist on the types that
-        /// support intrinsic reporting (or are Event Enrollments); everything else is assumed possible.
+        /// support intrinsic reporting (or are Event Enrollments), the COV increments, COV_Period and Limit_Enable on the types
+        /// clause 12 gives them; everything else is assumed possible.
         /// </summary>
         public static bool couldHaveProperty(OBJECT_TYPE objectType, PROPERTY_ID propertyID)
         {
             if (requiredForAll.Contains(propertyID)) return true;
             if (eventReportingProperties.Contains(propertyID)) return intrinsicReporting.Contains(objectType);
+            if (typesWithProperty.TryGetValue(propertyID, out OBJECT_TYPE[] types)) return types.Contains(objectType);
             return true;
         }
 

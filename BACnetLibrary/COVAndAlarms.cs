@@ -144,7 +144,7 @@ namespace BACnetLibrary
             return notDateTimeTolerated;
         }
 
-        static DateTime? ToDateTime(BACnetDatatypeDate d, BACnetDatatypeTime t)
+        internal static DateTime? ToDateTime(BACnetDatatypeDate d, BACnetDatatypeTime t)
         {
             if (d == null || t == null || d.year == 255 || d.month < 1 || d.month > 12 || d.day < 1 || d.day > 31 || t.hour > 23 || t.minute > 59 || t.second > 59)
             {
@@ -991,15 +991,20 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// The device's time now, as far as we know it (our clock: the device is expected to be synchronised with it)
+        /// How far the device's clock is ahead of ours, as ConfirmRealTimeClockTimeEstablished found it (none until then)
+        /// </summary>
+        TimeSpan clockDifference;
+
+        /// <summary>
+        /// The device's time now, as far as we know it: our clock plus the difference found when the device's clock was established
         /// </summary>
         public DateTime realTimeClockTime
         {
-            get { return DateTime.Now; }
+            get { return DateTime.Now + clockDifference; }
         }
 
         /// <summary>
-        /// Reads the device's Local_Date and Local_Time, if it has them, and logs how far its clock is from ours
+        /// Reads the device's Local_Date and Local_Time, if it has them, and keeps how far its clock is from ours
         /// </summary>
         public void ConfirmRealTimeClockTimeEstablished()
         {
@@ -1007,7 +1012,9 @@ namespace BACnetLibrary
             RespType time = ReadPropertyResp(PROPERTY_ID.PROP_LOCAL_TIME, -1, true, true, defaultTimeoutMs, 1, null);
             BACnetDatatypeDate d = date.GetBACnetProperty()?.GetBACnetApplicationData() as BACnetDatatypeDate;
             BACnetDatatypeTime t = time.GetBACnetProperty()?.GetBACnetApplicationData() as BACnetDatatypeTime;
-            if (d == null || t == null)
+            DateTime? deviceTime = BACnetTimeStampChoice.ToDateTime(d, t);
+            clockDifference = deviceTime == null ? TimeSpan.Zero : deviceTime.Value - DateTime.Now;
+            if (deviceTime == null)
             {
                 Reports.MessageLog("The device does not tell its Local_Date and Local_Time; time stamps are checked against our clock", true);
                 return;
@@ -1273,11 +1280,11 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// True if an object of this type can have the property (the protocol revision is not yet taken into account)
+        /// True if an object of this type can have the property at this protocol revision
         /// </summary>
         public bool isPropertyPossible(PROPERTY_ID propertyID, uint protocolRevision)
         {
-            return couldHaveProperty(propObjectID.objectID.objectType, propertyID);
+            return isPropertyPossible(propObjectID.objectID.objectType, propertyID, protocolRevision);
         }
 
         public bool couldHaveProperty(PROPERTY_ID propertyID)

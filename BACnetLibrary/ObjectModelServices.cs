@@ -1038,10 +1038,12 @@ namespace BACnetLibrary
         }
 
         /// <summary>
-        /// Whether an object of the type can have the property at this protocol revision (required or optional)
+        /// Whether an object of the type can have the property at this protocol revision (required or optional);
+        /// Event_Detection_Enable came in at revision 13
         /// </summary>
         public static bool isPropertyPossible(OBJECT_TYPE objectType, PROPERTY_ID propertyID, uint protocolRevision)
         {
+            if (propertyID == PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE && protocolRevision < 13) return false;
             return PropertiesRequired(objectType, protocolRevision).Contains(propertyID) || couldHaveProperty(objectType, propertyID);
         }
     }

@@ -202,6 +202,27 @@ namespace BACnet_Site_Auditor.Tests
         }
 
         /// <summary>
+        /// A device whose clock is an hour ahead of ours (stand-in 460002 on 47862): once its clock is established, the
+        /// alarm diagnostics take its time, not ours, for the time stamps they expect
+        /// </summary>
+        [Fact]
+        public void TheDevicesClockIsTakenAsItsLocalDateAndTimeShowIt()
+        {
+            fx.devices.Start(460002, 47862, "Clock ahead", options: "--clockoffset 3600");
+            try
+            {
+                BACnetDevice dev = fx.Discover(460002, 47862).device;
+                Assert.InRange((dev.realTimeClockTime - DateTime.Now).TotalSeconds, -1, 1);
+                dev.ConfirmRealTimeClockTimeEstablished();
+                Assert.InRange((dev.realTimeClockTime - DateTime.Now).TotalSeconds, 3598, 3601);
+            }
+            finally
+            {
+                fx.devices.Stop(460002);
+            }
+        }
+
+        /// <summary>
         /// The three BACnetTimeStamp choices: their octets, decoded back, and compared with a time
         /// </summary>
         [Fact]

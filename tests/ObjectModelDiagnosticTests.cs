@@ -156,6 +156,25 @@ namespace BACnet_Site_Auditor.Tests
             Assert.Equal(new byte[] { 0x0C, 0, 0, 0, 1, 0x19, 85, 0x3C, 0x02, 0x06, 0xDD, 0xD1 }, b.ToArray());
         }
 
+        [Fact]
+        public void PropertiesAnObjectMayHaveFollowClause12AndTheProtocolRevision()
+        {
+            Assert.True(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_ANALOG_INPUT, PROPERTY_ID.COV_Increment));
+            Assert.False(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_BINARY_INPUT, PROPERTY_ID.COV_Increment));
+            Assert.True(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_PULSE_CONVERTER, PROPERTY_ID.COV_Period));
+            Assert.False(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_ANALOG_VALUE, PROPERTY_ID.COV_Period));
+            Assert.True(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_TRENDLOG, PROPERTY_ID.PROP_CLIENT_COV_INCREMENT));
+            Assert.False(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_ANALOG_INPUT, PROPERTY_ID.PROP_CLIENT_COV_INCREMENT));
+            Assert.True(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_ACCUMULATOR, PROPERTY_ID.PROP_LIMIT_ENABLE));
+            Assert.False(BACnetObject.couldHaveProperty(OBJECT_TYPE.OBJECT_BINARY_VALUE, PROPERTY_ID.PROP_LIMIT_ENABLE));
+            // Event_Detection_Enable came in at protocol revision 13
+            Assert.False(BACnetObject.isPropertyPossible(OBJECT_TYPE.OBJECT_ANALOG_INPUT, PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE, 12));
+            Assert.True(BACnetObject.isPropertyPossible(OBJECT_TYPE.OBJECT_ANALOG_INPUT, PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE, 13));
+            BACnetObject bi = new BACnetObject(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_BINARY_INPUT, 1));
+            Assert.False(bi.isPropertyPossible(PROPERTY_ID.PROP_LIMIT_ENABLE, 14));
+            Assert.True(bi.isPropertyPossible(PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE, 13));
+        }
+
         static byte[] Encoded(BACnetDatatype value)
         {
             BuildBufferBase b = new BuildBufferBase();

@@ -25,9 +25,9 @@ namespace BACnet_Site_Auditor.Tests
             }
         }
 
-        public void Start(uint instance, int port, string name, string broadcast = "127.255.255.255")
+        public void Start(uint instance, int port, string name, string broadcast = "127.255.255.255", string options = "")
         {
-            ProcessStartInfo psi = new ProcessStartInfo("node", string.Format("device.js --port {0} --instance {1} --name \"{2}\" --broadcast {3}", port, instance, name, broadcast));
+            ProcessStartInfo psi = new ProcessStartInfo("node", string.Format("device.js --port {0} --instance {1} --name \"{2}\" --broadcast {3} {4}", port, instance, name, broadcast, options));
             psi.WorkingDirectory = Path.Combine(RepositoryDirectory, "stubs", "bacnet-device");
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;

@@ -17,7 +17,7 @@ const { ObjectType: O, PropertyIdentifier: P, ApplicationTag: T, ErrorClass: EC,
   NpduControlBit, Segmentation, EngineeringUnits: U, ASN1_ARRAY_ALL: ALL, ASN1_MAX_INSTANCE } = bacnet;
 
 // ---- command line
-const opt = { address: '0.0.0.0', port: '47808', instance: '389001', name: '', broadcast: '127.255.255.255', vendor: '999' };
+const opt = { address: '0.0.0.0', port: '47808', instance: '389001', name: '', broadcast: '127.255.255.255', vendor: '999', clockoffset: '0' };
 const argv = process.argv.slice(2);
 for (let i = 0; i < argv.length; i++) {
   const m = /^--([a-z]+)(?:=(.*))?$/.exec(argv[i]);
@@ -25,10 +25,11 @@ for (let i = 0; i < argv.length; i++) {
   opt[m[1]] = m[2] !== undefined ? m[2] : argv[++i];
   if (opt[m[1]] === undefined) die(`option --${m[1]} needs a value`);
 }
-const port = +opt.port, instance = +opt.instance, vendor = +opt.vendor;
+const port = +opt.port, instance = +opt.instance, vendor = +opt.vendor, clockOffset = +opt.clockoffset;
 if (!(port > 0 && port < 65536)) die('bad --port');
 if (!(instance >= 0 && instance < ASN1_MAX_INSTANCE)) die('bad --instance');
 if (!(vendor >= 0 && vendor <= 0xffff)) die('bad --vendor');
+if (!Number.isFinite(clockOffset)) die('bad --clockoffset');
 const [bcHost, bcPort = String(port)] = opt.broadcast.split(':');
 if (!isLoopback(bcHost) || !(+bcPort > 0 && +bcPort < 65536)) die('--broadcast must be a 127.x.x.x address (optionally :port)');
 const broadcast = `${bcHost}:${bcPort}`;
@@ -137,13 +138,14 @@ function propsOf(o) {   // [required, optional]
     P.VENDOR_IDENTIFIER, P.MODEL_NAME, P.FIRMWARE_REVISION, P.APPLICATION_SOFTWARE_VERSION, P.PROTOCOL_VERSION,
     P.PROTOCOL_REVISION, P.PROTOCOL_SERVICES_SUPPORTED, P.PROTOCOL_OBJECT_TYPES_SUPPORTED, P.OBJECT_LIST,
     P.MAX_APDU_LENGTH_ACCEPTED, P.SEGMENTATION_SUPPORTED, P.APDU_TIMEOUT, P.NUMBER_OF_APDU_RETRIES,
-    P.DEVICE_ADDRESS_BINDING, P.DATABASE_REVISION, P.PROPERTY_LIST], [P.LOCATION, P.DESCRIPTION]];
+    P.DEVICE_ADDRESS_BINDING, P.DATABASE_REVISION, P.PROPERTY_LIST], [P.LOCATION, P.DESCRIPTION, P.LOCAL_DATE, P.LOCAL_TIME]];
   const k = KIND[o.type];
   return [[P.OBJECT_IDENTIFIER, P.OBJECT_NAME, P.OBJECT_TYPE, P.PRESENT_VALUE, P.STATUS_FLAGS, P.EVENT_STATE, P.OUT_OF_SERVICE,
     ...(k.bin || k.ms ? [] : [P.UNITS]), ...(k.ms ? [P.NUMBER_OF_STATES] : []),
     ...(k.bin && o.type !== O.BINARY_VALUE ? [P.POLARITY] : []), ...(k.cmd ? [P.PRIORITY_ARRAY, P.RELINQUISH_DEFAULT] : []),
     P.PROPERTY_LIST], [P.DESCRIPTION, ...(k.ms ? [P.STATE_TEXT] : [])]];
 }
+const clock = () => new Date(Date.now() + clockOffset * 1000);   // this machine's clock, --clockoffset seconds ahead
 const presentValue = (o) => (o.pa ? o.pa.find((x) => x !== null) ?? o.rd : o.pv);
 
 class BacError { constructor(cls, code) { this.cls = cls; this.code = code; } }
@@ -180,6 +182,8 @@ function value(o, pid) {
     case P.NUMBER_OF_APDU_RETRIES: return [uns(3)];
     case P.DEVICE_ADDRESS_BINDING: return [];
     case P.DATABASE_REVISION: return [uns(o.dbRevision)];
+    case P.LOCAL_DATE: return [v(T.DATE, clock())];
+    case P.LOCAL_TIME: return [v(T.TIME, clock())];
     case P.PRESENT_VALUE: return [v(tag, presentValue(o))];
     case P.STATUS_FLAGS: return [bits(4, o.oos ? [3] : [])];   // in-alarm, fault, overridden, out-of-service
     case P.EVENT_STATE: return [enm(0)];
