@@ -88,31 +88,36 @@ namespace BACnet_Site_Auditor.Tests
         }
 
         [Fact]
-        public void BTAstartupMessageIsSentOnlyWhenEnabled()
+        public void BTAPacketsGoToTheBTAAddressOnlyWhenEnabled()
         {
-            // The BTA channel's broadcast address is this machine, so the packet comes back to the test's listener
+            // no BTA channel, as in the program: the packets go to the setting btaAddress (this machine), port 41797
             using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 41797)))
+            using (OurSocket socket = new OurSocket("127.0.0.1", 47990))
             {
                 listener.Client.ReceiveTimeout = 2000;
                 OurSocket.throttle = 0;
-                BACnetTrafficAnalyzer.btaChannel = new PhysChannelUDP(new OurSocket("127.0.0.1", 47990), IPAddress.Loopback);
+                IPEndPoint peer = new IPEndPoint(IPAddress.Loopback, 47990);
+                byte[] whoIs = { 0x81, 0x0b, 0x00, 0x08, 0x01, 0x00, 0x10, 0x08 };
                 try
                 {
                     BACnetTrafficAnalyzer.enableBTA = false;
                     BACnetTrafficAnalyzer.SendBTAstartupMessage("not sent");
+                    socket.OurSendTo(whoIs, whoIs.Length, peer, null);
                     BACnetTrafficAnalyzer.enableBTA = true;
                     BACnetTrafficAnalyzer.SendBTAstartupMessage("Site Auditor started");
+                    socket.OurSendTo(whoIs, whoIs.Length, peer, null);
+                    // the first packet that arrives is the one sent when enabled
                     IPEndPoint from = null;
                     byte[] packet = listener.Receive(ref from);
                     Assert.Equal((int)BTApacketType.TextMsgBTCtest, BuildBufferBase.DecodeUInt16(packet, 0));
                     Assert.Equal("Site Auditor started", System.Text.Encoding.ASCII.GetString(packet, 22, packet.Length - 22));
-                    Assert.Equal(47990, from.Port);
+                    packet = listener.Receive(ref from);
+                    Assert.Equal((int)BTApacketType.BACstd, BuildBufferBase.DecodeUInt16(packet, 0));
+                    Assert.Equal(whoIs, packet.AsSpan(packet.Length - whoIs.Length).ToArray());
                 }
                 finally
                 {
                     BACnetTrafficAnalyzer.enableBTA = false;
-                    BACnetTrafficAnalyzer.btaChannel.commChannelSocket.Close();
-                    BACnetTrafficAnalyzer.btaChannel = null;
                 }
             }
         }

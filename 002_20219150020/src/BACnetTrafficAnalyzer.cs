@@ -226,7 +226,7 @@ namespace BaseLibrary
                 try
                 {
                     Reports.MessageTodo("mxxxx - this is not a satisfactory broadcast - will only b'cast on one of the interfaces", new DateTime(2021, 8, 21));
-                    IPAddress addr = IPAddress.Broadcast;
+                    IPAddress addr = IPAddress.Parse(Properties.Settings.Default.btaAddress);
                     udpc.Send(bbuf.buildbuf, bbuf.ptr, new IPEndPoint(addr, 41797));
                 }
                 catch (Exception)
