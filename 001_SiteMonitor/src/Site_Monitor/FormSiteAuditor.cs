@@ -349,6 +349,9 @@ namespace BACnet_Site_Auditor
             catch (Exception e2)
                 {
                 Reporters.Reports.MessagePanic ("m2157", e2);
+                ListViewItem lvi1 = new ListViewItem ("*");
+                while (lvi1.SubItems.Count < ((ListView) sender).Columns.Count) lvi1.SubItems.Add ("*");
+                e.Item = lvi1;
                 }
 
 
@@ -592,7 +595,7 @@ namespace BACnet_Site_Auditor
             {
 
             var entry = FindFocusDev ();
-            if (entry != null)
+            if (entry != null && entry.data.responseMeasurementList.Count > 0)
                 {
                 var maxval = entry.data.responseMeasurementList.Max ();
                 entry.data.responseMeasurementList.RemoveAll (i => Math.Abs (i - maxval) < 0.00001);        // cant directly compare floats
@@ -923,6 +926,7 @@ namespace BACnet_Site_Auditor
             SiteAnalyzers.startToMeasure = true;
 
             SiteAnalyzers.tmrMeasure.Interval = SiteAnalyzers.pollInterval;
+            SiteAnalyzers.tmrMeasure.Elapsed -= new System.Timers.ElapsedEventHandler (SiteAnalyzers.tmrMeasure_Elapsed);
             SiteAnalyzers.tmrMeasure.Elapsed += new System.Timers.ElapsedEventHandler (SiteAnalyzers.tmrMeasure_Elapsed);
             SiteAnalyzers.tmrMeasure.Start ();
             }
