@@ -81,6 +81,7 @@ namespace BaseLibrary
 
         public void Stop()
         {
+            this.switchToConsec.Stop();
             this.timer.Stop();
             this.stopwatch.Stop();
         }
