@@ -235,7 +235,7 @@ namespace BaseLibrary{
         public static bool doesValidFileExist(string filename)
         {
 
-            bool value = (!String.IsNullOrEmpty(filename) && filename.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && !File.Exists(filename));
+            bool value = (!String.IsNullOrEmpty(filename) && filename.IndexOfAny(Path.GetInvalidPathChars()) < 0 && File.Exists(filename));
             if (!value)
             {
                 MessageBox.Show("The filename you entered does not seem exist, or be valid", "Illegal Filename", MessageBoxButtons.OK);
