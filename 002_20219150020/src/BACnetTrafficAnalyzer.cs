@@ -13,7 +13,7 @@ namespace BaseLibrary
 	{
 		public BTApacket(BTApacketType type)
 		{
-			AddUInt16(67);
+			AddUInt16((ushort)type);
 		}
 	}
 	public static class BACnetTrafficAnalyzer
