@@ -91,7 +91,7 @@ namespace BaseLibrary
         public BuildBufferBase(BuildBufferBase oldBuf)
 		{
 			buildbuf = new byte[SizeofEthernetFrame];
-			Array.Copy(oldBuf.buildbuf, this.buildbuf, SizeofEthernetFrame);
+			Array.Copy(oldBuf.buildbuf, this.buildbuf, Math.Min(SizeofEthernetFrame, oldBuf.buildbuf.Length));
 		}
 
 		/// <summary>
@@ -279,7 +279,7 @@ namespace BaseLibrary
 		}
 		public void AddUInt64(uint val)
 		{
-			AddInt32((int)val);
+			AddInt32(0);
 			AddInt32((int)val);
 		}
 		public void AddInt16(int val)
@@ -359,6 +359,8 @@ namespace BaseLibrary
         {
 			int len = strval.Length;
 			if (len > maxLen) { len = maxLen; }
+			int charCount = len;
+			len = Encoding.UTF8.GetByteCount(strval.Substring(0, charCount));
 			if (len <= 3)
 				buildbuf[ptr++] = (byte)(len+1);
 			else
@@ -368,7 +370,7 @@ namespace BaseLibrary
             }
 			buildbuf[ptr++] = 0;
 			UTF8Encoding utf8 = new UTF8Encoding();
-			utf8.GetBytes(strval, 0, len, buildbuf, ptr);
+			utf8.GetBytes(strval, 0, charCount, buildbuf, ptr);
 			ptr += len;
 		}
 		public virtual string DecodeString()
