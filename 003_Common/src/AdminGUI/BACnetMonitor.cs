@@ -199,6 +199,7 @@ namespace CommonSiteAnalyzers {
             lock (SiteAnalyzers.monitoredDeviceList) {
                 foreach (BACnetMonitor mon in SiteAnalyzers.monitoredDeviceList) {
                     BACnetRoute mrte = mon.BACnetNodeBeingMonitored.bacnetRouteUncertain;
+                    if (mrte == null) continue;
                     BACnetAddress maddr = mrte.bacnetAddress;
                     if (maddr.mac is BACnetMACaddressIPEP) {
                         if (((BACnetMACaddressIPEP)maddr.mac).ipEndPoint.Equals(ipEndPoint)) {
