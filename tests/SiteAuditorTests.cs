@@ -370,4 +370,30 @@ namespace BACnet_Site_Auditor.Tests
             Assert.Equal(123, reopened.Columns[0].Width);
         }
     }
+
+    public class PollStatisticsTests
+    {
+        [Fact]
+        public void FailuresCountEveryTryTheAverageOnlyTheAnsweredOnes()
+        {
+            CritStats stats = new CritStats();
+            MethodInfo failure = typeof(CritStats).GetMethod("UpdateFailureMeasurements", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo answer = typeof(CritStats).GetMethod("UpdateMeasurements", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo accumulate = typeof(CritStats).GetMethod("AccumulateMeasurements", BindingFlags.Instance | BindingFlags.NonPublic);
+            failure.Invoke(stats, null);
+            failure.Invoke(stats, null);
+            // a device that has never answered fails every try
+            Assert.Equal(100, stats.failsPercentage);
+            answer.Invoke(stats, new object[] { 30.0 });
+            answer.Invoke(stats, new object[] { 10.0 });
+            Assert.Equal(50, stats.failsPercentage);
+            Assert.Equal(20, stats.averageResponse);
+
+            // a device without answers leaves the accumulated minimum alone
+            CritStats total = new CritStats();
+            accumulate.Invoke(total, new object[] { stats });
+            accumulate.Invoke(total, new object[] { new CritStats() });
+            Assert.Equal(10, total.minMilliseconds);
+        }
+    }
 }

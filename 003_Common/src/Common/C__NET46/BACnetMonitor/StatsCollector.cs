@@ -151,7 +151,7 @@ namespace CommonSiteAnalyzers {
           this.pingSeqTimeouts = 0;
           }
         this.pingTotMilliseconds += timeInMilliseconds;
-        this.pingMinMilliseconds  = Math.Min(this.pingMinMilliseconds, timeInMilliseconds);
+        this.pingMinMilliseconds  = Math.Min(this._pingMinMilliseconds, timeInMilliseconds);
         if (timeInMilliseconds > this.pingMaxMilliseconds) {
           this.pingMaxMilliseconds = timeInMilliseconds;
           }
@@ -190,7 +190,7 @@ namespace CommonSiteAnalyzers {
           if (this.tries == 0)
             return 0;
           if (this.responses == 0)
-            return 0;
+            return 100;
           return (double)this.timeouts / (double)this.tries * 100;
           }
         }
@@ -201,23 +201,23 @@ namespace CommonSiteAnalyzers {
           if (this.pingTries == 0)
             return 0;
           if (this.pingResponses == 0)
-            return 0;
+            return 100;
           return (double)this.pingTimeouts / (double)this.pingTries * 100;
           }
         }
       }
     public double averageResponse {
       get {
-        if (this.tries == 0)
+        if (this.responses == 0)
           return 0;
-        return this.totMilliseconds / (double)this.tries;
+        return this.totMilliseconds / (double)this.responses;
         }
       }
     internal double averagePingResponse {
       get {
-        if (this.pingTries == 0)
+        if (this.pingResponses == 0)
           return 0;
-        return this.pingTotMilliseconds / (double)this.pingTries;
+        return this.pingTotMilliseconds / (double)this.pingResponses;
         }
       }
     public double worstFailPercentage = 0;
@@ -234,8 +234,8 @@ namespace CommonSiteAnalyzers {
       if (this.maxMilliseconds < newstat.maxMilliseconds)
         this.maxMilliseconds = newstat.maxMilliseconds;
 
-      if (this._minMilliseconds > newstat.minMilliseconds)
-        this.minMilliseconds = newstat.minMilliseconds;
+      if (this._minMilliseconds > newstat._minMilliseconds)
+        this.minMilliseconds = newstat._minMilliseconds;
 
       if (newstat.firstResponse < this.firstResponse || this.firstResponse == default(DateTime))
         this.firstResponse = newstat.firstResponse;
