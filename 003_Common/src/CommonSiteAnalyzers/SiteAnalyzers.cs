@@ -442,8 +442,11 @@ namespace CommonSiteAnalyzers
                                     ushort nextNet = netNumberList.Dequeue();
                                     netNumberList.Enqueue(nextNet);
                                     BACnetMonitor nextDev = devicePollQueue.FirstOrDefault(p => p.bacnetRoute.bacnetAddress.networkNumber == nextNet);
-                                    devicePollQueue.RemoveFromQueue(nextDev);
-                                    PollThatDevice(nextDev);
+                                    if (nextDev != null)
+                                    {
+                                        devicePollQueue.RemoveFromQueue(nextDev);
+                                        PollThatDevice(nextDev);
+                                    }
                                 }
                                 measureState = 0;
                                 break;
@@ -887,8 +890,8 @@ namespace CommonSiteAnalyzers
                             if (sw.ElapsedMilliseconds < timeInterval)
                             {
                                 Thread.Sleep(timeInterval - (int)sw.ElapsedMilliseconds);
-                                sw.Restart();
                             }
+                            sw.Restart();
                         }
                         first = false;
                         if (paused || freeze) { Thread.Sleep(200); continue; }
