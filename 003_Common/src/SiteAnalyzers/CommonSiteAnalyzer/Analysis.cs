@@ -26,9 +26,9 @@ namespace CommonSiteAnalyzers
         {
             if (!string.IsNullOrEmpty(record))
             {
-                if (record.Contains(','))
+                if (record.Contains(',') || record.Contains('\n') || record.Contains('\r'))
                 {
-                    fn.Write("\"" + record + "\"");
+                    fn.Write("\"" + record.Replace("\"", "\"\"") + "\"");
                 }
                 else
                 {
@@ -314,8 +314,7 @@ namespace CommonSiteAnalyzers
                                 WriteCSVrecord(outfile, dev.devDescriptor?.location);
                                 WriteCSVrecord(outfile, dev.devDescriptor?.version);
                                 WriteCSVrecordBestResult(outfile, dev?.bacnetDeviceObject?.propDescription?.ToString(), dev.devDescriptor?.description);
-                                outfile.Write(dev.devDescriptor?.notes);
-                                outfile.Write(",");
+                                WriteCSVrecord(outfile, dev.devDescriptor?.notes);
                                 outfile.Write(dev.devDescriptor?.isBBMD);
                                 outfile.Write(",");
                                 if (stats)
