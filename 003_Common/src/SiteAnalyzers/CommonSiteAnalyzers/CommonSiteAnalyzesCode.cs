@@ -225,6 +225,7 @@ namespace CommonSiteAnalyzers
             catch (Exception ex)
             {
                 Reports.MessagePanic("m2697", ex);
+                e.Item = DummyListViewItem(sender);
             }
         }
 
