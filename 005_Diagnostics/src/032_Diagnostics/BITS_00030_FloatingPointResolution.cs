@@ -86,17 +86,17 @@ namespace Diagnostics
             ao.WriteProperty( PROPERTY_ID.OUT_OF_SERVICE, new BACnetPropertyOutOfService(true));
 
             // does a float vary? completely or only in precision
-            if (!this.TestOneValue(ao, 12.22)) return;
-            if (!this.TestOneValue(ao, 28.4)) return;
-            if (!this.TestOneValue(ao, 33.33)) return;
-            if (!this.TestOneValue(ao, 50.0)) return;
+            bool passed = this.TestOneValue(ao, 12.22)
+                && this.TestOneValue(ao, 28.4)
+                && this.TestOneValue(ao, 33.33)
+                && this.TestOneValue(ao, 50.0);
 
             //  restore
             this.WritePresentValue(ao.propObjectID, ((BACnetPropertyTypeArray)(ao).priorityArray).values[0], 1, 3);
 
             ao.WriteProperty( PROPERTY_ID.OUT_OF_SERVICE,  preservedOOS);
 
-            this.MarkDiagnosticSuccess();
+            if (passed) this.MarkDiagnosticSuccess();
         }
 
         /// <summary>
