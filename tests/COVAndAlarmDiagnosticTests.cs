@@ -49,14 +49,14 @@ namespace BACnet_Site_Auditor.Tests
         }
 
         [Fact]
-        public void COVSubscriptionDiagnosticsStopAtTheLoginAndTheActiveSubscriptionsCheckPasses()
+        public void COVSubscriptionDiagnosticsStopAtTheLoginAndTheActiveSubscriptionsCheckFails()
         {
             List<Diagnostic> diags = fx.Run(typeof(BC_9_10_1_1_Register_for_Confirmed_COV_Notifications), typeof(BC_8_3_3_B_Unconfirmed_Change_of_Value_Notification_from_BO_Present_Value_Property),
                 typeof(BITS_00500_Are_Active_COV_Subscriptions_for_Device_Object_consistent), typeof(BITS_00501_If_Subscribe___COV_allowed_comma_confirm_COV_related_Properties_exist));
             AssertEnded<diagNotificationIgnore>(diags[0], LoginRefused);
             AssertEnded<diagNotificationIgnore>(diags[1], LoginRefused);
-            // SubscribeCOV is claimed and the Device object has Active_COV_Subscriptions
-            AssertEnded<diagNotificationSuccess>(diags[2], null);
+            // SubscribeCOV is claimed but the Device object has no Active_COV_Subscriptions
+            AssertEnded<diagNotificationFail>(diags[2], "Active_COV_Subscriptions property expected");
             // it depends on 9.10.1.1, which did not run
             AssertEnded<diagNotificationIgnore>(diags[3], "tpde01576");
         }

@@ -43,6 +43,8 @@ namespace Diagnostics
                     MarkDiagnosticSuccess();
                     return;
                 }
+                MarkDiagnosticFailed("Active_COV_Subscriptions property expected because COV is supported, unexpected response: " + resp.ToString());
+                return;
             }
             if (resp is RespTypeErrorPDU)
             {
