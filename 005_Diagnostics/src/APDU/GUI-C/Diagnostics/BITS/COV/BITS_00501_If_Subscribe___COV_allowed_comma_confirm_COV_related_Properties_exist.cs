@@ -35,7 +35,7 @@ namespace Diagnostics
                 return true;
             }
 
-            if (testObject.couldHaveProperty(PROPERTY_ID.PROP_CLIENT_COV_INCREMENT))
+            if (testObject.couldHaveProperty(PROPERTY_ID.PROP_COVINCREMENT))
             {
                 Log(string.Format("Confirming that {0} exist", cm_ObjectPropertyPair(testObject, PROPERTY_ID.PROP_COVINCREMENT)));
                 RespType resp = testObject.ReadPropertyResp(PROPERTY_ID.PROP_COVINCREMENT);
