@@ -241,11 +241,13 @@ namespace Diagnostics {
                         StartWait("Waiting Notification Fail Time = {0} seconds for a Notification", notificationFailTime);
                         notification = WaitEvent((uint)( notificationFailTime * 1000),  confirmed);
                         if (notification is ReqTypeTimeout) {
+                                EndWait();
+                                MarkDiagnosticFailed(string.Format("No TO_NORMAL notification received from {0}. Test fails.", testObject));
                                 return;
                         }
                         EndWait();
 
-                        if (!CheckEvent(notification, testObject, notificationClassObject, stepEightTimestamp,
+                        if (!CheckEvent(notification, testObject, notificationClassObject, stepEighteenTimestamp,
                                                                                              confirmed,
                                                                                              EVENT_TYPE.CHANGE_OF_STATE,
                                                                                              NOTIFY_TYPE.ALARM,
