@@ -80,6 +80,7 @@ namespace Diagnostics
             }
             invokeIDSent = packet.EncodeAndSendConfirmedServicePacket();
             resp = WaitForResponse(5000, true, false, false, invokeIDSent);
+            if (checker.CheckForQuit("tpde01496", resp)) return;
 
             // Confirm the elements added
             resp = targetObject.ReadPropertyResp(PROPERTY_ID.RecipientList, -1);
@@ -304,7 +305,7 @@ namespace Diagnostics
             Diagnostic.Log("Step 5: Reading back freshly written Effective Period", useTimeStamp: true);
             resp = targetObject.ReadPropertyResp(PROPERTY_ID.RecipientList, -1);
             // We're expecting one less element in the list than when we started
-            BACnetPropertyTypeList listAfterRemove = SanityCheckList("tpde00464", resp, originalList.values.Count - 1);
+            BACnetPropertyTypeList listAfterRemove = SanityCheckList("tpde00464", resp, Math.Max(originalList.values.Count - 1, 0));
    
             int numWeirdDestinations = 0;
             foreach (BACnetDestination remaining in listAfterRemove.values)
