@@ -95,6 +95,11 @@ namespace Diagnostics
                         MarkDiagnosticFailed(string.Format("tpde01643 - {0} Objects are required to have Priority_Arrays. Test fails due to [{1}] response.", boi.objectType, Diagnostic.cm_FormatError(resp)));
                         return false;
                     }
+                    else
+                    {
+                        MarkDiagnosticFailed(string.Format("tpde00524 - Expected a 'Write Access Denied' Error PDU when attempting to write to Priority Array of {0}, not [{1}]", boi, resp));
+                        return false;
+                    }
                 }
                 else
                 {
