@@ -48,6 +48,7 @@ namespace Diagnostics
 
                 BACnetLibrary.BACnetPropertyEffectivePeriod bacnet_EffectivePeriod = new BACnetLibrary.BACnetPropertyEffectivePeriod(new DateTime(2016, 12, 12), new DateTime(2016, 12, 19));
                 Diagnostic.Log("Set Effective Period to " + bacnet_EffectivePeriod);
+                candidateObject.PushPropertyResponse(bacnet_EffectivePeriod);
 
                 string TS_Node3 = "tpde00179";
 
