@@ -50,7 +50,7 @@ namespace Diagnostics
                     return;
                 }
 
-                DateTime matchingTime = new DateTime(2016, 10, 29); // This matches the profile date - sets all bits in mask
+                DateTime matchingTime = new DateTime(2016, 11, 26); // This matches the profile date - sets all bits in mask
                 Diagnostic.Log(String.Format("1. Set IUT local time to test time T1 {0} that matches WNDay mask", matchingTime));
                 device.SetTimeLocal(matchingTime);
 
