@@ -94,6 +94,14 @@ namespace Diagnostics
 						continue;
 					}
 
+					if (!(resp is RespTypeSimpleAck))
+					{
+						MarkDiagnosticFailed(string.Format("Could not write property {0}, received [{1}]", cm_ObjectPropertyValueWrite(instance, oldcopyValue), resp));
+						success = true;
+						CheckStopOnError(success);
+						continue;
+					}
+
 					//expected to be read-only properties
 					if (((oldcopyValue.propertyID == PROPERTY_ID.PROP_OBJECT_IDENTIFIER)
 					     && (oldcopyValue.parentBACnetObject.propObjectID.objectID.objectType != 
