@@ -65,7 +65,7 @@ namespace Diagnostics
 
 					Log("Out_Of_Service is set, now checking the Flags");
 					BACnetPropertyStatusFlags oosFlags = newObject.ReadProperty(PROPERTY_ID.PROP_STATUS_FLAGS, -1, true) as BACnetPropertyStatusFlags;
-					if (!oosFlags.Value.outOfService)
+					if (oosFlags == null || !oosFlags.Value.outOfService)
 					{
 						MarkDiagnosticFailed(string.Format("tpde01320 - We wrote {0}.Out_of_Service=true, but the OOS flag of the Status_Flags property remains false. Test fails", newObject));
 						return;
