@@ -533,6 +533,7 @@ namespace Diagnostics
                 request = WaitEvent(notificationFailTime * 1000, confirmed);
                 if (request is ReqTypeTimeout)
                 {
+                    MarkDiagnosticFailed("Timeout waiting for a to-normal notification from " + testObject);
                     return;
                 }
                 EndWait();
