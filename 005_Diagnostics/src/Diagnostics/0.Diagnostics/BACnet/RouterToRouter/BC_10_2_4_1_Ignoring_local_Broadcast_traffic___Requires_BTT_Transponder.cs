@@ -28,6 +28,8 @@ namespace Diagnostics
             Log("Issue a Local Broadcast Who-Is and ensure that the BTT does not see it.");
             // ReSharper disable once AssignNullToNotNullAttribute
             bacnetManager.SendWhoIsLocalBroadcast();
+            Log("Give a second for the Who-Is to percolate");
+            Sleep(1000);
             bool whoIsSeenAtBTT = bttDiagnostics.ConfirmBTTsaw(APDUUnconfirmedService.UNCONFIRMED_SERVICE.WHO_IS);
             if (whoIsSeenAtBTT)
             {
