@@ -99,7 +99,7 @@ namespace BACnet_Site_Auditor.Tests
         {
             List<Diagnostic> diags = fx.Run(typeof(BC_7_3_2_23_3_2_Calendar_Entry_Date_Test), typeof(BC_7_3_2_8_3_Calendar_ǂ_WeekNDay),
                 typeof(BITS_00701_Write_Weekly_Schedule), typeof(BITS_01600_Trendlog_Trigger_Consistency));
-            AssertEnded(diags[0], typeof(diagNotificationIgnore), "because type is not supported");
+            AssertEnded(diags[0], typeof(diagNotificationIgnore), LoginCheck);
             AssertEnded(diags[1], typeof(diagNotificationIgnore), LoginCheck);
             AssertEnded(diags[2], typeof(diagNotificationIgnore), LoginCheck);
             AssertEnded(diags[3], typeof(diagNotificationSuccess), null);

@@ -11,7 +11,7 @@ namespace Diagnostics
         public BC_7_3_2_23_3_2_Calendar_Entry_Date_Test(myTreeNode deviceTreeNode)
             : base(deviceTreeNode)
         {
-            isWriteDiagnostic = false;
+            isWriteDiagnostic = true;
             isDeveloperOnly = false;
             requiresIUTbeRouter = false;
             requiresDeviceObject = true;
