@@ -28,6 +28,11 @@ namespace Diagnostics
             }
 
             BACnetPropertyObjectTypesSupported supportedObjectTypes = device.ReadProperty(PROPERTY_ID.PROP_PROTOCOL_OBJECT_TYPES_SUPPORTED, false) as BACnetPropertyObjectTypesSupported;
+            if (supportedObjectTypes == null)
+            {
+                MarkDiagnosticFailed("Could not read Protocol_Object_Types_Supported");
+                return;
+            }
 
             Diagnostic.Log("Making sure no unsupported Object appears");
             bool fail = false;
