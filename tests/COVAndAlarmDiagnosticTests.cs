@@ -85,7 +85,7 @@ namespace BACnet_Site_Auditor.Tests
             List<Diagnostic> diags = fx.Run(typeof(BC_9_1_2_3_A_ACKnonExistingObject), typeof(BITS_01200_Ack_Wrong_Alarm),
                 typeof(BC_9_1_1_1_A_Successful_Alarm_Acknowledgment_of_Confirmed_Event_Notifications_Using_the_Time_Form_AI_NOTIFY_ALARM));
             // the stand-in rejects AcknowledgeAlarm (unrecognized service)
-            AssertEnded<diagNotificationSuccess>(diags[0], "Reject message appropriate");
+            AssertEnded<diagNotificationIgnore>(diags[0], "Reject message appropriate");
             AssertEnded<diagNotificationSuccess>(diags[1], null);
             AssertEnded<diagNotificationIgnore>(diags[2], LoginRefused);
         }

@@ -59,7 +59,7 @@ namespace Diagnostics
                     if (respType is RespTypeRejectPDU)
                     {
                         ConfirmProtocolServicesSupportedRead();
-                        if (!device.propertyProtocolServices.GetService(SERVICES_SUPPORTED.SERVICE_SUPPORTED_GET_ALARM_SUMMARY))
+                        if (!device.propertyProtocolServices.GetService(SERVICES_SUPPORTED.SERVICE_SUPPORTED_ACKNOWLEDGE_ALARM))
                         {
                             MarkDiagnosticIgnore("tpde00576 - Acknowledge Alarm Service not supported, ignoring test");
                             return;
@@ -102,6 +102,7 @@ namespace Diagnostics
                     if (respType.CheckRejectReason(APDURejectPDU.REJECT_REASON.UNRECOGNIZED_SERVICE, out string reasonString))
                     {
                         MarkDiagnosticIgnore("tpde00725 - Alarm ACK service is not supported in this device. Reject message appropriate: " + reasonString);
+                        return;
                     }
 
                     else if ((respType is RespTypeErrorPDU))
