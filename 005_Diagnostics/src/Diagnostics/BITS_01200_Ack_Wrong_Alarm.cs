@@ -27,7 +27,7 @@ namespace Diagnostics
                 if (rt is RespTypeRejectPDU)
                     {
                     ConfirmProtocolServicesSupportedRead();
-                    if(!device.propertyProtocolServices.GetService(BACnetEnums.SERVICES_SUPPORTED.SERVICE_SUPPORTED_GET_ALARM_SUMMARY))
+                    if(!device.propertyProtocolServices.GetService(BACnetEnums.SERVICES_SUPPORTED.SERVICE_SUPPORTED_ACKNOWLEDGE_ALARM))
                         {
                         MarkDiagnosticIgnore("tpde00329 - Acknowledge Alarm Service not supported, ignoring test");
                         return;
