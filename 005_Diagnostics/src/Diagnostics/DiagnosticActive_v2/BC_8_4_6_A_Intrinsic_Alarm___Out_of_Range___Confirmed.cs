@@ -304,8 +304,8 @@ namespace Diagnostics
 
                 Diagnostic.Log("Waiting for " + xconfirmed + " Event Notification", true);
                 Diagnostic.Log(String.Format("7. WAIT(Time_Delay ({0}) + Notification_Fail_Time ({1})) for a notification", timeDelay.Value, notificationFailTime), true);
-                StartWait(null, notificationFailTime);
-                var req8 = WaitEvent(notificationFailTime * 1000u, confirmed);
+                StartWait(null, timeDelay.Value + notificationFailTime);
+                var req8 = WaitEvent(timeDelay.Value * 1000u + notificationFailTime * 1000u, confirmed);
                 if (req8 is ReqTypeTimeout)
                 {
                     MarkDiagnosticFailed("tpde01651 - Expected Notification did not arrive from " + testObject);
@@ -391,7 +391,11 @@ namespace Diagnostics
 
                 StartWait("19. Waiting Notification Fail Time = {0} seconds for a Notification", notificationFailTime);
                 var req22 = WaitEvent(notificationFailTime * 1000u, confirmed);
-                if (req22 is ReqTypeTimeout) return;
+                if (req22 is ReqTypeTimeout)
+                {
+                    MarkDiagnosticFailed("tpde01651 - Expected Notification did not arrive from " + testObject);
+                    return;
+                }
                 EndWait();
 
                 thisTestPassed = CheckEvent(req22, testObject, testNC, iTestNormal19, confirmed, EVENT_TYPE.EVENT_TYPE_OUT_OF_RANGE, NOTIFY_TYPE.NOTIFY_TYPE_ALARM, NOTIFY_TYPE.NOTIFY_TYPE_EVENT,
@@ -467,6 +471,9 @@ namespace Diagnostics
 
                 if (!(UpdateAutoOrManual("28.", manual, confirmed, true, targetValueDescription, testObject, newPv))) return;
 
+                var iToLowLimit32 = new BACnetDateTime(device.realTimeClockTime);
+                iToLowLimit32 = iToLowLimit32.AddSeconds(timeDelay.Value);
+
                 Diagnostic.Log("30. RECEIVE ConfirmedEventNotification-Request", true);
                 StartWait("Waiting Notification Fail Time = {0} seconds for a Notification", notificationFailTime);
                 var req33 = WaitEvent(notificationFailTime * 1000u, confirmed);
@@ -477,8 +484,6 @@ namespace Diagnostics
                 }
                 EndWait();
 
-                var iToLowLimit32 = new BACnetDateTime(device.realTimeClockTime);
-                iToLowLimit32 = iToLowLimit32.AddSeconds(timeDelay.Value);
                 thisTestPassed = CheckEvent(req33, testObject, testNC, iToLowLimit32, confirmed, EVENT_TYPE.EVENT_TYPE_OUT_OF_RANGE, NOTIFY_TYPE.NOTIFY_TYPE_ALARM, NOTIFY_TYPE.NOTIFY_TYPE_EVENT,
                     EVENT_STATE.EVENT_STATE_NORMAL, EVENT_STATE.EVENT_STATE_LOW_LIMIT, true, newPv, savedDeadband, savedLowLimit, null, fromFault: new bool?(false));
                 if (!thisTestPassed)
@@ -550,13 +555,17 @@ namespace Diagnostics
                     );
                 if (!(UpdateAutoOrManual("39.", manual, confirmed, true, targetValueDescription, testObject, newPv))) return;
 
-                StartWait("41. Waiting Notification Fail Time = {0} seconds for a Notification", notificationFailTime);
-                var req44 = WaitEvent(notificationFailTime * 1000u, confirmed);
-                if (req44 is ReqTypeTimeout) return;
-                EndWait();
-
                 var iToNormal43 = new BACnetDateTime(device.realTimeClockTime);
                 iToNormal43 = iToNormal43.AddSeconds(timeDelay.Value);
+
+                StartWait("41. Waiting Notification Fail Time = {0} seconds for a Notification", notificationFailTime);
+                var req44 = WaitEvent(notificationFailTime * 1000u, confirmed);
+                if (req44 is ReqTypeTimeout)
+                {
+                    MarkDiagnosticFailed("tpde00830 - Timeout waiting for expected notification");
+                    return;
+                }
+                EndWait();
 
                 thisTestPassed = CheckEvent(req44, testObject, testNC, iToNormal43, confirmed, EVENT_TYPE.EVENT_TYPE_OUT_OF_RANGE, NOTIFY_TYPE.NOTIFY_TYPE_ALARM, NOTIFY_TYPE.NOTIFY_TYPE_EVENT,
                      EVENT_STATE.EVENT_STATE_LOW_LIMIT, EVENT_STATE.EVENT_STATE_NORMAL, false, newPv, savedDeadband, savedLowLimit, null, fromFault: new bool?(false));
