@@ -93,7 +93,7 @@ namespace Diagnostics
             if (bacnetObject == null)
             {
                 MarkDiagnosticSkipOrIgnoreAccordingToDeviceType(String.Format("tpde00259 - No {0} Object found, that is not overridden or out-of-service, to test with. Test exiting", objType), false);
-                return false;
+                return true;
             }
 
             Diagnostic.Log(String.Format("Selected : {0}", bacnetObject), true);
@@ -117,7 +117,7 @@ namespace Diagnostics
                     }
 
                     BACnetPropertyStatusFlags statusFlags = BACnetObject.ReadProperty(PROPERTY_ID.STATUS_FLAGS, -1, true) as BACnetPropertyStatusFlags;
-                    if (!statusFlags.Value.outOfService)
+                    if (statusFlags == null || !statusFlags.Value.outOfService)
                     {
                         MarkDiagnosticFailed("tpde01302 - We wrote {0}.Out_of_Service=true, but the OOS flag of the Status_Flags property remains false. Test cannot continue and therefore fails", BACnetObject);
                         return false;
