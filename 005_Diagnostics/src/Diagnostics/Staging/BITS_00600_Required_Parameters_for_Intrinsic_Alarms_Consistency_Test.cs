@@ -224,7 +224,9 @@ namespace Diagnostics
             requiredPIDs.Add(PROPERTY_ID.PROP_EVENT_ENABLE);
             requiredPIDs.Add(PROPERTY_ID.PROP_ACKED_TRANSITIONS);
             requiredPIDs.Add(PROPERTY_ID.PROP_NOTIFY_TYPE);
-            requiredPIDs.Add(PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE);
+            uint revision = ConfirmProtocolRevisionRead(false);
+            if (BACnetObject.isPropertyPossible(objType, PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE, revision))
+                requiredPIDs.Add(PROPERTY_ID.PROP_EVENT_DETECTION_ENABLE);
    
             if (objType==BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_INPUT ||objType==BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_VALUE)
                 requiredPIDs.Add(PROPERTY_ID.PROP_ALARM_VALUE);
