@@ -81,10 +81,12 @@ namespace Diagnostics
 								return true;
 							}
 						}
-
-						Diagnostic.Log(String.Format("Cannot write {0}, resp is [{1}], ignoring.", Diagnostic.cm_ObjectPropertyValue(obj, origValue), resp));
-						return true;
-						// THIS WILL BE VERY COMMON - THE PROPERTY MAY NOT BE WRITABLE.
+						else
+						{
+							Diagnostic.Log(String.Format("Cannot write {0}, resp is [{1}], ignoring.", Diagnostic.cm_ObjectPropertyValue(obj, origValue), resp));
+							return true;
+							// THIS WILL BE VERY COMMON - THE PROPERTY MAY NOT BE WRITABLE.
+						}
 					}
 
 					BACnetProperty resaveValue = (BACnetProperty)origValue.Clone();
