@@ -39,6 +39,7 @@ namespace Diagnostics
             RespType response;
 
             bool oneSupportedObjectTypeDidNotRespondToCOVregistration = false;
+            bool oneSubscriptionSucceeded = false;
             if (!ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.SUBSCRIBE_COV) &&
                 !ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.SUBSCRIBE_COV_PROPERTY))
             {
@@ -109,6 +110,7 @@ namespace Diagnostics
 
                             //if we got here we have made a successful subscription (even if it is one that doesn't support COV, since this was a response to the cov subscription
                             candidateObject.supportsCOVforPV = true;
+                            oneSubscriptionSucceeded = true;
                             //We should now get a Confirmed or Unconfirmed COV Notification for this Subscription (expected within the Notification Fail Time Period)
                             //receive confirmed or unconfirmed COV notification
                             ReqType ind;
@@ -206,11 +208,15 @@ namespace Diagnostics
                     }
                 }//end foreach object type
 
-                //the test passes only if every unsubscribe was acknowledged
-                if (!oneSupportedObjectTypeDidNotRespondToCOVregistration)
+                //the test passes only if a subscription succeeded and every unsubscribe was acknowledged
+                if (oneSubscriptionSucceeded && !oneSupportedObjectTypeDidNotRespondToCOVregistration)
                 {
                     Diagnostic.Log("At least one subscription completed, so test passes");
                     MarkDiagnosticSuccess();
+                }
+                else if (!oneSubscriptionSucceeded)
+                {
+                    MarkDiagnosticSkippingTest("tpde01191 - Cannot test this device because there are no suitable BACnet Objects in this Device to test with");
                 }
 
             }//end we don't have empty list
