@@ -80,10 +80,11 @@ namespace Diagnostics
                     {
                         MarkDiagnosticIgnore($"tpde01238 - Cannot read {Diagnostic.cm_ObjectPropertyPair(candidateObject, PROPERTY_ID.COV_Increment)}, but SUBSCRIBE_COV protocol service shows supported. Assuming other objects do support COV else service would not be indicated. Just noting.");
                     }
-                    else
+                    else if (candidateObject.supportsCOVforPV.Value)
                     {
                         //we did determine COV support for this object, so we fail the test
                         MarkDiagnosticFailed($"tpde01384 - Cannot read {Diagnostic.cm_ObjectPropertyPair(candidateObject, PROPERTY_ID.COV_Increment)}, but we determined that this Object supports SUBSCRIBE_COV in depencency check. Test Fails.");
+                        return false;
                     }
                 }
                 else
