@@ -68,17 +68,22 @@ namespace Diagnostics
             }
 
             Diagnostic.Log(String.Format("Removing all {0} of those recipients that we have just added", c), true);
+            Boolean removeFailed = false;
             foreach (BACnetDatatype destination in addedValues.Skip(rlist.values.Count))
             {
                 RespType resp = o.RemoveListElement(PROPERTY_ID.PROP_RECIPIENT_LIST, destination);
                 if (resp is RespTypeError)
                 {
                     MarkDiagnosticFailed("tpde00409 - Unexpected error: " + resp);
+                    removeFailed = true;
                 }
             }
 
             Diagnostic.Log("Final count is " + c.ToString(), true);
-            MarkDiagnosticSuccess();
+            if (!removeFailed)
+            {
+                MarkDiagnosticSuccess();
+            }
             return;
         }
 
