@@ -22,7 +22,7 @@ namespace Diagnostics
 
         {
             BACnetRecipient recipient = new BACnetRecipient(((BACnetNode)device).bacnetManager.EstablishFirstUniqueTestNode());
-            ExecuteHelper(BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_VALUE, recipient, true);
+            ExecuteHelper(BACnetLibrary.BACnetEnums.OBJECT_TYPE.OBJECT_BINARY_VALUE, recipient, false);
         }
 
     }
