@@ -21,7 +21,7 @@ namespace Diagnostics
         protected override void Execute()
         {
             BACnetRecipient recipient = new BACnetRecipient(((BACnetNode)device).bacnetManager.EstablishFirstUniqueTestNode());
-            ExecuteHelper(OBJECT_TYPE.OBJECT_MULTI_STATE_VALUE, recipient, true);
+            ExecuteHelper(OBJECT_TYPE.OBJECT_MULTI_STATE_VALUE, recipient, false);
         }
 
     }
