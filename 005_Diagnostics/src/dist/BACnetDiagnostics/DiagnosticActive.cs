@@ -61,7 +61,7 @@ namespace Diagnostics
                         {
                             rt = WaitForResponse(5000, true, false, true, invokeID, null, bacnetNode);
                             if ((rt is RespTypeComplexAck) && (((RespTypeRead)rt).propertyRead.propertyID == bp.propertyID)) { loop = false; break; }
-                            if (rt is RespTypeTimeout) { loop = false; break; }
+                            if ((rt is RespTypeTimeout) || (rt is RespTypeError)) { loop = false; break; }
                         }
 
                         Diagnostic.LogStepIn();
@@ -173,7 +173,7 @@ namespace Diagnostics
             }
 
             Diagnostic.Log("Read was successful.", true);
-            MarkDiagnosticSuccess();
+            if (!diagnosticMarked) MarkDiagnosticSuccess();
         }
 
     }
@@ -392,7 +392,7 @@ namespace Diagnostics
                     break;
                 case BACnetInPacket.RESPONSE_STATUS.TIMEOUT:
                     MarkDiagnosticFailed("tpde00929 - Timeout");
-                    break;
+                    return;
 
             }
             if (ip.messageAPDU is APDUAbort)
