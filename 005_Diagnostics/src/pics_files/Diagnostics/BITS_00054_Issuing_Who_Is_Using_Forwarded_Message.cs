@@ -40,8 +40,12 @@ namespace Diagnostics
 
             if (ip is CommChannelBACnetBBMD)
             {
-                MarkDiagnosticFailed("tpde01310 - Unexpected response: " + resp);
-                Reporters.Reports.MessageTodo("m1757 - review this occurrence");
+                if (!(resp is ReqTypeTimeout))
+                {
+                    MarkDiagnosticFailed("tpde01310 - Unexpected response: " + resp);
+                    Reporters.Reports.MessageTodo("m1757 - review this occurrence");
+                    return;
+                }
   
             }
             else if (ip is CommChannelBACnetFDClient)
