@@ -53,7 +53,7 @@ namespace Diagnostics
             {
                 case BACnetInPacket.RESPONSE_STATUS.RECEIVED_RESPONSE:
                 case BACnetInPacket.RESPONSE_STATUS.ERROR_PACKET: break;
-                case BACnetInPacket.RESPONSE_STATUS.TIMEOUT: MarkDiagnosticFailed("tpde00976 - Timeout"); break;
+                case BACnetInPacket.RESPONSE_STATUS.TIMEOUT: MarkDiagnosticFailed("tpde00976 - Timeout"); return;
             }
 
             // Anything else is an error return.
