@@ -68,6 +68,9 @@ namespace Diagnostics
                   return;
                 }
               }
+              MarkDiagnosticFailed(string.Format(
+                "tpde01453 - Unexpected error response [{0}] reading Property List. Test fails.", r));
+              return;
             }
             else
             {
@@ -100,6 +103,9 @@ namespace Diagnostics
             {
               continue;
             }
+            MarkDiagnosticFailed("tpde01357 - Unexpected response: " + response2);
+            problemWithOneOrMoreObjects = true;
+            continue;
           }
           else
           {
