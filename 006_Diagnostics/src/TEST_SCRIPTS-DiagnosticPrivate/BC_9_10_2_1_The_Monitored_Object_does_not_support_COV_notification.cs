@@ -59,7 +59,11 @@ namespace Diagnostics
         MarkDiagnosticFailed("tpde00758 - Timeout ");
         return;
       }
-      else if (response is RespTypeRejectPDU)
+      else if (response is RespTypeRejectPDU &&
+               !(ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.SUBSCRIBE_COV, false, false) ||
+                 ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.SUBSCRIBE_COV_PROPERTY, false, false) ||
+                 ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.UNCONFIRMED_COV_NOTIFICATION, false, false) ||
+                 ConfirmProtocolServiceSupported(BACnetEnums.SERVICES_SUPPORTED.CONFIRMED_COV_NOTIFICATION, false, false)))
       {
         if (CheckRejectPDU(response, APDURejectPDU.REJECT_REASON.UNRECOGNIZED_SERVICE, true))
         {
@@ -109,6 +113,8 @@ namespace Diagnostics
             MarkDiagnosticSuccess(string.Format("Expected Error PDU [{0}] received. Test passes.", responseError));
             return;
           }
+          throw new ExceptionDiagFail("tpde00491 - Error Class is Object, but Error Code should be 'Optional_Functionality_Not_Supported'. Received: " +
+            responseError.errorCode);
         }
         else
         {
