@@ -114,7 +114,6 @@ namespace Diagnostics
                 continue;
               }
             }
-            else
             {
               d.MarkDiagnosticFailed(string.Format("tpde01471 - Unexpected error: {0} reading {1}", r1, objectID));
               problemWithOneOrMoreObjects = true;
