@@ -44,6 +44,7 @@ namespace Diagnostics
       if (device.bacnetDeviceObject == null || device.bacnetDeviceObject.propObjectID == null)
       {
         MarkDiagnosticFailed("tpde00793 - Device " + device + " does not have an Object ID property, yet it is not a router.");
+        return;
       }
       using (PacketQueue pq = new PacketQueue(device.bacnetManager, "BTL IG 2.15-A"))
       {
