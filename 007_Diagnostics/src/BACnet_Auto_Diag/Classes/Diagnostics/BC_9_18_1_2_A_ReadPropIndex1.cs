@@ -45,7 +45,7 @@ namespace Diagnostics
 
                 case BACnetInPacket.RESPONSE_STATUS.TIMEOUT:
                     MarkDiagnosticFailed("tpde00984 - Timeout");
-                    break;
+                    return;
             }
 
             BACnetPropertyObjectList propRead = bip.bacnetProperty as BACnetPropertyObjectList;
@@ -53,6 +53,7 @@ namespace Diagnostics
             if (propRead == null)
             {
                 MarkDiagnosticFailed("tpde00703 - Unexpected responseType in BACnet response (We were expecting an Object List)");
+                return;
             }
             MarkDiagnosticSuccess();
         } // Execute
