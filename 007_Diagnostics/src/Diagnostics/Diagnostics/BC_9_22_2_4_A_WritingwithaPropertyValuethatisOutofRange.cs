@@ -140,6 +140,10 @@ namespace Diagnostics
                 if (origValue == null)
                 {
                     MarkDiagnosticFailed("tpde00184 - Could not save current parameter");
+                    if (!needToRestoreOOS)
+                    {
+                        ao.WriteProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
+                    }
                     return;
                 }
 
@@ -154,6 +158,10 @@ namespace Diagnostics
                     if ((errorPDU.errorClass != MessageTypeApp.ERROR_CLASS.ERROR_CLASS_PROPERTY) || (errorPDU.errorCode != MessageTypeApp.ERROR_CODE.ERROR_CODE_VALUE_OUT_OF_RANGE))
                     {
                         MarkDiagnosticFailed("tpde00185 - Wrong Error PDU " + errorPDU.ToString());
+                        if (!needToRestoreOOS)
+                        {
+                            ao.WriteProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
+                        }
                         return;
                     }
 
@@ -168,7 +176,7 @@ namespace Diagnostics
                     Log("Confirming that the original value was not overwritten");
                     BACnetDatatype writeTestResult = ao.ReadBACnetData(PROPERTY_ID.PROP_PRIORITY_ARRAY, 1, false);
 
-                    if (!writeTestResult.Equals(origValue))
+                    if (!origValue.Equals(writeTestResult))
                     {
                         MarkDiagnosticFailed(string.Format("The original value of [{0}] has been overwritten by the test value [{1}]", origValue, writeTestResult));
                         return;
@@ -185,12 +193,20 @@ namespace Diagnostics
                     {
                         // Error! Protocol Revision must be less than 4 to use with a Reject PDU, i.e Obsolete
                         MarkDiagnosticFailed("tpde00186 - Reject PDUs are only allowed with Protocol Revision < 4");
+                        if (!needToRestoreOOS)
+                        {
+                            ao.WriteProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
+                        }
                         return;
                     }
 
                     if (rejectPDU._rejectReason != APDURejectPDU.REJECT_REASON.REJECT_REASON_PARAMETER_OUT_OF_RANGE)
                     {
                         MarkDiagnosticFailed("tpde00187 -Invalid Reject Reason");
+                        if (!needToRestoreOOS)
+                        {
+                            ao.WriteProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
+                        }
                         return;
                     }
 
@@ -208,6 +224,10 @@ namespace Diagnostics
                 if (readBackReal == null)
                 {
                     MarkDiagnosticFailed("tpde00188 - Could not read back a valid real value for the AO being tested");
+                    if (!needToRestoreOOS)
+                    {
+                        ao.WriteProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
+                    }
                     return;
                 }
 
@@ -217,6 +237,10 @@ namespace Diagnostics
 
                     Log("Restore value " + origValue);
                     ao.WritePresentValue(origValue, 1, true, false, 3);
+                    if (!needToRestoreOOS)
+                    {
+                        ao.WriteProperty(PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
+                    }
                     return;
                 }
 
