@@ -67,6 +67,11 @@ namespace Diagnostics
                 }
                 else
                 {
+                    if (!(respTypeDeviceName is RespTypeErrorPDU))
+                    {
+                        MarkDiagnosticFailed("tpde00255 - " + respTypeDeviceName);
+                        return;
+                    }
                     // Should equal one of these bad errors
                     if (!(respTypeDeviceName as RespTypeErrorPDU).CheckErrorPDU(MessageTypeApp.ERROR_CLASS.ERROR_CLASS_OBJECT, MessageTypeApp.ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED, out string error2) &&
                          !(respTypeDeviceName as RespTypeErrorPDU).CheckErrorPDU(MessageTypeApp.ERROR_CLASS.ERROR_CLASS_PROPERTY, MessageTypeApp.ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED, out string error1))
@@ -106,8 +111,8 @@ namespace Diagnostics
                 return;
             }
 
-            Log("Writing " + Diagnostic.cm_ObjectPropertyValueWrite(this.device.bacnetDeviceObject, PROPERTY_ID.PROP_OBJECT_NAME, respRead));
-            respType = WriteBACnetPropertyResp(obj, PROPERTY_ID.PROP_OBJECT_NAME, respRead.propertyRead);
+            Log("Writing " + Diagnostic.cm_ObjectPropertyValueWrite(obj, PROPERTY_ID.PROP_OBJECT_NAME, deviceName));
+            respType = WriteBACnetPropertyResp(obj, PROPERTY_ID.PROP_OBJECT_NAME, new BACnetPropertyObjectName(deviceName));
             if (respType is RespTypeErrorPDU)
             {
                 var allowedErrors = new[] {
@@ -118,12 +123,13 @@ namespace Diagnostics
                 if (!CheckErrorPDUagainstList(respType, allowedErrors, out string error))
                 {
                     MarkDiagnosticFailed("tpde00657 - " + error);
+                    return;
                 }
                 Log("Satisfactory error response obtained: " + respType);
             }
             else
             {
-                MarkDiagnosticFailed(string.Format("tpde00199 - Error PDU was expected, we attempted to write {0} to {1} (i.e. duplicate name). We got [{2}]", Diagnostic.cm_ObjectPropertyValueWrite(obj, PROPERTY_ID.PROP_OBJECT_NAME, respRead), Diagnostic.cm_ObjectPropertyPair(obj, PROPERTY_ID.PROP_OBJECT_NAME), respType));
+                MarkDiagnosticFailed(string.Format("tpde00199 - Error PDU was expected, we attempted to write {0} to {1} (i.e. duplicate name). We got [{2}]", Diagnostic.cm_ObjectPropertyValueWrite(obj, PROPERTY_ID.PROP_OBJECT_NAME, deviceName), Diagnostic.cm_ObjectPropertyPair(obj, PROPERTY_ID.PROP_OBJECT_NAME), respType));
                 WriteBACnetPropertyResp(obj, PROPERTY_ID.PROP_OBJECT_NAME, respRead.propertyRead);
                 return;
             }
