@@ -36,7 +36,7 @@ namespace Diagnostics
             if (!device.propertyProtocolServices.GetService(BACnetEnums.SERVICES_SUPPORTED.SERVICE_SUPPORTED_WRITE_PROP_MULTIPLE))
             { this.MarkDiagnosticIgnore("tpde00371 - Write Property Multiple not supported, ignoring test"); return; }
 
-            WriteCommandable(APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_WRITE_PROPERTY);
+            WriteCommandable(APDUConfirmedService.CONFIRMED_SERVICE.SERVICE_CONFIRMED_WRITE_PROP_MULTIPLE);
         }
         public void WriteCommandable(APDUConfirmedService.CONFIRMED_SERVICE svc)//tpot00371
         {
@@ -107,6 +107,9 @@ namespace Diagnostics
                     if (!WriteThisValue.Equals(ConfirmPresVal))
                     {
                         MarkDiagnosticFailed("tpde00261 - Returned floating point value not correct");
+                        WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
+                        if (dsrdObj.checkFlagSet(DesiredOverwriteableObject.OptionFlags.UsesReliability))
+                            WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
                         return;
                     }
 
@@ -117,6 +120,9 @@ namespace Diagnostics
                     if (!WriteThisValue.Equals(ConfirmPresVal))
                     {
                         MarkDiagnosticFailed("tpde00207 - Returned value not correct");
+                        WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
+                        if (dsrdObj.checkFlagSet(DesiredOverwriteableObject.OptionFlags.UsesReliability))
+                            WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
                         return;
                     }
                     //Return Present Value
