@@ -105,7 +105,7 @@ namespace Diagnostics
             RespType wrt_rslt = WriteBACnetPropertyResp(AnalogOutputObjectSelected, PROPERTY_ID.PROP_PRIORITY_ARRAY, new BACnetDatatypeNull(), 3);
 
             // We want to now confirm we got the right error response.
-            RespType Response = WaitForResponse();
+            RespType Response = wrt_rslt;
 
             // An Error PDU is expected.
             if (!(Response is RespTypeErrorPDU))
