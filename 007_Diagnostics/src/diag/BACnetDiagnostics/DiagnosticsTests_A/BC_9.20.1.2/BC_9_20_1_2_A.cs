@@ -177,7 +177,7 @@ namespace Diagnostics
                     break;
                 case BACnetInPacket.RESPONSE_STATUS.TIMEOUT:
                     MarkDiagnosticFailed("tpde00990 - Timeout");
-                    break;
+                    return;
             }
 
             RespType responseType = packetReceived.ResponseAllocator();
@@ -618,6 +618,9 @@ namespace Diagnostics
                 var newPresentValue = ReadBACnetApplicationData_dep(bacnetOID, PROPERTY_ID.PRESENT_VALUE);
                 if (testValue.Equals(newPresentValue) == false)
                 {
+                    WriteBACnetPropertyResp(bacnetOID, PROPERTY_ID.PRESENT_VALUE, presentValue);
+                    if (desiredDetails.checkFlagSet(DesiredOverwriteableObject.OptionFlags.BAC1Support))
+                        WriteBACnetPropertyResp(bacnetOID, PROPERTY_ID.OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
                     throw new ExceptionDiagFail(string.Format("tpde00260 - Returned value not correct, expecting {0} but received {1}, object ID {2}", testValue, newPresentValue, bacnetOID));
                 }
 
@@ -632,6 +635,9 @@ namespace Diagnostics
                 newPresentValue = ReadBACnetApplicationData_dep(bacnetOID, PROPERTY_ID.PRESENT_VALUE);
                 if (testValue.Equals(newPresentValue) == false)
                 {
+                    WriteBACnetPropertyResp(bacnetOID, PROPERTY_ID.PRESENT_VALUE, presentValue);
+                    if (desiredDetails.checkFlagSet(DesiredOverwriteableObject.OptionFlags.BAC1Support))
+                        WriteBACnetPropertyResp(bacnetOID, PROPERTY_ID.OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
                     throw new ExceptionDiagFail(string.Format("tpde00264 - Returned value not correct, expecting {0} but received {1}, object ID {2}", testValue, newPresentValue, bacnetOID));
                 }
 
