@@ -1473,7 +1473,7 @@ namespace Diagnostics {
 					expected = approximateDurationSecondsPerObject.Value * 4;
 				}
 			} else {
-				expected = approximateDurationSecondsPerObject.Value;
+				expected = approximateDurationSecondsPerObject ?? approximateDurationSecondsPerObjectMSTP.Value;
 			}
 			return expected;
 		}
@@ -2050,6 +2050,8 @@ namespace Diagnostics {
 						return;
 					}
 				}
+				CheckErrorPDUandMarkDiagnosticOnFail(response, ERROR_CLASS.ERROR_CLASS_PROPERTY, ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED);
+			} else {
 				CheckErrorPDUandMarkDiagnosticOnFail(response, ERROR_CLASS.ERROR_CLASS_PROPERTY, ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED);
 			}
 		}
