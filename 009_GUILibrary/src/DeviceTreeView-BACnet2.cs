@@ -815,9 +815,9 @@ namespace GUILibrary
 
                         if (firmWare != null && !firmWare.neverRead)
                             {
-                            if (!VersionCheck.CheckVersion(firmWare.ToString(), mapdu.GetBacnetProperty().ToString(), out version, out type))
+                            if (!VersionCheck.CheckVersion(mapdu.GetBacnetProperty().ToString(), firmWare.ToString(), out version, out type))
                                 {
-                                String text = "Obsolete Version - Reported: " + mapdu.GetBacnetProperty().ToString() + ", expected " + version;
+                                String text = "Obsolete Version - Reported: " + firmWare.ToString() + ", expected " + version;
                                 if (type != null) text += ". " + type;
                                 tndbnd.AddToolTipText(Color.Orange, text);
                                 }
