@@ -455,7 +455,16 @@ namespace GUILibrary
             }
             try
             {
-                myTreeNode clone = (myTreeNode)this.MemberwiseClone();  /// note this does not duplicate the abstract properties associated with the MTN 
+                myTreeNode clone = new myTreeNode(this.leafType, this.Text);  /// note this does not duplicate the abstract properties associated with the MTN 
+                clone.bacnetNode = this.bacnetNode;
+                clone.diagnosticErrorPriority = this.diagnosticErrorPriority;
+                if (string.IsNullOrEmpty(this.ImageKey)) clone.ImageIndex = this.ImageIndex; else clone.ImageKey = this.ImageKey;
+                if (string.IsNullOrEmpty(this.SelectedImageKey)) clone.SelectedImageIndex = this.SelectedImageIndex; else clone.SelectedImageKey = this.SelectedImageKey;
+                clone.BackColor = this.BackColor;
+                clone.ForeColor = this.ForeColor;
+                clone.Name = this.Name;
+                clone.Tag = this.Tag;
+                clone.ToolTipText = this.ToolTipText;
                 // enumerate the nodes and make a list
                 foreach (TreeNode tn in (this.Nodes))
                 {
@@ -554,7 +563,7 @@ namespace GUILibrary
                 TreeNodeNetwork tnn = this as TreeNodeNetwork;
                 if (route.isOnLocalBACnetNetwork && tnn.isDirectlyConnected) return tnn;
                 if (route.bacnetAddress == null && tnn.networkNumber == null) return tnn;
-                if (tnn.networkNumber == route.bacnetAddress.networkNumber) return tnn;
+                if (route.bacnetAddress != null && tnn.networkNumber == route.bacnetAddress.networkNumber) return tnn;
             }
             foreach (myTreeNode child in Nodes)
             {
