@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using Reporters;
 using Xunit;
 
@@ -74,6 +77,48 @@ namespace BACnet_Site_Auditor.Tests
                 Reports.developerMode = true;
             }
             Assert.Contains("m2242 - Unhandled Exception System.InvalidOperationException: " + tag, LogText(Reports.diagnosticFileSubdirectory, "Diagnostic Log"));
+        }
+    }
+
+    /// <summary>
+    /// Run alone: the panics of tests running beside them would go out as debug datagrams too, while developerMode is off
+    /// </summary>
+    [CollectionDefinition("Debug datagrams", DisableParallelization = true)]
+    public class DebugDatagramsCollection
+    {
+    }
+
+    [Collection("Debug datagrams")]
+    public class DebugDatagramTests
+    {
+        [Fact]
+        public void APanicTooLongForADatagramIsCutShortAndLaterOnesStillGo()
+        {
+            // the debug datagrams go to the setting debugHost (127.0.0.1), port 502
+            using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 502)))
+            {
+                listener.Client.ReceiveTimeout = 5000;
+                string tag = Guid.NewGuid().ToString();
+                Reports.developerMode = false;
+                Reports.noInternet = false;
+                try
+                {
+                    Reports.MessagePanic("m9005 - long " + tag + new string('x', 20000));
+                    Reports.MessagePanic("m9006 - short " + tag);
+                }
+                finally
+                {
+                    Reports.developerMode = true;
+                    Reports.noInternet = true;
+                }
+                IPEndPoint from = null;
+                string received = "";
+                while (!received.Contains("m9006 - short " + tag))
+                {
+                    received += Encoding.ASCII.GetString(listener.Receive(ref from));
+                }
+                Assert.Contains("m9005 - long " + tag, received);
+            }
         }
     }
 }

@@ -509,7 +509,7 @@ namespace Reporters
             bytestosend[5] = (byte)mt;
 
             var prefix = Application.ProductName + " " + productVersion + " ";
-            var size = Encoding.ASCII.GetBytes(prefix + msg, 0, prefix.Length + msg.Length, bytestosend, 6);
+            var size = Encoding.ASCII.GetBytes(prefix + msg, 0, Math.Min(prefix.Length + msg.Length, bytestosend.Length - 7), bytestosend, 6);
             bytestosend[6 + size] = 0;
 
             try
