@@ -39,7 +39,7 @@ namespace Diagnostics
 
                 case BACnetInPacket.RESPONSE_STATUS.TIMEOUT:
                     MarkDiagnosticFailed("tpde00986 - Timeout");
-                    break;
+                    return;
             }
 
             RespType responseFromIndex_0 = bip.ResponseAllocator();
