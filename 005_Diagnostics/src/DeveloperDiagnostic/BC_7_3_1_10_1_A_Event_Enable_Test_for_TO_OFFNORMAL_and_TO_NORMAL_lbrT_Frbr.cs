@@ -414,12 +414,14 @@ namespace Diagnostics
                         reqType = WaitEvent(notificationFailTime * 1000, confirmed);
                         if (reqType is ReqTypeTimeout)
                         {
+                            EndWait();
+                            MarkDiagnosticFailed(string.Format("No TO_NORMAL notification received from {0}. Test fails.", testObject));
                             return false;
                         }
                         EndWait();
 
                         if (
-                            !CheckEvent(reqType, testObject, nc, fromTime, confirmed, EVENT_TYPE.OUT_OF_RANGE,
+                            !CheckEvent(reqType, testObject, nc, toNormalBefore, confirmed, EVENT_TYPE.OUT_OF_RANGE,
                                 NOTIFY_TYPE.ALARM, NOTIFY_TYPE.EVENT, EVENT_STATE.HIGH_LIMIT,
                                 EVENT_STATE.NORMAL, false, null, deadband.BACnetDatatypeMultiply(2),
                                 highLimit, null, false, 60))
