@@ -546,6 +546,12 @@ namespace BACnetLibrary
             {
                 return new APDUconfirmedServiceRequestWriteProperty(objectID, propertyID.Value, arrayIndex, valuesToWrite[0], priority);
             }
+            if (svc == APDUConfirmedService.CONFIRMED_SERVICE.WRITE_PROP_MULTIPLE && valuesToWrite != null && valuesToWrite.Count == 1)
+            {
+                // the value SetBACnetPropertyToWrite gave, to the object and property set
+                SetValueToWrite(valuesToWrite[0]);
+                return (APDUConfirmedService)bacnetMessage;
+            }
             BuildBufferBase b = new BuildBufferBase();
             switch (svc)
             {
