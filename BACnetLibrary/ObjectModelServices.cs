@@ -4,7 +4,7 @@ using System.Linq;
 using BaseLibrary;
 using static BACnetLibrary.BACnetEnums;
 
-// The object-level requests of the diagnostics of batches B4 and B5: reads that give a value, shelving and restoring
+// The object-level requests of the object-model diagnostics: reads that give a value, shelving and restoring
 // properties, list element services, ReadRange, and the device's time synchronization.
 namespace BACnetLibrary
 {

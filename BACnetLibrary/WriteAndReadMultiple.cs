@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using BaseLibrary;
 using static BACnetLibrary.BACnetEnums;
 
-// What the WriteProperty / WritePropertyMultiple / ReadPropertyMultiple / Who-Is / Who-Has diagnostics (batches B2 and B3 of
-// shared/gaps/diagnostics.md) ask of the stack: global broadcast routes, unconfirmed requests built field by field
+// What the WriteProperty / WritePropertyMultiple / ReadPropertyMultiple / Who-Is / Who-Has diagnostics ask of
+// the stack: global broadcast routes, unconfirmed requests built field by field
 // (SetInstanceRange, SetObjectName), WritePropertyMultiple requests built one value at a time (SetValueToWrite)
 namespace BACnetLibrary
 {

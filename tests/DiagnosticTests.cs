@@ -16,7 +16,7 @@ using static BACnetLibrary.BACnetEnums;
 namespace BACnet_Site_Auditor.Tests
 {
     /// <summary>
-    /// A diagnostics host as framework.md 1e describes it: a window with the device tree on a UI thread, our channel on
+    /// A diagnostics host: a window with the device tree on a UI thread, our channel on
     /// loopback from a Connections file, and a stand-in device found by a directed Who-Is and put in the tree from its I-Am.
     /// Each test class has its own ports and instances. Nobody is logged in (the stand-in login always refuses).
     /// </summary>

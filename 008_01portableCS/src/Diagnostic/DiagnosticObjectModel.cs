@@ -5,7 +5,7 @@ using static BACnetLibrary.BACnetEnums;
 namespace Diagnostics
 {
     /// <summary>
-    /// The forms of Log, and MarkDiagnosticSkippingTest that the diagnostics of batches B4 and B5 call
+    /// The forms of Log, and MarkDiagnosticSkippingTest that the object-model diagnostics call
     /// </summary>
     public partial class Diagnostic
     {

@@ -40,7 +40,7 @@ namespace NamedPipeDiagnostics
 {
 }
 
-// The WriteProperty / ReadPropertyMultiple / Who-Has diagnostics (batches B2, B3) import these too, for no type they use.
+// The WriteProperty / ReadPropertyMultiple / Who-Has diagnostics import these too, for no type they use.
 namespace GeneralLibrary
 {
 }
@@ -61,7 +61,7 @@ namespace BACnetLibrary.Exceptions
 {
 }
 
-// Diagnostics of batches B4 and B5 import these, which hold no type they use.
+// The object-model diagnostics import these, which hold no type they use.
 namespace BACnetLibrary.Protocol
 {
 }
@@ -74,7 +74,7 @@ namespace DiagnosticSupport.Dashboard
 {
 }
 
-// Diagnostic_SAck_NetworkLayer.cs (batch B8) imports these, which hold no type it uses.
+// Diagnostic_SAck_NetworkLayer.cs imports these, which hold no type it uses.
 namespace Bacnet_Basic_Printer_Control
 {
 }

@@ -18,7 +18,7 @@ namespace Reporters
         TestClientZ,
         Beta,
         INITIAL,
-        // the COV and alarm diagnostics (batches B6, B7) name these
+        // the COV and alarm diagnostics name these
         PUBLIC,
         IMMINENT,
         Next,
@@ -28,7 +28,7 @@ namespace Reporters
         LeadBuild,
         SCR,
         Current,
-        // the object-model, list, schedule and DCC diagnostics (batches B4, B5) name these
+        // the object-model, list, schedule and DCC diagnostics name these
         Release159,
         V2_RELEASE,
         V3_RELEASE,
@@ -36,13 +36,13 @@ namespace Reporters
         BTL,
         BEFORE_BEZIER_RELEASE,
         CORE,
-        // the router diagnostics (batch B8) name these
+        // the router diagnostics name these
         DEBUG,
         DEBUG5,
         all,
         Version2BTLmodification,
         Release1,
-        // the ReadPropertyMultiple diagnostics (batches B2, B3) name these
+        // the ReadPropertyMultiple diagnostics name these
         Now,
         AlphaFixCurrent,
         // the array / ReadPropertyMultiple diagnostics of dist/DiagnosticActive.cs and BITS_01401 name these

@@ -1,4 +1,4 @@
-// Namespaces and classes that the COV and alarm diagnostics (batches B6, B7) import and whose members they do not use
+// Namespaces and classes that the COV and alarm diagnostics import and whose members they do not use
 namespace BACnetLibrary.Clauses
 {
 }

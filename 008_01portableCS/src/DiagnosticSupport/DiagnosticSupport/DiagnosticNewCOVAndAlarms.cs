@@ -9,7 +9,7 @@ using static BACnetLibrary.BACnetEnums;
 namespace DiagnosticSupport
 {
     /// <summary>
-    /// The helpers of the change of value and alarm diagnostics (batches B6, B7), written from their callers
+    /// The helpers of the change of value and alarm diagnostics, written from their callers
     /// </summary>
     public partial class DiagnosticNew
     {

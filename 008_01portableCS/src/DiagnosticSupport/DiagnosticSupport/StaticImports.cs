@@ -1,4 +1,4 @@
-// Diagnostics of batches B4 and B5 import these classes with 'using static' (using static Reporters.Constants; ...), for no
+// The object-model diagnostics import these classes with 'using static' (using static Reporters.Constants; ...), for no
 // member they use.
 namespace DiagnosticSupport
 {
