@@ -27,7 +27,7 @@ namespace BACnet_Site_Auditor
         ListViewItem lvFocus = null;            // the currently selected entry in the status list
         double showSigma = 0;                   // number of standard deviations to trim
         Form pcap = null;
-        Random Trand = new Random ();
+        Random random = new Random ();
         public FormSiteAuditor ()
             {
             InitializeComponent ();
@@ -88,7 +88,7 @@ namespace BACnet_Site_Auditor
                 series.IsVisibleInLegend = false;
 
 
-                int r = Trand.Next (minRange, maxRange);
+                int r = random.Next (minRange, maxRange);
                 int index = series.Points.AddY (r);
 
                 if (r > maxRange * 0.8)

@@ -1174,9 +1174,9 @@ namespace CommonSiteAnalyzers
                     Analysis.ReportDuplicateDevicesTxt(clonedList, folderToMake + "BSA BACnet Duplicate Device Identifiers.txt"); progressBar1.Value += 1;
                     Analysis.ReportDuplicateDeviceNames(clonedList, folderToMake + "BSA BACnet Duplicate Device Names.txt"); progressBar1.Value += 1;
                     Analysis.ReportProblems(clonedList, ourBACnetManager, folderToMake + "BSA Problem Report.txt"); progressBar1.Value += 1;
-                    foreach (GBT ggg in Enum.GetValues(typeof(GBT)))
+                    foreach (GBT broadcastType in Enum.GetValues(typeof(GBT)))
                     {
-                        Analysis.ReportBroadcasts(clonedList, ggg, folderToMake);
+                        Analysis.ReportBroadcasts(clonedList, broadcastType, folderToMake);
                         progressBar1.Value += 1;
                     }
                     Analysis.ReportVendorModelVersion(clonedList, folderToMake); progressBar1.Value += 1;

@@ -97,7 +97,7 @@ namespace DeviceKnowledgebase
 
         public static void Ingest()
         {
-            var allo = new List<VendorDetails>();
+            var vendorDetailsList = new List<VendorDetails>();
             foreach (var kvp in Vendors.vendorDict)
             {
                 var fulldata = new VendorDetails(kvp.Key, kvp.Value);
@@ -107,7 +107,7 @@ namespace DeviceKnowledgebase
                     replaceAr.Add("JCI");
                     fulldata.associatedNames = replaceAr.ToArray();
                 }
-                allo.Add(fulldata);
+                vendorDetailsList.Add(fulldata);
             }
 
             var options = new JsonSerializerOptions
@@ -115,13 +115,13 @@ namespace DeviceKnowledgebase
                 WriteIndented = true
             };
 
-            var jsonUtf8Bytes = JsonSerializer.SerializeToUtf8Bytes(allo, options);
+            var jsonUtf8Bytes = JsonSerializer.SerializeToUtf8Bytes(vendorDetailsList, options);
 
             File.WriteAllBytes("VendorMaxes.json", jsonUtf8Bytes);
             try
             {
-                var allo2510 = File.ReadAllText(@"E:\DevGit\BITS\BT\BACnet-Model-Information\BACnet Model Information.json");
-                List<VendorModelVersion> theList = System.Text.Json.JsonSerializer.Deserialize<List<VendorModelVersion>>(allo2510);
+                var modelInformationJson = File.ReadAllText(@"E:\DevGit\BITS\BT\BACnet-Model-Information\BACnet Model Information.json");
+                List<VendorModelVersion> theList = System.Text.Json.JsonSerializer.Deserialize<List<VendorModelVersion>>(modelInformationJson);
             }
             catch (Exception ex)
             {

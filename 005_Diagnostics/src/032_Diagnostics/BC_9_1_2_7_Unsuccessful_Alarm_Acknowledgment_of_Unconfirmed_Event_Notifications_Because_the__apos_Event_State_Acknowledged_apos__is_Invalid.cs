@@ -32,16 +32,16 @@ namespace Diagnostics
                 Diagnostic.Log("Executing this test for " + bo, true);
                 Diagnostic.LogStepIn();
 
-                foreach (EVENT_STATE evans in Enum.GetValues(typeof(EVENT_STATE)))
+                foreach (EVENT_STATE eventState in Enum.GetValues(typeof(EVENT_STATE)))
                 {
-                    if ((bo.isBinary == true && evans == EVENT_STATE.NORMAL) || (bo.isBinary == false && evans == EVENT_STATE.UNKNOWN) )
+                    if ((bo.isBinary == true && eventState == EVENT_STATE.NORMAL) || (bo.isBinary == false && eventState == EVENT_STATE.UNKNOWN) )
                     {
                         continue;
                     }
-                    Diagnostic.Log("Running test with Bad Event State = " + evans.ToString(), true);
+                    Diagnostic.Log("Running test with Bad Event State = " + eventState.ToString(), true);
                     Diagnostic.LogStepIn();
 
-                    ok &= this.ExecuteHelper9125(bo, TestType.BadTimestamp, NOTIFY_TYPE.ALARM, evans);
+                    ok &= this.ExecuteHelper9125(bo, TestType.BadTimestamp, NOTIFY_TYPE.ALARM, eventState);
 
                     Diagnostic.LogStepOut();
                     Diagnostic.Log("", true);

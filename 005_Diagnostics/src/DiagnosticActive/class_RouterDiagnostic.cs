@@ -155,9 +155,9 @@ namespace Diagnostics
             BACnetDevice fNode = null;
             lock (bacnetNode.bacnetManager.accessibleNetworks)
             {
-                foreach (RouterCacheEntry dstek in bacnetNode.bacnetManager.accessibleNetworks)
+                foreach (RouterCacheEntry cacheEntry in bacnetNode.bacnetManager.accessibleNetworks)
                 {
-                    fNode = FindTransponder(dstek.networkNumber);
+                    fNode = FindTransponder(cacheEntry.networkNumber);
                     if (fNode != null)
                     {
                         Diagnostic.Log("Found a transponder",true);

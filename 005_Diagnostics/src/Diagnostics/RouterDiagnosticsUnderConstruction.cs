@@ -619,17 +619,17 @@ namespace Diagnostics
                 this.MarkDiagnosticFailed("tpde00827 - The backup and the new Routing Tables are different lengths");
                 return;
             }
-            bool yep = false;
+            bool mismatch = false;
             for (int i = 0; i < oldTable.Count; i++)
             {
                 if (!this.bacnetNode.routingFeatures.routingTableEntries[i].Equals(oldTable[i]))
                 {
                     MarkDiagnosticFailed(
                         "tpde00828 - Routing Table Mismatch: " + this.bacnetNode.routingFeatures.routingTableEntries[i] + " vs " + oldTable[i]);
-                    yep = true;
+                    mismatch = true;
                 }
             }
-            if (yep) { return; }
+            if (mismatch) { return; }
 
             this.MarkDiagnosticSuccess();
             return;

@@ -562,8 +562,8 @@ namespace Diagnostics {
 				Reports.MessageTodo("m1926 - Implement thoughtful restart, bearing in mind passwords, etc.");
 			}
 			Log("Wait for user to restart IUT");
-			Wrapper<ExchangeType> fooResult = new Wrapper<ExchangeType>(null);
-			FormDialogWait x = new FormDialogWait(pktQueueToDiagnosticApplication, "Restart the IUT", 120 * 1000, fooResult, null, null, typeof(ReqTypeIAm));
+			Wrapper<ExchangeType> iAmResult = new Wrapper<ExchangeType>(null);
+			FormDialogWait x = new FormDialogWait(pktQueueToDiagnosticApplication, "Restart the IUT", 120 * 1000, iAmResult, null, null, typeof(ReqTypeIAm));
 			DialogResult dr = x.ShowDialog();
 			if (dr != DialogResult.OK) {
 				if (dr == DialogResult.Cancel) {

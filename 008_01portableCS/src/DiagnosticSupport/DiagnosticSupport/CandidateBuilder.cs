@@ -367,10 +367,9 @@ namespace DiagnosticSupport
             device.ConfirmObjectListRead();
             device.ConfirmObjectTypesSupportedRead();
 
-            BACnetPropertyObjectList oold = device.propertyObjectList;
-            BACnetPropertyObjectTypesSupported son = device.propertyObjectTypesSupported;
+            BACnetPropertyObjectTypesSupported typesSupported = device.propertyObjectTypesSupported;
             Diagnostic.LogStepInPush();
-            foreach (OBJECT_TYPE ot in son.objectTypesSupportedList)
+            foreach (OBJECT_TYPE ot in typesSupported.objectTypesSupportedList)
             {
                 if (!isFocusObjectType(ot)) continue;   // only make for types in scope for tests we're doing
                 BACnetDatatypeObjectIdentifier oidSample = FindFirstSuitableObjectID(ot);
@@ -401,10 +400,9 @@ namespace DiagnosticSupport
             device.ConfirmObjectListRead();
             device.ConfirmObjectTypesSupportedRead();
 
-            BACnetPropertyObjectList oold = device.propertyObjectList;
-            BACnetPropertyObjectTypesSupported son = device.propertyObjectTypesSupported;
+            BACnetPropertyObjectTypesSupported typesSupported = device.propertyObjectTypesSupported;
             Diagnostic.LogStepInPush();
-            foreach (OBJECT_TYPE ot in son.objectTypesSupportedList)
+            foreach (OBJECT_TYPE ot in typesSupported.objectTypesSupportedList)
             {
                 BACnetDatatypeObjectIdentifier oidSample = FindFirstSuitableObjectID(ot);
                 if (oidSample == null) continue;
@@ -469,9 +467,8 @@ namespace DiagnosticSupport
             device.ConfirmObjectListRead();
             device.ConfirmObjectTypesSupportedRead();
 
-            BACnetPropertyObjectList oold = device.propertyObjectList;
-            BACnetPropertyObjectTypesSupported son = device.propertyObjectTypesSupported ;
-            foreach (OBJECT_TYPE ot in son.objectTypesSupportedList)
+            BACnetPropertyObjectTypesSupported typesSupported = device.propertyObjectTypesSupported ;
+            foreach (OBJECT_TYPE ot in typesSupported.objectTypesSupportedList)
             {
                 if (!isAlarmableType(ot)) continue;
                 BACnetDatatypeObjectIdentifier oidSample = FindFirstSuitableObjectID(ot);

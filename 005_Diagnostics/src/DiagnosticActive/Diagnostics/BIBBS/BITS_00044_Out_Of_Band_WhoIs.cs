@@ -53,10 +53,10 @@ namespace Diagnostics
             Diagnostic.Log("Sending a Who-Is on an out-of-band channel, port " + port.ToString() + ". We do NOT expect a response!");
             try
             {
-                BACnetMACaddressIPEP ilma = device.bacnetRoute.localMACaddress as BACnetMACaddressIPEP;
-                if (ilma == null)
+                BACnetMACaddressIPEP localMAC = device.bacnetRoute.localMACaddress as BACnetMACaddressIPEP;
+                if (localMAC == null)
                     throw new ProgrammingException("m0898");
-                BACnetMACaddressIPEP viaMA = new BACnetMACaddressIPEP(ilma.value.Address,port);
+                BACnetMACaddressIPEP viaMA = new BACnetMACaddressIPEP(localMAC.value.Address,port);
                 if (viaMA == null)
                     throw new ProgrammingException("m0899");
                 BACnetRouteDirect brd = new BACnetRouteDirect(ccip,viaMA);

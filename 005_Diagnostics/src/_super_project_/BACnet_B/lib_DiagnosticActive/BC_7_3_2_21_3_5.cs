@@ -180,8 +180,8 @@ namespace Diagnostics
             }
             Diagnostic.Log("Wait for user to restart IUT");
             Wrapper<ExchangeType> packetNotificationWrapper = new Wrapper<ExchangeType>(null);
-            FormDialogWait gg = new FormDialogWait(this.pktQueueToDiagnosticApplication, "Restart the IUT", 120000, packetNotificationWrapper, null, null, typeof(ReqTypeIAm));
-            DialogResult r = gg.ShowDialog();
+            FormDialogWait waitDialog = new FormDialogWait(this.pktQueueToDiagnosticApplication, "Restart the IUT", 120000, packetNotificationWrapper, null, null, typeof(ReqTypeIAm));
+            DialogResult r = waitDialog.ShowDialog();
             if (r != DialogResult.OK) {                         // user reports that the IUT is ready
                 if (r == DialogResult.Cancel) MarkDiagnosticSkippingTest("User canceled test"); else MarkDiagnosticFailed("tpde00719 - Timeout - Test fails");
                 Diagnostic.Log("Restoring original NC Recipient_Lists");
