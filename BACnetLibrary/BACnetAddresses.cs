@@ -86,7 +86,7 @@ namespace BACnetLibrary
                 }
                 else if (IPAddress.TryParse(s, out ip))
                 {
-                    return new BACnetMACaddressIPEP(new myIPEndPoint(ip, 47808));
+                    return new BACnetMACaddressIPEP(new myIPEndPoint(ip, CommChannelBACnet.DefaultBACnetPort));
                 }
                 throw new FormatException("m2930 - Not a B/IP address: " + mac);
             }

@@ -100,7 +100,7 @@ namespace BACnetLibrary
             }
             if (sourceAdr != null)
             {
-                if (sourceAdr.networkNumber == 0 || sourceAdr.networkNumber == 0xFFFF || sourceAdr.mac.length == 0)
+                if (sourceAdr.networkNumber == BACnetAddress.LocalNetwork || sourceAdr.networkNumber == BACnetAddress.GlobalBroadcastNetwork || sourceAdr.mac.length == 0)
                 {
                     throw new ProgrammingException("m2950 - SNET must be 1..65534 and SLEN non-zero: " + sourceAdr, null);
                 }
@@ -147,7 +147,7 @@ namespace BACnetLibrary
             if ((control & 0x08) != 0)
             {
                 npci.sourceAdr = BACnetAddress.Decode(bbuf);
-                if (npci.sourceAdr.networkNumber == 0 || npci.sourceAdr.networkNumber == 0xFFFF)
+                if (npci.sourceAdr.networkNumber == BACnetAddress.LocalNetwork || npci.sourceAdr.networkNumber == BACnetAddress.GlobalBroadcastNetwork)
                 {
                     throw new ProtocolException("m2954 - Illegal SNET " + npci.sourceAdr.networkNumber, null, ProtocolException.ExceptionType.Invalid);
                 }

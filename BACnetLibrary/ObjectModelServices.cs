@@ -886,7 +886,7 @@ namespace BACnetLibrary
         /// <summary>
         /// A binding of no device (instance 4194303) to no address (network 0, empty MAC)
         /// </summary>
-        public BACnetAddressBinding() : this(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, 4194303), 0, new byte[0])
+        public BACnetAddressBinding() : this(new BACnetDatatypeObjectIdentifier(OBJECT_TYPE.OBJECT_DEVICE, BACNET_MAX_INSTANCE), 0, new byte[0])
         {
         }
 

@@ -474,7 +474,7 @@ namespace GUILibrary
                         return;
 
                         }
-                    else if (remoteNetNumber.Value != 65535) // don't bother for global broadcast. 
+                    else if (remoteNetNumber.Value != BACnetAddress.GlobalBroadcastNetwork) // don't bother for global broadcast. 
                         inNode = mtnc.EstablishTreeNodeRouter(tv, pkt.bacnetManager, new BACnetRouteDirect(commChannel, mtpOutLocal), remoteNetNumber.Value, pkt.packetIndex);
                     }
 
@@ -498,7 +498,7 @@ namespace GUILibrary
                     }
                 else
                     {
-                    if (remoteNetNumber.Value != 65535 && remoteNetNumber.Value != 0)
+                    if (remoteNetNumber.Value != BACnetAddress.GlobalBroadcastNetwork && remoteNetNumber.Value != BACnetAddress.LocalNetwork)
                         {
                         TreeNodeNetwork mtnn = FindTreeNodeNetwork(remoteNetNumber.Value);
 

@@ -543,7 +543,7 @@ namespace CommonSiteAnalyzers {
                     SiteAnalyzers.LogError("m2435 - how can this be?");
                     rt = new RespTypeTimeout();
                 } else {   // some other type of BACnetNode - need to rebuilt as a BACnetDevice 
-                    BACnetDevice cb = new BACnetDevice(BACnetNodeBeingMonitored, 0x3fffff);
+                    BACnetDevice cb = new BACnetDevice(BACnetNodeBeingMonitored, BACnetEnums.BACNET_MAX_INSTANCE);
 
                     rt = cb.ReadPropertyResp(pid, index, timeoutsTolerated, errorsTolerated, timeout, retries, latencyStopwatch);
                     if (rt is RespTypeComplexAck) {  // got response                     

@@ -296,7 +296,7 @@ namespace CommonSiteAnalyzers
                 var objIdW = new BACnetDevice(dev.BACnetNodeBeingMonitored); //We just want the location, and so like to capture our DADR and route too.
                 Log(string.Format("Attempting to read [{0}] from [{1}] using wildcard", "ObjectID", objIdW));
                 var resObjID = objIdW.PollPropertyResp(
-                    new BACnetDatatypeObjectIdentifier(BACnetEnums.OBJECT_TYPE.OBJECT_DEVICE, 0x3FFFFF, false),
+                    new BACnetDatatypeObjectIdentifier(BACnetEnums.OBJECT_TYPE.OBJECT_DEVICE, BACnetEnums.BACNET_MAX_INSTANCE, false),
                     PROPERTY_ID.PROP_OBJECT_IDENTIFIER, null, true, true, 5 * 1000, 0);
                 if (!(resObjID is RespTypeError))
                 {

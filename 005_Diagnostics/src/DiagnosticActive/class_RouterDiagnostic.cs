@@ -121,7 +121,7 @@ namespace Diagnostics
                     MarkDiagnosticFailed(string.Format("tpde00838 - Network Number 0 appears at position {0}", i));
                     return true;
                 }
-                if (networkNumbers[i] == 65535)
+                if (networkNumbers[i] == BACnetAddress.GlobalBroadcastNetwork)
                 {
                     MarkDiagnosticFailed(string.Format("tpde00839 - Network Number 65535 appears at position {0}", i));
                     return true;

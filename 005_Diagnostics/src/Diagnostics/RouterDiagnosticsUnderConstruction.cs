@@ -279,7 +279,7 @@ namespace Diagnostics
                         "tpde00811 - Network Number 0 appears at position " + i);
                     return;
                 }
-                else if (routerTableList[i].networkNumber == 65535)
+                else if (routerTableList[i].networkNumber == BACnetAddress.GlobalBroadcastNetwork)
                 {
                     this.MarkDiagnosticFailed(
                         "tpde00812 - Network Number 65535 appears at position " + i);

@@ -86,7 +86,7 @@ namespace Diagnostics
           {
             // This device does say it supports COV services
             if (responseError.errorCode != MessageTypeApp.ERROR_CODE.SERVICE_REQUEST_DENIED &&
-                (int)responseError.errorCode != 0 /* Error Code "Other" */)
+                responseError.errorCode != MessageTypeApp.ERROR_CODE.OTHER)
             {
               throw new ExceptionDiagFail("tpde00445 - Error Class is correct (Services), but Error Code should be 'Service_Request_Denied' or 'Other'. Received: " +
                 responseError.errorCode);

@@ -146,7 +146,7 @@ namespace Diagnostics {
 
 		public bool diagnosticMarked {
 			get {
-				return (int)diagNotificationLevel.priority >= 2;
+				return diagNotificationLevel.priority >= myTreeNode.DiagPriority.Success;
 			}
 		}
 

@@ -507,13 +507,13 @@ namespace CommonSiteAnalyzers
                                         if (!sourcePort)
                                         {
                                             ImportLogFile.WriteLine(string.Format("Record {0}: Route, not found, IP Address [{1}] is found, but Port not found. Substituting a 47808 for Port.", lineCounter, user.IPaddr));
-                                            port = 47808;
+                                            port = CommChannelBACnet.DefaultBACnetPort;
                                         }
 
                                         if (!((port >= 47808 && port <= 47823) || (port >= 49152)) || port > 65534)
                                         {
                                             ImportLogFile.WriteLine(string.Format("Record {0}: Illegal BACnet port [{1}] specified, substituting 47808.", lineCounter, port));
-                                            port = 47808;
+                                            port = CommChannelBACnet.DefaultBACnetPort;
                                         }
 
                                         if (IPAddress.TryParse(user.IPaddr, out ip))

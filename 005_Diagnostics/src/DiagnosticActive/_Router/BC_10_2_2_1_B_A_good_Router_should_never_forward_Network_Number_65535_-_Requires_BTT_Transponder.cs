@@ -17,7 +17,7 @@ namespace Diagnostics
         }
         protected override void Execute()
         {
-            UInt16 bnn = 65535;
+            UInt16 bnn = BACnetAddress.GlobalBroadcastNetwork;
             TestBadNetworkNumber(bnn);
         }
 

@@ -197,7 +197,7 @@ namespace GUILibrary
         public TreeNodeNetwork EstablishTreeNodeNetwork(DeviceTreeView tv, UInt16 networkNumber)
             {
             myTreeNode mtn = EstablishAccessibleNetworks();
-            if (networkNumber == 65535)
+            if (networkNumber == BACnetAddress.GlobalBroadcastNetwork)
                 throw new ProtocolException ("m2332", ProtocolException.ExceptionType.MustNotBeZero);
 
             TreeNodeNetwork tnNetwork = null;

@@ -36,7 +36,7 @@ namespace Diagnostics
             TestPort(ccfd, 47821);
             TestPort(ccfd, 47810);
             TestPort(ccfd, 47809);
-            TestPort(ccfd, 47808);
+            TestPort(ccfd, CommChannelBACnet.DefaultBACnetPort);
             MarkDiagnosticSuccess();
             return;
         }

@@ -118,7 +118,7 @@ namespace Diagnostics
             // executed unconfirmed global broadcast, local IP address
             UInt16 lLocalNetworkNumber = bacnetNode.bacnetRoute.commChannel.EstablishLocalNetworkNumber2();
             myIPEndPoint lLocalIPEP = (device.bacnetRoute.commChannel as CommChannelBACnetIP).udpComms.localIPEP;
-            BACnetRecipient lReceipient = new BACnetRecipient(new BACnetAddress(0xFFFF, new BACnetMACAddressBroadcast()));
+            BACnetRecipient lReceipient = new BACnetRecipient(new BACnetAddress(BACnetAddress.GlobalBroadcastNetwork, new BACnetMACAddressBroadcast()));
             ExecuteHelper(lReceipient, false);
         }
     }

@@ -44,7 +44,7 @@ namespace Diagnostics
             bnp.SetApplicationMessageFunction(serviceToTest);
 
             uint instanceToMatch = device.bacnetDeviceObject.propObjectID.objectInstance+1;
-            if (!(instanceToMatch < 4194303))
+            if (!(instanceToMatch < BACnetEnums.BACNET_MAX_INSTANCE))
                 instanceToMatch = device.bacnetDeviceObject.propObjectID.objectInstance-1;
 
             BACnetPropertyObjectIdentifier inappropriateObjectID =
