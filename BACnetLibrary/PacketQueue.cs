@@ -261,8 +261,7 @@ namespace BACnetLibrary
                 if (!timeoutTolerated) throw new TimeoutException(name + ": no response within " + timeout + " ms");
                 return new RespTypeTimeout(filterBACnetNode?.bacnetRoute ?? to, name + ": no response within " + timeout + " ms");
             }
-            RespType resp = x as RespType ?? new RespTypeNetworkMessage(x.bacnetInPacket);
-            return resp;
+            return x as RespType ?? new RespTypeNetworkMessage(x.bacnetInPacket);
         }
 
         /// <summary>

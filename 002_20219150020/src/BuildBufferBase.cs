@@ -439,8 +439,7 @@ namespace BaseLibrary
 		/// <returns></returns>
 		public ushort ExtractUInt16()
 		{
-			ushort val = (ushort)(GetByte()<<8 | GetByte());
-			return val;
+			return (ushort)(GetByte()<<8 | GetByte());
 		}
 		/// <summary>
 		/// Primariatively get multiple bytes from the buffer, in most cases do not use this call

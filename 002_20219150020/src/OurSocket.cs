@@ -157,8 +157,7 @@ namespace BaseLibrary
                         (IPEndPoint)this.LocalEndPoint, (IPEndPoint)this.LocalEndPoint, ipep, BTApacketType.BACstd,
 					    true, outbuf, sz);
                 }
-                int i = SendTo(outbuf, sz, SocketFlags.None, ipep);
-				return i;
+                return SendTo(outbuf, sz, SocketFlags.None, ipep);
 			}
 			catch (Exception e)
             {

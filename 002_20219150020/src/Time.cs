@@ -44,16 +44,14 @@ namespace BaseLibrary
         }
         public override string ToString()
         {
-			string s = string.Format("{0}.{1}", GetUTCtime().ToString("HH:mm:ss"), (nanoseconds / 1000).ToString("d6"));
-			return s;
+			return string.Format("{0}.{1}", GetUTCtime().ToString("HH:mm:ss"), (nanoseconds / 1000).ToString("d6"));
 		}
 
 		DateTime GetUTCtime()
 		{
 			long ticks = seconds * TimeSpan.TicksPerSecond + nanoseconds / 100;		// this gets the  Unix epoch offset, the shifting of the zero tick
 			ticks += new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
-			var utcCurrentTime = new DateTime(ticks);
-			return utcCurrentTime;
+			return new DateTime(ticks);
 		}			
         public string ToStringFormatLong()
         {

@@ -941,8 +941,7 @@ namespace CommonSiteAnalyzers {
                 return null;
             }
 
-            List<ushort> accessibleNetworks = mgr.AccessibleNetworkList(bacnetRoute.bacnetAddress.mac);
-            return accessibleNetworks;
+            return mgr.AccessibleNetworkList(bacnetRoute.bacnetAddress.mac);
         }
 
 

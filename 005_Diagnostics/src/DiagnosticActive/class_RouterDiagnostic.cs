@@ -173,7 +173,7 @@ namespace Diagnostics
             }
 
             Diagnostic.Log("Confirming we can reach the BTT through the back-channel", true);
-            BTTforDiagnostics btt = BTTforDiagnostics.Factory((BACnetDevice)fNode);
+            BTTforDiagnostics btt = BTTforDiagnostics.Factory(fNode);
             if (btt == null)
             {
                 MarkDiagnosticFailed("tpde00736 - Could not access BTT, terminating, but if we got this far, something is wrong with setup. Marking as failed.");

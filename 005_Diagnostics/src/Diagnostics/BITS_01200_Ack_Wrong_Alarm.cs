@@ -97,8 +97,7 @@ namespace Diagnostics
             bop.SetAckTimeStamp();
             bop.EncodeAndSendPacket(false);
             // Handle simple ack 
-            RespType rt = diag.WaitForResponse(diag.timeToAllowForDiagnosticResponse);
-            return rt;
+            return diag.WaitForResponse(diag.timeToAllowForDiagnosticResponse);
             }
         }
     }

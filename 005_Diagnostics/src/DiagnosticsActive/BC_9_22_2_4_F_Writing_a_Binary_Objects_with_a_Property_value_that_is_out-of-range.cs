@@ -98,7 +98,7 @@ namespace Diagnostics
 					BACnetDatatype testValue;
 					if (illegalValue == null)
 					{
-						testValue = new BACnetDatatypeEnumerated((uint)2);
+						testValue = new BACnetDatatypeEnumerated(2);
 					}
 					else
 					{

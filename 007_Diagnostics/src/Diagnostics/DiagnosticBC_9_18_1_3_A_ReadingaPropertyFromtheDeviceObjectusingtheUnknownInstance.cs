@@ -17,9 +17,9 @@ namespace Diagnostics
         }
         protected override void Execute()
         {
-            BACnetDatatypeObjectIdentifier unknownInstance = new BACnetDatatypeObjectIdentifier(BACnetEnums.OBJECT_TYPE.OBJECT_DEVICE, 4194303u);
+            BACnetDatatypeObjectIdentifier unknownInstance = new BACnetDatatypeObjectIdentifier(BACnetEnums.OBJECT_TYPE.OBJECT_DEVICE, BACnetEnums.BACNET_MAX_INSTANCE);
             Log(string.Format("Reading the Object_Identifier of [{0}], but using the Wildcard Object Identifier [{1}]", bacnetNode, unknownInstance));
-            BACnetUtil.SendReadProperty(((myTreeNode)deviceTreeNode).device, unknownInstance, PROPERTY_ID.PROP_OBJECT_IDENTIFIER);
+            BACnetUtil.SendReadProperty(deviceTreeNode.device, unknownInstance, PROPERTY_ID.PROP_OBJECT_IDENTIFIER);
             RespType rslt = WaitForResponse();
             if (rslt is RespTypeError)
             {

@@ -334,25 +334,21 @@ namespace Diagnostics {
 					if (x is ReqTypeConfirmedRequest) {
 						if (expectedConfirmedService != null) {
 							if (x.bacnetInPacket.messageAPDU.confirmedServiceChoice != null && x.bacnetInPacket.messageAPDU.confirmedServiceChoice.Value == expectedConfirmedService.Value) {
-								ReqTypeConfirmedRequest x4 = ReqTypeConfirmedRequest.Factory(x.bacnetInPacket);
-								return x4;
+								return ReqTypeConfirmedRequest.Factory(x.bacnetInPacket);
 							}
 						} else {
-							ReqTypeConfirmedRequest x5 = ReqTypeConfirmedRequest.Factory(x.bacnetInPacket);
-							return x5;
+							return ReqTypeConfirmedRequest.Factory(x.bacnetInPacket);
 						}
 					} else if (x is ReqTypeUnconfirmedRequest) {
 						if (expectedUnconfirmedService != null) {
 							if (x.bacnetInPacket.messageAPDU.unconfirmedServiceChoice != null) {
 								if (x.bacnetInPacket.messageAPDU.unconfirmedServiceChoice.Value == expectedUnconfirmedService.Value) {
-									ReqTypeUnconfirmedRequest x6 = ReqTypeUnconfirmedRequest.Factory(x.bacnetInPacket);
-									return x6;
+									return ReqTypeUnconfirmedRequest.Factory(x.bacnetInPacket);
 								}
 							}
 						}
 						if (expectedConfirmedService == null) {
-							ReqTypeUnconfirmedRequest x7 = ReqTypeUnconfirmedRequest.Factory(x.bacnetInPacket);
-							return x7;
+							return ReqTypeUnconfirmedRequest.Factory(x.bacnetInPacket);
 						}
 					}
 				}
@@ -732,12 +728,10 @@ namespace Diagnostics {
 			if (s.Length > 2) return false;
 			if (s.Length == 2) {
 				System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"[A-Z]{2,2}");
-				bool match = r.IsMatch(s);
-				return match;
+				return r.IsMatch(s);
 			} else {
 				System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"[A-Z]{1,1}");
-				bool match = r.IsMatch(s);
-				return match;
+				return r.IsMatch(s);
 			}
 		}
 
@@ -1281,8 +1275,7 @@ namespace Diagnostics {
 		protected BACnetInPacket ReadPropertyAttempt(BACnetDatatypeObjectIdentifier oid, PROPERTY_ID pid) {
 			BACnetOutPacket opkt = new BACnetOutPacket(device, oid, pid, -1);
 			byte invokeID = opkt.EncodeAndSendConfirmedServicePacket();
-			BACnetInPacket ipkt = pktQueueToDiagnosticApplication.WaitForPacket(5000, false, true, true, null, invokeID);
-			return ipkt;
+			return pktQueueToDiagnosticApplication.WaitForPacket(5000, false, true, true, null, invokeID);
 		}
 
 		protected BACnetProperty ReadBACnetPropertyAttempt(BACnetDatatypeObjectIdentifier oid, PROPERTY_ID pid) {

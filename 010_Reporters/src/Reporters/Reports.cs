@@ -542,7 +542,7 @@ namespace Reporters
         private static void WriteLibpcapFileHeader(Stream file)
         {
             BinaryWriter bw = new BinaryWriter(file);
-            bw.Write((UInt32)0xA1B2C3D4);   // the APPROVED pcap HEADER
+            bw.Write(0xA1B2C3D4);   // the APPROVED pcap HEADER
             bw.Write((UInt16)2);            // major version 2
             bw.Write((UInt16)4);            // minor version 4
             bw.Write((Int32)0);             // timestamp is just set to 0

@@ -299,7 +299,7 @@ namespace GUILibrary
         public TreeNodeDevice FindTreeNodeDevice(int deviceInstance)
         {
             if (this is TreeNodeDevice)
-                if ((int)((BACnetObject)((TreeNodeDevice)this).device.bacnetDeviceObject).propObjectID.objectID.objectInstance == deviceInstance) return this as TreeNodeDevice;
+                if ((int)((TreeNodeDevice)this).device.bacnetDeviceObject.propObjectID.objectID.objectInstance == deviceInstance) return this as TreeNodeDevice;
             foreach (myTreeNode child in Nodes)
             {
                 TreeNodeDevice tnd = child.FindTreeNodeDevice(deviceInstance);

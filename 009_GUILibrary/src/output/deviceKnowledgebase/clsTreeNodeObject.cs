@@ -36,8 +36,7 @@ namespace GUILibrary
 
         public override object Clone()
             {
-            TreeNodeObject tno = new TreeNodeObject(device, objectID);
-            return tno;
+            return new TreeNodeObject(device, objectID);
             }
 
         public void AddTreeNodeProperty(TreeNodeProperty tnp)

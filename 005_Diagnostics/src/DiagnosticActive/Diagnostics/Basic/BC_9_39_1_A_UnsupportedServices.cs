@@ -185,8 +185,7 @@ namespace Diagnostics
             packet.ForceError(BACnetOutPacket.FORCED_ERRORS.UNDEFINED_SERVICE);
             byte expectedInvokeID = packet.EncodeAndSendConfirmedServicePacket();
             
-            RespType response = WaitForResponse(5000, true, true,false, expectedInvokeID);
-            return response;
+            return WaitForResponse(5000, true, true,false, expectedInvokeID);
         }
         protected override void Execute()
         {

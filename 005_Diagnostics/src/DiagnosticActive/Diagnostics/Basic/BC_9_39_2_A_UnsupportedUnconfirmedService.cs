@@ -87,8 +87,7 @@ namespace Diagnostics
                 packet.SetApplicationMessageFunction(APDUUnconfirmedService.UNCONFIRMED_SERVICE.whoIs);
                 packet.ForceError(BACnetOutPacket.FORCED_ERRORS.UNDEFINED_SERVICE);
                 packet.EncodeAndSendPacket();
-                ExchangeType response = pq.WaitForExchange(5000);
-                return response;
+                return pq.WaitForExchange(5000);
             }
         }
         protected override void Execute()
