@@ -5,7 +5,7 @@ using Reporters;
 namespace GUILibrary
 {
     /// <summary>
-    /// The half of the device tree that DeviceTreeView-BACnet2.cs calls but does not define
+    /// The half of the device tree that DeviceTreeView.cs calls but does not define
     /// </summary>
     public partial class DeviceTreeView
     {
