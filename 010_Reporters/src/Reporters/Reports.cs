@@ -548,7 +548,7 @@ namespace Reporters
             bw.Write((Int32)0);             // timestamp is just set to 0
             bw.Write((UInt32)0);            // timestamp resolution is zero - you get to choose sec, usec or nsec
             bw.Write((UInt32)65535);        // max packet size is that of a uint16
-            bw.Write((UInt32)165);          // fixed ID for qEthernet... we could pick a better match probably
+            bw.Write((UInt32)165);          // fixed link type 165, BACnet MS/TP... we could pick a better match probably
         }
        
         private static void WriteLibpcapFilePacket(Stream file, byte[] bytes, int len, int from, int to)
