@@ -15,7 +15,7 @@ namespace Diagnostics
         protected override void Execute()
         {
             var recipient= new BACnetRecipient(device.bacnetManager.EstablishFirstUniqueTestNode());
-            ExecuteHelper_todo0(recipient, true, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_INPUT, false, true);       
+            ExecuteOutOfRangeAlarmTest(recipient, true, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_INPUT, false, true);       
            
         }
     }
@@ -29,7 +29,7 @@ namespace Diagnostics
         protected override void Execute()
         {
             var recipient= new BACnetRecipient(device.bacnetManager.EstablishFirstUniqueTestNode());
-            ExecuteHelper_todo0(recipient, true, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_INPUT, true, false);        
+            ExecuteOutOfRangeAlarmTest(recipient, true, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_INPUT, true, false);        
            
         }
     }

@@ -31,7 +31,7 @@ namespace Diagnostics
             cb.AddSampledObjectsOfType(BACnetEnums.OBJECT_TYPE.OBJECT_POSITIVE_INTEGER_VALUE);
             foreach (BACnetObject testObject in cb.NextObject_Sampled())
             {
-                ExecuteHelper_todo0(recipient, true, testObject.GetTypeBACnet());
+                ExecuteOutOfRangeAlarmTest(recipient, true, testObject.GetTypeBACnet());
             }
         }
 
@@ -72,7 +72,7 @@ namespace Diagnostics
             return true;
         }
 
-        protected void ExecuteHelper_todo0(BACnetRecipient recipient, bool confirmed, BACnetEnums.OBJECT_TYPE objectType, bool usingAddlist = false, bool manual = false)
+        protected void ExecuteOutOfRangeAlarmTest(BACnetRecipient recipient, bool confirmed, BACnetEnums.OBJECT_TYPE objectType, bool usingAddlist = false, bool manual = false)
         {
             device.ConfirmRealTimeClockTimeEstablished();
 

@@ -14,7 +14,7 @@ namespace Diagnostics
         protected override void Execute()
         {
             var recipient = new BACnetRecipient(device.bacnetManager.EstablishFirstUniqueTestNode());
-            ExecuteHelper_todo0(recipient, false, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, false, false);        
+            ExecuteOutOfRangeAlarmTest(recipient, false, BACnetEnums.OBJECT_TYPE.OBJECT_ANALOG_OUTPUT, false, false);        
            
         }
     }

@@ -26,7 +26,7 @@ namespace Diagnostics
             foreach (BACnetDatatypeObjectIdentifier boid in cb.sampleObjectIDlist)
             {
                 Diagnostic.LogStepIn();
-                ExecuteHelper_todo0(recipient, false, boid.objectType, false, false);        
+                ExecuteOutOfRangeAlarmTest(recipient, false, boid.objectType, false, false);        
                 Diagnostic.LogStepOut();
             }
         }

@@ -554,7 +554,7 @@ namespace GUILibrary
 
                     TreeNodeNetwork mtnd = EstablishTreeNodeNetwork(pkt);  // creates tvc and a local end router if indicated.
                     mtnd.Nodes.Add(mtnbn);
-                    mtnd.ExpandToTurtles();
+                    mtnd.ExpandWithAncestors();
                     }
                 return mtnbn;
                 }
@@ -609,7 +609,7 @@ namespace GUILibrary
                         mtrd.device.bacnetDeviceObject.StoreProperty(PROPERTY_ID.SEGMENTATION_SUPPORTED, iam.segmentationSupported);
                         mtrd.device.bacnetDeviceObject.StoreProperty(PROPERTY_ID.MAX_APDU_LENGTH_ACCEPTED, iam.maxAPDUlen);
 
-                        mtrd.ExpandToTurtles();
+                        mtrd.ExpandWithAncestors();
 
                         return mtrd;
                         }
@@ -653,7 +653,7 @@ namespace GUILibrary
                         TreeNodeNetwork mtnd = EstablishTreeNodeNetwork(pkt);  // creates tvc and a local end router if indicated.
 
                         mtnd.Nodes.Add(mtpNode);
-                        mtnd.ExpandToTurtles();
+                        mtnd.ExpandWithAncestors();
                         }
                     return mtpNode as TreeNodeDevice;
                     }

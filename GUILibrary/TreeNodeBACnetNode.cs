@@ -251,7 +251,7 @@ namespace GUILibrary
                                 // 2020-02-24 moving this forcefully down as this is the first arrival, 
                                 // and until discovery of discovery (who is asking whom) I cannot know differently
                                 tnNetwork.Nodes.Add(tnBacnet);
-                                tnBacnet.ExpandToTurtles();
+                                tnBacnet.ExpandWithAncestors();
                                 }
                             }                           
                         }

@@ -539,7 +539,7 @@ namespace GUILibrary
 
         delegate void UpdateMyTreeNodeDecodeableCallback(myTreeNode mtn, DecodeableObject decO);
 
-        public void ExpandToTurtles()
+        public void ExpandWithAncestors()
         {
             myTreeNode t = this;
             while (t != null)
