@@ -349,6 +349,10 @@ namespace BACnet_Site_Auditor.Tests
         [Fact]
         public void ResetStatsAndClearListEmptyTheLists()
         {
+            // paused, nothing new is polled or learned and the opportunistic listener (it looks at the pause between waits of up
+            // to 5 s) takes in no answer, so no device is put back while the lists are cleared
+            site.Click("buttonPause");
+            Thread.Sleep(6000);
             site.Click("buttonClear");
             Assert.All(SiteAnalyzers.monitoredDeviceList, m => Assert.Equal(0ul, m.critStats.tries));
             site.Click("buttonRemove");
