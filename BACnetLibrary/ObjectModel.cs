@@ -4,7 +4,7 @@ using System.Linq;
 using BaseLibrary;
 using static BACnetLibrary.BACnetEnums;
 
-// The object-model side the object-model diagnostics rest on: dates and times, week-n-day, date ranges, calendar
+// What the object-model diagnostics rest on: dates and times, week-n-day, date ranges, calendar
 // entries, schedules, priority arrays, reliability and list properties (clause 21 encodings).
 namespace BACnetLibrary
 {
