@@ -292,13 +292,13 @@ namespace CommonSiteAnalyzers
                 while (highestmac < 127)
                 {
                     highestmac++;
-                    ((BACnetMACAddressMSTP)route.bacnetAddress.mac).value = highestmac;
-                    BACnetDevice bacnetDeviceObject = new BACnetDevice(route);
+                    BACnetRouteDirect probeRoute = new BACnetRouteDirect(route, route.bacnetAddress.networkNumber, new BACnetMACAddressMSTP(highestmac));
+                    BACnetDevice bacnetDeviceObject = new BACnetDevice(probeRoute);
                     RespType res = bacnetDeviceObject.PollPropertyResp(new BACnetDatatypeObjectIdentifier(BACnetEnums.OBJECT_TYPE.DEVICE, BACnetDevice.BACNET_MAX_INSTANCE, false), PROPERTY_ID.PROP_OBJECT_IDENTIFIER, null, false, true);
                     if (!(res is RespTypeTimeout))
                     {
-                        SiteAnalyzers.Log("We have an orphan " + route, Array.Empty<Object>());
-                        Reports.MessageTodo("mxxx - we have an orphan " + route, new DateTime(2021, 7, 20));
+                        SiteAnalyzers.Log("We have an orphan " + probeRoute, Array.Empty<Object>());
+                        Reports.MessageTodo("mxxx - we have an orphan " + probeRoute, new DateTime(2021, 7, 20));
                     }
                 }
             }

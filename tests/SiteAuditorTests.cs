@@ -375,6 +375,38 @@ namespace BACnet_Site_Auditor.Tests
         }
     }
 
+    [CollectionDefinition("Site lists", DisableParallelization = true)]
+    public class SiteListsCollection
+    {
+    }
+
+    [Collection("Site lists")]
+    public class MSTPSearchTests
+    {
+        [Fact]
+        public void TheOrphanSearchLeavesTheKnownDevicesAddressAlone()
+        {
+            // a device at MAC 126 on MS/TP network 5, behind a router; with no channel each probe times out at once
+            BACnetRouteDirect route = new BACnetRouteDirect(null, new BACnetMACAddressMSTP(1), 5, new BACnetMACAddressMSTP(126));
+            BACnetMonitor known = new BACnetMonitor(MonitorOrigin.import, new BACnetRouteDynamic(null, 5, new BACnetMACAddressMSTP(126)));
+            known.BACnetNodeBeingMonitored = new BACnetNode(route);
+            BACnetManager manager = new BACnetManager("MS/TP search", 389999);
+            manager.accessibleNetworks.Add(new RouterCacheEntry(route, 5));
+            lock (SiteAnalyzers.monitoredDeviceList) SiteAnalyzers.monitoredDeviceList.Add(known);
+            try
+            {
+                ManualResetEvent done = new ManualResetEvent(false);
+                CommonSiteAnalyzerUtilities.StartMSTPsearch(manager, () => done.Set());
+                Assert.True(done.WaitOne(30000));
+                Assert.Equal(126, ((BACnetMACAddressMSTP)known.bacnetRoute.bacnetAddress.mac).value);
+            }
+            finally
+            {
+                lock (SiteAnalyzers.monitoredDeviceList) SiteAnalyzers.monitoredDeviceList.Remove(known);
+            }
+        }
+    }
+
     public class PollStatisticsTests
     {
         [Fact]
