@@ -89,6 +89,7 @@ namespace Diagnostics
                 if (objectBeingTested != null)
                 {
                     AnytestsDone = true;
+                    bool commandable = BACnetObject.Factory(device, objectBeingTested).isCommandable();
                     if (dsrdObj.checkFlagSet(DesiredOverwriteableObject.OptionFlags.UsesReliability))
                     {
                         WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(true));
@@ -107,7 +108,10 @@ namespace Diagnostics
                     if (!WriteThisValue.Equals(ConfirmPresVal))
                     {
                         MarkDiagnosticFailed("tpde00261 - Returned floating point value not correct");
-                        WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
+                        if (commandable)
+                            WriteBACnetPropertyPrioritized(objectBeingTested, 3, new BACnetDatatypeNull());
+                        else
+                            WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
                         if (dsrdObj.checkFlagSet(DesiredOverwriteableObject.OptionFlags.UsesReliability))
                             WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
                         return;
@@ -120,13 +124,19 @@ namespace Diagnostics
                     if (!WriteThisValue.Equals(ConfirmPresVal))
                     {
                         MarkDiagnosticFailed("tpde00207 - Returned value not correct");
-                        WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
+                        if (commandable)
+                            WriteBACnetPropertyPrioritized(objectBeingTested, 3, new BACnetDatatypeNull());
+                        else
+                            WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
                         if (dsrdObj.checkFlagSet(DesiredOverwriteableObject.OptionFlags.UsesReliability))
                             WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_OUT_OF_SERVICE, new BACnetDatatypeBoolean(false));
                         return;
                     }
                     //Return Present Value
-                    WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
+                    if (commandable)
+                        WriteBACnetPropertyPrioritized(objectBeingTested, 3, new BACnetDatatypeNull());
+                    else
+                        WriteBACnetPropertyResp(objectBeingTested, PROPERTY_ID.PROP_PRESENT_VALUE, origPresentVal);
 
                     if (dsrdObj.checkFlagSet(DesiredOverwriteableObject.OptionFlags.UsesReliability))
                     {
