@@ -29,9 +29,14 @@ namespace Diagnostics
 
             RespType resp = pktQueueToDiagnosticApplication.WaitForResponse(5000, false, false, false, invokeIDSent);
 
-            if (resp is RespTypeErrorPDU)
+            if (!(resp is RespTypeComplexAck))
             {
                 MarkDiagnosticFailed("tpde01270 - Bad Response: " + resp);
+                return;
+            }
+            if ((resp.bacnetInPacket.bacnetMessage as APDUComplexAck).serviceAck.Length > 0)
+            {
+                MarkDiagnosticSkippingTest("tpde01272 - Enrollment summaries detected. For this test to succeed, configure the IUT with no Event Enrollments and redo the test.");
                 return;
             }
             MarkDiagnosticSuccess();
