@@ -85,7 +85,10 @@ namespace Diagnostics
 
         protected override void Execute()
         {
-            ExecuteHelper(BACnetEnums.OBJECT_TYPE.OBJECT_NOTIFICATION_CLASS, PROPERTY_ID.PROP_RECIPIENT_LIST, typeof(BACnetDestination));
+            if (ExecuteHelper(BACnetEnums.OBJECT_TYPE.OBJECT_NOTIFICATION_CLASS, PROPERTY_ID.PROP_RECIPIENT_LIST, typeof(BACnetDestination)) && !diagnosticMarked)
+            {
+                MarkDiagnosticSuccess();
+            }
         }
 
         // Returns TRUE if this test is important enough to keep going with the overall test
