@@ -31,7 +31,7 @@ namespace Diagnostics
 
             bttDiagnostics.BTTtoSendNetworkMessage(MessageTypeNet.NETWORK_MESSAGE_TYPE.I_AM_ROUTER_TO_NETWORK, unusedNetworkNumber);
 
-            ADR destAddr = new ADR(unusedNetworkNumber, new BACnetMACAddressMSTP(33));
+            ADR destAddr = new ADR(unusedNetworkNumber, new BACnetMACAddressBroadcast());
 
             Log("Going to do a Remote Broadcast to BACnet address " + destAddr);
 
