@@ -25,8 +25,7 @@ namespace Diagnostics
             BACnetDevice devBehindRouter = null;
             foreach (BACnetDevice dev in bacnetManager.listOfBACnetDevices)
             {
-                int far_device_instance = 3024502;
-                if ((long)dev.ourInstance == far_device_instance)
+                if (!dev.bacnetRoute.isOnLocalBACnetNetwork && Equals(dev.bacnetRoute.localMACaddress, bacnetNode.bacnetRoute.localMACaddress))
                 {
                     devBehindRouter = dev;
                     break;
