@@ -45,6 +45,7 @@ namespace Diagnostics
             pkt.SetPropertyID(PROPERTY_ID.PROP_OUT_OF_SERVICE);
             pkt.SetValueToWrite(new BACnetDatatypeBoolean(false));
 
+            pkt.SetObjectID(new BACnetDatatypeObjectIdentifier(tstBACnetObject.objectType, 7798787u, true));
             pkt.SetPropertyID(PROPERTY_ID.PROP_STATUS_FLAGS);
             pkt.SetValueToWrite(new BACnetDatatypeNull());
 
