@@ -113,7 +113,7 @@ namespace Diagnostics
 
             // If you need to get the ERROR CLASS and CODE you can access and Test it as follows.
             RespTypeErrorPDU errorPDU = Response as RespTypeErrorPDU;
-            if (!errorPDU.Equals(MessageTypeApp.ERROR_CLASS.ERROR_CLASS_PROPERTY, MessageTypeApp.ERROR_CODE.ERROR_CODE_UNKNOWN_PROPERTY))
+            if (!errorPDU.Equals(MessageTypeApp.ERROR_CLASS.ERROR_CLASS_PROPERTY, MessageTypeApp.ERROR_CODE.ERROR_CODE_WRITE_ACCESS_DENIED))
             {
                 throw new ExceptionDiagFail("tpde00316 - wrong type of error PDU returned " + Response.ToString());
             }
