@@ -83,7 +83,7 @@ namespace Diagnostics
 
                 if (packet.messageAPDU.pduType == APDUTypes.APDU_TYPE.PDU_TYPE_COMPLEX_ACK)
                 {
-                    if (packet.bacnetMessage is APDUUnconfirmedServiceRequestIAm == false)
+                    if (packet.GetBACnetApplicationDatatype(0) is BACnetDatatypeNull == false)
                     {
                         MarkDiagnosticFailed("tpde00063 - Could not write NULL to all priorities");
                         return;
