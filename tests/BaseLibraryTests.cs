@@ -7,6 +7,8 @@ using Xunit;
 
 namespace BACnet_Site_Auditor.Tests
 {
+    // BTA packets are sent while the global enableBTA is on: no diagnostic may log to the BTA meanwhile
+    [Collection("Debug datagrams")]
     public class BaseLibraryTests
     {
         [Fact]
